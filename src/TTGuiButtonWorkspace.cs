@@ -1,0 +1,26 @@
+using UnityEngine;
+
+public class TTGuiButtonWorkspace : TTGuiButton
+{
+    public TTGuiWorkspaceCrosshair itsWorkspaceCrosshair;
+    public TTGuiWorkspaceSelection itsWorkspaceSelection;
+    public TTGuiWorkspaceDraw itsWorkspaceDraw;
+    public TTGuiWorkspaceTransform itsWorkspaceTransform;
+	public TTGuiWorkspaceZoom itsWorkspaceZoom;
+	public TTGuiWorkspace itsWorkspace;
+
+    /// <summary>
+    /// Forwards the lock to each workspace tool so none of them reacts while another control holds
+    /// it.
+    /// </summary>
+    public override void SetLocked(TTGuiControl theControl)
+    {
+        base.SetLocked(theControl);
+
+        itsWorkspaceCrosshair.SetLocked(theControl);
+        itsWorkspaceSelection.SetLocked(theControl);
+        itsWorkspaceDraw.SetLocked(theControl);
+        itsWorkspaceTransform.SetLocked(theControl);
+		itsWorkspaceZoom.SetLocked(theControl);
+	}
+}

@@ -1,0 +1,31 @@
+using UnityEngine;
+
+public class TTGuiCanvasFlip : KGFObject
+{
+	protected override void KGFAwake()
+	{
+		TTGlobals.UI.Subscribe( new System.Action<TTSetting>(HandleSettingChanged), TTSetting.LeftHanded);
+	}
+
+	void HandleSettingChanged(TTSetting arg2)
+	{
+		if (arg2 == TTSetting.LeftHanded)
+		{
+			UpdateFlipState();
+		}
+	}
+	
+	public void UpdateFlipState()
+	{
+		if (TTGlobals.GetSettingLeftHanded())
+		{
+			// A negative X scale mirrors the whole canvas for left-handed layout; children are
+			// mirrored with it.
+			transform.localScale = new Vector3(-1, 1, 1);
+		}
+		else
+		{
+			transform.localScale = new Vector3(1, 1, 1);
+		}
+	}
+}

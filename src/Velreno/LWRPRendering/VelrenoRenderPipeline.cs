@@ -1,0 +1,8 @@
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.RenderGraphModule;
+using UnityEngine.Rendering.Universal;
+using static SettingsManager;
+
+namespace Velreno.LWRPRendering
+{
+}
