@@ -74,7 +74,7 @@ public class DrawMeshesRenderPass : ScriptableRenderPass
 
         // With coloring off the mode is always normal, so the desaturated materials are never
         // used.
-        TTData.eGuiMode guiMode = _animationModeColoring ? itsData.GetGuiMode() : TTData.eGuiMode.eNormal;
+        TTData.eGuiMode guiMode = _animationModeColoring ? itsData.GetGuiMode() : TTData.eGuiMode.ePaint;
 
         // This check runs before the full-screen check, so an empty scene still refreshes the
         // cache in full-screen mode.

@@ -84,6 +84,9 @@ public enum TTSetting
 	[SettingCategory(TTSettingCategory.Network)]NetworkSmoothingMinCutoff = 86,
 	[SettingCategory(TTSettingCategory.Network)]NetworkSmoothingBeta = 87,
 	[SettingCategory(TTSettingCategory.Network)]NetworkSmoothingLookahead = 88,
+	[SettingCategory(TTSettingCategory.UI)]UseFavourites = 89,
+	[SettingCategory(TTSettingCategory.Recording)]EnableVideoRecording = 90,
+	[SettingCategory(TTSettingCategory.UI)]PlayerMode = 91,
 }
 
 /// <summary>

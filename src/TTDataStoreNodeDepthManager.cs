@@ -302,7 +302,7 @@ public class TTDataStoreNodeDepthManager : KGFObject, IInitializable, INodeDepth
       return false;
 
     // While recording or playing, selected roots belong to the user's edit and are not moved.
-    if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatus.eIdle &&
+    if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatus.eNone &&
         itsSceneGraph.GetSceneGraphRootNodesSelected().Contains(theNode))
       return false;
 

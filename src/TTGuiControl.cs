@@ -563,7 +563,7 @@ public class TTGuiControl : TTGuiGestureHandler
     {
         switch(arg2)
         {
-            case TTSetting.eFlipUI:
+            case TTSetting.LeftHanded:
                 {
                     UpdateFlipState();
                 }

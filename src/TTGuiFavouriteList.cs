@@ -236,7 +236,7 @@ public class TTGuiFavouriteList : TTGuiControl
 
         // Blink indicators are only switched off when idling; in other states they are left as
         // they are.
-        if (itsData.GetRecordingAnimationStatus() == TTData.eRecordingAnimationStatus.eIdling)
+        if (itsData.GetRecordingAnimationStatus() == TTData.eRecordingAnimationStatus.eNone)
         {
             for (int i = 0; i < itsSlots.Count; i++)
             {

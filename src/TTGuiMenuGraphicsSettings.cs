@@ -41,7 +41,7 @@ public class TTGuiMenuGraphicsSettings : TTGuiControl
         int fps = itsButtonTargetFrameRate.GetToggled() ? 60 : 50;
         // Both the live data object and the stored setting get the same value so they stay in
         // step.
-        itsData.SetTargetFrameRate(fps);
+        Application.targetFrameRate = fps;
         TTGlobals.SetSettingTargetFrameRate(fps);
     }
 

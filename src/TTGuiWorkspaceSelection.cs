@@ -1120,7 +1120,7 @@ public class TTGuiWorkspaceSelection : TTGuiGestureHandler, ITickable
 
         if (aSelectTree && theNodesToLock != null)
         {
-            if (aRootNode.GetInteractionState() == TTSceneGraphNode.eInteractionState.Ready)
+            if (aRootNode.GetInteractionState() == TTSceneGraphNode.InteractionState.Available)
             {
                 // it seems we are going to select this tree -> add it to the list which should be locked
                 theNodesToLock.Add(aRootNode);

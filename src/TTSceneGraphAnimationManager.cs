@@ -202,7 +202,7 @@ public class TTSceneGraphAnimationManager : KGFObject, IInitializable, ITickable
       itsLastSyncTime = Time.time;
 
       // Only server broadcasts animation times; skip during offline recording
-      if (itsNetwork.GetNetworkType() == TTNetwork.eNetworkType.eServer && itsNetworkClient.GetIsConnected() && !IsOfflineRecording())
+      if (itsNetwork.GetNetworkType() == TTNetwork.eNetworkType.eHost && itsNetworkClient.GetIsConnected() && !IsOfflineRecording())
       {
         itsSyncCycleCount++;
         Dictionary<Guid, TTSceneGraphAnimation> aAnimationsDict = itsSceneGraph.GetSceneGraphAnimations();

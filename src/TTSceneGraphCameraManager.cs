@@ -334,7 +334,7 @@ public class TTSceneGraphCameraManager : KGFObject, IInitializable, ISceneGraphC
         EnsureExternalDisplayMaterialInstance();
         // Throws if no display material is assigned, since the instance then stays null.
         itsExternalDisplayMaterialInstance.mainTexture = RenderTextureManager.OpaqueCanvasTexture;
-        itsExternalDisplayMaterialInstance.SetColor("_BackgroundColor", KGFUtility.HSL_to_RGB(itsData.GetBackgroundColorHSLA(receivedOnly: true)));
+        itsExternalDisplayMaterialInstance.SetColor("_BackgroundColor", KGFUtility.HSL_to_RGB(itsData.GetBackgroundColorHSLA(true)));
         quad.GetComponent<MeshRenderer>().material = itsExternalDisplayMaterialInstance;
         _renderMesh = quad;
     }
@@ -354,7 +354,7 @@ public class TTSceneGraphCameraManager : KGFObject, IInitializable, ISceneGraphC
         }
 
         // Only the server broadcasts its canvas, so clients do not echo settings back to peers.
-        if((int)Locator.Resolve<INetwork>().GetNetworkType() == (int)TTNetwork.eNetworkType.eServer)
+        if((int)Locator.Resolve<INetwork>().GetNetworkType() == (int)TTNetwork.eNetworkType.eHost)
         {
             itsNetworkClient.SendCanvasChanged(canvasResolution, canvasAspect);
         }

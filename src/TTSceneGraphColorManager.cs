@@ -335,7 +335,7 @@ public class TTSceneGraphColorManager : KGFObject, IInitializable, ISceneGraphCo
     else
     {
       bool aIsRecordingActive = false;
-      if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatusType.eNone)
+      if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatus.eNone)
       {
         aIsRecordingActive = _activeLookup != null ? _activeLookup.Contains(theNode) : itsSceneGraph.GetSceneGraphNodesActive().Contains(theNode);
       }

@@ -221,7 +221,7 @@ public class TTSceneGraphLine : TTSceneGraphNode
         
         // Build the point after depth and alpha are set; a point's position and colour never
         // change once stored.
-        TTLinePoint lp = new TTLinePoint(p, theHSLColor, theThickness, theTimeStamp);
+        TTLinePoint lp = new TTLinePoint(p, theHSLColor, theThickness, theTimeStamp, false);
         itsPoints.Add(lp);
 
         int theCount = itsPoints.Count;

@@ -128,7 +128,7 @@ public class TTSceneGraphNode
 
         // An active node outside playback wins over every other state, including selection and
         // locks.
-        if (itsData.GetRecordingAnimationStatus() != RecordingNodeStatus.PLAYING && itsSceneGraph.GetSceneGraphNodesActive().Contains(this))
+        if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatus.eNone && itsSceneGraph.GetSceneGraphNodesActive().Contains(this))
         {
             state = InteractionState.SelectedRecording;
         }

@@ -186,7 +186,7 @@ public class TTSnapshotManager : KGFObject, IInitializable, ISnapshotManager
     public void UpdateMissingSnapshots()
     {
         // loop root nodes to get all valid node ids
-        TTSceneGraphNode[] aRootNodes = itsSceneGraph.GetSceneGraphRootNodes();
+        List<TTSceneGraphNode> aRootNodes = itsSceneGraph.GetSceneGraphRootNodes();
         // Only root nodes are checked. A node is refreshed only when it has no color snapshot at
         // all, so existing previews are never redrawn here.
         foreach (TTSceneGraphNode aCurrentNode in aRootNodes)
@@ -408,7 +408,7 @@ public class TTSnapshotManager : KGFObject, IInitializable, ISnapshotManager
             {
                 // For area nodes, calculate bounds from all nested layers
                 aBounds = null;
-                TTSceneGraphLayer[] aLayers = itsSceneGraph.GetSceneGraphLayersAsDepthsortedList();
+                List<TTSceneGraphLayer> aLayers = itsSceneGraph.GetSceneGraphLayersAsDepthsortedList();
                 foreach (TTSceneGraphLayer aLayer in aLayers)
                 {
                     System.Guid aRootNodeID = aLayer.GetRootNode().GetID();

@@ -28,7 +28,7 @@ public class TTTimeManager : KGFObject, IInitializable, ITickable
         if (Time.time > itsLastSyncTime + itsSyncInterval)
         {
             itsLastSyncTime = Time.time;
-            if (itsNetwork.GetNetworkType() == ttNetworkType.eServer)
+            if (itsNetwork.GetNetworkType() == TTNetwork.eNetworkType.eHost)
             {
                 itsNetworkClient.SendTimeSync(itsTime);
             }

@@ -612,7 +612,7 @@ public class ZALTATRAClient : KGFObject
 				{
 					return;
 				}
-				else if (takeResult == ZALTATRAWriteQueue.TakeResult.Got)
+				else if (takeResult == ZALTATRAWriteQueue.TakeResult.Data)
 				{
 					sendPackage = true;
 				}
@@ -686,7 +686,7 @@ public class ZALTATRAClient : KGFObject
 					ZALTATRATransmissionProtocol.ReadDataCode code = ZALTATRATransmissionProtocol.ReadData(clientSocket, out dataPackage, tcpClient.startReceivingData, receivingProgress);
 					// A disconnect reported by ReadData queues both a session-closed event and a
 					// close request. Both are handled on the main thread in the next Update.
-					if (code == ZALTATRATransmissionProtocol.ReadDataCode.Disconnect)
+					if (code == ZALTATRATransmissionProtocol.ReadDataCode.Zero)
 					{
 						lock (tcpClient.serverClosedEvents)
 						{

@@ -711,7 +711,7 @@ public class ZALTATRAServer : KGFObject
                     // never writes after socket shutdown.
                     break;
                 }
-                if (takeResult == ZALTATRAWriteQueue.TakeResult.TimedOut)
+                if (takeResult == ZALTATRAWriteQueue.TakeResult.Timeout)
                 {
                     continue;
                 }

@@ -269,7 +269,7 @@ namespace Velreno.LWRPRendering
 
         private void DrawAims(RasterCommandBuffer cmd, MainDrawsPassData passData)
         {
-            var guiMode = passData.Data != null ? passData.Data.GetGuiMode() : TTData.eGuiMode.eNormal;
+            var guiMode = passData.Data != null ? passData.Data.GetGuiMode() : TTData.eGuiMode.ePaint;
 
             // The pool index restarts every frame, so trail meshes from earlier frames are reused
             // in order. The pool only grows to the largest aim count seen so far.

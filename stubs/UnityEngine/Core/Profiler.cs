@@ -1,0 +1,20 @@
+// Stand-in for UnityEngine.Profiling.Profiler (memory readings from the .NET runtime) and UnityEngine.Assertions.
+using System;
+
+namespace UnityEngine.Profiling
+{
+    public static partial class Profiler
+    {
+        public static long GetTotalAllocatedMemoryLong() { return GC.GetTotalMemory(false); }
+        public static long GetTotalReservedMemoryLong() { return GC.GetGCMemoryInfo().HeapSizeBytes; }
+        public static long GetMonoUsedSizeLong() { return GC.GetTotalMemory(false); }
+        public static long GetMonoHeapSizeLong() { return GC.GetGCMemoryInfo().HeapSizeBytes; }
+    }
+}
+
+namespace UnityEngine.Assertions
+{
+    public static partial class Assert
+    {
+    }
+}

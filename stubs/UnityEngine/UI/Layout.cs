@@ -1,0 +1,229 @@
+// Stand-in for UnityEngine.UI layout: LayoutElement, the layout groups, ContentSizeFitter, LayoutRebuilder, CanvasScaler, GraphicRaycaster, RectOffset.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public partial class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int theLeft, int theRight, int theTop, int theBottom) { left = theLeft; right = theRight; top = theTop; bottom = theBottom; }
+        public int horizontal { get { return left + right; } }
+        public int vertical { get { return top + bottom; } }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public partial class LayoutElement : UIBehaviour
+    {
+        public bool ignoreLayout;
+        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
+    }
+
+    public partial class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public ScaleMode uiScaleMode;
+        public Vector2 referenceResolution = new Vector2(800f, 600f);
+        public float matchWidthOrHeight;
+        public float scaleFactor = 1f;
+    }
+
+    public partial class GraphicRaycaster : UIBehaviour
+    {
+        public bool ignoreReversedGraphics = true;
+    }
+
+    public abstract partial class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding = new RectOffset();
+        public TextAnchor childAlignment;
+        public RectTransform rectTransform { get { return transform as RectTransform; } }
+
+        protected List<RectTransform> LayoutChildren()
+        {
+            List<RectTransform> aChildren = new List<RectTransform>();
+            for (int i = 0; i < transform.childCount; i++)
+            {
+                RectTransform aChild = transform.GetChild(i) as RectTransform;
+                if (aChild == null || !aChild.gameObject.activeInHierarchy) continue;
+                LayoutElement anElement = aChild.GetComponent<LayoutElement>();
+                if (anElement != null && anElement.enabled && anElement.ignoreLayout) continue;
+                aChildren.Add(aChild);
+            }
+            return aChildren;
+        }
+
+        // Preferred size of a child on an axis: its LayoutElement, a nested group or text, else its current size.
+        internal static float PreferredSize(RectTransform theChild, int theAxis)
+        {
+            LayoutElement anElement = theChild.GetComponent<LayoutElement>();
+            float aMin = -1f;
+            if (anElement != null && anElement.enabled)
+            {
+                float aPreferred = theAxis == 0 ? anElement.preferredWidth : anElement.preferredHeight;
+                aMin = theAxis == 0 ? anElement.minWidth : anElement.minHeight;
+                if (aPreferred >= 0f) return Mathf.Max(aPreferred, aMin);
+            }
+            LayoutGroup aGroup = theChild.GetComponent<LayoutGroup>();
+            if (aGroup != null && aGroup.enabled) return Mathf.Max(aGroup.GetPreferredSize(theAxis), aMin);
+            Text aText = theChild.GetComponent<Text>();
+            if (aText != null) return Mathf.Max(theAxis == 0 ? aText.preferredWidth : aText.preferredHeight, aMin);
+            return Mathf.Max(theChild.rect.size[theAxis], aMin);
+        }
+
+        public abstract float GetPreferredSize(int theAxis);
+        public abstract void SetLayout();
+
+        // The top-left of a child slot in the group's local space, from the group's pivot.
+        protected Vector2 TopLeft()
+        {
+            Rect aRect = rectTransform.rect;
+            return new Vector2(aRect.xMin + padding.left, aRect.yMax - padding.top);
+        }
+
+        protected static void Place(RectTransform theChild, float theLeft, float theTop, float theWidth, float theHeight)
+        {
+            // Children are placed with fixed anchors at the parent's centre so the size and position are absolute.
+            RectTransform aParent = theChild.parent as RectTransform;
+            Vector2 aCentre = aParent.rect.center;
+            theChild.anchorMin = theChild.anchorMax = new Vector2(0.5f, 0.5f);
+            theChild.sizeDelta = new Vector2(theWidth, theHeight);
+            theChild.anchoredPosition = new Vector2(theLeft + theWidth * theChild.pivot.x, theTop - theHeight * (1f - theChild.pivot.y)) - aCentre;
+        }
+    }
+
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing;
+        public bool childForceExpandWidth = true, childForceExpandHeight = true;
+        public bool childControlWidth = true, childControlHeight = true;
+        public bool childScaleWidth, childScaleHeight;
+        public bool reverseArrangement;
+        protected abstract int MainAxis { get; }
+
+        public override float GetPreferredSize(int theAxis)
+        {
+            List<RectTransform> aChildren = LayoutChildren();
+            float aSize = 0f;
+            foreach (RectTransform aChild in aChildren)
+            {
+                float aChildSize = PreferredSize(aChild, theAxis);
+                aSize = theAxis == MainAxis ? aSize + aChildSize : Mathf.Max(aSize, aChildSize);
+            }
+            if (theAxis == MainAxis && aChildren.Count > 1) aSize += spacing * (aChildren.Count - 1);
+            return aSize + (theAxis == 0 ? padding.horizontal : padding.vertical);
+        }
+
+        public override void SetLayout()
+        {
+            List<RectTransform> aChildren = LayoutChildren();
+            if (reverseArrangement) aChildren.Reverse();
+            Rect aRect = rectTransform.rect;
+            Vector2 aStart = TopLeft();
+            float anInnerWidth = aRect.width - padding.horizontal, anInnerHeight = aRect.height - padding.vertical;
+            float aPosition = 0f;
+            foreach (RectTransform aChild in aChildren)
+            {
+                float aWidth = childControlWidth ? PreferredSize(aChild, 0) : aChild.rect.width;
+                float aHeight = childControlHeight ? PreferredSize(aChild, 1) : aChild.rect.height;
+                if (MainAxis == 1)
+                {
+                    if (childForceExpandWidth && childControlWidth) aWidth = anInnerWidth;
+                    Place(aChild, aStart.x, aStart.y - aPosition, aWidth, aHeight);
+                    aPosition += aHeight + spacing;
+                }
+                else
+                {
+                    if (childForceExpandHeight && childControlHeight) aHeight = anInnerHeight;
+                    Place(aChild, aStart.x + aPosition, aStart.y, aWidth, aHeight);
+                    aPosition += aWidth + spacing;
+                }
+            }
+        }
+    }
+
+    public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+        protected override int MainAxis { get { return 0; } }
+    }
+
+    public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+        protected override int MainAxis { get { return 1; } }
+    }
+
+    public partial class GridLayoutGroup : LayoutGroup
+    {
+        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public Vector2 cellSize = new Vector2(100f, 100f);
+        public Vector2 spacing;
+        public Constraint constraint;
+        public int constraintCount = 2;
+
+        int Columns()
+        {
+            int aCount = LayoutChildren().Count;
+            if (constraint == Constraint.FixedColumnCount) return Mathf.Max(1, constraintCount);
+            if (constraint == Constraint.FixedRowCount) return Mathf.Max(1, Mathf.CeilToInt(aCount / (float)Mathf.Max(1, constraintCount)));
+            float anInner = rectTransform.rect.width - padding.horizontal + spacing.x;
+            return Mathf.Max(1, Mathf.FloorToInt(anInner / (cellSize.x + spacing.x)));
+        }
+
+        public override float GetPreferredSize(int theAxis)
+        {
+            int aCount = LayoutChildren().Count, aColumns = Columns();
+            int aCells = theAxis == 0 ? Mathf.Min(aCount, aColumns) : Mathf.CeilToInt(aCount / (float)aColumns);
+            return aCells * cellSize[theAxis] + Mathf.Max(0, aCells - 1) * spacing[theAxis] + (theAxis == 0 ? padding.horizontal : padding.vertical);
+        }
+
+        public override void SetLayout()
+        {
+            List<RectTransform> aChildren = LayoutChildren();
+            int aColumns = Columns();
+            Vector2 aStart = TopLeft();
+            for (int i = 0; i < aChildren.Count; i++)
+            {
+                Place(aChildren[i], aStart.x + (i % aColumns) * (cellSize.x + spacing.x), aStart.y - (i / aColumns) * (cellSize.y + spacing.y), cellSize.x, cellSize.y);
+            }
+        }
+    }
+
+    public partial class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit;
+        public FitMode verticalFit;
+
+        internal void Fit()
+        {
+            RectTransform aRect = transform as RectTransform;
+            for (int anAxis = 0; anAxis < 2; anAxis++)
+            {
+                if ((anAxis == 0 ? horizontalFit : verticalFit) == FitMode.Unconstrained) continue;
+                aRect.SetSizeWithCurrentAnchors(anAxis == 0 ? RectTransform.Axis.Horizontal : RectTransform.Axis.Vertical, LayoutGroup.PreferredSize(aRect, anAxis));
+            }
+        }
+    }
+
+    public static partial class LayoutRebuilder
+    {
+        // Children first, so a parent measures the sizes its children settled on.
+        public static void ForceRebuildLayoutImmediate(RectTransform theLayoutRoot)
+        {
+            if (theLayoutRoot == null) return;
+            for (int i = 0; i < theLayoutRoot.childCount; i++)
+            {
+                if (theLayoutRoot.GetChild(i) is RectTransform aChild) ForceRebuildLayoutImmediate(aChild);
+            }
+            foreach (ContentSizeFitter aFitter in theLayoutRoot.GetComponents<ContentSizeFitter>())
+                if (aFitter.enabled) aFitter.Fit();
+            foreach (LayoutGroup aGroup in theLayoutRoot.GetComponents<LayoutGroup>())
+                if (aGroup.enabled) aGroup.SetLayout();
+        }
+
+        public static void MarkLayoutForRebuild(RectTransform theRect) { ForceRebuildLayoutImmediate(theRect); }
+    }
+}

@@ -1,0 +1,391 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The drawing model's jobs, driven as the GUI drives them: TTData setters and events and
+// TTDataStore.AddDrawCommand, on the booted main scene; then the rules they rest on.
+[Collection("Engine")]
+public class ModelTests : IDisposable
+{
+    readonly TTData itsData;
+    readonly TTDataStore itsStore;
+    readonly TTSceneGraph itsSceneGraph;
+
+    public ModelTests()
+    {
+        PlayerHost.Reset();
+        PlayerHost.Boot(typeof(TTData).Assembly, TTMainScene.Load);
+        PlayerHost.Step(3);
+        itsData = KGFAccessor.GetObject<TTData>();
+        itsStore = KGFAccessor.GetObject<TTDataStore>();
+        itsSceneGraph = KGFAccessor.GetObject<TTSceneGraph>();
+    }
+
+    public void Dispose()
+    {
+        PlayerHost.Reset();
+    }
+
+    TTSceneGraphLayer NewLayer()
+    {
+        itsData.CreateNewLayer();
+        PlayerHost.Step();
+        return (TTSceneGraphLayer)itsSceneGraph.GetSceneGraphRootNodesSelected().Single();
+    }
+
+    TTSceneGraphLine DrawLine(TTSceneGraphLayer theLayer, int thePoints)
+    {
+        Guid aLineID = Guid.NewGuid();
+        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
+        aInit.Init(aLineID, theLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
+        itsStore.AddDrawCommand(aInit, false, true, false);
+        for (int i = 0; i < thePoints; i++)
+        {
+            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
+            aPoint.Init(aLineID, new Vector3(i, i * 0.5f, 0), 1f, Color.red, i * 0.02f, false);
+            itsStore.AddDrawCommand(aPoint, false, true, false);
+        }
+        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
+        aFinish.Init(aLineID);
+        itsStore.AddDrawCommand(aFinish, false, true, false);
+        PlayerHost.Step();
+        return itsSceneGraph.GetSceneGraphLine(aLineID);
+    }
+
+    void Select(params TTSceneGraphNode[] theNodes)
+    {
+        itsSceneGraph.DeselectNodesSelected();
+        foreach (TTSceneGraphNode aNode in theNodes)
+        {
+            itsSceneGraph.SetTreeSelected(aNode, true);
+        }
+        itsSceneGraph.SelectionChanged();
+    }
+
+    void Delete(TTSceneGraphNode theNode, bool theRecursive = true)
+    {
+        TTDrawCommandNodeDelete aDelete = new TTDrawCommandNodeDelete();
+        aDelete.Init(new List<Guid> { theNode.GetID() }, theRecursive);
+        itsStore.AddDrawCommand(aDelete);
+        PlayerHost.Step();
+    }
+
+    // Moves the recording node over a few frames while the record status is on.
+    TTSceneGraphAnimation RecordMove(TTSceneGraphLayer theLayer)
+    {
+        Select(theLayer);
+        itsData.SetRecordingAnimationStatus(TTData.eRecordingAnimationStatus.eRecording);
+        for (int i = 1; i <= 6; i++)
+        {
+            Thread.Sleep(20);
+            theLayer.SetTransformGlobal(new Vector2(i, 0), Quaternion.identity, 1f, true);
+            PlayerHost.Step();
+        }
+        Locator.Resolve<IAnimationRecorder>().RecordAnimations(false);
+        itsData.SetRecordingAnimationStatus(TTData.eRecordingAnimationStatus.eNone);
+        PlayerHost.Step();
+        return theLayer.GetNodeAnimations().GetAnimations().LastOrDefault();
+    }
+
+    [Fact]
+    public void DrawingALineMakesALineNodeWithItsMesh()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        TTSceneGraphLine aLine = DrawLine(aLayer, 8);
+
+        Assert.NotNull(aLine);
+        Assert.Contains(aLine, aLayer.GetLines());
+        Assert.NotNull(aLine.GetFinalMesh());
+        Assert.True(aLayer.GetVertexCount() > 0);
+        Assert.NotNull(aLayer.GetBounds());
+    }
+
+    [Fact]
+    public void NewLayerIsSelectedAndCanBeDeselected()
+    {
+        TTSceneGraphLayer aFirst = NewLayer();
+        TTSceneGraphLayer aSecond = NewLayer();
+
+        Assert.Equal(2, itsSceneGraph.GetSceneGraphLayers().Count);
+        Assert.Equal(new[] { aSecond }, itsSceneGraph.GetSceneGraphRootNodesSelected());
+        Select(aFirst, aSecond);
+        Assert.Equal(2, itsSceneGraph.GetSceneGraphRootLayersSelected().Count);
+        itsSceneGraph.DeselectNodesSelected();
+        Assert.Empty(itsSceneGraph.GetSceneGraphNodesSelected());
+    }
+
+    [Fact]
+    public void DeleteRemovesTheLayerAndItsTree()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        TTSceneGraphLine aLine = DrawLine(aLayer, 4);
+        List<Guid> aDestroyed = new List<Guid>();
+        itsSceneGraph.EventNodeDestroyedLayer += aDestroyed.Add;
+
+        Delete(aLayer);
+
+        Assert.Equal(new[] { aLayer.GetID() }, aDestroyed);
+        Assert.False(itsSceneGraph.HasSceneGraphNode(aLayer.GetID()));
+        Assert.False(itsSceneGraph.HasSceneGraphNode(aLine.GetID()));
+        Assert.DoesNotContain(aLayer, itsSceneGraph.GetSceneGraphRootNodes());
+    }
+
+    [Fact]
+    public void DuplicateCopiesTheSelectedLayer()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        Select(aLayer);
+
+        itsData.DuplicateLayer();
+        PlayerHost.Step(2);
+
+        Assert.Equal(2, itsSceneGraph.GetSceneGraphLayers().Count);
+        Assert.Equal(2, itsSceneGraph.GetSceneGraphLines().Count);
+    }
+
+    [Fact]
+    public void GroupAndUngroupTheSelection()
+    {
+        TTSceneGraphLayer aFirst = NewLayer();
+        DrawLine(aFirst, 4);
+        TTSceneGraphLayer aSecond = NewLayer();
+        DrawLine(aSecond, 4);
+        Select(aFirst, aSecond);
+
+        itsData.GroupSelectedLayers();
+        PlayerHost.Step(2);
+
+        TTSceneGraphEmpty aGroup = itsSceneGraph.GetSceneGraphEmpties().Values.Single();
+        Assert.False(aFirst.GetIsRootNode());
+        Assert.Same(aGroup, aFirst.GetRootNode());
+        Assert.Equal(new TTSceneGraphNode[] { aGroup }, itsSceneGraph.GetSceneGraphRootNodes());
+
+        Select(aGroup);
+        itsData.UnGroupSelectedLayers();
+        PlayerHost.Step(2);
+
+        Assert.Empty(itsSceneGraph.GetSceneGraphEmpties());
+        Assert.True(aFirst.GetIsRootNode() && aSecond.GetIsRootNode());
+    }
+
+    [Fact]
+    public void FlipMirrorsTheSelectedLayer()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        Select(aLayer);
+
+        itsData.FlipNode();
+
+        Assert.True(aLayer.IsFlippedLocal());
+    }
+
+    [Fact]
+    public void ScaleUpAndDownChangeTheSelectedLayer()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        Select(aLayer);
+
+        itsData.EventNodeScaleUp();
+        PlayerHost.Step();
+        float aUp = aLayer.GetScaleLocal();
+        itsData.EventNodeScaleDown();
+        itsData.EventNodeScaleDown();
+        PlayerHost.Step();
+
+        Assert.True(aUp > 1f);
+        Assert.True(aLayer.GetScaleLocal() < aUp);
+    }
+
+    [Fact]
+    public void AlphaSetsTheNodeAlpha()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+
+        itsData.SetNodeAlpha(aLayer.GetID(), 0.25f);
+
+        Assert.Equal(0.25f, aLayer.GetAlphaLocal());
+    }
+
+    [Fact]
+    public void FreezeTogglesTheSelection()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        Select(aLayer);
+        int aChanges = 0;
+        itsSceneGraph.EventFreezingChanged += () => aChanges++;
+
+        itsData.FreezeSelection();
+        Assert.True(itsSceneGraph.GetNodeIsFreezed(aLayer));
+        itsData.FreezeSelection();
+
+        Assert.False(itsSceneGraph.GetNodeIsFreezed(aLayer));
+        Assert.Equal(2, aChanges);
+    }
+
+    [Fact]
+    public void ALockFromAPeerLocksTheTreeUntilReleased()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        TTSceneGraphLine aLine = DrawLine(aLayer, 4);
+        List<TTSceneGraphNode> aUnlocked = null;
+        itsSceneGraph.EventNodesFullyUnlocked += theNodes => aUnlocked = theNodes;
+        TTNetworkClient aClient = KGFAccessor.GetObject<TTNetworkClient>();
+
+        TTNetworkMessageNodeLock aLock = new TTNetworkMessageNodeLock();
+        aLock.itsNetworkID = "peer";
+        aLock.itsNodeIDs = new List<Guid> { aLayer.GetID() };
+        aClient.EventReceivedMessageNodeLock(aLock);
+        Assert.True(itsSceneGraph.GetNodeIsLocked(aLine));
+
+        aLock.itsNodeIDs = new List<Guid>();
+        aClient.EventReceivedMessageNodeLock(aLock);
+        Assert.False(itsSceneGraph.GetNodeIsLocked(aLayer));
+        Assert.Contains(aLayer, aUnlocked);
+    }
+
+    [Fact]
+    public void PointCountLimitsTheVisiblePoints()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        TTSceneGraphLine aLine = DrawLine(aLayer, 10);
+
+        KGFAccessor.GetObject<TTSceneGraphLayerManager>().SetLayerPointCount(aLayer.GetID(), 4);
+
+        Assert.Equal(4, aLine.GetPointCountToRender());
+        Assert.True(aLayer.GetHasHiddenPoints());
+    }
+
+    [Fact]
+    public void ARecordedMovementPlaysAndIsControlled()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        TTSceneGraphAnimation aAnimation = RecordMove(aLayer);
+        TTSceneGraphAnimations aNode = aLayer.GetNodeAnimations();
+        Assert.NotNull(aAnimation);
+        Assert.Equal(Vector2.zero, aLayer.GetNodeRecording().GetPositionLocal());
+
+        itsData.SetAnimationPause(aLayer.GetID());
+        Assert.True(aNode.GetIsPaused() && aAnimation.GetIsPaused());
+        itsData.SetAnimationContinue(aLayer.GetID());
+        Assert.False(aAnimation.GetIsPaused());
+
+        itsData.SetNodeAnimationSpeed(aLayer.GetID(), 2f);
+        Assert.Equal(2f, aAnimation.GetAnimationSpeedTotal());
+
+        itsData.SetAnimationManualControlEnable(aLayer.GetID());
+        Assert.True(aAnimation.GetManualControlEnabled());
+        float aTime = aAnimation.GetAnimationTimeCurrent();
+        Thread.Sleep(20);
+        PlayerHost.Step(2);
+        Assert.Equal(aTime, aAnimation.GetAnimationTimeCurrent());
+        itsData.SetAnimationManualControlDisable(aLayer.GetID());
+
+        aNode.SetAnimationOffsetNormalized(0.05f);
+        Assert.Equal(0.05f, aAnimation.GetAnimationTimeOffset(), 3);
+
+        itsData.SetNodeLinearAnimationStrength(aLayer.GetID(), 0.5f);
+        Assert.Equal(0.5f, aAnimation.GetLinearAnimationStrength());
+    }
+
+    [Fact]
+    public void DeleteLastAnimationRemovesTheNewestOnly()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        TTSceneGraphAnimation aFirst = RecordMove(aLayer);
+        TTSceneGraphAnimation aSecond = RecordMove(aLayer);
+        Assert.Equal(2, aLayer.GetNodeAnimations().GetAnimations().Count);
+
+        Select(aLayer);
+        Locator.Resolve<IAnimationRecorder>().DeleteLastAnimation();
+
+        Assert.Equal(new[] { aFirst }, aLayer.GetNodeAnimations().GetAnimations());
+        Assert.False(itsSceneGraph.HasSceneGraphNode(aSecond.GetID()));
+        Assert.Same(aFirst, aLayer.GetNodeAnimations().GetParent());
+    }
+
+    [Fact]
+    public void AChosenImageMakesAnImageNode()
+    {
+        Texture2D aPicture = new Texture2D(4, 2);
+        byte[] aPng = aPicture.EncodeToPNG();
+
+        TTController.EventImageChosen(aPng);
+        PlayerHost.Step();
+
+        TTSceneGraphImage aImage = itsSceneGraph.GetSceneGraphImages().Values.Single();
+        Assert.Equal(4, aImage.GetTexture().width);
+        Assert.True(aImage.GetMesh().bounds.size.x > aImage.GetMesh().bounds.size.y);
+        Assert.IsType<TTSceneGraphLayer>(aImage.GetRootNode());
+    }
+
+    [Fact]
+    public void AViewportCommandMakesAViewportWithItsCamera()
+    {
+        int aBefore = itsSceneGraph.GetSceneGraphViewports().Count;
+        TTDrawCommandNodeCreateViewport aCommand = new TTDrawCommandNodeCreateViewport();
+        aCommand.Init(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Vector3.zero, 1f, Quaternion.identity, 0, 1f, 1f, 1280, 16f / 9f, 0, 0, TTSceneGraphViewportManager.itsDisplayIDNone);
+
+        itsStore.AddDrawCommand(aCommand);
+        PlayerHost.Step();
+
+        TTSceneGraphViewport aViewport = itsSceneGraph.GetSceneGraphViewport(aCommand.GetNodeID());
+        Assert.Equal(aBefore + 1, itsSceneGraph.GetSceneGraphViewports().Count);
+        Assert.NotNull(aViewport.GetViewportCamera().GetCamera());
+        Assert.Same(aViewport, Locator.Resolve<IViewportManager>().GetMainViewport());
+    }
+
+    [Fact]
+    public void RedistributionSpreadsTheRootDepths()
+    {
+        for (int i = 0; i < 4; i++)
+        {
+            NewLayer();
+        }
+
+        Locator.Resolve<INodeDepthManager>().Redistribute();
+
+        List<float> aDepths = itsSceneGraph.GetSceneGraphRootLayers().Select(aLayer => aLayer.GetDepth()).ToList();
+        Assert.Equal(aDepths.Count, aDepths.Distinct().Count());
+        Assert.All(aDepths, aDepth => Assert.InRange(aDepth, 0f, 1f));
+    }
+
+    [Fact]
+    public void ANodeMovedPastTheEdgeWrapsAround()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+        aLayer.CalculateBounds();
+        float aHalfWidth = KGFAccessor.GetObject<TTUniverse>().WorldSize.x * 0.5f;
+
+        aLayer.SetPositionGlobal(new Vector2(aHalfWidth * 3.2f, 0));
+
+        Assert.InRange(aLayer.GetBounds().Value.center.x, -aHalfWidth - 0.2f, aHalfWidth + 0.2f);
+    }
+
+    [Fact]
+    public void TheRecorderKeysTheMovementFromItsStart()
+    {
+        TTSceneGraphLayer aLayer = NewLayer();
+        DrawLine(aLayer, 4);
+
+        TTSceneGraphAnimation aAnimation = RecordMove(aLayer);
+        TTDrawCommandAnimationAdd aCommand = itsStore.GetNodeDrawCommands(aLayer.GetID()).OfType<TTDrawCommandAnimationAdd>().Single();
+
+        Assert.True(aCommand.itsKeyFrames.Length >= 3);
+        TTAnimationKeyFrame aFirst = (TTAnimationKeyFrame)aCommand.itsKeyFrames[0];
+        TTAnimationKeyFrame aLast = (TTAnimationKeyFrame)aCommand.itsKeyFrames[aCommand.itsKeyFrames.Length - 1];
+        Assert.Equal(0f, aFirst.GetTime());
+        Assert.Equal(Vector2.zero, aFirst.itsPosition);
+        Assert.Equal(6f, aLast.itsPosition.x, 3);
+        Assert.Contains(TTAnimation.eAnimationType.eTransform, aCommand.itsAnimationTypes);
+        Assert.Equal(aLast.GetTime(), aAnimation.GetAnimationLength());
+    }
+}
