@@ -64,7 +64,6 @@ public class TTAnimationRecorder : KGFObject, IInitializable, ITickable, IAnimat
                 itsTracks.Add(new Track { itsNode = aNode });
             }
         }
-        itsSceneGraph.MakeAllSelectedActive();
         Sample();
     }
 
@@ -117,7 +116,6 @@ public class TTAnimationRecorder : KGFObject, IInitializable, ITickable, IAnimat
             FinishTrack(aTrack);
         }
         itsTracks.Clear();
-        itsSceneGraph.MakeAllActiveSelected();
     }
 
     void FinishTrack(Track theTrack)

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using System;
 using System.Collections.Generic;
 using UnityEngine.Localization.Components;
+using Tortavel;
 
 /// <summary>
 /// Button that can act as a toggle, recolours itself from the control style by state, and forwards

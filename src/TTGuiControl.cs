@@ -12,7 +12,7 @@ using UnityEngine.UI;
 /// Base for skinned controls: recolours itself by state, can lock every other control while
 /// pressed, and caches its own screen-space corners for hit and layout checks.
 /// </summary>
-public class TTGuiControl : TTGuiGestureHandler
+public partial class TTGuiControl : TTGuiGestureHandler
 {
     public TTGuiSkin.eControlType itsControlType = TTGuiSkin.eControlType.eButton;
     public Text itsLegendeText;
@@ -190,7 +190,7 @@ public class TTGuiControl : TTGuiGestureHandler
     public bool IsGuiStarted { get { return itsIsGuiStarted; } }
 
     public virtual void OnBeforeGuiStart() {}
-    public virtual void OnGuiStarted() {}
+    public virtual void OnGuiStarted() { StartInternal(); }
 
     /// <summary>
     /// Marks this control's GUI setup as started.
@@ -561,6 +561,7 @@ public class TTGuiControl : TTGuiGestureHandler
 
     protected virtual void HandleSettingChanged(TTSetting arg2)
     {
+        HandleEventSettingsChanged(this, arg2);
         switch(arg2)
         {
             case TTSetting.LeftHanded:

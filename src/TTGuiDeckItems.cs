@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Tortavel;
 
 /// <summary>
 /// Deck panel: builds one GUI item per deck item in a vertical scroll list, tracks toggled items,

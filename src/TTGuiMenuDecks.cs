@@ -12,6 +12,7 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
+using Tortavel;
 
 
 public class TTGuiMenuDecks : TTGuiControl

@@ -10,7 +10,7 @@ using UnityEngine.UI;
 /// open; each OpenMenuX(true) closes every other menu first, so at most one of these panels is
 /// shown at a time.
 /// </summary>
-public class TTGuiMenuManager : KGFObject, IInitializable
+public partial class TTGuiMenuManager : KGFObject, IInitializable
 {
     TTDataStore itsDataStore;
     ICameraManager itsCameraManager;
@@ -462,6 +462,7 @@ public class TTGuiMenuManager : KGFObject, IInitializable
         MenuOpen(false, itsPanelVideoLength, null, true); // hide dropdowns
 
         MenuOpen(false, itsPanelVideoLengthInput, null, true); // hide dropdowns
+        CloseOlderMenus();
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using Tortavel;
 
 /// <summary>
 /// One place for vertical scroll lists: Viewport → RowsContent (VerticalLayoutGroup) + TTGuiScrollRect.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Tortavel;
 
 /// <summary>
 /// Popup list of skins. Each generated entry is stacked in the scroll content above the trash area,

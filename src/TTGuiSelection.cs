@@ -46,7 +46,7 @@ public class TTGuiSelection : MonoBehaviour
             // Convert screen position of the mouse to local layer position
             RectTransformUtility.ScreenPointToLocalPointInRectangle(itsRectTransform, theData.position, null,
                 out var localPosition);
-            itsBoxID = itsSelectionBoxManager.AddBox(localPosition, LayerMask.NameToLayer("UI"));
+            itsBoxID = itsSelectionBoxManager.AddBox(localPosition, LayerMask.NameToLayer("UI"), true);
             // Y of the press point stays fixed as one band edge for the whole drag.
             itsPointTouchStart = localPosition.y;
         }

@@ -39,6 +39,7 @@ public interface ISceneGraphCameraManager
     TTSceneGraphCamera GetViewportCamera();
     void SetViewportCameraActive(bool active, bool checkIfNecessary = false);
     bool ViewportCameraActive();
+    bool IsExternalOutputActive();
     void BeginScreenshotConsumerScope();
     void EndScreenshotConsumerScope();
     void SetBackgroundColor(Color theColor);
@@ -64,6 +65,12 @@ public interface ICameraManager
     TTCameraGraphics GetCameraGraphics();
     float GetOrthographicSize();
     void SetBackgroundColor(Color theColor);
+    void CameraSelectionMove(Vector3 thePosition, float theWidth, float theHeight);
+    void CameraSelectionRender(TTSceneGraphLayer theLayer);
+    void AddCameraSelectionToKey(ref SelectionHitTestCache.KeyBuilder theKey);
+    Texture2D GetCameraSelectionTexture();
+    Vector3 GetCameraSelectionPosition();
+    void SetCameraSelectionPosition(Vector3 thePosition);
 }
 
 public interface IDisplayManager

@@ -723,7 +723,7 @@ public class TTSceneGraph : KGFObject, IInitializable
 
     void HandleReceivedNodesFreeze(TTNetworkMessageNodeFreeze theMessage)
     {
-        foreach (TTSceneGraphNode aNode in GetSceneGraphNodes(new List<Guid>(theMessage.itsNodeIDs).ToArray()))
+        foreach (TTSceneGraphNode aNode in GetSceneGraphNodes(theMessage.itsNodeIDs.ToArray()))
         {
             FreezeNode(aNode, theMessage.itsFreeze);
         }

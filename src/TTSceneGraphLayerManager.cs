@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Rendering;
+using Velreno.LWRPRendering;
 using UnityEngine.UI;
 
 /// <summary>

@@ -652,7 +652,7 @@ public class TTSceneGraphNode
         // Uses half the world size as the wrap limit, with a 0.1 margin passed along to the shift
         // calculation.
         float space = 0.1f;
-        float halfWorldSize = itsUniverse.WorldSize * 0.5f;
+        UnityEngine.Vector2 halfWorldSize = itsUniverse.WorldSize * 0.5f;
         return TTToroidal.RestrictShift(center, halfWorldSize, space);
     }
 

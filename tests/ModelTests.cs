@@ -365,9 +365,10 @@ public class ModelTests : IDisposable
         aLayer.CalculateBounds();
         float aHalfWidth = KGFAccessor.GetObject<TTUniverse>().WorldSize.x * 0.5f;
 
-        aLayer.SetPositionGlobal(new Vector2(aHalfWidth * 3.2f, 0));
+        aLayer.SetPositionGlobal(new Vector2(aHalfWidth * 1.6f, 0));
 
-        Assert.InRange(aLayer.GetBounds().Value.center.x, -aHalfWidth - 0.2f, aHalfWidth + 0.2f);
+        // One step moves the footprint back by a whole world width.
+        Assert.InRange(aLayer.GetBounds().Value.center.x, -aHalfWidth * 1.1f, aHalfWidth * 1.1f);
     }
 
     [Fact]

@@ -157,6 +157,8 @@ public class SettingsTests : IDisposable
         TTGlobals.SetSettingVideoCodec("HEVC");
         TTGlobals.SetSettingVideoRecordingFramerate(eVideoFramerate.e25);
         TTGlobals.SetSettingNetworkNickname("Ann");
+        Assert.Equal("", TTGlobals.GetSettingCloudTransferWorkerUrl());
+        TTGlobals.SetSetting(TTSetting.CloudTransferWorkerUrl, "http://127.0.0.1:8123");
 
         Reload();
         Assert.True(TTGlobals.GetSettingLeftHanded());
@@ -165,6 +167,7 @@ public class SettingsTests : IDisposable
         Assert.Equal("HEVC", TTGlobals.GetSettingVideoCodec());
         Assert.Equal(eVideoFramerate.e25, TTGlobals.GetSettingVideoRecordingFramerate());
         Assert.Equal("Ann", TTGlobals.GetSettingNetworkNickname());
+        Assert.Equal("http://127.0.0.1:8123", TTGlobals.GetSettingCloudTransferWorkerUrl());
         Assert.Equal(1, (int)SavedSettings()["LeftHanded"]);
     }
 

@@ -19,11 +19,13 @@ public static partial class TTLifecycle
 
     static readonly HashSet<IInitializable> itsInitialized = new HashSet<IInitializable>();
     static List<IInitializable> itsPending;
+    static bool itsSceneStarted;
 
     /// <summary>Places the initialize step before the Start batch and the tick after Update().</summary>
     public static void Install()
     {
         itsInitialized.Clear();
+        itsSceneStarted = false;
         PlayerLoopSystem aLoop = PlayerLoop.GetCurrentPlayerLoop();
         for (int i = 0; i < aLoop.subSystemList.Length; i++)
         {
@@ -68,10 +70,11 @@ public static partial class TTLifecycle
                 itsPending = null;
             }
         }
-        StartGuiControls();
+        StartGuiControls(!itsSceneStarted);
+        itsSceneStarted = true;
     }
 
-    static partial void StartGuiControls();
+    static partial void StartGuiControls(bool theSceneStart);
 
     /// <summary>A not yet initialized object serving theType, while the initialize step runs.</summary>
     public static object FindPending(Type theType)

@@ -83,7 +83,7 @@ namespace Tortavel
         private void HandleButtonBackgroundTap(object theObject, PointerEventData theData)
         {
             itsMenuManager.CloseAll();
-            itsMenuManager.OpenMenuBackground();
+            itsMenuManager.OpenMenuBackground(true);
         }
 
         private void HandleEventButtonStartRecording(object theObject, PointerEventData theData)

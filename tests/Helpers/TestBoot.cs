@@ -1,10 +1,6 @@
 using System;
 using System.IO;
 using UnityEngine;
-using Xunit;
-
-// Engine state is static: tests that touch it must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Boots the main scene in-process the way the player does, with a fresh data folder, and resets

@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    internal static class Behaviours
+    internal static partial class Behaviours
     {
         static readonly List<MonoBehaviour> sAll = new List<MonoBehaviour>();
 

@@ -41,7 +41,7 @@ namespace UnityEngine
         }
     }
 
-    internal static class Coroutines
+    internal static partial class Coroutines
     {
         internal static readonly List<Coroutine> sRunning = new List<Coroutine>();
 
@@ -119,7 +119,7 @@ namespace UnityEngine
         }
     }
 
-    internal static class Invokes
+    internal static partial class Invokes
     {
         sealed class Entry
         {

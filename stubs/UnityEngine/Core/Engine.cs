@@ -93,22 +93,16 @@ namespace UnityEngine
             }
         }
 
-        internal static IEnumerable<T> FindAll<T>(bool theIncludeInactive) where T : Object
+        // Live objects on active GameObjects, as FindObjectsByType finds them.
+        internal static IEnumerable<T> FindAll<T>() where T : Object
         {
-            if (typeof(T) == typeof(GameObject) || typeof(T) == typeof(Object))
-            {
-                foreach (GameObject g in sGameObjects.ToArray())
-                {
-                    if (!g.itsDestroyed && (theIncludeInactive || g.activeInHierarchy)) yield return (T)(Object)g;
-                }
-                if (typeof(T) == typeof(GameObject)) yield break;
-            }
             foreach (GameObject g in sGameObjects.ToArray())
             {
-                if (g.itsDestroyed || !(theIncludeInactive || g.activeInHierarchy)) continue;
+                if (g.itsDestroyed || !g.activeInHierarchy) continue;
+                if (g is T aGameObject) yield return aGameObject;
                 foreach (Component c in g.itsComponents.ToArray())
                 {
-                    if (c is T aMatch && !c.itsDestroyed && (theIncludeInactive || !(c is Behaviour b) || b.enabled)) yield return aMatch;
+                    if (c is T aMatch && !c.itsDestroyed) yield return aMatch;
                 }
             }
         }

@@ -6,41 +6,24 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
+    // Instantiate gives a copied object fresh events: runtime listeners stay with the original.
     [Serializable]
-    public abstract partial class UnityEventBase
-    {
-        protected readonly List<Delegate> itsListeners = new List<Delegate>();
-        // A listener that throws is logged and the others still run, as in Unity.
-        protected void InvokeAll(params object[] theArgs)
-        {
-            foreach (Delegate d in itsListeners.ToArray())
-            {
-                try { d.DynamicInvoke(theArgs); }
-                catch (System.Reflection.TargetInvocationException anException) { Debug.LogException(anException.InnerException); }
-            }
-        }
-    }
+    public abstract partial class UnityEventBase { }
 
     [Serializable]
     public partial class UnityEvent : UnityEventBase
     {
+        readonly List<UnityAction> itsListeners = new List<UnityAction>();
         public void AddListener(UnityAction call) { itsListeners.Add(call); }
-        public void Invoke() { InvokeAll(); }
+        public void Invoke() { foreach (UnityAction a in itsListeners.ToArray()) a(); }
     }
 
     [Serializable]
     public partial class UnityEvent<T0> : UnityEventBase
     {
+        readonly List<UnityAction<T0>> itsListeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { itsListeners.Add(call); }
-        public void Invoke(T0 arg0) { InvokeAll(arg0); }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { itsListeners.Add(call); }
-        public void Invoke(T0 arg0, T1 arg1) { InvokeAll(arg0, arg1); }
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in itsListeners.ToArray()) a(arg0); }
     }
 }

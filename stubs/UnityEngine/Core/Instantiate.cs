@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         static readonly Dictionary<Type, FieldInfo[]> sFields = new Dictionary<Type, FieldInfo[]>();
 
-        internal static Object Instantiate(Object theOriginal, Transform theParent, bool theWorldPositionStays, Dictionary<Object, Object> theMap)
+        internal static Object Instantiate(Object theOriginal, Transform theParent, bool theWorldPositionStays)
         {
             if (!theOriginal) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject aSource = theOriginal as GameObject ?? (theOriginal as Component)?.gameObject;

@@ -25,7 +25,6 @@ namespace UnityEngine
         public int GetInstanceID() { return itsId; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
 
-        internal bool IsDead { get { return itsDestroyed; } }
         static bool IsNull(Object theObject) { return ReferenceEquals(theObject, null) || theObject.itsDestroyed; }
 
         public static bool operator ==(Object a, Object b)
@@ -59,15 +58,15 @@ namespace UnityEngine
         // Copy made by Instantiate for objects that are not GameObjects or Components (textures, materials...).
         protected internal virtual Object CloneForInstantiate() { return (Object)MemberwiseClone(); }
 
-        public static T Instantiate<T>(T theOriginal) where T : Object { return (T)Engine.Instantiate(theOriginal, null, false, null); }
+        public static T Instantiate<T>(T theOriginal) where T : Object { return (T)Engine.Instantiate(theOriginal, null, false); }
         public static T Instantiate<T>(T theOriginal, Transform theParent) where T : Object { return Instantiate(theOriginal, theParent, false); }
         public static T Instantiate<T>(T theOriginal, Transform theParent, bool theWorldPositionStays) where T : Object
         {
-            return (T)Engine.Instantiate(theOriginal, theParent, theWorldPositionStays, null);
+            return (T)Engine.Instantiate(theOriginal, theParent, theWorldPositionStays);
         }
         public static T Instantiate<T>(T theOriginal, Vector3 thePosition, Quaternion theRotation, Transform theParent) where T : Object
         {
-            T aCopy = (T)Engine.Instantiate(theOriginal, theParent, true, null);
+            T aCopy = (T)Engine.Instantiate(theOriginal, theParent, true);
             Transform aTransform = aCopy is GameObject g ? g.transform : (aCopy as Component)?.transform;
             if (aTransform != null) { aTransform.position = thePosition; aTransform.rotation = theRotation; }
             return aCopy;
@@ -77,7 +76,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsSortMode.None); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode theSort) where T : Object
         {
-            IEnumerable<T> aFound = Engine.FindAll<T>(false);
+            IEnumerable<T> aFound = Engine.FindAll<T>();
             if (theSort == FindObjectsSortMode.InstanceID) aFound = aFound.OrderBy(o => o.GetInstanceID());
             return aFound.ToArray();
         }

@@ -16,7 +16,7 @@ namespace UnityEngine
 {
     // Marks a static method `void X(string[] theArgs)` in the stand-in library as a typed command.
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class PlayerCommandAttribute : Attribute
+    public sealed partial class PlayerCommandAttribute : Attribute
     {
         public readonly string Name;
         public PlayerCommandAttribute(string theName) { Name = theName; }
@@ -44,8 +44,6 @@ namespace UnityEngine
         public static event Action EventRender;
         // Raised by Reset so that stand-ins can drop their static state.
         public static event Action EventReset;
-
-        public static bool IsQuitRequested { get { return Application.sQuitRequested; } }
 
         public static void RegisterCommand(string theName, Action<string[]> theHandler)
         {
@@ -120,7 +118,13 @@ namespace UnityEngine
 
         static void FinishFrame()
         {
-            EventRender?.Invoke();
+            try
+            {
+                Physics.AutoSimulate();
+                Rendering.Universal.UniversalRenderPipeline.RenderCameras();
+                EventRender?.Invoke();
+            }
+            catch (Exception anException) { Debug.LogException(anException); }
             Coroutines.Run(true);
             Engine.FlushDestroyed();
         }
@@ -233,7 +237,6 @@ namespace UnityEngine
         {
             Engine.Clear();
             EventReset?.Invoke();
-            EventRender = null;
             Time.Reset();
             LowLevel.PlayerLoop.Reset();
             Application.Reset();

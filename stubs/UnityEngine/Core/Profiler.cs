@@ -12,9 +12,8 @@ namespace UnityEngine.Profiling
     }
 }
 
+// Imported by src with nothing used from it; a namespace exists only with a type in it.
 namespace UnityEngine.Assertions
 {
-    public static partial class Assert
-    {
-    }
+    internal static class NamespaceAnchor { }
 }

@@ -17,19 +17,11 @@ namespace UnityEngine.EventSystems
     public partial class BaseEventData
     {
         public BaseEventData(EventSystem theEventSystem) { }
-        public bool used { get; private set; }
-        public void Use() { used = true; }
-        public GameObject selectedObject
-        {
-            get { return EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null; }
-            set { EventSystem.current?.SetSelectedGameObject(value); }
-        }
     }
 
     public partial struct RaycastResult
     {
         public GameObject gameObject;
-        public float distance;
         public int depth;
         public int sortingOrder;
         public Vector2 screenPosition;
@@ -44,9 +36,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position;
         public Vector2 delta;
         public Vector2 pressPosition;
-        public Vector2 scrollDelta;
         public InputButton button;
-        public int clickCount;
         public float clickTime;
         public bool dragging;
         public bool useDragThreshold = true;
@@ -55,13 +45,9 @@ namespace UnityEngine.EventSystems
         public GameObject pointerPress;
         public GameObject rawPointerPress;
         public GameObject pointerDrag;
-        public GameObject pointerClick;
         public RaycastResult pointerCurrentRaycast;
         public RaycastResult pointerPressRaycast;
-        public Camera enterEventCamera { get { return null; } }
-        public Camera pressEventCamera { get { return null; } }
         public List<GameObject> hovered = new List<GameObject>();
-        public bool IsPointerMoving() { return delta.sqrMagnitude > 0f; }
     }
 
     public interface IEventSystemHandler { }
@@ -74,7 +60,6 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
@@ -92,7 +77,6 @@ namespace UnityEngine.EventSystems
         public static readonly EventFunction<IBeginDragHandler> beginDragHandler = (h, d) => h.OnBeginDrag((PointerEventData)d);
         public static readonly EventFunction<IDragHandler> dragHandler = (h, d) => h.OnDrag((PointerEventData)d);
         public static readonly EventFunction<IEndDragHandler> endDragHandler = (h, d) => h.OnEndDrag((PointerEventData)d);
-        public static readonly EventFunction<IScrollHandler> scrollHandler = (h, d) => h.OnScroll((PointerEventData)d);
         public static readonly EventFunction<ISubmitHandler> submitHandler = (h, d) => h.OnSubmit(d);
         public static readonly EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
         public static readonly EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
@@ -171,12 +155,7 @@ namespace UnityEngine.EventSystems
             ExecuteEvents.Execute(itsSelected, aData, ExecuteEvents.selectHandler);
         }
 
-        public bool IsPointerOverGameObject() { return TypedInput.IsAnyPointerOverGameObject(); }
-        public bool IsPointerOverGameObject(int thePointerId) { return TypedInput.IsPointerOverGameObject(thePointerId); }
-
         // The graphic raycast: every active raycast-target Graphic under the screen point, top-most first.
-        public void RaycastAll(PointerEventData theEventData, List<RaycastResult> theResults) { RaycastGraphics(theEventData, theResults); }
-
         internal static void RaycastGraphics(PointerEventData theEventData, List<RaycastResult> theResults)
         {
             theResults.Clear();

@@ -13,23 +13,6 @@ namespace UnityEngine.EventSystems
     {
         // The finger that typed commands use; touch ids count from 0.
         const int kPointerId = 0;
-        static readonly Dictionary<int, PointerEventData> sPointers = new Dictionary<int, PointerEventData>();
-
-        static TypedInput()
-        {
-            PlayerHost.EventReset += () => { sPointers.Clear(); Input.Reset(); InputAction.Reset(); };
-        }
-
-        internal static bool IsAnyPointerOverGameObject()
-        {
-            foreach (PointerEventData aData in sPointers.Values) if (aData.pointerEnter != null) return true;
-            return false;
-        }
-
-        internal static bool IsPointerOverGameObject(int thePointerId)
-        {
-            return sPointers.TryGetValue(thePointerId, out PointerEventData aData) && aData.pointerEnter != null;
-        }
 
         static float ParseFloat(string theText) { return float.Parse(theText, CultureInfo.InvariantCulture); }
 
@@ -98,9 +81,8 @@ namespace UnityEngine.EventSystems
             PointerEventData aData = new PointerEventData(EventSystem.current)
             {
                 pointerId = kPointerId, position = thePosition, pressPosition = thePosition, delta = Vector2.zero,
-                button = PointerEventData.InputButton.Left, eligibleForClick = true, useDragThreshold = true, clickCount = 1
+                button = PointerEventData.InputButton.Left, eligibleForClick = true, useDragThreshold = true
             };
-            sPointers[kPointerId] = aData;
             Input.PointerDown(kPointerId, thePosition);
             GameObject anOver = PressTarget(thePathObject, aData);
             aData.pointerPressRaycast = aData.pointerCurrentRaycast;
@@ -166,7 +148,6 @@ namespace UnityEngine.EventSystems
             theData.pointerDrag = null;
             // A lifted finger leaves whatever it was over.
             HandleEnterExit(theData, null);
-            sPointers.Remove(theData.pointerId);
         }
 
         static GameObject FindOrWarn(string theCommand, string thePath)

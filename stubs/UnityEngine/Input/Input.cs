@@ -62,7 +62,9 @@ namespace UnityEngine
             sKeysHeld.Remove(theKey);
         }
 
-        internal static void Reset()
+        static Input() { PlayerHost.EventReset += Reset; }
+
+        static void Reset()
         {
             sPointers.Clear(); sKeyDownFrames.Clear(); sKeysHeld.Clear();
         }

@@ -96,7 +96,7 @@ namespace UnityEngine.InputSystem
         }
 
         internal static IEnumerable<InputAction> All { get { return sAll.ToArray(); } }
-        internal static void Reset() { sAll.Clear(); }
+        static InputAction() { PlayerHost.EventReset += () => sAll.Clear(); }
 
         public partial struct CallbackContext
         {

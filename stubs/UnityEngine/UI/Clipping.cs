@@ -7,11 +7,8 @@ namespace UnityEngine.UI
     public interface IClippable
     {
         GameObject gameObject { get; }
-        RectTransform rectTransform { get; }
-        void RecalculateClipping();
         void Cull(Rect theClipRect, bool theValidRect);
         void SetClipRect(Rect theClipRect, bool theValidRect);
-        void SetClipSoftness(Vector2 theClipSoftness);
     }
 
     public interface IClipper
@@ -58,8 +55,6 @@ namespace UnityEngine.UI
             {
                 foreach (RectMask2D aMask in t.GetComponents<RectMask2D>())
                     if (aMask.isActiveAndEnabled) theMasks.Add(aMask);
-                Canvas aCanvas = t.GetComponent<Canvas>();
-                if (aCanvas != null && aCanvas.overrideSorting) break;
             }
         }
 
@@ -83,7 +78,6 @@ namespace UnityEngine.UI
         Rect m_LastClipRectCanvasSpace;
         bool m_ForceClip;
         public Vector4 padding;
-        public Vector2 softness;
 
         Canvas Canvas { get { return GetComponentInParent<Canvas>(); } }
         public RectTransform rectTransform { get { return transform as RectTransform; } }
@@ -139,10 +133,8 @@ namespace UnityEngine.UI
             UpdateClipSoftness();
         }
 
-        public virtual void UpdateClipSoftness()
-        {
-            foreach (IClippable aTarget in m_ClipTargets) aTarget.SetClipSoftness(softness);
-        }
+        // Soft edges are not drawn here.
+        public virtual void UpdateClipSoftness() { }
 
         public void AddClippable(IClippable theClippable)
         {

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public partial class Font : Object
     {
@@ -18,9 +17,6 @@ namespace UnityEngine
     {
         public bool hasMoved { get; internal set; }
         public bool cull { get; set; }
-        public void SetAlpha(float theAlpha) { itsAlpha = theAlpha; }
-        public float GetAlpha() { return itsAlpha; }
-        float itsAlpha = 1f;
     }
 
     public partial class Canvas : Behaviour
@@ -28,12 +24,6 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
         public int sortingOrder;
-        public bool overrideSorting;
-        public float scaleFactor = 1f;
-        public bool isRootCanvas
-        {
-            get { Transform aParent = transform.parent; return aParent == null || aParent.GetComponentInParent<Canvas>() == null; }
-        }
         public Canvas rootCanvas
         {
             get
@@ -47,8 +37,6 @@ namespace UnityEngine
                 return aRoot;
             }
         }
-        public Rect pixelRect { get { return new Rect(0f, 0f, Screen.width, Screen.height); } }
-        public static void ForceUpdateCanvases() { }
     }
 
     public partial class CanvasGroup : Behaviour
@@ -64,11 +52,9 @@ namespace UnityEngine.UI
 {
     public abstract partial class Graphic : UIBehaviour
     {
-        [SerializeField] Color m_Color = Color.white;
-        public virtual Color color { get { return m_Color; } set { m_Color = value; SetVerticesDirty(); } }
+        public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget = true;
         public virtual Material material { get; set; }
-        public virtual Material materialForRendering { get { return material; } }
         public virtual Texture mainTexture { get { return null; } }
         public RectTransform rectTransform { get { return transform as RectTransform ?? GetComponent<RectTransform>(); } }
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
@@ -80,12 +66,6 @@ namespace UnityEngine.UI
                 return aRenderer != null ? aRenderer : gameObject.AddComponent<CanvasRenderer>();
             }
         }
-        public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); SetLayoutDirty(); }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public void CrossFadeColor(Color theTarget, float theDuration, bool theIgnoreTimeScale, bool theUseAlpha) { color = theTarget; }
-        public void CrossFadeAlpha(float theAlpha, float theDuration, bool theIgnoreTimeScale) { canvasRenderer.SetAlpha(theAlpha); }
     }
 
     public abstract partial class MaskableGraphic : Graphic, IClippable
@@ -98,9 +78,7 @@ namespace UnityEngine.UI
         {
             canvasRenderer.cull = !theValidRect || !rectTransform.rect.Overlaps(theClipRect, true);
         }
-        public virtual void RecalculateClipping() { }
         GameObject IClippable.gameObject { get { return gameObject; } }
-        public virtual void SetClipSoftness(Vector2 theClipSoftness) { }
         protected override void OnEnable() { base.OnEnable(); MaskUtilities.GetRectMaskForClippable(this)?.AddClippable(this); }
         protected override void OnDisable() { base.OnDisable(); MaskUtilities.GetRectMaskForClippable(this)?.RemoveClippable(this); }
     }
@@ -108,20 +86,11 @@ namespace UnityEngine.UI
     public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite;
-        public Sprite overrideSprite { get { return itsOverrideSprite != null ? itsOverrideSprite : sprite; } set { itsOverrideSprite = value; } }
-        Sprite itsOverrideSprite;
         public Type type = Type.Simple;
-        public FillMethod fillMethod = FillMethod.Radial360;
-        public int fillOrigin;
-        public bool fillClockwise = true;
-        public bool fillCenter = true;
-        public bool preserveAspect;
         float itsFillAmount = 1f;
         public float fillAmount { get { return itsFillAmount; } set { itsFillAmount = Mathf.Clamp01(value); } }
         public override Texture mainTexture { get { return sprite != null ? sprite.texture : null; } }
-        public void SetNativeSize() { }
     }
 
     public partial class RawImage : MaskableGraphic
@@ -137,15 +106,8 @@ namespace UnityEngine.UI
         public virtual string text { get { return m_Text; } set { m_Text = value ?? ""; } }
         public Font font;
         public int fontSize = 14;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool resizeTextForBestFit;
-        public int resizeTextMinSize = 10;
-        public int resizeTextMaxSize = 40;
-        public float lineSpacing = 1f;
-        public bool supportRichText = true;
-        public HorizontalWrapMode horizontalOverflow;
-        public VerticalWrapMode verticalOverflow;
         // Estimates: half a font size per character, 1.2 font sizes per line.
         public virtual float preferredWidth
         {
@@ -156,9 +118,6 @@ namespace UnityEngine.UI
                 return aLongest * fontSize * 0.5f;
             }
         }
-        public virtual float preferredHeight { get { return m_Text.Split('\n').Length * fontSize * 1.2f * lineSpacing; } }
+        public virtual float preferredHeight { get { return m_Text.Split('\n').Length * fontSize * 1.2f; } }
     }
-
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 }

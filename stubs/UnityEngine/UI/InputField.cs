@@ -15,10 +15,6 @@ namespace UnityEngine.UI
         public EndEditEvent onEndEdit = new EndEditEvent();
         public SubmitEvent onSubmit = new SubmitEvent();
         public OnValidateInput onValidateInput;
-        public Text textComponent;
-        public Graphic placeholder;
-        public int characterLimit;
-        public bool readOnly;
 
         [SerializeField] string m_Text = "";
         int itsCaret;
@@ -27,17 +23,14 @@ namespace UnityEngine.UI
 
         public bool isFocused { get { return itsFocused; } }
         public string text { get { return m_Text; } set { SetText(value, true); } }
-        public void SetTextWithoutNotify(string theText) { SetText(theText, false); }
 
         void SetText(string theText, bool theNotify)
         {
             theText = theText ?? "";
-            if (characterLimit > 0 && theText.Length > characterLimit) theText = theText.Substring(0, characterLimit);
             if (m_Text == theText) return;
             m_Text = theText;
             itsCaret = Mathf.Min(itsCaret, m_Text.Length);
             itsAnchor = Mathf.Min(itsAnchor, m_Text.Length);
-            if (textComponent != null) textComponent.text = m_Text;
             if (theNotify) onValueChanged.Invoke(m_Text);
         }
 
@@ -68,12 +61,10 @@ namespace UnityEngine.UI
         // A typed character replaces the selection, after onValidateInput may change or drop it ('\0').
         internal void Append(char theChar)
         {
-            if (readOnly) return;
             int aStart = Mathf.Min(itsCaret, itsAnchor), anEnd = Mathf.Max(itsCaret, itsAnchor);
             string aRest = m_Text.Remove(aStart, anEnd - aStart);
             if (onValidateInput != null) theChar = onValidateInput(aRest, aStart, theChar);
             if (theChar == '\0') return;
-            if (characterLimit > 0 && aRest.Length >= characterLimit) return;
             itsCaret = itsAnchor = aStart + 1;
             SetText(aRest.Insert(aStart, theChar.ToString()), true);
             itsCaret = itsAnchor = Mathf.Min(aStart + 1, m_Text.Length);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI layout: LayoutElement, the layout groups, ContentSizeFitter, LayoutRebuilder, CanvasScaler, GraphicRaycaster, RectOffset.
+// Stand-in for UnityEngine.UI layout: LayoutElement, the horizontal and vertical layout groups, ContentSizeFitter, LayoutRebuilder, CanvasScaler, GraphicRaycaster, RectOffset.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -24,17 +24,10 @@ namespace UnityEngine.UI
 
     public partial class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public float matchWidthOrHeight;
-        public float scaleFactor = 1f;
     }
 
-    public partial class GraphicRaycaster : UIBehaviour
-    {
-        public bool ignoreReversedGraphics = true;
-    }
+    public partial class GraphicRaycaster : UIBehaviour { }
 
     public abstract partial class LayoutGroup : UIBehaviour
     {
@@ -100,8 +93,6 @@ namespace UnityEngine.UI
         public float spacing;
         public bool childForceExpandWidth = true, childForceExpandHeight = true;
         public bool childControlWidth = true, childControlHeight = true;
-        public bool childScaleWidth, childScaleHeight;
-        public bool reverseArrangement;
         protected abstract int MainAxis { get; }
 
         public override float GetPreferredSize(int theAxis)
@@ -120,7 +111,6 @@ namespace UnityEngine.UI
         public override void SetLayout()
         {
             List<RectTransform> aChildren = LayoutChildren();
-            if (reverseArrangement) aChildren.Reverse();
             Rect aRect = rectTransform.rect;
             Vector2 aStart = TopLeft();
             float anInnerWidth = aRect.width - padding.horizontal, anInnerHeight = aRect.height - padding.vertical;
@@ -155,42 +145,6 @@ namespace UnityEngine.UI
         protected override int MainAxis { get { return 1; } }
     }
 
-    public partial class GridLayoutGroup : LayoutGroup
-    {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        public Vector2 cellSize = new Vector2(100f, 100f);
-        public Vector2 spacing;
-        public Constraint constraint;
-        public int constraintCount = 2;
-
-        int Columns()
-        {
-            int aCount = LayoutChildren().Count;
-            if (constraint == Constraint.FixedColumnCount) return Mathf.Max(1, constraintCount);
-            if (constraint == Constraint.FixedRowCount) return Mathf.Max(1, Mathf.CeilToInt(aCount / (float)Mathf.Max(1, constraintCount)));
-            float anInner = rectTransform.rect.width - padding.horizontal + spacing.x;
-            return Mathf.Max(1, Mathf.FloorToInt(anInner / (cellSize.x + spacing.x)));
-        }
-
-        public override float GetPreferredSize(int theAxis)
-        {
-            int aCount = LayoutChildren().Count, aColumns = Columns();
-            int aCells = theAxis == 0 ? Mathf.Min(aCount, aColumns) : Mathf.CeilToInt(aCount / (float)aColumns);
-            return aCells * cellSize[theAxis] + Mathf.Max(0, aCells - 1) * spacing[theAxis] + (theAxis == 0 ? padding.horizontal : padding.vertical);
-        }
-
-        public override void SetLayout()
-        {
-            List<RectTransform> aChildren = LayoutChildren();
-            int aColumns = Columns();
-            Vector2 aStart = TopLeft();
-            for (int i = 0; i < aChildren.Count; i++)
-            {
-                Place(aChildren[i], aStart.x + (i % aColumns) * (cellSize.x + spacing.x), aStart.y - (i / aColumns) * (cellSize.y + spacing.y), cellSize.x, cellSize.y);
-            }
-        }
-    }
-
     public partial class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
@@ -223,7 +177,5 @@ namespace UnityEngine.UI
             foreach (LayoutGroup aGroup in theLayoutRoot.GetComponents<LayoutGroup>())
                 if (aGroup.enabled) aGroup.SetLayout();
         }
-
-        public static void MarkLayoutForRebuild(RectTransform theRect) { ForceRebuildLayoutImmediate(theRect); }
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
+    public partial class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
@@ -19,11 +19,8 @@ namespace UnityEngine.UI
         public bool inertia = true;
         public float decelerationRate = 0.135f;
         public float scrollSensitivity = 1f;
-        public Scrollbar horizontalScrollbar;
         public Scrollbar verticalScrollbar;
-        public ScrollbarVisibility horizontalScrollbarVisibility;
         public ScrollbarVisibility verticalScrollbarVisibility;
-        public float horizontalScrollbarSpacing;
         public float verticalScrollbarSpacing;
         public ScrollRectEvent onValueChanged = new ScrollRectEvent();
         public Vector2 velocity;
@@ -119,7 +116,6 @@ namespace UnityEngine.UI
         void UpdateScrollbars()
         {
             verticalScrollbar?.SetValueWithoutNotify(GetNormalized(1));
-            horizontalScrollbar?.SetValueWithoutNotify(GetNormalized(0));
         }
 
         public void StopMovement() { velocity = Vector2.zero; }
@@ -146,17 +142,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnEndDrag(PointerEventData eventData) { itsDragging = false; }
-
-        public virtual void OnScroll(PointerEventData eventData)
-        {
-            if (content == null || !IsActive()) return;
-            Vector2 aDelta = eventData.scrollDelta;
-            aDelta.y *= -1f;
-            if (vertical && !horizontal) aDelta = new Vector2(0f, Mathf.Abs(aDelta.x) > Mathf.Abs(aDelta.y) ? aDelta.x : aDelta.y);
-            Vector2 aPosition = content.anchoredPosition + aDelta * scrollSensitivity;
-            if (movementType == MovementType.Clamped) aPosition += CalculateOffset(aPosition - content.anchoredPosition);
-            SetContentAnchoredPosition(aPosition);
-        }
 
         protected virtual void LateUpdate()
         {

@@ -10,18 +10,16 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public bool wrapAround;
         public Selectable selectOnUp;
         public Selectable selectOnDown;
         public Selectable selectOnLeft;
         public Selectable selectOnRight;
-        public static Navigation defaultNavigation { get { return new Navigation { mode = Mode.Automatic }; } }
     }
 
     public partial class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
     {
         [SerializeField] bool m_Interactable = true;
-        public Navigation navigation = Navigation.defaultNavigation;
+        public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
         public Graphic targetGraphic;
         public bool interactable { get { return m_Interactable; } set { m_Interactable = value; } }
 
@@ -76,7 +74,6 @@ namespace UnityEngine.UI
     {
         public partial class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
         [SerializeField] bool m_IsOn;
         ToggleGroup itsGroup;
 
@@ -93,14 +90,12 @@ namespace UnityEngine.UI
         }
 
         public bool isOn { get { return m_IsOn; } set { Set(value, true); } }
-        public void SetIsOnWithoutNotify(bool theValue) { Set(theValue, false); }
 
         void Set(bool theValue, bool theNotify)
         {
             if (m_IsOn == theValue) return;
             m_IsOn = theValue;
             if (m_IsOn) itsGroup?.NotifyToggleOn(this);
-            if (graphic != null) graphic.canvasRenderer.SetAlpha(m_IsOn ? 1f : 0f);
             if (theNotify) onValueChanged.Invoke(m_IsOn);
         }
 
@@ -155,14 +150,12 @@ namespace UnityEngine.UI
         public partial class SliderEvent : UnityEvent<float> { }
         public SliderEvent onValueChanged = new SliderEvent();
         public Direction direction;
-        public RectTransform fillRect;
         public float minValue;
         public float maxValue = 1f;
         public bool wholeNumbers;
         [SerializeField] float m_Value;
 
         public float value { get { return m_Value; } set { Set(value, true); } }
-        public void SetValueWithoutNotify(float theValue) { Set(theValue, false); }
         public float normalizedValue
         {
             get { return Mathf.Approximately(minValue, maxValue) ? 0f : Mathf.InverseLerp(minValue, maxValue, m_Value); }
@@ -189,7 +182,6 @@ namespace UnityEngine.UI
         public partial class ScrollEvent : UnityEvent<float> { }
         public ScrollEvent onValueChanged = new ScrollEvent();
         public Direction direction;
-        public int numberOfSteps;
         [SerializeField] float m_Value;
         [SerializeField] float m_Size = 0.2f;
 
@@ -200,7 +192,6 @@ namespace UnityEngine.UI
         void Set(float theValue, bool theNotify)
         {
             float aValue = Mathf.Clamp01(theValue);
-            if (numberOfSteps > 1) aValue = Mathf.Round(aValue * (numberOfSteps - 1)) / (numberOfSteps - 1);
             if (m_Value == aValue) return;
             m_Value = aValue;
             if (theNotify) onValueChanged.Invoke(aValue);
