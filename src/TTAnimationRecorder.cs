@@ -23,15 +23,9 @@ public class TTAnimationRecorder : KGFObject, IInitializable, ITickable, IAnimat
     bool itsIsLinear;
     float itsStartTime;
 
-    protected override void KGFAwake()
-    {
-        base.KGFAwake();
-        // Registered before any Initialize runs, since TTDataStore resolves it there.
-        Locator.Register<IAnimationRecorder>(this);
-    }
-
     public void Initialize()
     {
+        Locator.Register<IAnimationRecorder>(this);
         itsData = KGFAccessor.GetObject<TTData>();
         itsDataStore = KGFAccessor.GetObject<TTDataStore>();
         itsSceneGraph = KGFAccessor.GetObject<TTSceneGraph>();

@@ -13,4 +13,10 @@ public class TTController : KGFObject
     public void AdaptScreenSettings()
     {
     }
+
+    // The static event outlives the scene; its listeners belong to the scene and go with it.
+    void OnDestroy()
+    {
+        EventImageChosen = null;
+    }
 }

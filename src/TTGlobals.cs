@@ -467,21 +467,20 @@ public static class TTGlobals
     public static void SetLanguage(SystemLanguage theLanguage)
     {
         bool aChanged = Write(TTSetting.Language, LocalizationManager.SystemLanguageToISO639_1(theLanguage));
-        Locale aLocale = SelectLocale(theLanguage);
+        SelectLocale(theLanguage);
         Commit(TTSetting.Language, aChanged);
         EventLanguageChanged?.Invoke(theLanguage);
-        OnLocaleChanged(aLocale);
+        // The language menu, told through the UI channel, may have chosen another locale.
+        OnLocaleChanged(LocalizationSettings.SelectedLocale);
     }
 
     /// <summary>
     /// Makes the language's locale the selected one; a language without a locale gets English.
     /// </summary>
-    internal static Locale SelectLocale(SystemLanguage theLanguage)
+    internal static void SelectLocale(SystemLanguage theLanguage)
     {
-        Locale aLocale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier(LocalizationManager.SystemLanguageToISO639_1(theLanguage)))
+        LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier(LocalizationManager.SystemLanguageToISO639_1(theLanguage)))
             ?? LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier("en"));
-        LocalizationSettings.SelectedLocale = aLocale;
-        return aLocale;
     }
 
     public static void OnLocaleChanged(Locale theLocale)

@@ -1062,7 +1062,7 @@ public class TTGuiInspectorActions : TTGuiControl
 		TTSceneGraphLayer aCurrentLayer = itsSceneGraph.GetSceneGraphLayer(itsData.GetCurrentLayerID());
 		if (aCurrentLayer != null)
 		{
-			List<TTPointCommand> aPoints = itsDataStore.GetPointCommandsForLayer(aCurrentLayer.GetID());
+			List<TTDrawCommandLineAddPoint> aPoints = itsDataStore.GetPointCommandsForLayer(aCurrentLayer.GetID());
 			int aCountOfDisplayedCommands = Mathf.CeilToInt(aPoints.Count * aSliderValue);
 			aCurrentLayer.IsRewinded = aCountOfDisplayedCommands < aPoints.Count;
 

@@ -358,7 +358,7 @@ public class TTGuiInspectorAnimations : TTGuiButton, ITickable
     itsNetworkClient.SendAnimationsTimeSync(itsAnimations);
 
     // Touch released: flush any pending animation syncs immediately.
-    itsNetworkClient.FlushPendingSyncsImmediate(force: false);
+    itsNetworkClient.FlushPendingSyncsImmediate(false);
   }
 
   private List<TTSceneGraphAnimations> GetAnimationNodesInSelectedRootNodeAndChildren(TTSceneGraphNode theSelectedRootNode)

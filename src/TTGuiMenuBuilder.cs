@@ -22,6 +22,9 @@ public class TTGuiMenuBuilder : KGFObject, IInitializable
     {
         itsHomePosition = transform.position;
         itsList = TTGuiMenuScrollListBuilder.Build(itsRowsArea, "Viewport", "Rows");
+        // The list fills its area, where a layout group would otherwise give it a height.
+        itsList.Viewport.anchorMin = Vector2.zero;
+        itsList.Viewport.anchorMax = Vector2.one;
         TTMenuActionBootstrap.Bind(KGFAccessor.GetObject<TTNetworkClient>());
     }
 
@@ -44,10 +47,11 @@ public class TTGuiMenuBuilder : KGFObject, IInitializable
         bool anIsMain = thePath == "main";
         itsMenuMain.SetActive(anIsMain);
         itsRowsArea.gameObject.SetActive(!anIsMain);
-        foreach (Transform aRow in new List<Transform>(itsList.RowsContent))
+        for (int i = itsList.RowsContent.childCount - 1; i >= 0; i--)
         {
-            aRow.gameObject.SetActive(false);
-            Destroy(aRow.gameObject);
+            GameObject aRow = itsList.RowsContent.GetChild(i).gameObject;
+            aRow.SetActive(false);
+            Destroy(aRow);
         }
         if (anIsMain)
             return;

@@ -104,6 +104,7 @@ public partial class TTGuiMenuManager : KGFObject, IInitializable
         // Starts with every menu hidden, so panels left active in the scene do not begin in a
         // half-locked state.
         CloseAll();
+        OpenMenuWelcome(TTGlobals.GetSetting(TTSetting.ShowWelcomeScreen));
     }
 
     public bool GetIsBackgroundMenuOpened()

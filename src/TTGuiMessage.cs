@@ -27,9 +27,9 @@ public class TTGuiMessage
         itsMessageGuid = Guid.NewGuid();
     }
 
-    public void SetShowProgressBar(bool theShowProgressBar)
+    public void SetShowProgressBar(bool theShow)
     {
-        itsShowProgressBar = theShowProgressBar;
+        itsShowProgressBar = theShow;
     }
 
     public bool GetShowProgressBar()

@@ -741,7 +741,7 @@ public class
       itsIsRunning = true;
 
       TTNetworkClient aClient = KGFAccessor.GetObject<TTNetworkClient>();
-      aClient.JoinSession(IPAddress.Loopback, "localhost");
+      aClient.JoinSession(IPAddress.Loopback, "localhost", true);
       Log("Started session on:" + aClient.GetIP() + ":" + itsNetwork.itsPort.ToString(), "ss");
     }
 

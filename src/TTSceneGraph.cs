@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -380,7 +381,8 @@ public class TTSceneGraph : KGFObject, IInitializable
         if (itsStructureDirty)
         {
             itsStructureDirty = false;
-            itsRootNodes.Clear();
+            // A fresh list, so a caller still walking the old one is not disturbed.
+            itsRootNodes = new List<TTSceneGraphNode>();
             foreach (TTSceneGraphNode aNode in itsContentNodes)
             {
                 if (aNode.GetIsRootNode())
@@ -417,10 +419,14 @@ public class TTSceneGraph : KGFObject, IInitializable
         if (itsDepthSortDirty)
         {
             itsDepthSortDirty = false;
-            itsLayersSorted.Clear();
-            itsLayersSorted.AddRange(itsLayers.Values);
-            itsLayersSorted.Sort(CompareLayersForDrawing);
-            DepthSortGeneration++;
+            List<TTSceneGraphLayer> aSorted = new List<TTSceneGraphLayer>(itsLayers.Values);
+            aSorted.Sort(CompareLayersForDrawing);
+            // Readers rebuild their draw order only when the order really changed.
+            if (!aSorted.SequenceEqual(itsLayersSorted))
+            {
+                itsLayersSorted = aSorted;
+                DepthSortGeneration++;
+            }
         }
         return itsLayersSorted;
     }

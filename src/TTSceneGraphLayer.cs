@@ -177,7 +177,7 @@ public class TTSceneGraphLayer : TTSceneGraphNode {
     // Comparison is by position, so the same handles in a different order count as different
     // content.
     for ( int i = 0; i < itsMeshes.Count; i++ ) {
-      if ( itsMeshes[i].GetHandle() != aOtherMeshes[i].GetHandle() ) return false;
+      if ( !itsMeshes[i].GetHandle().Equals( aOtherMeshes[i].GetHandle() ) ) return false;
     }
     for ( int i = 0; i < itsImages.Count; i++ ) {
       if ( itsImages[i].GetFileKey() != aOtherImages[i].GetFileKey() ) return false;

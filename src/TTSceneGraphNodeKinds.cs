@@ -71,7 +71,8 @@ public class TTSceneGraphAnimations : TTSceneGraphNode
     }
 
     /// <summary>
-    /// Removes the newest animation; its children move up to its parent with their local pose.
+    /// Removes the newest animation; its children move up to its parent with their local pose. A
+    /// group keeps its animations on its own node too, so the group flag needs nothing more.
     /// </summary>
     public void RemoveAnimation(bool theIsGroup)
     {
@@ -238,12 +239,12 @@ public class TTSceneGraphAnimations : TTSceneGraphNode
 }
 
 /// <summary>
-/// Group node; its bounds are cached until a child moves in or out.
+/// Group node. Its children's content boxes are measured again only after a child moved in or
+/// out; the group's own pose is applied on every read.
 /// </summary>
 public class TTSceneGraphEmpty : TTSceneGraphNode
 {
-    Bounds? itsBoundsCache;
-    bool itsBoundsValid;
+    bool itsBoundsDirty = true;
 
     public TTSceneGraphEmpty(Guid theNodeID, bool theIsFavourite, string theName, TTSceneGraph theSceneGraph, TTUniverse theUniverse)
         : base(theNodeID, theIsFavourite, theName, true, theSceneGraph, theUniverse)
@@ -253,18 +254,18 @@ public class TTSceneGraphEmpty : TTSceneGraphNode
 
     public void InvalidateBoundsCache()
     {
-        itsBoundsValid = false;
+        itsBoundsDirty = true;
         InvalidateParentBoundsCache();
     }
 
     public override Bounds? GetBounds()
     {
-        if (!itsBoundsValid)
+        if (itsBoundsDirty)
         {
-            itsBoundsCache = base.GetBounds();
-            itsBoundsValid = true;
+            itsBoundsDirty = false;
+            CalculateBounds();
         }
-        return itsBoundsCache;
+        return base.GetBounds();
     }
 
     public override Vector3 GetBoundsCenter()

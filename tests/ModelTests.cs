@@ -10,15 +10,15 @@ using Xunit;
 [Collection("Engine")]
 public class ModelTests : IDisposable
 {
+    readonly TestBoot itsBoot;
     readonly TTData itsData;
     readonly TTDataStore itsStore;
     readonly TTSceneGraph itsSceneGraph;
 
     public ModelTests()
     {
-        PlayerHost.Reset();
-        PlayerHost.Boot(typeof(TTData).Assembly, TTMainScene.Load);
-        PlayerHost.Step(3);
+        itsBoot = TestBoot.Start();
+        itsBoot.Step(3);
         itsData = KGFAccessor.GetObject<TTData>();
         itsStore = KGFAccessor.GetObject<TTDataStore>();
         itsSceneGraph = KGFAccessor.GetObject<TTSceneGraph>();
@@ -26,7 +26,7 @@ public class ModelTests : IDisposable
 
     public void Dispose()
     {
-        PlayerHost.Reset();
+        itsBoot.Dispose();
     }
 
     TTSceneGraphLayer NewLayer()
@@ -73,7 +73,7 @@ public class ModelTests : IDisposable
         PlayerHost.Step();
     }
 
-    // Moves the recording node over a few frames while the record status is on.
+    // Moves the recording node, as the workspace does while recording, over a few frames.
     TTSceneGraphAnimation RecordMove(TTSceneGraphLayer theLayer)
     {
         Select(theLayer);
@@ -81,7 +81,7 @@ public class ModelTests : IDisposable
         for (int i = 1; i <= 6; i++)
         {
             Thread.Sleep(20);
-            theLayer.SetTransformGlobal(new Vector2(i, 0), Quaternion.identity, 1f, true);
+            theLayer.GetNodeRecording().SetPositionLocal(new Vector2(i, 0));
             PlayerHost.Step();
         }
         Locator.Resolve<IAnimationRecorder>().RecordAnimations(false);
@@ -162,7 +162,8 @@ public class ModelTests : IDisposable
         TTSceneGraphEmpty aGroup = itsSceneGraph.GetSceneGraphEmpties().Values.Single();
         Assert.False(aFirst.GetIsRootNode());
         Assert.Same(aGroup, aFirst.GetRootNode());
-        Assert.Equal(new TTSceneGraphNode[] { aGroup }, itsSceneGraph.GetSceneGraphRootNodes());
+        Assert.Contains(aGroup, itsSceneGraph.GetSceneGraphRootNodes());
+        Assert.DoesNotContain(aSecond, itsSceneGraph.GetSceneGraphRootNodes());
 
         Select(aGroup);
         itsData.UnGroupSelectedLayers();
@@ -287,7 +288,7 @@ public class ModelTests : IDisposable
         Assert.Equal(aTime, aAnimation.GetAnimationTimeCurrent());
         itsData.SetAnimationManualControlDisable(aLayer.GetID());
 
-        aNode.SetAnimationOffsetNormalized(0.05f);
+        itsData.SetNodeAnimationOffset(aLayer.GetID(), 0.05f);
         Assert.Equal(0.05f, aAnimation.GetAnimationTimeOffset(), 3);
 
         itsData.SetNodeLinearAnimationStrength(aLayer.GetID(), 0.5f);

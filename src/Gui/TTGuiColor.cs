@@ -67,16 +67,18 @@ public class TTGuiColorChooser : TTGuiControl
     }
 }
 
-/// <summary>The Basic colour palette: a tap on one of its buttons chooses that button's colour (RGB).</summary>
+/// <summary>
+/// The Basic colour palette: a tap on one of its buttons chooses that button's colour (RGB). It
+/// listens from Start on, when the paint panel that takes its colours has its data.
+/// </summary>
 public class TTGuiColorPalette : TTGuiControl
 {
     public Action<Color> EventColorChanged;
     public TTGuiButton[] itsButtons = new TTGuiButton[0];
     public Color[] itsColors = new Color[0];
 
-    protected override void KGFAwake()
+    void Start()
     {
-        base.KGFAwake();
         for (int i = 0; i < itsButtons.Length; i++)
         {
             Color aColor = itsColors[i];

@@ -34,6 +34,8 @@ public class TTGuiLayerArea : TTGuiGestureHandler, ITickable
         itsButtonNewLayer.EventTap += HandleEventButtonNewLayerTap;
         itsButtonDone.EventTap += HandleEventButtonDoneTap;
         itsButtonOK.EventTap += HandleEventButtonOKTap;
+        // The program starts in paint mode.
+        SwitchToPaintMode();
     }
 
     public void CreateNewLayer()
@@ -96,6 +98,7 @@ public class TTGuiLayerArea : TTGuiGestureHandler, ITickable
     {
         TTGuiLayerCard aCard = Instantiate(itsLayerCardTemplate, transform);
         aCard.name = "LayerCard_" + theRoot.GetID().ToString("N").Substring(0, 8);
+        TTLifecycle.StartGuiControl(aCard);
         aCard.gameObject.SetActive(true);
         aCard.SetLayerID(theRoot.GetID());
         itsCards[theRoot.GetID()] = aCard;

@@ -29,8 +29,6 @@ public static partial class TTMainScene
         aSelectionBoxes.itsLayerCardSelectionBoxPrefab.SetActive(false);
 
         AddModelObject<TTSceneGraphLayerManager>("TTSceneGraphLayerManager");
-        AddModelObject<TTSceneGraphLineManager>("TTSceneGraphLineManager");
-        AddModelObject<TTSceneGraphMeshManager>("TTSceneGraphMeshManager");
         AddModelObject<TTSceneGraphEmptyManager>("TTSceneGraphEmptyManager");
         AddModelObject<TTSceneGraphNodeManager>("TTSceneGraphNodeManager");
         AddModelObject<TTSceneGraphAnimationManager>("TTSceneGraphAnimationManager");

@@ -9,6 +9,7 @@ public static partial class TTMainScene
         Locator.Clear();
         TTLifecycle.Install();
         LoadManagers();
+        LoadDecks();
         LoadModel();
         LoadNetwork();
         LoadOutput();
@@ -18,6 +19,7 @@ public static partial class TTMainScene
     }
 
     static partial void LoadManagers();
+    static partial void LoadDecks();
     static partial void LoadModel();
     static partial void LoadNetwork();
     static partial void LoadOutput();

@@ -97,7 +97,7 @@ namespace Velreno.LWRPRendering
 
         // A copy key is the absolute wrap cell x * 65536 + y, so plain int order is x, then y: the
         // spatial slot order of TTToroidal.
-        public static int PackCopy(int theX, int theY)
+        static int PackCopy(int theX, int theY)
         {
             return theX * 65536 + theY;
         }

@@ -257,7 +257,7 @@ namespace Velreno.LWRPRendering
                 CachedDrawBuffer.RefreshCullVolumeForBounds(data.ViewportBounds.Value, data.UniverseSize, gridCullMargin);
             }
             CachedDrawBuffer.Execute(
-                cmd, overdraw: false,
+                cmd, useAnimColor: false,
                 data.LineBrushMaterial, data.ImageBrushMaterial, data.EraserMaterial,
                 data.UniverseSize, data.Wrapping, false);
 

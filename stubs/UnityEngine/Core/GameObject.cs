@@ -115,12 +115,13 @@ namespace UnityEngine
             return default(T);
         }
 
-        public void SetActive(bool theValue)
+        // Parameter named as src calls it (SetActive(value: ...)).
+        public void SetActive(bool value)
         {
-            if (itsActiveSelf == theValue || itsDestroyed) return;
+            if (itsActiveSelf == value || itsDestroyed) return;
             bool aWas = activeInHierarchy;
-            itsActiveSelf = theValue;
-            if (aWas != activeInHierarchy) Engine.Propagate(this, theValue);
+            itsActiveSelf = value;
+            if (aWas != activeInHierarchy) Engine.Propagate(this, value);
         }
 
         // Finds an active object by name, or by path "a/b/c" from a root.
@@ -143,7 +144,11 @@ namespace UnityEngine
 
         public static GameObject CreatePrimitive(PrimitiveType theType)
         {
-            return new GameObject(theType.ToString());
+            GameObject aPrimitive = new GameObject(theType.ToString());
+            aPrimitive.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            aPrimitive.AddComponent<MeshRenderer>();
+            aPrimitive.AddComponent<MeshCollider>();
+            return aPrimitive;
         }
 
         internal override void DestroyNow() { Engine.DestroyGameObject(this); }

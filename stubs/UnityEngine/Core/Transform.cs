@@ -57,7 +57,7 @@ namespace UnityEngine
         public Vector3 TransformVector(float x, float y, float z) { return TransformVector(new Vector3(x, y, z)); }
 
         public void SetParent(Transform theParent) { SetParent(theParent, true); }
-        public void SetParent(Transform theParent, bool theWorldPositionStays)
+        public void SetParent(Transform theParent, bool worldPositionStays)
         {
             if (theParent == itsParent) return;
             Vector3 aPos = position, aScale = lossyScale;
@@ -68,7 +68,7 @@ namespace UnityEngine
             itsParent = theParent;
             if (theParent != null) theParent.itsChildren.Add(this);
             else Engine.sRootOrder.Add(itsGameObject);
-            if (theWorldPositionStays)
+            if (worldPositionStays)
             {
                 position = aPos;
                 rotation = aRot;

@@ -1,0 +1,188 @@
+using System;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public static partial class TTMainScene
+{
+    static Transform itsMenus;
+
+    // The menus, dialogs and messages under Canvas/Menus. Each menu's buttons, texts and panels are
+    // children named after its fields (itsButtonQuit -> ButtonQuit). The tree is built inactive and
+    // shown at the end, so every field is set before Awake; the menu manager's Start hides them.
+    static partial void LoadMenus()
+    {
+        Canvas aCanvas = Object.FindFirstObjectByType<Canvas>();
+        if (aCanvas == null)
+        {
+            aCanvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler)).GetComponent<Canvas>();
+            aCanvas.GetComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
+        }
+        GameObject aMenus = Panel("Menus", aCanvas.transform);
+        aMenus.SetActive(false);
+        itsMenus = aMenus.transform;
+
+        Wire(new GameObject("TTGuiSpriteManager").AddComponent<TTGuiSpriteManager>());
+        TTGuiMenuManager aManager = itsMenus.gameObject.AddComponent<TTGuiMenuManager>();
+
+        TTGuiPanelInputResolution aResolution = Menu<TTGuiPanelInputResolution>("DialogResolution");
+        TTGuiPanelInputRecordingLength aLength = Menu<TTGuiPanelInputRecordingLength>("DialogRecordingLength");
+
+        aManager.itsPanelGeneratedMenu = Panel("MenuGenerated");
+        TTGuiMenuBuilder aBuilder = aManager.itsPanelGeneratedMenu.AddComponent<TTGuiMenuBuilder>();
+        aBuilder.itsMenuMain = Menu<TTGuiMenuMain>("MenuMain", aManager.itsPanelGeneratedMenu.transform).gameObject;
+        aBuilder.itsRowsArea = Panel("List", aManager.itsPanelGeneratedMenu.transform).GetComponent<RectTransform>();
+
+        aManager.itsPanelMenuGraphicsSettings = Menu<TTGuiMenuGraphicsSettings>("MenuGraphics").gameObject;
+        TTGuiMenuAASettings anAA = Menu<TTGuiMenuAASettings>("MenuAA", theSetFields: m => Set(m, "_itsAASetting", Object.FindFirstObjectByType<TTAASetting>()));
+        aManager.itsPanelMenuAASettings = anAA.gameObject;
+        aManager.itsPanelMenuCanvasFormat = Menu<TTGuiMenuGraphicsSettingsCanvasFormat>("MenuCanvasFormat", theSetFields: m => m.itsPanelInputResolution = aResolution).gameObject;
+        aManager.itsPanelMenuCaptureSettings = Menu<TTGuiMenuCaptureSettings>("MenuCapture").gameObject;
+        aManager.itsPanelMenuVideoFramerate = Menu<TTGuiMenuVideoFramerateSettings>("MenuVideoFramerate").gameObject;
+        aManager.itsPanelMenuVideoCodec = Menu<TTGuiVideoCodecController>("MenuVideoCodec", theSetFields: m => Set(m, "itsAvProManager", Object.FindFirstObjectByType<TTVideoRecorderAVPro>())).gameObject;
+        aManager.itsPanelVideoLength = Menu<TTGuiVideoCaptureLengthController>("MenuVideoLength", theSetFields: m => Set(m, "_itsPanelRecordingLength", aLength)).gameObject;
+        aManager.itsPanelVideoLengthInput = aLength.gameObject;
+        aManager.itsPanelMenuOutput = Menu<TTGuiMenuOutput>("MenuOutput").gameObject;
+        aManager.itsPanelMenuExternalDisplay = Menu<TTGuiMenuExternalDisplay>("MenuExternalDisplay").gameObject;
+        aManager.itsPanelMenuExternalDisplaySettings = Menu<TTGuiMenuExternalDisplaySettings>("MenuExternalDisplaySettings").gameObject;
+        aManager.itsPanelMenuUserInterface = Menu<TTGuiMenuUserInterface>("MenuUserInterface").gameObject;
+        aManager.itsPanelMenuLanguage = Menu<TTGuiMenuLanguage>("MenuLanguage").gameObject;
+        aManager.itsPanelMenuHelp = Menu<TTGuiMenuHelp>("MenuHelp").gameObject;
+        aManager.itsPanelMenuCredits = Panel("MenuCredits");
+        aManager.itsPanelMenuBuy = Panel("MenuBuy");
+        aManager.itsPanelMenuWelcome = Menu<TTGuiMenuWelcome>("MenuWelcome").gameObject;
+        aManager.itsPanelMenuYesNo = Menu<TTGuiMenuYesNo>("MenuYesNo").gameObject;
+        aManager.itsPanelMenuCustomCanvasResolution = aResolution.gameObject;
+        aManager.itsPanelFPSCounter = Menu<TTFPSGuiController>("FPSCounter").gameObject;
+
+        TTGuiLearningModePanel aTips = Menu<TTGuiLearningModePanel>("LearningModePanel");
+        TTLearningModeEntry aDefaultTip = aTips.gameObject.AddComponent<TTLearningModeEntry>();
+        aDefaultTip.itsTitleKey = "LM_T_DefaultPaintMode";
+        aDefaultTip.itsDescriptionKey = "LM_DefaultPaintMode";
+        aDefaultTip.itsImage = aTips.itsDefaultImagePM;
+        aTips.gameObject.AddComponent<TTGuiLearningModeManager>().itsLearningModeEntryDefault = aDefaultTip;
+
+        // The banner moves between its two panels, so they are siblings of it, not its children.
+        Transform aMessages = Panel("Messages").transform;
+        RectTransform aBanner = Panel("Panel", aMessages).GetComponent<RectTransform>();
+        RectTransform aBanner2 = Panel("Panel2", aMessages).GetComponent<RectTransform>();
+        // Without a message the banner waits above the top edge.
+        aBanner.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
+        aBanner2.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
+        Menu<TTGuiMessageSystem>("MessageSystem", aBanner, m =>
+        {
+            m.itsPanel = aBanner;
+            m.itsPanel2 = aBanner2;
+            m.itsPhotonManager = Object.FindFirstObjectByType<PhotonManager>();
+            m._tmpTexts = new TMP_Text[] { (TMP_Text)NewField(m.transform, "Text", typeof(TMP_Text)) };
+            m.itsPicture = (RawImage)NewField(m.transform, "Picture", typeof(RawImage));
+            m.itsPicture.gameObject.AddComponent<LayoutElement>();
+        });
+        // The banner's parts lie side by side inside it.
+        Transform aSystem = aBanner.GetChild(0);
+        for (int i = 0; i < aSystem.childCount; i++)
+        {
+            RectTransform aPart = (RectTransform)aSystem.GetChild(i);
+            aPart.sizeDelta = new Vector2(110, 50);
+            aPart.anchoredPosition = new Vector2(-420 + 120 * i, 0);
+        }
+
+        // The dialogs open over the menus, and the banner over everything.
+        Menu<TTGuiPanelInput>("DialogInput");
+        aResolution.transform.SetAsLastSibling();
+        aLength.transform.SetAsLastSibling();
+        aMessages.SetAsLastSibling();
+
+        aMenus.SetActive(true);
+    }
+
+    // A menu: a full-size panel with the component T, its fields filled with children.
+    static T Menu<T>(string theName, Transform theParent = null, Action<T> theSetFields = null) where T : Component
+    {
+        T aMenu = Panel(theName, theParent).AddComponent<T>();
+        theSetFields?.Invoke(aMenu);
+        return Wire(aMenu);
+    }
+
+    static GameObject Panel(string theName, Transform theParent = null)
+    {
+        RectTransform aPanel = new GameObject(theName, typeof(RectTransform)).GetComponent<RectTransform>();
+        aPanel.SetParent(theParent ?? itsMenus, false);
+        aPanel.anchorMin = Vector2.zero;
+        aPanel.anchorMax = Vector2.one;
+        aPanel.sizeDelta = Vector2.zero;
+        return aPanel.gameObject;
+    }
+
+    static Component Child(Transform theParent, string theName, Type theType)
+    {
+        RectTransform aChild = new GameObject(theName, typeof(RectTransform)).GetComponent<RectTransform>();
+        aChild.SetParent(theParent, false);
+        // Controls stack down the panel, so that no two of them share a spot on the screen.
+        aChild.sizeDelta = new Vector2(360, 50);
+        aChild.anchoredPosition = new Vector2(0, 400 - 56 * (theParent.childCount - 1));
+        return aChild.gameObject.AddComponent(theType);
+    }
+
+    static void Set(object theObject, string theField, object theValue)
+    {
+        theObject.GetType().GetField(theField, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(theObject, theValue);
+    }
+
+    // What the editor's serializer would hold: empty arrays everywhere, and for the fields that a
+    // menu's own class declares, a child of the field's type named after the field.
+    static T Wire<T>(T theComponent, bool theFillOwnFields = true) where T : Component
+    {
+        for (Type t = theComponent.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+        {
+            bool anIsOwn = theFillOwnFields && t == theComponent.GetType();
+            foreach (FieldInfo aField in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if ((!aField.IsPublic && aField.GetCustomAttribute<SerializeField>() == null) || aField.GetValue(theComponent) != null)
+                    continue;
+                Type aType = aField.FieldType;
+                string aName = aField.Name.TrimStart('_');
+                aName = aName.StartsWith("its") ? aName.Substring(3) : char.ToUpperInvariant(aName[0]) + aName.Substring(1);
+                if (aType.IsArray)
+                    aField.SetValue(theComponent, Array.CreateInstance(aType.GetElementType(), 0));
+                else if (anIsOwn)
+                    aField.SetValue(theComponent, NewField(theComponent.transform, aName, aType));
+            }
+        }
+        return theComponent;
+    }
+
+    static object NewField(Transform theParent, string theName, Type theType)
+    {
+        if (theType == typeof(Sprite))
+            return TTGuiSprites.CreateBlank(theName);
+        if (theType == typeof(GameObject))
+            return Panel(theName, theParent);
+        if (theType == typeof(RectTransform))
+            return Panel(theName, theParent).transform;
+        if (theType == typeof(TMP_Text))
+            theType = typeof(TextMeshProUGUI);
+        if (typeof(Graphic).IsAssignableFrom(theType))
+        {
+            Graphic aGraphic = (Graphic)Child(theParent, theName, theType);
+            aGraphic.raycastTarget = false;
+            return aGraphic;
+        }
+        if (theType == typeof(TTGuiText))
+            return ((Graphic)NewField(theParent, theName, typeof(Text))).gameObject.AddComponent<TTGuiText>();
+        if (!typeof(TTGuiControl).IsAssignableFrom(theType) && !typeof(Selectable).IsAssignableFrom(theType) && theType != typeof(ScrollSnapRect))
+            return null;
+        GameObject aControl = Child(theParent, theName, typeof(Image)).gameObject;
+        if (typeof(TTGuiButton).IsAssignableFrom(theType))
+        {
+            aControl.AddComponent<Button>();
+            ((Text)Child(aControl.transform, "Label", typeof(Text))).raycastTarget = false;
+        }
+        Component aComponent = aControl.AddComponent(theType);
+        if (aComponent is TTGuiButton aButton)
+            aButton.itsIsToggle = true;
+        return Wire(aComponent, false);
+    }
+}

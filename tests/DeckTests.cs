@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using UnityEngine;
+using Xunit;
+
+// Decks and their files through TTDeckList and TTFileIO as the program joins them: on a fresh data
+// folder, then on the same folder at the next start.
+[Collection("Engine")]
+public class DeckTests : IDisposable
+{
+    static TTDeckList Decks => KGFAccessor.GetObject<TTDeckList>();
+    static TTFileIO Files => KGFAccessor.GetObject<TTFileIO>();
+    static TTSceneGraph SceneGraph => KGFAccessor.GetObject<TTSceneGraph>();
+    static TTDataStore Store => KGFAccessor.GetObject<TTDataStore>();
+    static string DeckRoot => TTGlobals.GetSettingDeckSavePath();
+
+    public void Dispose()
+    {
+        ForgetSettings();
+        StoreStandIn.SetPurchasedForTest(false);
+    }
+
+    // The settings store reads the data folder again, as a fresh install.
+    static void ForgetSettings()
+    {
+        Type aStore = typeof(TTGlobals).Assembly.GetType("TTSettingsStore");
+        foreach (string aField in new[] { "_loaded", "_dirty" })
+            aStore.GetField(aField, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        aStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+    }
+
+    // theBeforeScene fills the new data folder; theAfterScene runs before the first frame.
+    static TestBoot Boot(bool thePro = false, Action theBeforeScene = null, Action theAfterScene = null)
+    {
+        ForgetSettings();
+        StoreStandIn.SetPurchasedForTest(thePro);
+        TestBoot aBoot = TestBoot.Start(() =>
+        {
+            theBeforeScene?.Invoke();
+            TTMainScene.Load();
+            theAfterScene?.Invoke();
+        });
+        aBoot.Step(3);
+        return aBoot;
+    }
+
+    // The next start of the program on the same data folder.
+    static void Restart(TestBoot theBoot)
+    {
+        PlayerHost.Reset();
+        Environment.SetEnvironmentVariable(Application.DataDirVariable, theBoot.itsDataDir);
+        PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
+        theBoot.Step(3);
+    }
+
+    static string DeckDir(TTDeck theDeck) => Path.Combine(DeckRoot, theDeck.GetName() + "_" + theDeck.itsID);
+
+    static void WriteData(string thePath, object theData)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(thePath));
+        using FileStream aStream = File.Create(thePath);
+        new BinaryFormatter().Serialize(aStream, theData);
+    }
+
+    static byte[] Png()
+    {
+        Texture2D aTexture = new Texture2D(4, 2);
+        aTexture.SetPixels(Enumerable.Repeat(Color.red, 8).ToArray());
+        return aTexture.EncodeToPNG();
+    }
+
+    static List<TTDrawCommandBase> LayerCommands(Guid theLayer)
+    {
+        TTDrawCommandNodeCreateLayer aCreate = new TTDrawCommandNodeCreateLayer();
+        aCreate.Init(theLayer, Guid.NewGuid(), Guid.NewGuid(), false, false, Vector3.zero, 1f, Quaternion.identity, 0f, 1f, 1f);
+        Guid aLine = Guid.NewGuid();
+        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
+        aInit.Init(aLine, theLayer, TTData.eBrush.eLine, Color.white, 0.1f, false);
+        TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
+        aPoint.Init(aLine, new Vector3(1f, 1f, 0f), 0.1f, Color.white, 1f, false);
+        TTDrawCommandLineAddPoint aPoint2 = new TTDrawCommandLineAddPoint();
+        aPoint2.Init(aLine, new Vector3(2f, 1f, 0f), 0.1f, Color.white, 1.1f, false);
+        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
+        aFinish.Init(aLine);
+        return new List<TTDrawCommandBase> { aCreate, aInit, aPoint, aPoint2, aFinish };
+    }
+
+    // A layer with one line, selected, as drawn in the workspace.
+    static TTSceneGraphLayer DrawLayer()
+    {
+        KGFAccessor.GetObject<TTData>().CreateNewLayer();
+        PlayerHost.Step();
+        TTSceneGraphLayer aLayer = (TTSceneGraphLayer)SceneGraph.GetSceneGraphRootNodesSelected().Single();
+        Guid aLineID = Guid.NewGuid();
+        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
+        aInit.Init(aLineID, aLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
+        Store.AddDrawCommand(aInit, false, true, false);
+        for (int i = 0; i < 6; i++)
+        {
+            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
+            aPoint.Init(aLineID, new Vector3(i, i * 0.5f, 0), 1f, Color.red, i * 0.02f, false);
+            Store.AddDrawCommand(aPoint, false, true, false);
+        }
+        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
+        aFinish.Init(aLineID);
+        Store.AddDrawCommand(aFinish, false, true, false);
+        PlayerHost.Step();
+        SceneGraph.DeselectNodesSelected();
+        SceneGraph.SetTreeSelected(aLayer, true);
+        SceneGraph.SelectionChanged();
+        return aLayer;
+    }
+
+    // Saves the drawn layer into the selected deck, as the add-item button does.
+    static TTDeckItem SaveLayerAsItem()
+    {
+        DrawLayer();
+        TTDeck aDeck = Decks.GetSelectedDeck();
+        string aID = Decks.CreateDeckItem(aDeck).Single();
+        return aDeck.GetDeckItems().Single(i => i.itsID == aID);
+    }
+
+    // Loads an item as a tap on it does, and returns the layer it made.
+    static TTSceneGraphLayer LoadItem(TTDeckItem theItem)
+    {
+        theItem.Select(Vector2.zero, TTDataStore.eLoadType.eInsertOriginal);
+        PlayerHost.Step(2);
+        return (TTSceneGraphLayer)SceneGraph.GetSceneGraphRootNodesSelected().Single();
+    }
+
+    [Fact]
+    public void AFreshStartMakesMyDeckAndRaisesTheFinishedEvents()
+    {
+        int aBackgrounds = 0;
+        int aAllData = 0;
+        using TestBoot aBoot = Boot(theAfterScene: () =>
+        {
+            Files.EventFinishedReadingBackgrounds += () => aBackgrounds++;
+            Files.EventFinishedReadingAllData += () => aAllData++;
+        });
+
+        TTDeck aMyDeck = Decks.GetMyDeck();
+        Assert.Equal(1, aBackgrounds);
+        Assert.Equal(1, aAllData);
+        Assert.Equal(TTDeckList.itsMyDeckID, aMyDeck.itsID);
+        Assert.Equal("My Deck", aMyDeck.GetName());
+        Assert.True(aMyDeck.IsMyDeck);
+        Assert.Same(aMyDeck, Decks.GetDecks().Single());
+        Assert.Same(aMyDeck, Decks.GetSelectedDeck());
+        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
+        Assert.Equal(Path.Combine(Application.persistentDataPath, "decks"), DeckRoot);
+        Assert.True(File.Exists(Path.Combine(DeckDir(aMyDeck), "data.dat")));
+        Assert.True(File.Exists(Path.Combine(DeckRoot, "data.dat")));
+        Assert.StartsWith("00,00,00;31,31,31;", Files.GetBackgroundData());
+        Assert.Equal(12, Files.GetBackgroundData().Split(';').Length);
+        Assert.Equal("1.0", Files.GetVersion());
+        Assert.Equal(1, Files.GetBuildNumber());
+
+        Restart(aBoot);
+        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);
+    }
+
+    [Fact]
+    public void AV10DecklistFolderIsConvertedAndTheOldFolderRenamed()
+    {
+        Guid aLayer = Guid.NewGuid();
+        TTDeckItem aOldItem = new TTDeckItem { itsID = Guid.NewGuid().ToString(), itsRootCommandID = aLayer };
+        aOldItem.SetOrder(1);
+        TTDeckItem aOldMine = new TTDeckItem { itsID = Guid.NewGuid().ToString(), itsRootCommandID = Guid.NewGuid() };
+        aOldMine.SetOrder(1);
+        using TestBoot aBoot = Boot(theBeforeScene: () =>
+        {
+            string aOld = Path.Combine(Application.persistentDataPath, "decklist");
+            TTDeck aDeck = new TTDeck { itsID = "olddeck", itsName = "Old Deck" };
+            aDeck.SetOrder(-1);
+            aDeck.GetDeckItemsForConverter().Add(aOldItem);
+            WriteData(Path.Combine(aOld, "deck_olddeck.dat"), aDeck);
+            File.WriteAllBytes(Path.Combine(aOld, "item_commands_" + aOldItem.itsID + ".dat"), TTDrawCommandBase.CommandsToBytes(LayerCommands(aLayer), new FileDataConverter()));
+            File.WriteAllBytes(Path.Combine(aOld, "item_screenshot_" + aOldItem.itsID + ".png"), Png());
+            TTDeck aMine = new TTDeck { itsID = "oldmine", itsName = "My Deck" };
+            aMine.GetDeckItemsForConverter().Add(aOldMine);
+            WriteData(Path.Combine(aOld, "deck_mine.dat"), aMine);
+        });
+
+        Assert.False(Directory.Exists(Path.Combine(Application.persistentDataPath, "decklist")));
+        Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "backup_v1-0", "deck_olddeck.dat")));
+        TTDeck aConverted = Decks.GetDecks().Single(d => d.GetName() == "Old Deck");
+        Assert.Equal("olddeck", aConverted.itsID);
+        TTDeckItem aItem = Assert.Single(aConverted.GetDeckItems());
+        Assert.Equal(aOldItem.itsID, aItem.itsID);
+        Assert.Equal(4, aItem.GetTexture().width);
+        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetMyDeck().itsID);
+        Assert.Equal(aOldMine.itsID, Assert.Single(Decks.GetMyDeck().GetDeckItems()).itsID);
+        Assert.Single(Decks.GetDecks(), d => d.GetName() == "My Deck");
+
+        List<TTDrawCommandBase> aCommands = Files.LoadCommands(aConverted, aItem, 0, out _, out _, out _, false);
+        Assert.Equal(5, aCommands.Count);
+        Assert.Equal(aLayer, aCommands[0].GetNodeID());
+        TTSceneGraphLayer aLoaded = LoadItem(aItem);
+        Assert.Single(aLoaded.GetLines());
+
+        Restart(aBoot);
+        Assert.Single(Decks.GetDecks(), d => d.GetName() == "Old Deck");
+        Assert.Single(Decks.GetDecks(), d => d.IsMyDeck);
+    }
+
+    [Fact]
+    public void ADeckIsCreatedRenamedSelectedAndDeleted()
+    {
+        using TestBoot aBoot = Boot(true);
+        TTDeck aDeck = Decks.CreateDeck(Decks.GenerateUniqueName("Show"));
+        string aID = aDeck.itsID;
+        Assert.Same(aDeck, Decks.GetSelectedDeck());
+        Assert.False(Decks.GetMyDeck().GetSelected());
+        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
+        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
+        Assert.Equal("show (2)", Decks.GenerateUniqueName("show"));
+
+        // As the deck menu entry renames: the folder first, then the name.
+        string aOldDir = DeckDir(aDeck);
+        Assert.True(Files.RenameDeck(aDeck, "Tour"));
+        aDeck.SetName("Tour");
+        Files.SaveDeckData(aDeck);
+        Assert.False(Directory.Exists(aOldDir));
+        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
+        Assert.False(Files.RenameDeck(aDeck, "no/such/folder"));
+
+        Restart(aBoot);
+        TTDeck aLoaded = Decks.GetDecks().Single(d => d.itsID == aID);
+        Assert.Equal("Tour", aLoaded.GetName());
+        Assert.Same(aLoaded, Decks.GetSelectedDeck());
+        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
+
+        // As the yes of the delete question does.
+        aLoaded.Destroy();
+        Assert.DoesNotContain(aLoaded, Decks.GetDecks());
+        Assert.False(Directory.Exists(DeckDir(aLoaded)));
+        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
+
+        Restart(aBoot);
+        Assert.DoesNotContain(Decks.GetDecks(), d => d.itsID == aID);
+        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
+    }
+
+    [Fact]
+    public void SelectedLayersAreSavedAsAnItemWithSnapshotAndSceneDocAndLoadBack()
+    {
+        using TestBoot aBoot = Boot();
+        TTDeckItem aItem = SaveLayerAsItem();
+        string aDir = Files.GetPathToDeckItem(aItem.GetDeck(), aItem);
+
+        Assert.Same(Decks.GetMyDeck(), aItem.GetDeck());
+        Assert.True(new Texture2D(0, 0).LoadImage(File.ReadAllBytes(Path.Combine(aDir, "preview.png"))));
+        Assert.True(SceneDocSerializer.IsV3Format(File.ReadAllBytes(Path.Combine(aDir, "scene.cbor"))));
+        Assert.True(File.Exists(Path.Combine(aDir, "data.dat")));
+        Assert.NotEmpty(DeckBlobStore.EnumerateHashes(aDir));
+        Assert.Equal(TTDeckItem.itsSerializerVersion, aItem.GetVersion());
+        Assert.Equal(1, aItem.GetOrder());
+
+        Restart(aBoot);
+        TTDeckItem aLoadedItem = Assert.Single(Decks.GetMyDeck().GetDeckItems());
+        Assert.Equal(aItem.itsID, aLoadedItem.itsID);
+        Assert.NotNull(aLoadedItem.GetTexture());
+        TTSceneGraphLayer aLayer = LoadItem(aLoadedItem);
+        Assert.Single(aLayer.GetLines());
+        Assert.True(aLayer.GetVertexCount() > 0);
+    }
+
+    [Fact]
+    public void ABasicOwnDeckHoldsTenItemsAndTheEleventhShowsTheProMessage()
+    {
+        using TestBoot aBoot = Boot();
+        for (int i = 0; i < 10; i++)
+        {
+            SaveLayerAsItem();
+        }
+        Assert.Equal(10, Decks.GetMyDeck().GetDeckItems().Count);
+
+        DrawLayer();
+        KGFAccessor.GetObject<TTData>().SetGuiMode(TTData.eGuiMode.eAnimation);
+        aBoot.Step();
+        TTGuiPanelDecks aPanel = KGFAccessor.GetObject<TTGuiPanelDecks>();
+        aBoot.Send("tap " + PathOf(aPanel.itsButtonAddItem.transform));
+        aBoot.Step(2);
+        Assert.Equal(10, Decks.GetMyDeck().GetDeckItems().Count);
+        Assert.Equal("More layers are a Velreno Pro feature.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
+
+        // An item from a peer is refused the same way.
+        Assert.False(Files.SaveDeckItemFromNetwork(Guid.NewGuid().ToString(), "item", Png(), new byte[] { 1 }, "127.0.0.1"));
+        StoreStandIn.SetPurchasedForTest(true);
+        Assert.True(Files.SaveDeckItemFromNetwork(Guid.NewGuid().ToString(), "item", Png(), new byte[] { 1 }, "127.0.0.1"));
+        Assert.Equal(11, Decks.GetMyDeck().GetDeckItems().Count);
+    }
+
+    static string PathOf(Transform theTransform)
+    {
+        return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
+    }
+
+    [Fact]
+    public void ReorderedAndDeletedItemsKeepTheirOrderAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot();
+        TTDeckItem aFirst = SaveLayerAsItem();
+        TTDeckItem aSecond = SaveLayerAsItem();
+        TTDeckItem aThird = SaveLayerAsItem();
+
+        // As dragging the third item above the first does.
+        KGFAccessor.GetObject<TTGuiDeckItems>().EventChangeDeckitemOrder.Invoke(3, 1);
+        Assert.Equal(new[] { aThird, aFirst, aSecond }, Decks.GetMyDeck().GetDeckItems());
+        aFirst.Destroy();
+        Assert.False(Directory.Exists(Files.GetPathToDeckItem(Decks.GetMyDeck(), aFirst)));
+        Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
+
+        Restart(aBoot);
+        Assert.Equal(new[] { aThird.itsID, aSecond.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
+        Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
+    }
+
+    [Fact]
+    public void AnItemFromAPeerIsSavedWithItsBlobsAndLoads()
+    {
+        using TestBoot aBoot = Boot();
+        TTDeckItem aItem = SaveLayerAsItem();
+        string aDir = Files.GetPathToDeckItem(aItem.GetDeck(), aItem);
+        byte[] aBundle = TTDeckItemBundle.Pack(Files.LoadScreenshot(aItem.GetDeck(), aItem), Files.LoadSceneDoc(aItem.GetDeck(), aItem), aDir);
+        Assert.True(TTDeckItemBundle.TryUnpack(aBundle, out TTDeckItemBundle.Unpacked aUnpacked));
+
+        Assert.True(Files.SaveDeckItemFromNetworkV3(aItem.itsID, "item", aUnpacked.Preview, aUnpacked.SceneCbor, aUnpacked.Blobs, "127.0.0.1"));
+        TTDeckItem aReceived = Decks.GetMyDeck().GetDeckItems().Last();
+        Assert.NotEqual(aItem.itsID, aReceived.itsID);
+        Assert.Equal(2, aReceived.GetOrder());
+        Assert.Equal(DeckBlobStore.EnumerateHashes(aDir).Count(), DeckBlobStore.EnumerateHashes(Files.GetPathToDeckItem(aReceived.GetDeck(), aReceived)).Count());
+        Assert.Single(LoadItem(aReceived).GetLines());
+    }
+
+    [Fact]
+    public void TheDecksReloadFromANewlyChosenFolder()
+    {
+        using TestBoot aBoot = Boot(true);
+        string aDefault = DeckRoot;
+        TTDeck aDeck = Decks.CreateDeck("Elsewhere");
+        string aChosen = Path.Combine(aBoot.itsDataDir, "chosen");
+
+        TTGlobals.SetSettingDeckSavePath(aChosen);
+        Files.LoadDecksFromFile();
+        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);
+        Assert.True(File.Exists(Path.Combine(aChosen, "My Deck_" + TTDeckList.itsMyDeckID, "data.dat")));
+
+        TTGlobals.SetSettingDeckSavePath(aDefault);
+        Files.LoadDecksFromFile();
+        Assert.Contains(Decks.GetDecks(), d => d.itsID == aDeck.itsID);
+        Assert.Same(Decks.GetDecks().Single(d => d.itsID == aDeck.itsID), Decks.GetSelectedDeck());
+    }
+
+    // Rules
+
+    [Fact]
+    public void ALegacyCommandsFileLoadsWithItsTemplatesAndMeshCache()
+    {
+        Guid aLayer = Guid.NewGuid();
+        TTDeckItem aItem = new TTDeckItem { itsID = Guid.NewGuid().ToString(), itsRootCommandID = aLayer };
+        aItem.SetOrder(1);
+        byte[] aCommands = null;
+        using TestBoot aBoot = Boot(theBeforeScene: () =>
+        {
+            string aDeckDir = Path.Combine(Application.persistentDataPath, "decks", "My Deck_" + TTDeckList.itsMyDeckID);
+            WriteData(Path.Combine(aDeckDir, "data.dat"), new TTDeck { itsID = TTDeckList.itsMyDeckID, itsName = "My Deck" });
+            string aDir = Path.Combine(aDeckDir, aItem.itsID);
+            WriteData(Path.Combine(aDir, "data.dat"), aItem);
+            aCommands = LegacyTemplateFile(aLayer);
+            File.WriteAllBytes(Path.Combine(aDir, "commands.dat"), aCommands);
+            MeshCacheSerializer.MeshCacheData aCache = new MeshCacheSerializer.MeshCacheData
+            {
+                Layers = new[] { new MeshCacheSerializer.CachedLayer { OriginalLayerGuid = aLayer, MeshGroups = new MeshCacheSerializer.CachedMeshGroup[0] } },
+            };
+            File.WriteAllBytes(Path.Combine(aDir, "commands.tmc"), MeshCacheSerializer.Serialize(aCache, DeckBlobStore.ComputeHash(aCommands), aDir));
+        });
+
+        TTDeckItem aLoaded = Assert.Single(Decks.GetMyDeck().GetDeckItems());
+        Assert.Null(Files.LoadSceneDoc(aLoaded.GetDeck(), aLoaded));
+        Assert.Equal(aCommands, Files.LoadDeckItemCommands(aLoaded.GetDeck(), aLoaded));
+        List<TTDrawCommandBase> aResult = Files.LoadCommands(aLoaded.GetDeck(), aLoaded, 0, out Dictionary<Guid, int> aMap, out DeckCommandSerializer.StoredTemplate[] aTemplates, out byte[] aMeshCache, false);
+        Assert.Equal(4, aResult.Count);
+        Assert.Equal(aLayer, aResult[0].GetNodeID());
+        Assert.Single(aTemplates);
+        Assert.NotNull(aMeshCache);
+        Store.SetLoadMeshCache(null);
+
+        Assert.Null(Files.LoadCommandsFromBytes(aLoaded.GetDeck(), aLoaded, 0, null, out _, out _, out _, false));
+        Files.DeleteLegacyDeckItemArtefacts(aLoaded.GetDeck(), aLoaded);
+        Assert.Null(Files.LoadDeckItemCommands(aLoaded.GetDeck(), aLoaded));
+    }
+
+    // A template deck file: one layer template with one line and one instance of it.
+    static byte[] LegacyTemplateFile(Guid theLayer)
+    {
+        List<TTDrawCommandBase> aTemplate = LayerCommands(theLayer);
+        aTemplate.RemoveAt(3);
+        TTDrawCommandNodeCreateLayer aCreate = (TTDrawCommandNodeCreateLayer)aTemplate[0];
+        Guid aLine = aTemplate[1].GetNodeID();
+        List<TTDrawCommandBase> aNormalized = CommandNormalizer.NormalizeCommands(aTemplate).NormalizedCommands;
+        FileDataConverter aConverter = new FileDataConverter();
+        aConverter.Add((byte)0xDD);
+        aConverter.Add((byte)2);
+        aConverter.Add(1);
+        aConverter.Add((byte)0);
+        aConverter.Add(TTDrawCommandBase.CommandsToBytes(aNormalized, new FileDataConverter()));
+        aConverter.Add(4);
+        aConverter.Add(0);
+        List<byte> aGuids = new List<byte>();
+        foreach (Guid aGuid in new[] { theLayer, aCreate.GetRecordingNodeID(), aCreate.GetAnimationsNodeID(), aLine })
+        {
+            aGuids.AddRange(aGuid.ToByteArray());
+        }
+        aConverter.Add(aGuids.ToArray());
+        aConverter.Add(new byte[0]);
+        aConverter.Add(0);
+        return aConverter.GetBytes();
+    }
+
+    [Fact]
+    public void TheSceneDocKeepsItsBlobsAndPrunesTheOthers()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLayer();
+        string aDir = Path.Combine(aBoot.itsDataDir, "item");
+        byte[] aStray = DeckBlobStore.Write(aDir, new byte[] { 7, 7, 7 });
+
+        SceneDocSerializer.SerializeResult aSaved = SceneDocSerializer.Serialize(aLayer.GetID(), Store, aDir);
+        DeckBlobStore.DeleteUnreferenced(aDir, aSaved.ReferencedBlobHex);
+        Assert.False(DeckBlobStore.Exists(aDir, aStray));
+        Assert.Equal(aSaved.ReferencedBlobHex.Count, DeckBlobStore.EnumerateHashes(aDir).Count());
+
+        SceneDocSerializer.DeserializeResult aRead = SceneDocSerializer.Deserialize(aSaved.Data, aDir);
+        Assert.Equal(aLayer.GetID(), aRead.RootGuid);
+        Assert.Contains(aRead.Commands, c => c is TTDrawCommandNodeCreateLayer && c.GetNodeID() == aLayer.GetID());
+    }
+
+    [Fact]
+    public void AScreenshotIsWrittenToTheMediaFolder()
+    {
+        using TestBoot aBoot = Boot();
+        DrawLayer();
+        KGFAccessor.GetObject<TTData>().CaptureScreenshot();
+        aBoot.Step(3);
+
+        string aPng = Assert.Single(Directory.GetFiles(TTGlobals.GetSettingSaveMediaLocation(), "SavedScreen*.png"));
+        Assert.True(new Texture2D(0, 0).LoadImage(File.ReadAllBytes(aPng)));
+        Assert.Equal("Screenshot saved.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
+    }
+}

@@ -1,0 +1,434 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The GUI jobs through typed input, as the player delivers it, and the rules they rest on.
+[Collection("Engine")]
+public class GuiTests
+{
+    static TestBoot Boot()
+    {
+        TestBoot aBoot = TestBoot.Start();
+        aBoot.Step(3);
+        // The welcome screen of a first start closes with a tap beside it.
+        if (PlayerHost.FindPath("Canvas/ButtonClickAnywhere") != null)
+            aBoot.Send("tap Canvas/ButtonClickAnywhere");
+        return aBoot;
+    }
+
+    static T Get<T>() where T : class
+    {
+        return KGFAccessor.GetObject<T>();
+    }
+
+    static List<TTSceneGraphLine> LinesOf(TTSceneGraphLayer theLayer)
+    {
+        return Get<TTSceneGraph>().GetSceneGraphLines().Values.Where(l => l.GetLayer() == theLayer).ToList();
+    }
+
+    static List<TTSceneGraphLayer> RootLayers()
+    {
+        return Get<TTSceneGraph>().GetSceneGraphRootLayers();
+    }
+
+    // Draws a line in paint mode and returns its layer.
+    static TTSceneGraphLayer DrawLine(TestBoot theBoot, float theY = 500f)
+    {
+        theBoot.Send("drag Canvas/Workspace 800 " + theY + " 1000 " + (theY + 100f));
+        theBoot.Step(2);
+        return Get<TTSceneGraph>().GetSceneGraphLayer(Get<TTData>().GetCurrentLayerID());
+    }
+
+    static void SwitchToAnimationMode(TestBoot theBoot)
+    {
+        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        theBoot.Step(3);
+        Assert.Equal(TTData.eGuiMode.eAnimation, Get<TTData>().GetGuiMode());
+    }
+
+    // The greatest value theProbe returned in any frame while theCommand ran.
+    static int MaxWhile(TestBoot theBoot, string theCommand, Func<int> theProbe)
+    {
+        int aMax = 0;
+        Action aRecord = () => aMax = Math.Max(aMax, theProbe());
+        PlayerHost.EventRender += aRecord;
+        try
+        {
+            theBoot.Send(theCommand);
+        }
+        finally
+        {
+            PlayerHost.EventRender -= aRecord;
+        }
+        return aMax;
+    }
+
+    [Fact]
+    public void PaintDragDrawsALineOnANewLayerAndASecondDragAddsToIt()
+    {
+        using TestBoot aBoot = Boot();
+        Assert.Equal(TTData.eGuiMode.ePaint, Get<TTData>().GetGuiMode());
+
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        Assert.NotNull(aLayer);
+        Assert.Single(RootLayers());
+        Assert.Single(LinesOf(aLayer));
+
+        DrawLine(aBoot, 300f);
+        Assert.Single(RootLayers());
+        Assert.Equal(2, LinesOf(aLayer).Count);
+    }
+
+    [Fact]
+    public void EraserDragDrawsAnEraserLine()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        aBoot.Send("key Erase down");
+        aBoot.Step(1);
+        DrawLine(aBoot);
+        aBoot.Send("key Erase up");
+
+        Assert.Equal(1, LinesOf(aLayer).Count(l => l.GetIsEraser()));
+    }
+
+    [Fact]
+    public void NewLayerByButtonAndByKey()
+    {
+        using TestBoot aBoot = Boot();
+        aBoot.Send("tap Canvas/LayerArea/ButtonNewLayer");
+        aBoot.Step(2);
+        Assert.Single(RootLayers());
+
+        aBoot.Send("key NewLayer");
+        aBoot.Step(2);
+        Assert.Equal(2, RootLayers().Count);
+        Assert.Equal(Get<TTData>().GetCurrentLayerID(), Get<TTSceneGraph>().GetSceneGraphRootNodesSelected().Single().GetID());
+    }
+
+    [Fact]
+    public void BrushometerDragChangesTheBrushSize()
+    {
+        using TestBoot aBoot = Boot();
+        TTData aData = Get<TTData>();
+        float aBefore = aData.GetBrushSizeNormalized();
+
+        aBoot.Send("drag Canvas/PanelPaint/Brushometer 100 960 100 900");
+
+        Assert.True(aData.GetBrushSizeNormalized() < aBefore);
+    }
+
+    [Fact]
+    public void PaletteTapChangesTheBrushColour()
+    {
+        using TestBoot aBoot = Boot();
+        aBoot.Send("tap Canvas/PanelPaint/PanelColorArea/ColorPalette/Color2");
+
+        Color anExpected = KGFUtility.RGB_to_HSL(Color.red);
+        Color aColor = Get<TTData>().GetBrushColorHSLA(true);
+        Assert.Equal(anExpected.r, aColor.r, 3);
+        Assert.Equal(anExpected.b, aColor.b, 3);
+    }
+
+    [Fact]
+    public void AnimationModeTapSelectsTheLayerUnderTheFinger()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Get<TTSceneGraph>().DeselectNodesSelected();
+
+        aBoot.Send("tap Canvas/Workspace");
+        aBoot.Step(3);
+
+        Assert.Contains(aLayer, Get<TTSceneGraph>().GetSceneGraphRootNodesSelected());
+    }
+
+    [Fact]
+    public void LayerCardTapSelectsItsTree()
+    {
+        using TestBoot aBoot = Boot();
+        DrawLine(aBoot);
+        aBoot.Send("key NewLayer");
+        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
+        SwitchToAnimationMode(aBoot);
+        Get<TTSceneGraph>().DeselectNodesSelected();
+
+        // The later card lies on top where the cards overlap.
+        TTGuiLayerCard aCard = Get<TTGuiLayerArea>().GetLayerCardByNode(aSecond);
+        aBoot.Send("tap Canvas/LayerArea/" + aCard.name);
+
+        Assert.Equal(new TTSceneGraphNode[] { aSecond }, Get<TTSceneGraph>().GetSceneGraphRootNodesSelected());
+    }
+
+    [Fact]
+    public void BoxDragInTheLayerAreaSelectsTheCardsInTheBand()
+    {
+        using TestBoot aBoot = Boot();
+        DrawLine(aBoot);
+        aBoot.Send("key NewLayer");
+        DrawLine(aBoot, 300f);
+        SwitchToAnimationMode(aBoot);
+        Get<TTSceneGraph>().DeselectNodesSelected();
+
+        // From the top of the panel to its bottom covers every card.
+        aBoot.Send("key Select down");
+        aBoot.Step(1);
+        aBoot.Send("drag Canvas/LayerArea 1700 1070 1700 110");
+        aBoot.Send("key Select up");
+        aBoot.Step(1);
+
+        Assert.Equal(2, Get<TTSceneGraph>().GetSceneGraphRootNodesSelected().Count);
+    }
+
+    [Fact]
+    public void DragInAnimationModeMovesTheSelection()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
+        aSceneGraph.DeselectNodesSelected();
+        aSceneGraph.SetTreeSelected(aLayer, true);
+        Vector2 aBefore = aLayer.GetPositionGlobal();
+
+        aBoot.Send("drag Canvas/Workspace 900 500 1100 500 5");
+
+        Vector3 anExpected = TTGuiWorkspaceTransform.ScreenToWorld(new Vector2(1100, 500)) - TTGuiWorkspaceTransform.ScreenToWorld(new Vector2(900, 500));
+        Assert.Equal(aBefore.x + anExpected.x, aLayer.GetPositionGlobal().x, 2);
+        Assert.Equal(aBefore.y + anExpected.y, aLayer.GetPositionGlobal().y, 2);
+    }
+
+    [Fact(Skip = "TTGuiFavouriteList builds its controls in UpdateButtons, which nothing calls yet")]
+    public void FavouriteTapSelectsItsLayer()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        aLayer.SetIsFavourite(true);
+        SwitchToAnimationMode(aBoot);
+        TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
+        aSceneGraph.SetTreeSelected(aLayer, true);
+        aSceneGraph.SelectionChanged();
+        aBoot.Step(2);
+
+        TTGuiFavouriteControl aControl = Get<TTGuiFavouriteList>().GetControls().Values.Single();
+        aBoot.Send("tap Canvas/Favourites/List/" + aControl.name);
+
+        Assert.Contains(aLayer, aSceneGraph.GetFavouritesSelected());
+    }
+
+    [Fact]
+    public void KeysDeleteDuplicateScaleAndFlipTheSelection()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        aSceneGraph.SetTreeSelected(aLayer, true);
+
+        float aScale = aLayer.GetScaleGlobal();
+        aBoot.Send("key ScaleUp");
+        Assert.Equal(aScale * 1.2f, aLayer.GetScaleGlobal(), 3);
+        aBoot.Send("key ScaleDown");
+        Assert.Equal(aScale, aLayer.GetScaleGlobal(), 3);
+
+        bool aFlipped = aLayer.IsFlippedLocal();
+        aBoot.Send("key Flip");
+        Assert.NotEqual(aFlipped, aLayer.IsFlippedLocal());
+
+        aBoot.Send("key DuplicateNode");
+        aBoot.Step(3);
+        Assert.Equal(2, RootLayers().Count);
+
+        aSceneGraph.DeselectNodesSelected();
+        aSceneGraph.SetTreeSelected(aLayer, true);
+        aBoot.Send("key DeleteNode");
+        aBoot.Step(3);
+        Assert.DoesNotContain(aLayer, RootLayers());
+    }
+
+    [Fact]
+    public void KeysGroupAndUngroupTheSelection()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
+        DrawLine(aBoot);
+        aBoot.Send("key NewLayer");
+        DrawLine(aBoot, 300f);
+        SwitchToAnimationMode(aBoot);
+        foreach (TTSceneGraphLayer aLayer in RootLayers())
+            aSceneGraph.SetTreeSelected(aLayer, true);
+
+        aBoot.Send("key GroupLayers");
+        aBoot.Step(3);
+        Assert.Single(aSceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+
+        aBoot.Send("key UnGroupLayers");
+        aBoot.Step(3);
+        Assert.Empty(aSceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+    }
+
+    [Fact]
+    public void HeldKeysSwitchTheirModesInTTData()
+    {
+        using TestBoot aBoot = Boot();
+        TTData aData = Get<TTData>();
+        (string, Func<bool>)[] aModes =
+        {
+            ("Aiming", aData.GetAimingActive),
+            ("Zoom", aData.GetZoomActive),
+            ("Select", aData.GetSelectActive),
+            ("Erase", aData.GetEraserActive),
+            ("PickColor", aData.GetColorPickingActive)
+        };
+        // Press and release come in different frames, as from a keyboard.
+        foreach ((string aKey, Func<bool> anIsActive) in aModes)
+        {
+            aBoot.Send("key " + aKey + " down");
+            aBoot.Step(1);
+            Assert.True(anIsActive(), aKey);
+            aBoot.Send("key " + aKey + " up");
+            aBoot.Step(1);
+        }
+        Assert.False(aData.GetAimingActive());
+
+        aBoot.Send("key Recording down");
+        aBoot.Step(1);
+        Assert.Equal(TTData.eRecordingAnimationStatus.eRecording, aData.GetRecordingAnimationStatus());
+        aBoot.Send("key Recording up");
+        aBoot.Step(1);
+        Assert.Equal(TTData.eRecordingAnimationStatus.eNone, aData.GetRecordingAnimationStatus());
+    }
+
+    [Fact]
+    public void ValueKeysSetBrushColourSizeAndLayerAlpha()
+    {
+        using TestBoot aBoot = Boot();
+        TTData aData = Get<TTData>();
+        aBoot.Send("key ColorHue 0.25");
+        aBoot.Send("key ColorSaturation 0.5");
+        aBoot.Send("key ColorLuminance 0.75");
+        aBoot.Send("key ColorAlpha 0.6");
+        Color aColor = aData.GetBrushColorHSLA(true);
+        Assert.Equal(new[] { 0.25f, 0.5f, 0.75f, 0.6f }, new[] { aColor.r, aColor.g, aColor.b, aColor.a });
+
+        aBoot.Send("key BrushSize 0.5");
+        Assert.Equal(0.5f, aData.GetBrushSizeNormalized(), 3);
+
+        DrawLine(aBoot);
+        TTInput anInput = Get<TTInput>();
+        aBoot.Send("key LayerAlpha 0.3");
+        Assert.Equal(0.3f, anInput.itsSliderLayerTransparency.GetValue(), 3);
+    }
+
+    [Fact]
+    public void AimShowsAMarkerAndATrailWhileTheFingerIsDown()
+    {
+        using TestBoot aBoot = Boot();
+        aBoot.Send("key Aiming down");
+        aBoot.Step(1);
+        Transform aHUD = PlayerHost.FindPath("Canvas/Workspace/HUD").transform;
+        int aMarkers = MaxWhile(aBoot, "drag Canvas/Workspace 800 500 900 500 5", () => aHUD.Cast<Transform>().Count(t => t.name.EndsWith("(Clone)")));
+        int aTrails = MaxWhile(aBoot, "drag Canvas/Workspace 800 500 900 500 5", () => Get<TTAim>().GetAims().Values.Sum(d => d.Count));
+        aBoot.Send("key Aiming up");
+        aBoot.Step(1);
+
+        Assert.Equal(1, aMarkers);
+        Assert.Equal(1, aTrails);
+        Assert.Equal(0, Get<TTAim>().GetAims().Values.Sum(d => d.Count));
+    }
+
+    [Fact]
+    public void ColourPickIsProOnlySoABasicUserGetsTheProMessage()
+    {
+        using TestBoot aBoot = Boot();
+        TTData aData = Get<TTData>();
+        Color aColor = aData.GetBrushColorHSLA(true);
+
+        aBoot.Send("key PickColor down");
+        aBoot.Step(1);
+        Assert.True(Locator.Resolve<IMessageSystem>().GetIsShowingMessage());
+        aBoot.Send("drag Canvas/Workspace 800 500 900 500 5");
+        aBoot.Send("key PickColor up");
+        aBoot.Step(1);
+
+        Assert.Equal(aColor, aData.GetBrushColorHSLA(true));
+    }
+
+    // Rules
+
+    [Fact]
+    public void ATapMayMoveAThirtiethOfTheScreenWidthAndNoMore()
+    {
+        using TestBoot aBoot = Boot();
+        TTGuiButton aButton = PlayerHost.FindPath("Canvas/LayerArea/ButtonOK").GetComponent<TTGuiButton>();
+        int aTaps = 0;
+        aButton.EventTap += (theSender, theData) => aTaps++;
+        Vector2 aCentre = RectTransformUtility.WorldToScreenPoint(null, aButton.transform.position);
+        float aLimit = Screen.width / 30f;
+
+        aBoot.Send(FormattableString.Invariant($"drag Canvas/LayerArea/ButtonOK {aCentre.x} {aCentre.y} {aCentre.x + aLimit - 1f} {aCentre.y} 1"));
+        aBoot.Send(FormattableString.Invariant($"drag Canvas/LayerArea/ButtonOK {aCentre.x} {aCentre.y} {aCentre.x + aLimit + 1f} {aCentre.y} 1"));
+
+        Assert.Equal(1, aTaps);
+    }
+
+    [Fact]
+    public void ASwipeIsAFastMoveBeyondTheTapLimit()
+    {
+        using TestBoot aBoot = Boot();
+        TTGuiLayerArea anArea = Get<TTGuiLayerArea>();
+        int aSwipes = 0;
+        anArea.EventSwipeDown += () => aSwipes++;
+
+        // A fast move beyond the tap limit is a swipe; as slow as the gesture time allows, it is not.
+        aBoot.Send("drag Canvas/LayerArea 1700 800 1700 500 2");
+        Assert.Equal(1, aSwipes);
+
+        anArea.itsGestureDuration = 0f;
+        aBoot.Send("drag Canvas/LayerArea 1700 800 1700 500 2");
+        Assert.Equal(1, aSwipes);
+    }
+
+    [Fact]
+    public void APressLocksTheOtherControlsUntilItIsReleased()
+    {
+        using TestBoot aBoot = Boot();
+        TTGuiButton aPressed = PlayerHost.FindPath("Canvas/LayerArea/ButtonOK").GetComponent<TTGuiButton>();
+        TTGuiButton anOther = PlayerHost.FindPath("Canvas/LayerArea/ButtonNewLayer").GetComponent<TTGuiButton>();
+
+        int aLockedFrames = MaxWhile(aBoot, "tap Canvas/LayerArea/ButtonOK 0.1", () => anOther.GetLockControl() == aPressed ? 1 : 0);
+
+        Assert.Equal(1, aLockedFrames);
+        Assert.Null(anOther.GetLockControl());
+    }
+
+    [Fact]
+    public void SliderWrapStylesClampOrRepeat()
+    {
+        Assert.Equal(1f, TTGuiSlider.Wrap(1.25f, TTGuiSlider.eWrapStyle.eNone));
+        Assert.Equal(0f, TTGuiSlider.Wrap(-0.25f, TTGuiSlider.eWrapStyle.eNone));
+        Assert.Equal(0.25f, TTGuiSlider.Wrap(1.25f, TTGuiSlider.eWrapStyle.eRepeat), 4);
+        Assert.Equal(0.75f, TTGuiSlider.Wrap(-0.25f, TTGuiSlider.eWrapStyle.eRepeat), 4);
+    }
+
+    [Fact]
+    public void ASliderDragMovesTheValueByTheDistanceOverItsWidth()
+    {
+        using TestBoot aBoot = Boot();
+        TTGuiSlider aSlider = Get<TTInput>().itsSliderLayerTransparency;
+        aSlider.gameObject.SetActive(true);
+        aSlider.itsWrapStyleX = TTGuiSlider.eWrapStyle.eRepeat;
+        aSlider.SetValue(0.5f, false);
+        int aChanges = 0;
+        aSlider.EventValueChanged += () => aChanges++;
+
+        // The slider is 400 wide at the bottom centre: 300 to the right is 0.75 on, 0.25 after wrapping.
+        aBoot.Send("drag Canvas/SliderLayerTransparency 960 60 1260 60 3");
+
+        Assert.Equal(0.25f, aSlider.GetValue(), 3);
+        Assert.True(aChanges > 0);
+    }
+}

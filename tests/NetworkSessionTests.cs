@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using KGF.Network;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+// A peer of the host's TCP server from its own loopback address (127.0.0.2, ...), so the server,
+// which tells peers apart by address, sees it apart from the host's own client at 127.0.0.1.
+sealed class RawPeer : IDisposable
+{
+    readonly Socket itsSocket;
+    readonly ConcurrentQueue<(short, byte[])> itsReceived = new ConcurrentQueue<(short, byte[])>();
+    readonly List<(short, byte[])> itsTaken = new List<(short, byte[])>();
+
+    public RawPeer(string theLocalAddress, int thePort)
+    {
+        itsSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        itsSocket.Bind(new IPEndPoint(IPAddress.Parse(theLocalAddress), 0));
+        itsSocket.Connect(IPAddress.Loopback, thePort);
+        new Thread(Read) { IsBackground = true }.Start();
+    }
+
+    void Read()
+    {
+        try
+        {
+            while (ZALTATRATransmissionProtocol.ReadData(itsSocket, out var aPackage) == ZALTATRATransmissionProtocol.ReadDataCode.Ok)
+            {
+                if (!ZALTATRATransmissionProtocol.IsKeepAlive(aPackage))
+                    itsReceived.Enqueue((BitConverter.ToInt16(aPackage.Payload, 0), aPackage.Payload.Skip(2).ToArray()));
+            }
+        }
+        catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+        {
+        }
+    }
+
+    public void Send(eNetworkMessages theType, TTNetworkMessageBase theMessage)
+    {
+        byte[] aPayload = BitConverter.GetBytes((short)theType).Concat(theMessage.GetBytes(new NetworkDataConverter())).ToArray();
+        ZALTATRATransmissionProtocol.WriteData(itsSocket, new ZALTATRATransmissionProtocol.DataPackage
+        {
+            Header = new ZALTATRATransmissionProtocol.Header { MessageID = Guid.NewGuid(), MessageSize = (uint)aPayload.Length },
+            Payload = aPayload
+        });
+    }
+
+    public List<byte[]> Received(eNetworkMessages theType)
+    {
+        while (itsReceived.TryDequeue(out var anItem))
+            itsTaken.Add(anItem);
+        return itsTaken.Where(m => m.Item1 == (short)theType).Select(m => m.Item2).ToList();
+    }
+
+    public List<string> Strings(eNetworkMessages theType)
+    {
+        return Received(theType).Select(b => TTNetworkMessageString.Decode(new NetworkDataConverter(b)).itsString).ToList();
+    }
+
+    public void Dispose()
+    {
+        itsSocket.Close();
+    }
+}
+
+[Collection("Engine")]
+public class NetworkSessionTests
+{
+    static int FreePort(SocketType theType)
+    {
+        using (Socket aSocket = new Socket(AddressFamily.InterNetwork, theType, theType == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp))
+        {
+            aSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)aSocket.LocalEndPoint).Port;
+        }
+    }
+
+    static void Until(TestBoot theBoot, Func<bool> theDone, double theSeconds = 10)
+    {
+        Stopwatch aWatch = Stopwatch.StartNew();
+        while (!theDone())
+        {
+            Assert.True(aWatch.Elapsed.TotalSeconds < theSeconds, "timed out waiting");
+            theBoot.Step();
+            Thread.Sleep(5);
+        }
+    }
+
+    static void ClearHostSwitches()
+    {
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartAsHost, false);
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eHostName, string.Empty);
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartOnlineSession, false);
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartSessionPublic, false);
+    }
+
+    // The main scene with the session on free ports; theArgs are the program's switches.
+    static TestBoot Boot(int thePort, params string[] theArgs)
+    {
+        Environment.SetEnvironmentVariable("VELRENO_DISCOVERY_ADDRESS", null);
+        int aDiscoveryPort = FreePort(SocketType.Dgram);
+        return TestBoot.Start(() =>
+        {
+            ClearHostSwitches();
+            TTCommandLine.Apply(TTCommandLine.Parse(theArgs));
+            TTMainScene.Load();
+            KGFAccessor.GetObject<TTNetwork>().itsPort = thePort;
+            KGFAccessor.GetObject<TTNetwork>().GetComponent<TTNetworkDiscovery>().itsBroadcastPort = aDiscoveryPort;
+        });
+    }
+
+    static TTNetwork Network => KGFAccessor.GetObject<TTNetwork>();
+    static TTNetworkServer Server => KGFAccessor.GetObject<TTNetworkServer>();
+
+    // Hosts as the menu does, with the name set first, and waits for the host's own client.
+    static void Host(TestBoot theBoot, string theName)
+    {
+        theBoot.Step(2);
+        Network.SetNetworkName(theName);
+        Server.StartSession();
+        Until(theBoot, () => Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1);
+    }
+
+    static RawPeer Join(TestBoot theBoot, string theAddress, int thePort, string theName)
+    {
+        RawPeer aPeer = new RawPeer(theAddress, thePort);
+        aPeer.Send(eNetworkMessages.C2S_ClientConnect, new TTNetworkMessageString { itsString = theName + "," + theAddress });
+        Until(theBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientConnected).Any(s => s.EndsWith("," + theAddress)));
+        return aPeer;
+    }
+
+    [Fact]
+    public void HostFromTheCommandLineJoinsItsOwnServerAndSendsTheSceneToAPeer()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort, "-h", "Stage");
+        try
+        {
+            // The host starts five seconds after the scene.
+            Until(aBoot, () => Server.GetIsRunning() && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
+            Assert.Equal("Stage", Network.GetNetworkName());
+            Assert.True(Network.GetIsNetworkDiscoveryRunning());
+            Assert.EndsWith(";Stage\0", Network.GetComponent<TTNetworkDiscovery>().BroadcastData);
+            Assert.True(KGFAccessor.GetObject<TTNetworkClient>().InSession);
+
+            using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Guest");
+            Until(aBoot, () => aPeer.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
+            TTNetworkMessageBigData aScene = TTNetworkMessageBigData.Decode(new NetworkDataConverter(aPeer.Received(eNetworkMessages.S2C_SendBigData)[0]));
+            Assert.Equal(TTNetworkMessageBigData.eBigDataType.eAllSceneData, aScene.itsBigDataType);
+            Assert.Equal("127.0.0.2", aScene.itsIPReceiver);
+            Assert.True(TTSceneSyncBundle.HasMagic(CompressionManager.Decompress(aScene.itsPayload)));
+            Assert.Equal(2, Server.GetNumberOfConnectedClients());
+        }
+        finally
+        {
+            Server.StopSession();
+            ClearHostSwitches();
+        }
+    }
+
+    [Fact]
+    public void ServerRelaysToEveryOtherPeerAndBigDataToItsReceiverOnly()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        try
+        {
+            // Only the peers' times in this test.
+            KGFAccessor.GetObject<TTTimeManager>().itsSyncInterval = 1000;
+            Host(aBoot, "Stage");
+            using RawPeer anA = Join(aBoot, "127.0.0.2", aPort, "A");
+            using RawPeer aB = Join(aBoot, "127.0.0.3", aPort, "B");
+            Until(aBoot, () => aB.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
+
+            float aHostTime = -1;
+            KGFAccessor.GetObject<TTNetworkClient>().EventReceivedMessageTimeSync += m => aHostTime = m.itsFloat;
+            anA.Send(eNetworkMessages.C2S_TimeSync, new TTNetworkMessageFloat { itsFloat = 42 });
+            Until(aBoot, () => aHostTime == 42 && aB.Received(eNetworkMessages.S2C_TimeSync).Count > 0);
+            Assert.Equal(42f, TTNetworkMessageFloat.Decode(new NetworkDataConverter(aB.Received(eNetworkMessages.S2C_TimeSync)[0])).itsFloat);
+
+            int aBeforeA = anA.Received(eNetworkMessages.S2C_SendBigData).Count;
+            aB.Send(eNetworkMessages.C2C_SendBigDataHeader, new TTNetworkMessageBigData
+            {
+                itsIPSender = "127.0.0.3", itsIPReceiver = "127.0.0.2", itsBigDataType = TTNetworkMessageBigData.eBigDataType.eFile,
+                itsAdditionalData = Guid.NewGuid() + ";file", itsPayload = CompressionManager.Compress(new byte[] { 1, 2, 3 }), itsPayloadSize = 3
+            });
+            Until(aBoot, () => anA.Received(eNetworkMessages.S2C_SendBigData).Count > aBeforeA);
+            aBoot.Step(5);
+            Assert.Empty(anA.Received(eNetworkMessages.S2C_TimeSync));
+            Assert.Equal("127.0.0.3", TTNetworkMessageBigData.Decode(new NetworkDataConverter(anA.Received(eNetworkMessages.S2C_SendBigData).Last())).itsIPSender);
+            Assert.DoesNotContain(aB.Received(eNetworkMessages.S2C_SendBigData), b => TTNetworkMessageBigData.Decode(new NetworkDataConverter(b)).itsIPSender == "127.0.0.3");
+        }
+        finally
+        {
+            Server.StopSession();
+        }
+    }
+
+    [Fact]
+    public void ASecondPeerWithTheSameNameIsNumberedAndRenamesReachTheOthers()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        try
+        {
+            Host(aBoot, "Ann");
+            var aRenames = new List<(string, string)>();
+            KGFAccessor.GetObject<TTNetworkClient>().EventReceivedClientNameChanged += (theIP, theName) => aRenames.Add((theIP, theName));
+
+            using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Ann");
+            Assert.Contains("Ann (2),127.0.0.2", aPeer.Strings(eNetworkMessages.S2AC_ClientConnected));
+            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.2;Ann (2)"));
+            Assert.Contains(("127.0.0.2", "Ann (2)"), aRenames);
+
+            aPeer.Send(eNetworkMessages.S2AC_ClientNameChanged, new TTNetworkMessageString { itsString = "Bo" });
+            Until(aBoot, () => aRenames.Contains(("127.0.0.2", "Bo")));
+
+            // The host's rename goes out as its own client's message and the peer hears it.
+            Network.SetNetworkName("Cy");
+            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.1;Cy"));
+
+            aPeer.Send(eNetworkMessages.C2S_RequestClientList, new TTNetworkMessageString { itsString = "" });
+            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2C_SendClientList).Count > 0);
+            Assert.Equal("127.0.0.1;Cy;false,127.0.0.2;Bo;false", aPeer.Strings(eNetworkMessages.S2C_SendClientList)[0]);
+        }
+        finally
+        {
+            Server.StopSession();
+        }
+    }
+
+    [Fact]
+    public void HostSendsItsTimeAndTheClientTakesIt()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        try
+        {
+            TTTimeManager aTime = KGFAccessor.GetObject<TTTimeManager>();
+            aTime.itsSyncInterval = 1;
+            Host(aBoot, "Stage");
+            using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Guest");
+            Until(aBoot, () => aPeer.Received(eNetworkMessages.S2C_TimeSync).Count > 0, 5);
+            float aSent = TTNetworkMessageFloat.Decode(new NetworkDataConverter(aPeer.Received(eNetworkMessages.S2C_TimeSync)[0])).itsFloat;
+            Assert.InRange(aSent, 0.5f, 100f);
+
+            // The host's own client is a client too: a time from the session is taken as it is.
+            aPeer.Send(eNetworkMessages.C2S_TimeSync, new TTNetworkMessageFloat { itsFloat = 77.5f });
+            Until(aBoot, () => aTime.GetTime() >= 77.5f && aTime.GetTime() < 78.5f, 5);
+        }
+        finally
+        {
+            Server.StopSession();
+        }
+    }
+
+    [Fact]
+    public void OnlineHostFromTheCommandLineCreatesThePhotonRoomAndIsInIt()
+    {
+        using TestBoot aBoot = Boot(FreePort(SocketType.Stream), "-h", "Stage", "online");
+        try
+        {
+            PhotonManager aPhoton = UnityEngine.Object.FindFirstObjectByType<PhotonManager>();
+            Assert.NotNull(aPhoton.GetComponent<PhotonView>());
+            Until(aBoot, () => PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
+            Assert.True(aPhoton.itsEnablePhoton && aPhoton.GetIsServer() && aPhoton.GetIsConnected());
+            Assert.Equal("Stage", PhotonNetwork.CurrentRoom.Name);
+            Assert.Equal("Stage", PhotonNetwork.CurrentRoom.CustomProperties["displayName"]);
+            // Without "public" the room is private, so the name stays locked.
+            Assert.False(PhotonNetwork.CurrentRoom.IsVisible);
+            Assert.True(aPhoton.IsHostingPrivateSession());
+            Assert.Contains(PhotonNetwork.LocalPlayer, PhotonNetwork.PlayerList);
+            Assert.True(PhotonNetwork.IsMasterClient);
+
+            Server.StopSession();
+            Until(aBoot, () => !PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eNone);
+        }
+        finally
+        {
+            ClearHostSwitches();
+        }
+    }
+
+    // The worker's two routes, served from memory on 127.0.0.1.
+    sealed class Worker : IDisposable
+    {
+        public readonly string itsUrl;
+        public readonly ConcurrentDictionary<string, byte[]> itsObjects = new ConcurrentDictionary<string, byte[]>();
+        readonly HttpListener itsListener = new HttpListener();
+
+        public Worker()
+        {
+            itsUrl = "http://127.0.0.1:" + FreePort(SocketType.Stream) + "/";
+            itsListener.Prefixes.Add(itsUrl);
+            itsListener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve()
+        {
+            while (itsListener.IsListening)
+            {
+                HttpListenerContext aContext;
+                try { aContext = itsListener.GetContext(); }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { return; }
+                string aPath = aContext.Request.Url.AbsolutePath;
+                if (aContext.Request.HttpMethod == "PUT" && aPath.StartsWith("/upload/transfer/"))
+                {
+                    MemoryStream aBody = new MemoryStream();
+                    aContext.Request.InputStream.CopyTo(aBody);
+                    itsObjects[aPath.Substring("/upload/transfer/".Length)] = aBody.ToArray();
+                    aContext.Response.StatusCode = 200;
+                }
+                else if (aContext.Request.HttpMethod == "GET" && aPath.StartsWith("/download/transfer/") && itsObjects.TryGetValue(aPath.Substring("/download/transfer/".Length), out byte[] aData))
+                {
+                    aContext.Response.OutputStream.Write(aData, 0, aData.Length);
+                }
+                else
+                {
+                    aContext.Response.StatusCode = 404;
+                }
+                aContext.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            itsListener.Close();
+        }
+    }
+
+    [Fact]
+    public void CloudTransferGoesThroughTheWorkerOn127001()
+    {
+        using Worker aWorker = new Worker();
+        using TestBoot aBoot = TestBoot.Start(() =>
+        {
+            TTGlobals.SetSetting(TTSetting.CloudTransferWorkerUrl, aWorker.itsUrl);
+            TTMainScene.Load();
+        });
+        aBoot.Step(2);
+        TTCloudTransfer aCloud = KGFAccessor.GetObject<TTCloudTransfer>();
+        Assert.True(aCloud.IsAvailable());
+
+        byte[] aData = new byte[200000];
+        new System.Random(7).NextBytes(aData);
+        byte[] aCompressed = CompressionManager.Compress(aData);
+        Assert.True(aCloud.ShouldUseCloudTransfer(TTNetworkMessageBigData.eBigDataType.eDeckItem, aCompressed, true));
+        Assert.False(aCloud.ShouldUseCloudTransfer(TTNetworkMessageBigData.eBigDataType.eDeckItem, aCompressed, false));
+        Assert.False(aCloud.ShouldUseCloudTransfer(TTNetworkMessageBigData.eBigDataType.eDuplicate, aCompressed, true));
+
+        string aKey = null;
+        aCloud.Upload(aCompressed, Guid.NewGuid(), k => aKey = k ?? "failed");
+        Until(aBoot, () => aKey != null);
+        Assert.Equal(64, aKey.Length);
+        Assert.Equal(aCompressed, aWorker.itsObjects[aKey]);
+
+        byte[] aDownloaded = null;
+        string anExtra = null, aSender = null;
+        aCloud.EventDataDownloaded += (theType, theExtra, theBytes, theSender) => (aDownloaded, anExtra, aSender) = (theBytes, theExtra, theSender);
+        // The session's client hears it too and stores the file: "node id;file name".
+        string aFileInfo = Guid.NewGuid() + ";image.png";
+        aCloud.Download(aKey, TTNetworkMessageBigData.eBigDataType.eFile, aFileInfo, Guid.NewGuid(), "host");
+        Until(aBoot, () => aDownloaded != null);
+        Assert.Equal(aData, aDownloaded);
+        Assert.Equal((aFileInfo, "host"), (anExtra, aSender));
+    }
+}
