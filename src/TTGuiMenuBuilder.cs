@@ -62,12 +62,12 @@ public class TTGuiMenuBuilder : KGFObject, IInitializable
         TTGuiMenuScrollListBuilder.ResetScrollToTop(itsList);
     }
 
-    /// <summary>Lists the open generated menu's rows again, after what they show has changed.</summary>
-    public static void RequestDynamicRefresh()
+    /// <summary>Lists the open generated menu's rows again (only at thePath, if given), after what they show has changed.</summary>
+    public static void RequestDynamicRefresh(string thePath = null)
     {
         foreach (TTGuiMenuBuilder aBuilder in KGFAccessor.GetObjects<TTGuiMenuBuilder>())
         {
-            if (aBuilder.isActiveAndEnabled && aBuilder.CurrentPath != null)
+            if (aBuilder.isActiveAndEnabled && aBuilder.CurrentPath != null && (thePath == null || thePath == aBuilder.CurrentPath))
                 aBuilder.OpenAt(aBuilder.CurrentPath);
         }
     }

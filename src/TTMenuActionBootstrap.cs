@@ -34,13 +34,13 @@ public static class TTMenuActionBootstrap
         theClient.EventReceivedClientDisconnected += theID => SetPeers(() => itsPeers.Remove(theID));
         theClient.EventLeftSession += () => SetPeers(itsPeers.Clear);
         theClient.EventReceivedClientList += theList => SetPeers(() => ReadClientList(theList, theClient.GetIP()));
-        theClient.EventFoundSessionsChanged += TTGuiMenuBuilder.RequestDynamicRefresh;
+        theClient.EventFoundSessionsChanged += () => TTGuiMenuBuilder.RequestDynamicRefresh("network");
     }
 
     static void SetPeers(Action theChange)
     {
         theChange();
-        TTGuiMenuBuilder.RequestDynamicRefresh();
+        TTGuiMenuBuilder.RequestDynamicRefresh("share-deck-item");
     }
 
     // "id;name;false,id;name;false"

@@ -105,7 +105,6 @@ public class TTVideoRecorderAVPro : KGFObject, IInitializable
         itsIsRecording = false;
         Debug.Log("[TTVideoRecorderAVPro] Recording stopped: " + theCapture.LastFilePath);
         OnRecordingEnd?.Invoke();
-        Locator.Resolve<ISceneGraphCameraManager>()?.SetViewportCameraActive(false, true);
         if (itsData.GetRecording())
         {
             itsData.SetRecordingStop();

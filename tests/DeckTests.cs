@@ -346,8 +346,19 @@ public class DeckTests : IDisposable
         TTDeck aDeck = Decks.CreateDeck("Elsewhere");
         string aChosen = Path.Combine(aBoot.itsDataDir, "chosen");
 
-        TTGlobals.SetSettingDeckSavePath(aChosen);
-        Files.LoadDecksFromFile();
+        // As the save-path button of the decks menu does with the folder dialog's answer.
+        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuDecks(true);
+        aBoot.Step();
+        Environment.SetEnvironmentVariable("VELRENO_FOLDER_DIALOG", aChosen);
+        try
+        {
+            aBoot.Send("tap " + PathOf(KGFAccessor.GetObject<TTGuiMenuDecks>().itsButtonSavePath.transform));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELRENO_FOLDER_DIALOG", null);
+        }
+        Assert.Equal(aChosen, DeckRoot);
         Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);
         Assert.True(File.Exists(Path.Combine(aChosen, "My Deck_" + TTDeckList.itsMyDeckID, "data.dat")));
 

@@ -342,6 +342,7 @@ public class MenuTests
         Manager.OpenMenuGenerated("network");
         aBoot.Step();
         aBoot.Send("tap " + Menus + Rows + "HostSession");
+        aBoot.Send("wait 0.3");
         TTNetworkServer aServer = KGFAccessor.GetObject<TTNetworkServer>();
         Assert.True(aServer.GetIsRunning());
         Manager.OpenMenuGenerated("network");

@@ -98,6 +98,11 @@ public class OutputTests
         int[] aCopies = Enumerable.Range(0, aPlan.CopyCount[aRoot]).Select(c => aPlan.CopyKeys[aPlan.CopyStart[aRoot] + c]).ToArray();
         Assert.Equal(new[] { (-1, 0), (0, 0) }, aCopies.Select(k => (DispatchPlanner.UnpackCopyX(k), DispatchPlanner.UnpackCopyY(k))));
         Assert.Equal(1, aPlan.CopyCount[aRoots[1 - aEdgeIdx]]);
+
+        // The colour-sampling camera draws only the requested layer.
+        ICameraManager aCameras = Locator.Resolve<ICameraManager>();
+        aCameras.CameraSelectionRender(aCentre);
+        Assert.True(Draws(Pass(Field<Camera>(aCameras, "itsCameraSelection"), "SelectionEraser")) > 0);
     }
 
     [Fact]

@@ -50,6 +50,20 @@ public static partial class TTMainScene
         aManager.itsPanelMenuUserInterface = Menu<TTGuiMenuUserInterface>("MenuUserInterface").gameObject;
         aManager.itsPanelMenuLanguage = Menu<TTGuiMenuLanguage>("MenuLanguage").gameObject;
         aManager.itsPanelMenuHelp = Menu<TTGuiMenuHelp>("MenuHelp").gameObject;
+        aManager.itsPanelMenuBackground = Menu<TTGuiMenuBackground>("MenuBackground", theSetFields: m =>
+        {
+            m.itsColorPalette = Panel("ColorPalette", m.transform);
+            m.itsColorPalette.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
+            TTGuiBackgroundPalette aPalette = m.itsColorPalette.AddComponent<TTGuiBackgroundPalette>();
+            aPalette.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
+            Wire(aPalette);
+        }).gameObject;
+        aManager.itsPanelMenuDecks = Menu<TTGuiMenuDecks>("MenuDecks", theSetFields: m =>
+        {
+            m.gameObject.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
+            m.itsButtonTemplate = Wire((TTGuiButtonDeckMenuEntry)NewField(m.transform, "ButtonTemplate", typeof(TTGuiButtonDeckMenuEntry)));
+            m.itsButtonTemplate.gameObject.SetActive(false);
+        }).gameObject;
         aManager.itsPanelMenuCredits = Panel("MenuCredits");
         aManager.itsPanelMenuBuy = Panel("MenuBuy");
         aManager.itsPanelMenuWelcome = Menu<TTGuiMenuWelcome>("MenuWelcome").gameObject;

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -11,11 +10,10 @@ public static partial class TTMainScene
 {
     // Renderer list of the pipeline asset; the viewport camera switches itself to the output
     // renderer (TTSceneGraphCameraManager.OutputRendererIndex = 4).
-    public const int WorkspaceRendererIndex = 0;
-    public const int SnapshotRendererIndex = 1;
-    public const int SelectionRendererIndex = 2;
-    public const int BlitRendererIndex = 3;
-    public const int OutputRendererIndex = 4;
+    const int WorkspaceRendererIndex = 0;
+    const int SnapshotRendererIndex = 1;
+    const int SelectionRendererIndex = 2;
+    const int BlitRendererIndex = 3;
 
     // The output side: the render pipeline's renderers and their features, the cameras and the
     // managers of cameras, displays, sharing, recording and anti-aliasing. Materials and the
@@ -45,13 +43,13 @@ public static partial class TTMainScene
 
         TTCameraManager aCameraManager = OutputObject<TTCameraManager>("TTCameraManager", aParent);
         aCameraManager.itsCameraGraphics = aGraphics;
-        SetOutputField(aCameraManager, "itsCameraFullscreen", aFullscreen);
+        Set(aCameraManager, "itsCameraFullscreen", aFullscreen);
         aCameraManager.itsSelectionBoxCameraPrefab = aSelectionPrefab.gameObject;
         aCameraManager.itsRawImage = OutputObject<RawImage>("SelectionPreview", aParent);
 
         Camera anExternal = OutputCamera("ExternalDisplayCamera", aParent, BlitRendererIndex);
         anExternal.depth = TTCameraManager.itsCameraDepthExternalDisplay;
-        SetOutputField(anExternal.gameObject.AddComponent<TTExternalDisplayController>(), "_externalDisplayCamera", anExternal);
+        Set(anExternal.gameObject.AddComponent<TTExternalDisplayController>(), "_externalDisplayCamera", anExternal);
         TTDisplayManager aDisplays = OutputObject<TTDisplayManager>("TTDisplayManager", aParent);
         aDisplays.itsExternalDisplayCamera = anExternal;
         aDisplays.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
@@ -60,8 +58,8 @@ public static partial class TTMainScene
         Camera aStreamCamera = OutputCamera("TTCameraStream", aParent, BlitRendererIndex);
         aStreamCamera.enabled = false;
         TTCameraStream aStream = aStreamCamera.gameObject.AddComponent<TTCameraStream>();
-        SetOutputField(aStream, "_ndiResources", new Klak.Ndi.NdiResources());
-        SetOutputField(aStream, "_spoutResources", new Klak.Spout.SpoutResources());
+        Set(aStream, "_ndiResources", new Klak.Ndi.NdiResources());
+        Set(aStream, "_spoutResources", new Klak.Spout.SpoutResources());
 
         OutputObject<TTVideoRecorderAVPro>("TTVideoRecorderAVPro", aParent);
         OutputObject<TTAASetting>("TTAASetting", aParent);
@@ -79,12 +77,12 @@ public static partial class TTMainScene
     /// <summary>The inspector fields of the FPS counter's GUI; the menus call it for their FPS panel.</summary>
     public static void SetFpsCounterFields(TTFPSGuiController theController)
     {
-        SetOutputField(theController, "_fpsCounter", Object.FindFirstObjectByType<FPSCounter>());
-        SetOutputField(theController, "_greenColor", Color.green);
-        SetOutputField(theController, "_yellowColor", Color.yellow);
-        SetOutputField(theController, "_redColor", Color.red);
-        SetOutputField(theController, "_paintModePosition", new Vector3(-60f, -30f, 0f));
-        SetOutputField(theController, "_animationModePosition", new Vector3(-60f, -90f, 0f));
+        Set(theController, "_fpsCounter", Object.FindFirstObjectByType<FPSCounter>());
+        Set(theController, "_greenColor", Color.green);
+        Set(theController, "_yellowColor", Color.yellow);
+        Set(theController, "_redColor", Color.red);
+        Set(theController, "_paintModePosition", new Vector3(-60f, -30f, 0f));
+        Set(theController, "_animationModePosition", new Vector3(-60f, -90f, 0f));
     }
 
     static void LoadRenderers()
@@ -146,11 +144,6 @@ public static partial class TTMainScene
     static Material OutputMaterial(string theShader)
     {
         return new Material(Shader.Find(theShader)) { name = theShader };
-    }
-
-    static void SetOutputField(object theObject, string theField, object theValue)
-    {
-        theObject.GetType().GetField(theField, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(theObject, theValue);
     }
 
     // Typed command "draws": each camera's passes of the last frame and the draw cache's plan.

@@ -11,6 +11,7 @@ public static partial class TTMainScene
         LoadManagers();
         LoadDecks();
         LoadModel();
+        JoinScreenshot();
         LoadNetwork();
         LoadOutput();
         LoadGui();

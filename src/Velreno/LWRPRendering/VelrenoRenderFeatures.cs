@@ -44,8 +44,8 @@ namespace Velreno.LWRPRendering
     }
 
     /// <summary>
-    /// Draws one layer, erasers first, into the colour sampling texture of the selection camera
-    /// while a request for that camera is set.
+    /// Draws one layer, its erasers with the eraser material, into the colour sampling texture of
+    /// the selection camera while a request for that camera is set.
     /// </summary>
     public class SelectionEraserRenderFeature : VelrenoPassFeature<SelectionEraserRenderFeature.SelectionEraserRenderPass, SelectionEraserRenderFeature.SelectionEraserSettings>
     {
@@ -208,6 +208,13 @@ public class DisplayBlitRenderFeature : Velreno.LWRPRendering.VelrenoPassFeature
         {
             itsBlitCameras.Remove(theCamera);
         }
+    }
+
+    // A new pipeline starts with no camera switched on.
+    public override void Create()
+    {
+        itsBlitCameras.Clear();
+        base.Create();
     }
 
     protected override DisplayBlitRenderPass CreatePass(DisplayBlitRenderPass.DisplayBlitSettings theSettings) { return new DisplayBlitRenderPass(theSettings); }
