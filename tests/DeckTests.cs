@@ -20,23 +20,14 @@ public class DeckTests : IDisposable
 
     public void Dispose()
     {
-        ForgetSettings();
+        TestBoot.ForgetSettings();
         StoreStandIn.SetPurchasedForTest(false);
-    }
-
-    // The settings store reads the data folder again, as a fresh install.
-    static void ForgetSettings()
-    {
-        Type aStore = typeof(TTGlobals).Assembly.GetType("TTSettingsStore");
-        foreach (string aField in new[] { "_loaded", "_dirty" })
-            aStore.GetField(aField, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-        aStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
     }
 
     // theBeforeScene fills the new data folder; theAfterScene runs before the first frame.
     static TestBoot Boot(bool thePro = false, Action theBeforeScene = null, Action theAfterScene = null)
     {
-        ForgetSettings();
+        TestBoot.ForgetSettings();
         StoreStandIn.SetPurchasedForTest(thePro);
         TestBoot aBoot = TestBoot.Start(() =>
         {

@@ -17,10 +17,6 @@ public class MenuTests
     // A fresh install: the settings store reads the new data folder.
     static TestBoot Boot(bool theWelcome = false)
     {
-        Type aStore = typeof(TTGlobals).Assembly.GetType("TTSettingsStore");
-        foreach (string aField in new[] { "_loaded", "_dirty" })
-            aStore.GetField(aField, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-        aStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         StoreStandIn.SetPurchasedForTest(false);
         TestBoot aBoot = TestBoot.Start();
         aBoot.Step(2);

@@ -60,11 +60,7 @@ public class SettingsTests : IDisposable
     // (also for tests that boot with another data folder).
     public static void Reload()
     {
-        foreach (string aField in new[] { "_loaded", "_dirty" })
-        {
-            itsStore.GetField(aField, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-        }
-        itsStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+        TestBoot.ForgetSettings();
     }
 
     static object Store(string theMethod, params object[] theArgs)

@@ -95,7 +95,7 @@ public static partial class TTLifecycle
         foreach (ITickable aTickable in KGFAccessor.GetObjects<ITickable>())
         {
             MonoBehaviour aBehaviour = aTickable as MonoBehaviour;
-            if (aBehaviour == null || !aBehaviour.isActiveAndEnabled)
+            if (aBehaviour == null || !aBehaviour.enabled)
                 continue;
             try
             {

@@ -58,18 +58,19 @@ public static partial class TTMainScene
             aPalette.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
             Wire(aPalette);
         }).gameObject;
-        aManager.itsPanelMenuDecks = Menu<TTGuiMenuDecks>("MenuDecks", theSetFields: m =>
+        TTGuiMenuDecks aMenuDecks = Menu<TTGuiMenuDecks>("MenuDecks", theSetFields: m =>
         {
             m.gameObject.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
             m.itsButtonTemplate = Wire((TTGuiButtonDeckMenuEntry)NewField(m.transform, "ButtonTemplate", typeof(TTGuiButtonDeckMenuEntry)));
             m.itsButtonTemplate.gameObject.SetActive(false);
-        }).gameObject;
+        });
+        aManager.itsPanelMenuDecks = aMenuDecks.gameObject;
         aManager.itsPanelMenuCredits = Panel("MenuCredits");
         aManager.itsPanelMenuBuy = Panel("MenuBuy");
         aManager.itsPanelMenuWelcome = Menu<TTGuiMenuWelcome>("MenuWelcome").gameObject;
         aManager.itsPanelMenuYesNo = Menu<TTGuiMenuYesNo>("MenuYesNo").gameObject;
         aManager.itsPanelMenuCustomCanvasResolution = aResolution.gameObject;
-        aManager.itsPanelFPSCounter = Menu<TTFPSGuiController>("FPSCounter").gameObject;
+        aManager.itsPanelFPSCounter = Menu<TTFPSGuiController>("FPSCounter", theSetFields: SetFpsCounterFields).gameObject;
 
         TTGuiLearningModePanel aTips = Menu<TTGuiLearningModePanel>("LearningModePanel");
         TTLearningModeEntry aDefaultTip = aTips.gameObject.AddComponent<TTLearningModeEntry>();
@@ -109,7 +110,25 @@ public static partial class TTMainScene
         aLength.transform.SetAsLastSibling();
         aMessages.SetAsLastSibling();
 
+        // The deck strip beside the deck items, shown outside paint mode; its controls keep to its width.
+        RectTransform aDecks = Panel("PanelDecks", aCanvas.transform).GetComponent<RectTransform>();
+        aDecks.anchorMax = new Vector2(0, 1);
+        aDecks.sizeDelta = new Vector2(200, 0);
+        aDecks.anchoredPosition = new Vector2(100, 0);
+        aDecks.gameObject.SetActive(false);
+        TTGuiPanelDecks aPanelDecks = aDecks.gameObject.AddComponent<TTGuiPanelDecks>();
+        aPanelDecks.itsMenuDecks = aMenuDecks;
+        aPanelDecks.itsPanelTop = aManager;
+        aPanelDecks.itsTTDeckList = Object.FindFirstObjectByType<TTDeckList>();
+        aPanelDecks.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
+        aPanelDecks.itsDeckItems = Object.FindFirstObjectByType<TTGuiDeckItems>();
+        aPanelDecks.itsPanelScrollview = (RectTransform)aPanelDecks.itsDeckItems.transform;
+        Wire(aPanelDecks);
+        foreach (RectTransform aControl in aDecks)
+            aControl.sizeDelta = new Vector2(180, 50);
+
         aMenus.SetActive(true);
+        aDecks.gameObject.SetActive(true);
     }
 
     // A menu: a full-size panel with the component T, its fields filled with children.

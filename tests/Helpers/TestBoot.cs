@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 /// <summary>
@@ -13,6 +14,10 @@ public sealed class TestBoot : IDisposable
     TestBoot(Action theLoadScene)
     {
         PlayerHost.Reset();
+        ForgetSettings();
+        // As in a new process: node ids are kept in a static set that a reset does not empty.
+        ((System.Collections.Generic.HashSet<Guid>)typeof(TTSceneGraphNode)
+            .GetField("itsListOfAlreadyUsedGuids", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         itsDataDir = Path.Combine(Path.GetTempPath(), "velreno-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(itsDataDir);
         Environment.SetEnvironmentVariable(Application.DataDirVariable, itsDataDir);
@@ -36,9 +41,19 @@ public sealed class TestBoot : IDisposable
         PlayerHost.Send(theCommandLine);
     }
 
+    /// <summary>The settings store reads its data folder again, as at a program start.</summary>
+    public static void ForgetSettings()
+    {
+        Type aStore = typeof(TTGlobals).Assembly.GetType("TTSettingsStore");
+        foreach (string aField in new[] { "_loaded", "_dirty" })
+            aStore.GetField(aField, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+        aStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+    }
+
     public void Dispose()
     {
         PlayerHost.Reset();
+        ForgetSettings();
         Environment.SetEnvironmentVariable(Application.DataDirVariable, null);
         try
         {
