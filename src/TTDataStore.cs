@@ -818,6 +818,7 @@ public class TTDataStore : KGFObject, IInitializable
         itsData.EventNewLayer += this.HandleEventGUIDataNewLayer;
         itsData.EventGroupSelectedLayers += this.HandleEventGroupSelectedLayers;
         itsData.EventUnGroupSelectedLayers += this.HandleEventUnGroupSelectedLayers;
+        itsData.EventNodeDelete += this.HandleEventNodeDelete;
         itsDepthManager = Locator.Resolve<INodeDepthManager>();
         itsSnapShotManager = Locator.Resolve<ISnapshotManager>();
 
@@ -3054,6 +3055,15 @@ public class TTDataStore : KGFObject, IInitializable
     private void HandleEventUnGroupSelectedLayers()
     {
         UnGroupAllSelected();
+    }
+
+    // Deletes the selected root nodes with their subtrees, here and on the peers.
+    private void HandleEventNodeDelete()
+    {
+        TTDrawCommandNodeDelete wCommand = new TTDrawCommandNodeDelete();
+        wCommand.Init(itsSceneGraph.GetSceneGraphRootNodesSelected().ConvertAll(wNode => wNode.GetID()), true);
+        AddDrawCommand(wCommand);
+        itsSceneGraph.SelectionChanged();
     }
 
     private void HandleEventGUIDataNewLayer()

@@ -193,6 +193,7 @@ public class TTGuiFavouriteList : TTGuiControl
 
     void HandleEventSelectionChanged(int theCount)
     {
+        UpdateButtons();
     }
 
     void HandleEventFavouriteSelectionChanged()

@@ -231,7 +231,7 @@ public class TTInput : KGFObject, IInitializable
         if (context.action.triggered == true)
             itsData.SetEraserStart();
         else
-            itsData.EventEraserEnd.Invoke();
+            itsData.SetEraserEnd();
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ public class GuiTests
         Assert.Equal(aBefore.y + anExpected.y, aLayer.GetPositionGlobal().y, 2);
     }
 
-    [Fact(Skip = "needs TTGuiFavouriteList.UpdateButtons on selection change, and StartGuiControl to skin a clone's inner button before its OnGuiStarted")]
+    [Fact]
     public void FavouriteTapSelectsItsLayer()
     {
         using TestBoot aBoot = Boot();
@@ -255,7 +255,7 @@ public class GuiTests
         Assert.Equal(2, RootLayers().Count);
     }
 
-    [Fact(Skip = "TTData.EventNodeDelete has no subscriber in src yet, so neither the key nor the inspector button deletes")]
+    [Fact]
     public void KeyDeletesTheSelection()
     {
         using TestBoot aBoot = Boot();
@@ -451,20 +451,30 @@ public class GuiTests
     }
 
     [Fact]
-    public void ASliderDragMovesTheValueByTheDistanceOverItsWidth()
+    public void ASliderDragMovesTheValueByEachStepOverItsHeight()
     {
         using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Get<TTSceneGraph>().SetTreeSelected(aLayer, true);
+        Get<TTSceneGraph>().SelectionChanged();
+        aBoot.Step(2);
         TTGuiSlider aSlider = Get<TTInput>().itsSliderLayerTransparency;
-        aSlider.gameObject.SetActive(true);
-        aSlider.itsWrapStyleX = TTGuiSlider.eWrapStyle.eRepeat;
+        aSlider.itsWrapStyleY = TTGuiSlider.eWrapStyle.eRepeat;
         aSlider.SetValue(0.5f, false);
         int aChanges = 0;
         aSlider.EventValueChanged += () => aChanges++;
 
-        // The slider is 400 wide at the bottom centre: 300 to the right is 0.75 on, 0.25 after wrapping.
-        aBoot.Send("drag Canvas/SliderLayerTransparency 960 60 1260 60 3");
+        // The selection inspector's alpha slider is vertical: of four steps of a quarter of its height, the
+        // first only takes the finger's place and the next three add 0.75, 0.25 after wrapping.
+        Vector3[] aCorners = new Vector3[4];
+        ((RectTransform)aSlider.transform).GetWorldCorners(aCorners);
+        float aBottom = aCorners[0].y + 1f;
+        float aTop = aBottom + (aCorners[1].y - aCorners[0].y);
+        aBoot.Send(FormattableString.Invariant($"drag Canvas/Inspectors/InspectorActions/SliderArea/SliderTransparency 1440 {aBottom} 1440 {aTop} 4"));
 
         Assert.Equal(0.25f, aSlider.GetValue(), 3);
         Assert.True(aChanges > 0);
+        Assert.Equal(0.25f, aLayer.GetAlphaLocal(), 3);
     }
 }

@@ -7,24 +7,36 @@ public static partial class TTLifecycle
     // Scene-placed controls that were not awake when the scene started; each starts once it wakes.
     static HashSet<TTGuiControl> itsWaitingControls = new HashSet<TTGuiControl>();
 
-    /// <summary>Starts a control once: OnBeforeGuiStart, the skin, its start-up visibility, OnGuiStarted.</summary>
+    /// <summary>
+    /// Starts a control and the controls inside it (a clone with its buttons) once, each step
+    /// across all of them before the next: OnBeforeGuiStart, the skin, start-up visibility,
+    /// OnGuiStarted. So a control's OnGuiStarted finds its inner controls skinned.
+    /// </summary>
     public static void StartGuiControl(TTGuiControl theControl)
     {
-        StartGuiControl(theControl, true);
+        if (theControl != null)
+            StartGuiControls(new List<TTGuiControl>(theControl.GetComponentsInChildren<TTGuiControl>(true)), true);
     }
 
-    static void StartGuiControl(TTGuiControl theControl, bool theApplyActiveOnStart)
+    static void StartGuiControls(List<TTGuiControl> theControls, bool theApplyActiveOnStart)
     {
-        if (theControl == null || !theControl.MarkGuiStarted())
-            return;
-        theControl.OnBeforeGuiStart();
+        theControls.RemoveAll(c => !c.MarkGuiStarted());
+        foreach (TTGuiControl aControl in theControls)
+            aControl.OnBeforeGuiStart();
         TTGuiSkinManager aSkins = KGFAccessor.GetObject<TTGuiSkinManager>();
         if (aSkins != null)
-            theControl.ApplyGuiSkin(aSkins);
+        {
+            foreach (TTGuiControl aControl in theControls)
+                aControl.ApplyGuiSkin(aSkins);
+        }
         // Only hides: a control that is to show on start is already where the scene put it.
-        if (theApplyActiveOnStart && !theControl.itsIsActiveOnStart)
-            theControl.gameObject.SetActive(false);
-        theControl.OnGuiStarted();
+        foreach (TTGuiControl aControl in theControls)
+        {
+            if (theApplyActiveOnStart && !aControl.itsIsActiveOnStart)
+                aControl.gameObject.SetActive(false);
+        }
+        foreach (TTGuiControl aControl in theControls)
+            aControl.OnGuiStarted();
     }
 
     // At the scene start every control of the scene; later only those that were asleep then, and
@@ -37,7 +49,7 @@ public static partial class TTLifecycle
         foreach (TTGuiControl aControl in KGFAccessor.GetObjects<TTGuiControl>())
         {
             if (itsWaitingControls.Remove(aControl))
-                StartGuiControl(aControl, theSceneStart);
+                StartGuiControls(new List<TTGuiControl> { aControl }, theSceneStart);
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -12,21 +13,47 @@ public static partial class TTMainScene
     static partial void LoadInspectors()
     {
         Transform aCanvas = Object.FindFirstObjectByType<TTGUI>().transform;
+        List<Transform> aPanelsAbove = aCanvas.Cast<Transform>().Where(t => t.name != "Workspace").ToList();
         GameObject anInspectors = GuiRect("Inspectors", aCanvas, Vector2.zero, Vector2.one, new Vector2(0f, 0.5f), new Vector2(360f, 0f), new Vector2(-360f, 0f));
         anInspectors.SetActive(false);
-        anInspectors.transform.SetSiblingIndex(aCanvas.Find("Workspace").GetSiblingIndex() + 1);
+        foreach (Transform aPanel in aPanelsAbove)
+            aPanel.SetAsLastSibling();
 
+        TTGuiButtonWorkspace aWorkspaceButton = LoadInspectorWorkspaceButton(aCanvas.Find("Workspace"));
         TTGuiInspectorActions anActions = LoadInspectorActions(anInspectors.transform);
-        LoadInspectorAnimations(anInspectors.transform);
+        LoadInspectorAnimations(anInspectors.transform, aWorkspaceButton);
 
         // The keyboard's layer alpha goes through the inspector's sliders, as a finger on them would.
         TTInput anInput = Object.FindFirstObjectByType<TTInput>();
         anInput.itsSliderLayerTransparency = anActions.itsSliderTransparency;
         anInput.itsSliderLayerTransparencyMulti = anActions.itsSliderTransparencyMulti;
 
+        // The deck items panel hit-tests its items itself, and the selection it makes shows these
+        // inspectors' deck buttons; so a finger on an item reaches the panel under it.
+        Object.FindFirstObjectByType<TTGuiDeckItems>().itsDeckItemTemplate.GetComponent<Image>().raycastTarget = false;
+
         TTGUI aGui = aCanvas.GetComponent<TTGUI>();
         aGui.itsGuiPanels = aGui.itsGuiPanels.Append(anInspectors).ToArray();
         anInspectors.SetActive(true);
+    }
+
+    // The workspace's stand-in among the controls: a press on any control over the workspace locks
+    // it, and it hands the lock to the workspace tools, so that the finger does not also draw or
+    // move there. It has no graphic of its own, so it takes no finger.
+    static TTGuiButtonWorkspace LoadInspectorWorkspaceButton(Transform theWorkspace)
+    {
+        GameObject anObject = GuiStretch("ButtonWorkspace", theWorkspace);
+        anObject.SetActive(false);
+        anObject.AddComponent<Button>();
+        TTGuiButtonWorkspace aButton = anObject.AddComponent<TTGuiButtonWorkspace>();
+        GuiInitControl(aButton);
+        aButton.itsWorkspaceCrosshair = theWorkspace.GetComponentInChildren<TTGuiWorkspaceCrosshair>();
+        aButton.itsWorkspaceSelection = theWorkspace.GetComponentInChildren<TTGuiWorkspaceSelection>();
+        aButton.itsWorkspaceDraw = theWorkspace.GetComponentInChildren<TTGuiWorkspaceDraw>();
+        aButton.itsWorkspaceTransform = theWorkspace.GetComponentInChildren<TTGuiWorkspaceTransform>();
+        aButton.itsWorkspaceZoom = theWorkspace.GetComponentInChildren<TTGuiWorkspaceZoom>();
+        anObject.SetActive(true);
+        return aButton;
     }
 
     // A column of 120 x 700 at the workspace's right edge: the buttons share the top 432, the
@@ -109,7 +136,7 @@ public static partial class TTMainScene
 
     // The bar along the bottom: record, delete last and play/pause, then the touch panel with a
     // row per animation. The inspector sizes the bar from the left edge of Canvas/Inspectors.
-    static void LoadInspectorAnimations(Transform theParent)
+    static void LoadInspectorAnimations(Transform theParent, TTGuiButtonWorkspace theWorkspaceButton)
     {
         GameObject aPanel = GuiRect("PanelAnimations", theParent, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(1140f, 130f));
         Transform aBar = aPanel.transform;
@@ -120,6 +147,8 @@ public static partial class TTMainScene
         anAnimations.itsPatternSpriteLong = TTGuiSprites.CreateBlank("PatternLong");
         anAnimations.itsPatternSpriteShort = TTGuiSprites.CreateBlank("PatternShort");
         anAnimations.itsButtonRecordAnimation = GuiButton<TTGuiButton>("ButtonRecordAnimation", aBar, new Vector2(0f, 0.5f), new Vector2(50f, 0f));
+        // One finger holds record while another moves the selection on the workspace.
+        anAnimations.itsButtonRecordAnimation.AddControlNotToLock(theWorkspaceButton);
         anAnimations.itsButtonDeleteAnimation = GuiButton<TTGuiButton>("ButtonDeleteAnimation", aBar, new Vector2(0f, 0.5f), new Vector2(140f, 0f));
         anAnimations.itsButtonPlayPause = GuiButton<TTGuiButton>("ButtonPlayPause", aBar, new Vector2(0f, 0.5f), new Vector2(230f, 0f));
         anAnimations.itsButtonPlayPause.itsIsToggle = true;

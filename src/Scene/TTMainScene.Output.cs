@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -72,6 +73,8 @@ public static partial class TTMainScene
         }
         aRoot.SetActive(true);
         PlayerHost.RegisterCommand("draws", _ => LogDraws());
+        // Typed command "displays SPEC": plugs or unplugs displays, SPEC as in VELRENO_DISPLAYS.
+        PlayerHost.RegisterCommand("displays", a => Display.Reconfigure(string.Join(",", a)));
     }
 
     /// <summary>The inspector fields of the FPS counter's GUI; the menus call it for their FPS panel.</summary>
@@ -150,18 +153,35 @@ public static partial class TTMainScene
     static void LogDraws()
     {
         StringBuilder aText = new StringBuilder();
+        int aLastFrame = UniversalRenderPipeline.lastGraphs.Values.Select(g => g.frame).DefaultIfEmpty().Max();
         foreach (var aGraph in UniversalRenderPipeline.lastGraphs)
         {
             if (aGraph.Key == null)
             {
                 continue;
             }
-            aText.Append(aGraph.Key.name).Append(':');
+            aText.Append(aGraph.Key.name).Append(" [").Append(aGraph.Key.GetUniversalAdditionalCameraData().antialiasing)
+                .Append(aGraph.Key.allowMSAA ? " MSAA" : "").Append(']');
+            // A camera that rendered earlier, on request or before it was switched off.
+            if (aGraph.Value.frame < aLastFrame)
+            {
+                aText.Append(" (").Append(aLastFrame - aGraph.Value.frame).Append(" frames ago)");
+            }
+            aText.Append(':');
             foreach (RecordedPass aPass in aGraph.Value.passes)
             {
                 aText.Append(' ').Append(aPass.name).Append('(').Append(aPass.commands.Count).Append(')');
             }
             aText.AppendLine();
+        }
+        aText.Append("canvas textures:");
+        foreach (RenderTexture aTexture in new[] { RenderTextureManager.TransparentCanvasTexture, RenderTextureManager.OpaqueCanvasTexture,
+            RenderTextureManager.StreamingCanvasTexture, RenderTextureManager.WorkspaceIntermediateTexture })
+        {
+            if (aTexture != null)
+            {
+                aText.Append(' ').Append(aTexture.name).Append(' ').Append(aTexture.width).Append('x').Append(aTexture.height).Append(" aa").Append(aTexture.antiAliasing);
+            }
         }
         Debug.Log(aText.ToString());
         CachedDrawBuffer.DumpDrawOrder();

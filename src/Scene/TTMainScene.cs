@@ -16,6 +16,7 @@ public static partial class TTMainScene
         LoadOutput();
         LoadGui();
         LoadMenus();
+        LoadInspectors();
         TTLifecycle.InitializeAll();
     }
 
@@ -26,4 +27,5 @@ public static partial class TTMainScene
     static partial void LoadOutput();
     static partial void LoadGui();
     static partial void LoadMenus();
+    static partial void LoadInspectors();
 }

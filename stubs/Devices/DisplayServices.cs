@@ -2,6 +2,7 @@
 // setup). It works on the Display stand-in: Display.Reconfigure plays the part of the OS hotplug hook.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -27,6 +28,12 @@ public partial class DisplayCapabilities
 public partial class DisplayDetectionService
 {
     readonly List<Display> itsKnown = new List<Display>();
+
+    // The displays connected at start are known without a connect event, as the OS reports them.
+    public DisplayDetectionService()
+    {
+        itsKnown.AddRange(Display.displays.Skip(1));
+    }
 
     public event Action<Display> OnDisplayConnected;
     public event Action<Display> OnDisplayDisconnected;

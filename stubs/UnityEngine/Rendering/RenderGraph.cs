@@ -127,6 +127,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
     public partial class RenderGraph
     {
         public readonly List<RecordedPass> passes = new List<RecordedPass>();
+        public readonly int frame = Time.frameCount;
 
         IBaseRenderGraphBuilder AddPass<PassData>(string theName, out PassData theData) where PassData : class, new()
         {

@@ -1,0 +1,344 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The inspectors through typed input: the selection inspector's buttons and sliders, the
+// animation touch panel, the deck item buttons, and the joins they rest on.
+[Collection("Engine")]
+public class InspectorTests : IDisposable
+{
+    const string kActions = "Canvas/Inspectors/InspectorActions";
+    const string kButtons = kActions + "/ButtonsTop/";
+    const string kAnimations = "Canvas/Inspectors/PanelAnimations/";
+
+    public void Dispose()
+    {
+        StoreStandIn.SetPurchasedForTest(false);
+    }
+
+    // A Pro user buys and switches Pro on once the program runs.
+    static TestBoot Boot(bool thePro = false)
+    {
+        TestBoot aBoot = TestBoot.Start(() =>
+        {
+            TTGlobals.SetSetting(TTSetting.ShowWelcomeScreen, false);
+            TTMainScene.Load();
+        });
+        aBoot.Step(3);
+        if (thePro)
+        {
+            StoreStandIn.SetPurchasedForTest(true);
+            TTGlobals.SetSetting(TTSetting.IsPro, true);
+            aBoot.Step(2);
+        }
+        return aBoot;
+    }
+
+    static T Get<T>() where T : class
+    {
+        return KGFAccessor.GetObject<T>();
+    }
+
+    static TTSceneGraph SceneGraph => Get<TTSceneGraph>();
+
+    static TTSceneGraphLayer DrawLine(TestBoot theBoot, float theY = 500f)
+    {
+        theBoot.Send("drag Canvas/Workspace 800 " + theY + " 1000 " + (theY + 100f));
+        theBoot.Step(2);
+        return SceneGraph.GetSceneGraphLayer(Get<TTData>().GetCurrentLayerID());
+    }
+
+    static void SwitchToAnimationMode(TestBoot theBoot)
+    {
+        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        theBoot.Step(3);
+        Assert.Equal(TTData.eGuiMode.eAnimation, Get<TTData>().GetGuiMode());
+    }
+
+    // Selects the trees as a tap on their cards does; the inspector rebuilds in the next frame.
+    static void Select(TestBoot theBoot, params TTSceneGraphNode[] theNodes)
+    {
+        SceneGraph.DeselectNodesSelected();
+        foreach (TTSceneGraphNode aNode in theNodes)
+            SceneGraph.SetTreeSelected(aNode, true);
+        SceneGraph.SelectionChanged();
+        theBoot.Step(2);
+    }
+
+    static GameObject Find(string thePath)
+    {
+        return PlayerHost.FindPath(thePath);
+    }
+
+    static string PathOf(Transform theTransform)
+    {
+        return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
+    }
+
+    [Fact]
+    public void TheDeleteButtonDeletesTheSelection()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aLayer);
+
+        aBoot.Send("tap " + kButtons + "ButtonDeleteNode");
+        aBoot.Step(2);
+
+        Assert.Empty(SceneGraph.GetSceneGraphRootLayers());
+        Assert.Empty(SceneGraph.GetSceneGraphRootNodesSelected());
+    }
+
+    [Fact]
+    public void APressOnAnInspectorButtonDoesNotAlsoDrawOnTheWorkspaceUnderIt()
+    {
+        using TestBoot aBoot = Boot();
+        DrawLine(aBoot);
+        int aLines = SceneGraph.GetSceneGraphLines().Count;
+
+        aBoot.Send("tap " + kButtons + "ButtonEraser 0.3");
+        aBoot.Step(2);
+        Assert.Equal(aLines, SceneGraph.GetSceneGraphLines().Count);
+    }
+
+    [Fact]
+    public void TheDuplicateButtonIsProAndDuplicatesTheSelection()
+    {
+        using (TestBoot aBoot = Boot())
+        {
+            Select(aBoot, DrawLine(aBoot));
+            SwitchToAnimationMode(aBoot);
+            aBoot.Step(2);
+            Assert.Null(Find(kButtons + "ButtonDuplicateNode"));
+        }
+        using (TestBoot aBoot = Boot(thePro: true))
+        {
+            TTSceneGraphLayer aLayer = DrawLine(aBoot);
+            SwitchToAnimationMode(aBoot);
+            Select(aBoot, aLayer);
+
+            aBoot.Send("tap " + kButtons + "ButtonDuplicateNode");
+            aBoot.Step(3);
+            Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count);
+        }
+    }
+
+    [Fact]
+    public void TheGroupAndUngroupButtonsGroupAndUngroupTheSelection()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aFirst = DrawLine(aBoot);
+        aBoot.Send("key NewLayer");
+        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aFirst, aSecond);
+
+        aBoot.Send("tap " + kButtons + "ButtonGroupNodes");
+        aBoot.Step(3);
+        TTSceneGraphEmpty aGroup = Assert.Single(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+
+        Select(aBoot, aGroup);
+        aBoot.Send("tap " + kButtons + "ButtonUngroupNodes");
+        aBoot.Step(3);
+        Assert.Empty(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+        Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count);
+    }
+
+    [Fact]
+    public void AFrozenSelectionDisablesTheButtonsAndTheAlphaSlider()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aLayer);
+        Assert.True(Find(kActions + "/SliderArea/SliderTransparency").GetComponent<TTGuiSlider>().GetInteractable());
+
+        Get<TTData>().FreezeSelection();
+        aBoot.Step(2);
+        Assert.False(Find(kButtons + "ButtonDeleteNode").GetComponent<TTGuiButton>().GetInteractable());
+        Assert.Null(Find(kActions + "/SliderArea/SliderTransparency"));
+        aBoot.Send("tap " + kButtons + "ButtonDeleteNode");
+        aBoot.Step(2);
+        Assert.Contains(aLayer, SceneGraph.GetSceneGraphRootLayers());
+
+        // The same toggle thaws it.
+        Get<TTData>().FreezeSelection();
+        aBoot.Step(2);
+        Assert.True(Find(kButtons + "ButtonDeleteNode").GetComponent<TTGuiButton>().GetInteractable());
+    }
+
+    [Fact]
+    public void TheAlphaSliderAndTheLayerAlphaKeySetTheSelectionsAlpha()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aFirst = DrawLine(aBoot);
+        aBoot.Send("key NewLayer");
+        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aFirst);
+        Assert.Equal(1f, aFirst.GetAlphaLocal(), 3);
+
+        aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparency 1440 390 1440 160");
+        Assert.InRange(aFirst.GetAlphaLocal(), 0f, 0.5f);
+        Assert.Equal(1f, aSecond.GetAlphaLocal(), 3);
+
+        aBoot.Send("key LayerAlpha 0.75");
+        Assert.Equal(0.75f, aFirst.GetAlphaLocal(), 3);
+
+        // Two selected layers move together on the multi slider.
+        Select(aBoot, aFirst, aSecond);
+        Assert.NotNull(Find(kActions + "/SliderArea/SliderTransparencyMulti"));
+        aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparencyMulti 1440 390 1440 330");
+        Assert.True(aFirst.GetAlphaLocal() < 0.75f);
+        Assert.True(aSecond.GetAlphaLocal() < 1f);
+    }
+
+    [Fact]
+    public void TheRewindSliderHidesTheLatestPointsOfTheLayer()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        string aSlider = kActions + "/SliderArea/SliderRewind";
+        Assert.NotNull(Find(aSlider));
+        Assert.False(aLayer.IsRewinded);
+
+        aBoot.Send("drag " + aSlider + " 1440 390 1440 160");
+        Assert.True(aLayer.IsRewinded);
+        aBoot.Send("drag " + aSlider + " 1440 160 1440 398 20");
+        Assert.False(aLayer.IsRewinded);
+    }
+
+    [Fact]
+    public void TheAnimationPanelRecordsPlaysPausesAndChangesSpeedAndOffset()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aLayer);
+
+        // While one finger holds record, another moves the layer; the move stands in for it here.
+        Vector2 aStart = aLayer.GetPositionGlobal();
+        float aMoved = 0f;
+        Action aMove = () =>
+        {
+            if (Get<TTData>().GetRecordingAnimationStatus() == TTData.eRecordingAnimationStatus.eNone)
+                return;
+            aMoved += 0.2f;
+            aLayer.SetTransformGlobal(aStart + new Vector2(aMoved, 0f), aLayer.GetRotationGlobal(), aLayer.GetScaleGlobal(), true);
+        };
+        PlayerHost.EventRender += aMove;
+        try
+        {
+            aBoot.Send("tap " + kAnimations + "ButtonRecordAnimation 0.5");
+        }
+        finally
+        {
+            PlayerHost.EventRender -= aMove;
+        }
+        aBoot.Step(3);
+        Assert.True(aMoved > 0f);
+        Assert.Equal(TTData.eRecordingAnimationStatus.eNone, Get<TTData>().GetRecordingAnimationStatus());
+        TTSceneGraphAnimations aNode = aLayer.GetNodeAnimations();
+        TTSceneGraphAnimation anAnimation = Assert.Single(aNode.GetAnimations());
+        TTGuiButton aPlayPause = Find(kAnimations + "ButtonPlayPause").GetComponent<TTGuiButton>();
+        Assert.True(aPlayPause.GetInteractable());
+        Assert.True(aPlayPause.GetToggled());
+
+        aBoot.Send("tap " + kAnimations + "ButtonPlayPause");
+        Assert.True(aNode.GetIsPaused());
+        aBoot.Send("tap " + kAnimations + "ButtonPlayPause");
+        Assert.False(aNode.GetIsPaused());
+
+        // The A key adds half a unit of speed.
+        float aSpeed = anAnimation.GetAnimationSpeedLocal();
+        aBoot.Send("key A");
+        Assert.Equal(aSpeed + 0.5f, anAnimation.GetAnimationSpeedLocal(), 3);
+
+        // One finger on the panel scrubs the time offset.
+        float anOffset = anAnimation.GetAnimationTimeOffset();
+        aBoot.Send("drag " + kAnimations + "InspectorAnimations 800 65 1300 65");
+        Assert.NotEqual(anOffset, anAnimation.GetAnimationTimeOffset());
+
+        aBoot.Send("tap " + kAnimations + "ButtonDeleteAnimation");
+        aBoot.Step(2);
+        Assert.Empty(aNode.GetAnimations());
+    }
+
+    [Fact]
+    public void TheDeckItemButtonsInsertShareAndDelete()
+    {
+        using TestBoot aBoot = Boot();
+        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        SwitchToAnimationMode(aBoot);
+        Select(aBoot, aLayer);
+        Assert.Null(Find(kButtons + "InspectorDecks"));
+        aBoot.Send("tap " + PathOf(Get<TTGuiPanelDecks>().itsButtonAddItem.transform));
+        aBoot.Step(2);
+        TTDeck aDeck = Get<TTDeckList>().GetSelectedDeck();
+        Assert.Single(aDeck.GetDeckItems());
+
+        SelectDeckItem(aBoot);
+        Assert.NotNull(Find(kButtons + "InspectorDecks"));
+        aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonInsert");
+        aBoot.Step(3);
+        Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count);
+        // The inserted layer is the selection now, so the deck item is not.
+        Assert.Null(Find(kButtons + "InspectorDecks"));
+
+        // Alone in the session there is no one to share with.
+        SelectDeckItem(aBoot);
+        aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonShare");
+        Assert.True(Shows(aBoot, "No one here to share with."));
+
+        aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonDelete");
+        aBoot.Step(2);
+        Assert.Empty(aDeck.GetDeckItems());
+    }
+
+    // A tap on the deck's one item selects it, which shows the deck item buttons.
+    static void SelectDeckItem(TestBoot theBoot)
+    {
+        TTGuiDeckItem anItem = Get<TTGuiDeckItems>().GetComponentsInChildren<TTGuiDeckItem>().Single();
+        theBoot.Send("tap " + PathOf(anItem.transform));
+        theBoot.Step(2);
+        Assert.Single(Get<TTGuiDeckItems>().GetDeckItemsSelected());
+    }
+
+    // Whether the banner shows theText within a few seconds.
+    static bool Shows(TestBoot theBoot, string theText)
+    {
+        for (int i = 0; i < 300; i++)
+        {
+            if (Get<TTGuiMessageSystem>()._tmpTexts[0].text == theText)
+                return true;
+            theBoot.Step();
+        }
+        return false;
+    }
+
+    [Fact]
+    public void AReleasedEraserKeyDrawsAgain()
+    {
+        using TestBoot aBoot = Boot();
+        aBoot.Send("key Erase down");
+        Assert.True(Get<TTData>().GetEraserActive());
+        aBoot.Step();
+        aBoot.Send("key Erase up");
+        Assert.False(Get<TTData>().GetEraserActive());
+    }
+
+    [Fact]
+    public void TheMetaBarShowsInAnimationModeAndOpensTheNetworkMenu()
+    {
+        using TestBoot aBoot = Boot();
+        Assert.Null(Find("Canvas/PanelMeta/Bar"));
+        SwitchToAnimationMode(aBoot);
+        Assert.NotNull(Find("Canvas/PanelMeta/Bar/ButtonNetwork"));
+
+        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
+        aBoot.Step(2);
+        Assert.Equal("network", Get<TTGuiMenuManager>().itsPanelGeneratedMenu.GetComponent<TTGuiMenuBuilder>().CurrentPath);
+    }
+}
