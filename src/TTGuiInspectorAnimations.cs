@@ -318,6 +318,7 @@ public class TTGuiInspectorAnimations : TTGuiButton, ITickable
         float animationSpeedLocal = animation.GetAnimationSpeedLocal();
         animationSpeedLocal += 0.5f;
         itsData.SetNodeAnimationSpeed(animation.GetID(), animationSpeedLocal);
+        itsNetworkClient.EnqueueNodeSyncAnimationSpeed(animation);
       }
     }
   }

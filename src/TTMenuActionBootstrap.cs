@@ -76,10 +76,12 @@ public static class TTMenuActionBootstrap
         {
             theEntries.Add(Localized("M_LeaveSession", () =>
             {
+                // The host's own client leaves first, while still the host (it keeps its canvas);
+                // an online room has no socket whose closing would end it.
+                if (aClient.InSession)
+                    aClient.ExitSession();
                 if (aServer.GetIsRunning())
                     aServer.StopSession();
-                else
-                    aClient.ExitSession();
             }));
         }
         else

@@ -70,8 +70,14 @@ public class TTVideoRecorderAVPro : KGFObject, IInitializable
         Locator.Resolve<ISceneGraphCameraManager>()?.SetViewportCameraActive(true);
         itsCapture.SetSourceTexture(RenderTextureManager.OpaqueCanvasTexture);
         itsCapture.FrameRate = GetFrameRate();
-        itsCapture.VideoCodecPriorityWindows = new[] { itsCodecPriority };
-        itsCapture.VideoCodecPriorityMacOS = new[] { itsCodecPriority };
+        // The codec menu hands H264 and HEVC over as a priority; the other codecs it only saves.
+        string aCodec = TTGlobals.GetSettingVideoCodec();
+        if (aCodec == "H264" || aCodec == "HEVC")
+        {
+            aCodec = itsCodecPriority;
+        }
+        itsCapture.VideoCodecPriorityWindows = new[] { aCodec };
+        itsCapture.VideoCodecPriorityMacOS = new[] { aCodec };
         itsCapture.SelectVideoCodec();
         float aLength = GetMaxRecordingTime();
         if (TTGlobals.GetSetting(TTSetting.UseFixedRecordingLength))

@@ -323,6 +323,20 @@ public class GuiTests
     }
 
     [Fact]
+    public void ZoomKeysNarrowAndWidenTheWorkspaceView()
+    {
+        using TestBoot aBoot = Boot();
+        ICameraManager aCameras = Locator.Resolve<ICameraManager>();
+        float aFull = aCameras.GetOrthographicSize();
+
+        aBoot.Send("key ZoomIn");
+        Assert.True(aCameras.GetOrthographicSize() < aFull);
+        aBoot.Send("key ZoomOut");
+        aBoot.Send("key ZoomOut");
+        Assert.Equal(aFull, aCameras.GetOrthographicSize(), 3);
+    }
+
+    [Fact]
     public void ValueKeysSetBrushColourSizeAndLayerAlpha()
     {
         using TestBoot aBoot = Boot();
@@ -375,6 +389,27 @@ public class GuiTests
         aBoot.Step(1);
 
         Assert.Equal(aColor, aData.GetBrushColorHSLA(true));
+    }
+
+    [Fact]
+    public void TheImportButtonMakesAnImageNodeFromTheChosenPicture()
+    {
+        using TestBoot aBoot = Boot();
+        string aPicture = System.IO.Path.Combine(aBoot.itsDataDir, "picture.png");
+        Texture2D aTexture = new Texture2D(4, 4);
+        System.IO.File.WriteAllBytes(aPicture, aTexture.EncodeToPNG());
+        Environment.SetEnvironmentVariable("VELRENO_FILE_DIALOG", aPicture);
+        try
+        {
+            SwitchToAnimationMode(aBoot);
+            aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonImportImage");
+            aBoot.Step(3);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELRENO_FILE_DIALOG", null);
+        }
+        Assert.Single(Get<TTSceneGraph>().GetSceneGraphImages());
     }
 
     [Fact]

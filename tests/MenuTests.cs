@@ -94,6 +94,27 @@ public class MenuTests
     }
 
     [Fact]
+    public void TheMetaBarOpensTheMainMenuAndTheChosenLanguageIsApplied()
+    {
+        using TestBoot aBoot = Boot();
+        // The bar shows in animation mode.
+        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonMainMenu");
+        Assert.True(Shown("MenuGenerated/MenuMain"));
+        aBoot.Send("tap " + Menus + "MenuGenerated/MenuMain/ButtonUserInterface");
+        // The FPS counter keeps to its corner and leaves the menu's buttons free.
+        aBoot.Send("tap " + Menus + "MenuUserInterface/ButtonShowFPSCounter");
+        Assert.True(Shown("FPSCounter"));
+        aBoot.Send("tap " + Menus + "MenuUserInterface/ButtonLanguage");
+        aBoot.Send("tap " + Menus + "MenuLanguage/ButtonFR");
+        Assert.Equal("fr", Saved("Language").ToString());
+        Assert.Equal("fr", UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale.Identifier.Code);
+        TTGuiMenuLanguage aLanguages = Manager.itsPanelMenuLanguage.GetComponent<TTGuiMenuLanguage>();
+        Assert.True(aLanguages.itsButtonFR.GetToggled());
+        Assert.False(aLanguages.itsButtonEN.GetToggled());
+    }
+
+    [Fact]
     public void TheCaptureFolderComesFromTheFolderDialog()
     {
         using TestBoot aBoot = Boot();
@@ -320,8 +341,9 @@ public class MenuTests
     {
         using TestBoot aBoot = Boot();
         const string Rows = "MenuGenerated/List/Viewport/Rows/";
-        Manager.OpenMenuGenerated("network");
-        aBoot.Step();
+        // From the bar in animation mode, where the idle banner lies over the first row.
+        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
         Assert.False(Shown("MenuGenerated/MenuMain"));
         Assert.True(Shown(Rows + "HostSession"));
         Assert.True(Shown(Rows + "FindSessions"));
@@ -335,8 +357,7 @@ public class MenuTests
         aFree.Start();
         KGFAccessor.GetObject<TTNetwork>().itsPort = ((System.Net.IPEndPoint)aFree.LocalEndpoint).Port;
         aFree.Stop();
-        Manager.OpenMenuGenerated("network");
-        aBoot.Step();
+        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
         aBoot.Send("tap " + Menus + Rows + "HostSession");
         aBoot.Send("wait 0.3");
         TTNetworkServer aServer = KGFAccessor.GetObject<TTNetworkServer>();

@@ -289,6 +289,26 @@ public class NetworkSessionTests
         }
     }
 
+    // An online room has no socket whose closing ends the host's own client, so the menu's row ends both.
+    [Fact]
+    public void TheNetworkMenusLeaveRowEndsAnOnlineHostsSession()
+    {
+        using TestBoot aBoot = Boot(FreePort(SocketType.Stream), "-h", "Stage", "online");
+        try
+        {
+            Until(aBoot, () => PhotonNetwork.InRoom && KGFAccessor.GetObject<TTNetworkClient>().InSession, 15);
+            TTMenuActionBootstrap.GetEntries("network").Single(e => e.itsName == "LeaveSession").itsAction();
+            Until(aBoot, () => !PhotonNetwork.InRoom);
+            Assert.False(KGFAccessor.GetObject<TTNetworkClient>().InSession);
+            Assert.False(Server.GetIsRunning());
+            Assert.Contains(TTMenuActionBootstrap.GetEntries("network"), e => e.itsName == "HostSession");
+        }
+        finally
+        {
+            ClearHostSwitches();
+        }
+    }
+
     // The worker's two routes, served from memory on 127.0.0.1.
     sealed class Worker : IDisposable
     {

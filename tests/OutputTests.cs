@@ -191,6 +191,26 @@ public class OutputTests
     }
 
     [Fact]
+    public void ExternalDisplayConnectedAtStartIsPinnedFromTheMenuAndItsUnplugNoticed()
+    {
+        using TestBoot aBoot = Boot(() => Display.Reconfigure("2"));
+        aBoot.Send("wait 4");
+        TTDisplayManager aDisplays = KGFAccessor.GetObject<TTDisplayManager>();
+        Assert.Single(aDisplays.GetAvailableDisplayInfo());
+        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuExternalDisplay();
+        aBoot.Send("tap Canvas/Menus/MenuExternalDisplay/ButtonDisplay1");
+        aBoot.Step(2);
+        Assert.True(aDisplays.HasDisplayConnected);
+        Assert.True(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
+
+        aBoot.Send("displays 1");
+        aBoot.Step(2);
+        Assert.False(aDisplays.HasDisplayConnected);
+        Assert.False(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
+        Assert.Contains("Display 1 disconnected", Toasts());
+    }
+
+    [Fact]
     public void SharingStartsFromTheCommandLineAndStopRemovesTheSender()
     {
         using TestBoot aBoot = Boot(() => TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartSpout, true));
@@ -240,8 +260,11 @@ public class OutputTests
         TTGlobals.SetSettingVideoRecordingFramerate(eVideoFramerate.e60);
         TTGlobals.SetSetting(TTSetting.UseFixedRecordingLength, true);
         TTGlobals.SetSettingFixedRecordingLength(1f);
+        // The codec menu only saves ProRes; the recorder reads it from the setting.
+        TTGlobals.SetSettingVideoCodec("ProRes422");
         aData.SetRecordingStart();
         Assert.Equal(30f, aCapture.FrameRate);
+        Assert.Equal("ProRes422", aCapture.SelectedVideoCodec.Name);
         aBoot.Send("wait 1.3");
         Assert.False(aRecorder.GetIsRecording());
         Assert.False(aData.GetRecording());

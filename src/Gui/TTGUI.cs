@@ -29,6 +29,9 @@ public class TTGUI : KGFObject, IGuiRoot
         itsData = KGFAccessor.GetObject<TTData>();
         itsData.EventEscape += HandleEventEscape;
         itsButtonCloseFullscreen.EventTap += HandleEventButtonCloseFullscreenTap;
+        // -f starts on the full-screen path.
+        if ((bool)TTGlobals.GetCommandLineArg(eCommandLineArgs.eStartFullscreen))
+            SetFullscreen(true);
     }
 
     public void ActivatePanelLockInspectorAndDropdowns(bool theActive)

@@ -162,9 +162,32 @@ public class TTGuiWorkspaceTransform : TTGuiGestureHandler
     }
 }
 
-/// <summary>The zoom tool of the workspace; the workspace button passes control locks to it.</summary>
+/// <summary>
+/// The zoom tool of the workspace; the workspace button passes control locks to it. The zoom keys
+/// narrow or widen the workspace camera's view, never wider than the whole view it starts with.
+/// </summary>
 public class TTGuiWorkspaceZoom : TTGuiGestureHandler
 {
+    const float kZoomStep = 1.2f;
+    private Camera itsCamera;
+    private float itsSizeFull;
+
+    void Start()
+    {
+        TTData aData = KGFAccessor.GetObject<TTData>();
+        aData.EventZoomIn += () => Zoom(1f / kZoomStep);
+        aData.EventZoomOut += () => Zoom(kZoomStep);
+    }
+
+    void Zoom(float theFactor)
+    {
+        if (itsCamera == null)
+        {
+            itsCamera = Locator.Resolve<ICameraManager>().GetCameraGraphics().GetCamera();
+            itsSizeFull = itsCamera.orthographicSize;
+        }
+        itsCamera.orthographicSize = Mathf.Min(itsCamera.orthographicSize * theFactor, itsSizeFull);
+    }
 }
 
 /// <summary>The crosshair tool of the workspace; the workspace button passes control locks to it.</summary>

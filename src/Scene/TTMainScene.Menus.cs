@@ -71,6 +71,10 @@ public static partial class TTMainScene
         aManager.itsPanelMenuYesNo = Menu<TTGuiMenuYesNo>("MenuYesNo").gameObject;
         aManager.itsPanelMenuCustomCanvasResolution = aResolution.gameObject;
         aManager.itsPanelFPSCounter = Menu<TTFPSGuiController>("FPSCounter", theSetFields: SetFpsCounterFields).gameObject;
+        // A small readout in the top right corner (its positions are from there), not a full-screen panel over every button.
+        RectTransform aFps = (RectTransform)aManager.itsPanelFPSCounter.transform;
+        aFps.anchorMin = aFps.anchorMax = Vector2.one;
+        aFps.sizeDelta = new Vector2(100, 40);
 
         TTGuiLearningModePanel aTips = Menu<TTGuiLearningModePanel>("LearningModePanel");
         TTLearningModeEntry aDefaultTip = aTips.gameObject.AddComponent<TTLearningModeEntry>();
@@ -86,7 +90,7 @@ public static partial class TTMainScene
         // Without a message the banner waits above the top edge.
         aBanner.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
         aBanner2.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
-        Menu<TTGuiMessageSystem>("MessageSystem", aBanner, m =>
+        TTGuiMessageSystem aMessageSystem = Menu<TTGuiMessageSystem>("MessageSystem", aBanner, m =>
         {
             m.itsPanel = aBanner;
             m.itsPanel2 = aBanner2;
@@ -95,6 +99,10 @@ public static partial class TTMainScene
             m.itsPicture = (RawImage)NewField(m.transform, "Picture", typeof(RawImage));
             m.itsPicture.gameObject.AddComponent<LayoutElement>();
         });
+        // Idle, the banner shows no buttons (a message shows those it needs); in animation mode it
+        // lies on screen, where idle buttons would take the taps meant for what is under them.
+        foreach (TTGuiControl aPart in new TTGuiControl[] { aMessageSystem.itsButtonYes, aMessageSystem.itsButtonNo, aMessageSystem.itsLine1, aMessageSystem.itsLine2 })
+            aPart.itsIsActiveOnStart = false;
         // The banner's parts lie side by side inside it.
         Transform aSystem = aBanner.GetChild(0);
         for (int i = 0; i < aSystem.childCount; i++)

@@ -21,7 +21,7 @@ namespace RenderHeads.Media.AVProMovieCapture
     {
         public static readonly IReadOnlyList<Codec> VideoCodecs = new[]
         {
-            new Codec(0, "H264"), new Codec(1, "HEVC"), new Codec(2, "ProRes 422"), new Codec(3, "ProRes 4444"),
+            new Codec(0, "H264"), new Codec(1, "HEVC"), new Codec(2, "ProRes422"), new Codec(3, "ProRes4444"),
             new Codec(4, "Hap"), new Codec(5, "Animation"), new Codec(6, "Motion JPEG"),
         };
     }

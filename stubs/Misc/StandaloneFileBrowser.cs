@@ -1,5 +1,6 @@
 // Stand-in for SFB.StandaloneFileBrowser: no dialog is shown; the folder named by the environment
-// variable VELRENO_FOLDER_DIALOG is the user's answer, and without it the dialog is cancelled.
+// variable VELRENO_FOLDER_DIALOG (the file named by VELRENO_FILE_DIALOG) is the user's answer,
+// and without it the dialog is cancelled.
 using System;
 
 namespace SFB
@@ -10,6 +11,12 @@ namespace SFB
         {
             string aFolder = Environment.GetEnvironmentVariable("VELRENO_FOLDER_DIALOG");
             return string.IsNullOrEmpty(aFolder) ? new string[0] : new[] { aFolder };
+        }
+
+        public static string[] OpenFilePanel(string title, string directory, string extension, bool multiselect)
+        {
+            string aFile = Environment.GetEnvironmentVariable("VELRENO_FILE_DIALOG");
+            return string.IsNullOrEmpty(aFile) ? new string[0] : new[] { aFile };
         }
     }
 }

@@ -23,7 +23,8 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             double aNow = sClock.Elapsed.TotalSeconds;
-            sUnscaledDelta = frameCount == 0 ? 0 : aNow - sFrameStart;
+            // Unity reports the fixed step (0.02 s) as the first frame's delta, not 0.
+            sUnscaledDelta = frameCount == 0 ? 0.02 : aNow - sFrameStart;
             sFrameStart = aNow;
             sUnscaledTime += sUnscaledDelta;
             sDelta = sUnscaledDelta * timeScale;
