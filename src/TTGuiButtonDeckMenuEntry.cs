@@ -152,7 +152,7 @@ public class TTGuiButtonDeckMenuEntry : TTGuiButton {
         // The localized entry must contain {0}; the bold deck name is placed there.
         string aText = string.Format(localizedString, aDeckNameBold);
         itsMenuManager.GetPanelMenuYesNo().ForceMenuClose = false;
-        itsMenuManager.OpenMenuYesNo(true, aText, HandleEventDeleteDeck, HandleEventDoNotDeleteDeck);
+        itsMenuManager.OpenMenuYesNo(true, aText, HandleEventDeleteDeck, HandleEventDoNotDeleteDeck, false);
     }
 
     private void HandleEventDeleteDeck() {

@@ -238,6 +238,43 @@ public class DeckTests : IDisposable
     }
 
     [Fact]
+    public void TheDecksMenuCreatesRenamesSelectsAndDeletesADeck()
+    {
+        const string kMenu = "Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/";
+        // The newest deck's row comes first.
+        const string kRow = kMenu + "DecksRowsViewport/DecksRowsContent/ButtonTemplate(Clone)/";
+        using TestBoot aBoot = Boot(true);
+        TTGlobals.SetSetting(TTSetting.IsPro, true);
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        aBoot.Step(2);
+        aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
+        aBoot.Send("tap " + kMenu + "Header/ButtonAddDeck");
+        aBoot.Send("type Show");
+        TTDeck aDeck = Decks.GetDecks().Single(d => d.GetName() == "Show");
+        Assert.Same(aDeck, Decks.GetSelectedDeck());
+
+        aBoot.Send("tap " + kRow + "ButtonMore");
+        aBoot.Send("tap " + kRow + "ButtonRename");
+        aBoot.Send("type Tour");
+        Assert.Equal("Tour", aDeck.GetName());
+        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
+
+        Decks.GetMyDeck().SetSelected();
+        aBoot.Send("tap " + kRow.TrimEnd('/'));
+        Assert.Same(aDeck, Decks.GetSelectedDeck());
+        Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
+
+        aBoot.Send("tap " + kRow + "ButtonMore");
+        aBoot.Send("tap " + kRow + "ButtonTrash");
+        Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
+        aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
+        Assert.DoesNotContain(aDeck, Decks.GetDecks());
+        Assert.False(Directory.Exists(DeckDir(aDeck)));
+        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
+    }
+
+    [Fact]
     public void SelectedLayersAreSavedAsAnItemWithSnapshotAndSceneDocAndLoadBack()
     {
         using TestBoot aBoot = Boot();
@@ -293,6 +330,36 @@ public class DeckTests : IDisposable
     }
 
     [Fact]
+    public void AnItemDraggedOntoTheWorkspaceComesBackThereWithItsLineAndAnimation()
+    {
+        using TestBoot aBoot = Boot();
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.Send("drag Canvas/Workspace 800 500 1000 600");
+        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        aBoot.Step(2);
+        TTSceneGraphLayer aSaved = (TTSceneGraphLayer)SceneGraph.GetSceneGraphRootNodesSelected().Single();
+        aBoot.Send("key Recording down");
+        aBoot.Send("drag Canvas/Workspace 900 550 1200 550 20");
+        aBoot.Send("key Recording up");
+        aBoot.Step(2);
+        aBoot.Send("tap Canvas/PanelDecks/ButtonAddItem");
+        aBoot.Step(2);
+
+        // The newest item lies at the top of the strip, and the workspace begins right of it.
+        aBoot.Send("drag Canvas/DeckItems 280 1005 1000 500");
+        aBoot.Step(3);
+        TTSceneGraphLayer aLoaded = SceneGraph.GetSceneGraphRootLayers().Single(l => l != aSaved);
+        // Animation mode baked the line into the layer's mesh, and the mesh comes back.
+        Assert.NotEmpty(aLoaded.GetMeshes());
+        Assert.Equal(aSaved.GetMeshes().Select(m => m.GetMesh().vertexCount), aLoaded.GetMeshes().Select(m => m.GetMesh().vertexCount));
+        Assert.Single(aSaved.GetNodeAnimations().GetAnimations());
+        Assert.Single(aLoaded.GetNodeAnimations().GetAnimations());
+        Vector3 aDrop = Locator.Resolve<ICameraManager>().GetCameraGraphics().GetCamera().ScreenToWorldPoint(new Vector3(1000f, 500f, 0f));
+        Assert.Equal(aDrop.x, aLoaded.GetPositionGlobal().x, 1);
+        Assert.Equal(aDrop.y, aLoaded.GetPositionGlobal().y, 1);
+    }
+
+    [Fact]
     public void ReorderedAndDeletedItemsKeepTheirOrderAtTheNextStart()
     {
         using TestBoot aBoot = Boot();
@@ -300,8 +367,10 @@ public class DeckTests : IDisposable
         TTDeckItem aSecond = SaveLayerAsItem();
         TTDeckItem aThird = SaveLayerAsItem();
 
-        // As dragging the third item above the first does.
-        KGFAccessor.GetObject<TTGuiDeckItems>().EventChangeDeckitemOrder.Invoke(3, 1);
+        // The strip shows the newest on top: the third item, dragged just right of the strip and
+        // down below the first, goes before it.
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.Send("drag Canvas/DeckItems 280 1005 420 620");
         Assert.Equal(new[] { aThird, aFirst, aSecond }, Decks.GetMyDeck().GetDeckItems());
         aFirst.Destroy();
         Assert.False(Directory.Exists(Files.GetPathToDeckItem(Decks.GetMyDeck(), aFirst)));

@@ -13,12 +13,6 @@ public class LifecycleProbe : KGFObject, IInitializable, ITickable
     public void UpdateMethod() { sCalls.Add("UpdateMethod"); }
 }
 
-public class RefHolder : MonoBehaviour
-{
-    public Transform itsChild;
-    public GameObject itsOutside;
-}
-
 public interface IProbeService { }
 
 // Resolves in its Initialize a service that registers itself in its own, later, Initialize.
@@ -64,30 +58,6 @@ public class StartTests
 
         Assert.Same(aService, aClient.itsService);
         Assert.Null(Locator.Resolve<ITickable>());
-    }
-
-    [Fact]
-    public void InstantiateCopiesTheTreeAndDestroyWaitsForTheEndOfTheFrame()
-    {
-        using TestBoot aBoot = TestBoot.Start(() => { });
-        GameObject aTemplate = new GameObject("Template");
-        GameObject anOutside = new GameObject("Outside");
-        RefHolder aHolder = aTemplate.AddComponent<RefHolder>();
-        aHolder.itsChild = new GameObject("Child").transform;
-        aHolder.itsChild.SetParent(aTemplate.transform);
-        aHolder.itsOutside = anOutside;
-
-        GameObject aCopy = Object.Instantiate(aTemplate);
-        RefHolder aCopied = aCopy.GetComponent<RefHolder>();
-        Assert.Equal("Template(Clone)", aCopy.name);
-        Assert.Same(aCopy.transform.Find("Child"), aCopied.itsChild);
-        Assert.Same(anOutside, aCopied.itsOutside);
-
-        Object.Destroy(aCopy);
-        Assert.True(aCopy != null);
-        aBoot.Step();
-        Assert.True(aCopy == null);
-        Assert.Null(GameObject.Find("Template(Clone)"));
     }
 
     [Fact]

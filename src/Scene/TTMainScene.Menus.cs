@@ -65,6 +65,17 @@ public static partial class TTMainScene
             m.itsButtonTemplate.gameObject.SetActive(false);
         });
         aManager.itsPanelMenuDecks = aMenuDecks.gameObject;
+        // The menu box sits in the centre, and the menu sets its height; the header's buttons and
+        // each row's buttons lie side by side within them.
+        RectTransform aBox = aMenuDecks.itsRectTransformMenu;
+        aBox.anchorMin = aBox.anchorMax = new Vector2(0.5f, 0.5f);
+        aBox.sizeDelta = new Vector2(600, 0);
+        Place(aMenuDecks.itsButtonAddDeck, -150, 280);
+        Place(aMenuDecks.itsButtonSavePath, 150, 280);
+        Place(aMenuDecks.itsButtonTemplate.transform.Find("Label"), -120, 340);
+        Place(aMenuDecks.itsButtonTemplate.itsButtonRename, 160, 80);
+        Place(aMenuDecks.itsButtonTemplate.itsButtonTrash, 250, 80);
+        Place(aMenuDecks.itsButtonTemplate.itsButtonMore, 250, 80);
         aManager.itsPanelMenuCredits = Panel("MenuCredits");
         aManager.itsPanelMenuBuy = Panel("MenuBuy");
         aManager.itsPanelMenuWelcome = Menu<TTGuiMenuWelcome>("MenuWelcome").gameObject;
@@ -145,6 +156,13 @@ public static partial class TTMainScene
         T aMenu = Panel(theName, theParent).AddComponent<T>();
         theSetFields?.Invoke(aMenu);
         return Wire(aMenu);
+    }
+
+    static void Place(Component theControl, float theX, float theWidth)
+    {
+        RectTransform aRect = (RectTransform)theControl.transform;
+        aRect.anchoredPosition = new Vector2(theX, 0);
+        aRect.sizeDelta = new Vector2(theWidth, 50);
     }
 
     static GameObject Panel(string theName, Transform theParent = null)

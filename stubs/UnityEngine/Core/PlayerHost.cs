@@ -121,6 +121,7 @@ namespace UnityEngine
             try
             {
                 Physics.AutoSimulate();
+                UI.LayoutRebuilder.RebuildCanvases();
                 Rendering.Universal.UniversalRenderPipeline.RenderCameras();
                 EventRender?.Invoke();
             }

@@ -177,5 +177,22 @@ namespace UnityEngine.UI
             foreach (LayoutGroup aGroup in theLayoutRoot.GetComponents<LayoutGroup>())
                 if (aGroup.enabled) aGroup.SetLayout();
         }
+
+        // Unity lays out the active canvases before they render, each frame.
+        internal static void RebuildCanvases()
+        {
+            foreach (Canvas aCanvas in Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None))
+                if (aCanvas.rootCanvas == aCanvas) RebuildActive((RectTransform)aCanvas.transform);
+        }
+
+        static void RebuildActive(RectTransform theRect)
+        {
+            for (int i = 0; i < theRect.childCount; i++)
+                if (theRect.GetChild(i) is RectTransform aChild && aChild.gameObject.activeSelf) RebuildActive(aChild);
+            foreach (ContentSizeFitter aFitter in theRect.GetComponents<ContentSizeFitter>())
+                if (aFitter.enabled) aFitter.Fit();
+            foreach (LayoutGroup aGroup in theRect.GetComponents<LayoutGroup>())
+                if (aGroup.enabled) aGroup.SetLayout();
+        }
     }
 }
