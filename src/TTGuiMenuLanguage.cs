@@ -146,8 +146,9 @@ public class TTGuiMenuLanguage : TTGuiControl
     }
 
     /// <summary>
-    /// Each of the menu's languages lights its button and gets its own locale; any other stored
-    /// language lights the EN button and uses English.
+    /// Only English, German, Portuguese, Spanish and Traditional Chinese get their own locale;
+    /// every other stored language, including French, Italian, Arabic and the rest, lights the EN
+    /// button and uses English.
     /// </summary>
     protected override void HandleEventSettingsChange(object arg1, TTSetting theSetting)
     {
@@ -202,14 +203,9 @@ public class TTGuiMenuLanguage : TTGuiControl
             }
             else
             {
-                // The other menu languages light their own button and select their own locale, as
-                // TTGlobals.SelectLocale does at start; any other language defaults to English.
-                SystemLanguage[] aLanguages = { SystemLanguage.French, SystemLanguage.Italian, SystemLanguage.Arabic, SystemLanguage.Danish, SystemLanguage.Dutch,
-                    SystemLanguage.Finnish, SystemLanguage.Japanese, SystemLanguage.Korean, SystemLanguage.Russian, SystemLanguage.Turkish, SystemLanguage.Ukrainian };
-                TTGuiButton[] aButtons = { itsButtonFR, itsButtonIT, itsButtonAR, itsButtonDA, itsButtonNL, itsButtonFI, itsButtonJA, itsButtonKO, itsButtonRU, itsButtonTR, itsButtonUK };
-                int anIndex = System.Array.IndexOf(aLanguages, language);
-                (anIndex < 0 ? itsButtonEN : aButtons[anIndex]).SetToggled(true);
-                SetLocale(anIndex < 0 ? "en" : LocalizationManager.SystemLanguageToISO639_1(language));
+                //default to english for any other language
+                itsButtonEN.SetToggled(true);
+                SetLocale("en");
             }
         }
     }

@@ -106,11 +106,11 @@ public class MenuTests
         aBoot.Send("tap " + Menus + "MenuUserInterface/ButtonShowFPSCounter");
         Assert.True(Shown("FPSCounter"));
         aBoot.Send("tap " + Menus + "MenuUserInterface/ButtonLanguage");
-        aBoot.Send("tap " + Menus + "MenuLanguage/ButtonFR");
-        Assert.Equal("fr", Saved("Language").ToString());
-        Assert.Equal("fr", UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale.Identifier.Code);
+        aBoot.Send("tap " + Menus + "MenuLanguage/ButtonDE");
+        Assert.Equal("de", Saved("Language").ToString());
+        Assert.Equal("de", UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale.Identifier.Code);
         TTGuiMenuLanguage aLanguages = Manager.itsPanelMenuLanguage.GetComponent<TTGuiMenuLanguage>();
-        Assert.True(aLanguages.itsButtonFR.GetToggled());
+        Assert.True(aLanguages.itsButtonDE.GetToggled());
         Assert.False(aLanguages.itsButtonEN.GetToggled());
     }
 
