@@ -32,4 +32,17 @@ public abstract class DataConverter
     {
         return new System.Guid(ReadData());
     }
+
+    public void AddColor(UnityEngine.Color theColor)
+    {
+        Add(theColor.r);
+        Add(theColor.g);
+        Add(theColor.b);
+        Add(theColor.a);
+    }
+
+    public UnityEngine.Color ReadColor()
+    {
+        return new UnityEngine.Color(ReadFloat(), ReadFloat(), ReadFloat(), ReadFloat());
+    }
 }

@@ -128,19 +128,6 @@ public abstract class TTDrawCommandBase
     {
         return string.IsNullOrEmpty(theGuid) ? Guid.Empty : new Guid(theGuid);
     }
-
-    protected static void AddColor(DataConverter theConverter, Color theColor)
-    {
-        theConverter.Add(theColor.r);
-        theConverter.Add(theColor.g);
-        theConverter.Add(theColor.b);
-        theConverter.Add(theColor.a);
-    }
-
-    protected static Color ReadColor(DataConverter theConverter)
-    {
-        return new Color(theConverter.ReadFloat(), theConverter.ReadFloat(), theConverter.ReadFloat(), theConverter.ReadFloat());
-    }
 }
 
 public class TTDrawCommandLineInit : TTDrawCommandBase
@@ -167,7 +154,7 @@ public class TTDrawCommandLineInit : TTDrawCommandBase
     {
         theConverter.AddGuid(itsLayerID);
         theConverter.Add((int)itsBrush);
-        AddColor(theConverter, itsColor);
+        theConverter.AddColor(itsColor);
         theConverter.Add(itsThickness);
         theConverter.Add(itsHasStartEnding);
     }
@@ -176,7 +163,7 @@ public class TTDrawCommandLineInit : TTDrawCommandBase
     {
         itsLayerID = theConverter.ReadGuid();
         itsBrush = (TTData.eBrush)theConverter.ReadInt();
-        itsColor = ReadColor(theConverter);
+        itsColor = theConverter.ReadColor();
         itsThickness = theConverter.ReadFloat();
         itsHasStartEnding = theConverter.ReadBool();
     }

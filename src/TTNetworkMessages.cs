@@ -16,15 +16,6 @@ public abstract class TTNetworkMessageBase
     protected abstract void Write(NetworkDataConverter theConverter);
     protected abstract void Read(NetworkDataConverter theConverter);
 
-    protected static void AddGuid(NetworkDataConverter theConverter, Guid theGuid)
-    {
-        theConverter.Add(theGuid.ToByteArray());
-    }
-
-    protected static Guid ReadGuid(NetworkDataConverter theConverter)
-    {
-        return new Guid(theConverter.ReadData());
-    }
 }
 
 public abstract class TTNetworkMessage<T> : TTNetworkMessageBase where T : TTNetworkMessage<T>, new()
@@ -178,7 +169,7 @@ public class TTNetworkMessageNodeSyncTransform : TTNetworkMessage<TTNetworkMessa
 
     protected override void Write(NetworkDataConverter theConverter)
     {
-        AddGuid(theConverter, itsNodeID);
+        theConverter.AddGuid(itsNodeID);
         theConverter.Add(itsPositionX);
         theConverter.Add(itsPositionY);
         theConverter.Add(itsPositionZ);
@@ -195,7 +186,7 @@ public class TTNetworkMessageNodeSyncTransform : TTNetworkMessage<TTNetworkMessa
 
     protected override void Read(NetworkDataConverter theConverter)
     {
-        itsNodeID = ReadGuid(theConverter);
+        itsNodeID = theConverter.ReadGuid();
         itsPositionX = theConverter.ReadFloat();
         itsPositionY = theConverter.ReadFloat();
         itsPositionZ = theConverter.ReadFloat();
@@ -216,8 +207,8 @@ public class TTNetworkMessageNodeSyncAlpha : TTNetworkMessage<TTNetworkMessageNo
     public Guid itsNodeID;
     public float itsAlpha;
 
-    protected override void Write(NetworkDataConverter theConverter) { AddGuid(theConverter, itsNodeID); theConverter.Add(itsAlpha); }
-    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = ReadGuid(theConverter); itsAlpha = theConverter.ReadFloat(); }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddGuid(itsNodeID); theConverter.Add(itsAlpha); }
+    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = theConverter.ReadGuid(); itsAlpha = theConverter.ReadFloat(); }
 }
 
 public class TTNetworkMessageNodeSyncDepth : TTNetworkMessage<TTNetworkMessageNodeSyncDepth>
@@ -225,8 +216,8 @@ public class TTNetworkMessageNodeSyncDepth : TTNetworkMessage<TTNetworkMessageNo
     public Guid itsNodeID;
     public float itsDepth;
 
-    protected override void Write(NetworkDataConverter theConverter) { AddGuid(theConverter, itsNodeID); theConverter.Add(itsDepth); }
-    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = ReadGuid(theConverter); itsDepth = theConverter.ReadFloat(); }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddGuid(itsNodeID); theConverter.Add(itsDepth); }
+    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = theConverter.ReadGuid(); itsDepth = theConverter.ReadFloat(); }
 }
 
 public class TTNetworkMessageNodeSyncAnimationSpeed : TTNetworkMessage<TTNetworkMessageNodeSyncAnimationSpeed>
@@ -234,8 +225,8 @@ public class TTNetworkMessageNodeSyncAnimationSpeed : TTNetworkMessage<TTNetwork
     public Guid itsNodeID;
     public float itsAnimationSpeed;
 
-    protected override void Write(NetworkDataConverter theConverter) { AddGuid(theConverter, itsNodeID); theConverter.Add(itsAnimationSpeed); }
-    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = ReadGuid(theConverter); itsAnimationSpeed = theConverter.ReadFloat(); }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddGuid(itsNodeID); theConverter.Add(itsAnimationSpeed); }
+    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = theConverter.ReadGuid(); itsAnimationSpeed = theConverter.ReadFloat(); }
 }
 
 public class TTNetworkMessageLinearAnimationStrength : TTNetworkMessage<TTNetworkMessageLinearAnimationStrength>
@@ -243,8 +234,8 @@ public class TTNetworkMessageLinearAnimationStrength : TTNetworkMessage<TTNetwor
     public Guid itsAnimationNodeID;
     public float itsStrength;
 
-    protected override void Write(NetworkDataConverter theConverter) { AddGuid(theConverter, itsAnimationNodeID); theConverter.Add(itsStrength); }
-    protected override void Read(NetworkDataConverter theConverter) { itsAnimationNodeID = ReadGuid(theConverter); itsStrength = theConverter.ReadFloat(); }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddGuid(itsAnimationNodeID); theConverter.Add(itsStrength); }
+    protected override void Read(NetworkDataConverter theConverter) { itsAnimationNodeID = theConverter.ReadGuid(); itsStrength = theConverter.ReadFloat(); }
 }
 
 public class TTNetworkMessageNodeBake : TTNetworkMessage<TTNetworkMessageNodeBake>
@@ -252,8 +243,8 @@ public class TTNetworkMessageNodeBake : TTNetworkMessage<TTNetworkMessageNodeBak
     public Guid itsNodeID;
     public bool itsBake;
 
-    protected override void Write(NetworkDataConverter theConverter) { AddGuid(theConverter, itsNodeID); theConverter.Add(itsBake); }
-    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = ReadGuid(theConverter); itsBake = theConverter.ReadBool(); }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddGuid(itsNodeID); theConverter.Add(itsBake); }
+    protected override void Read(NetworkDataConverter theConverter) { itsNodeID = theConverter.ReadGuid(); itsBake = theConverter.ReadBool(); }
 }
 
 // The node id travels as Guid text here, as the sender sets it.
@@ -287,7 +278,7 @@ public abstract class TTNetworkMessageNodeList<T> : TTNetworkMessage<T> where T 
         theConverter.Add(itsNodeIDs.Count);
         foreach (Guid anID in itsNodeIDs)
         {
-            AddGuid(theConverter, anID);
+            theConverter.AddGuid(anID);
         }
     }
 
@@ -297,7 +288,7 @@ public abstract class TTNetworkMessageNodeList<T> : TTNetworkMessage<T> where T 
         int aCount = theConverter.ReadInt();
         for (int i = 0; i < aCount; i++)
         {
-            itsNodeIDs.Add(ReadGuid(theConverter));
+            itsNodeIDs.Add(theConverter.ReadGuid());
         }
     }
 }
@@ -351,7 +342,7 @@ public class TTNetworkMessageAnimationsOffset : TTNetworkMessage<TTNetworkMessag
         theConverter.Add(itsOffsets.Count);
         foreach (KeyValuePair<Guid, float> aPair in itsOffsets)
         {
-            AddGuid(theConverter, aPair.Key);
+            theConverter.AddGuid(aPair.Key);
             theConverter.Add(aPair.Value);
         }
     }
@@ -361,7 +352,7 @@ public class TTNetworkMessageAnimationsOffset : TTNetworkMessage<TTNetworkMessag
         int aCount = theConverter.ReadInt();
         for (int i = 0; i < aCount; i++)
         {
-            itsOffsets[ReadGuid(theConverter)] = theConverter.ReadFloat();
+            itsOffsets[theConverter.ReadGuid()] = theConverter.ReadFloat();
         }
     }
 }
@@ -415,21 +406,8 @@ public class TTNetworkMessageColor : TTNetworkMessage<TTNetworkMessageColor>
     public void SetColor(Color theColor) { itsColor = theColor; }
     public Color GetColor() { return itsColor; }
 
-    protected override void Write(NetworkDataConverter theConverter) { AddColor(theConverter, itsColor); }
-    protected override void Read(NetworkDataConverter theConverter) { itsColor = ReadColor(theConverter); }
-
-    internal static void AddColor(NetworkDataConverter theConverter, Color theColor)
-    {
-        theConverter.Add(theColor.r);
-        theConverter.Add(theColor.g);
-        theConverter.Add(theColor.b);
-        theConverter.Add(theColor.a);
-    }
-
-    internal static Color ReadColor(NetworkDataConverter theConverter)
-    {
-        return new Color(theConverter.ReadFloat(), theConverter.ReadFloat(), theConverter.ReadFloat(), theConverter.ReadFloat());
-    }
+    protected override void Write(NetworkDataConverter theConverter) { theConverter.AddColor(itsColor); }
+    protected override void Read(NetworkDataConverter theConverter) { itsColor = theConverter.ReadColor(); }
 }
 
 public abstract class TTNetworkMessageAimTrail<T> : TTNetworkMessage<T> where T : TTNetworkMessageAimTrail<T>, new()
@@ -464,7 +442,7 @@ public class TTNetworkMessageAimTrailSetPosition : TTNetworkMessageAimTrail<TTNe
         theConverter.Add(itsPosition.x);
         theConverter.Add(itsPosition.y);
         theConverter.Add(itsPosition.z);
-        TTNetworkMessageColor.AddColor(theConverter, itsColor);
+        theConverter.AddColor(itsColor);
         theConverter.Add(itsBrushSizeTimesPressure);
     }
 
@@ -472,7 +450,7 @@ public class TTNetworkMessageAimTrailSetPosition : TTNetworkMessageAimTrail<TTNe
     {
         base.Read(theConverter);
         itsPosition = new Vector3(theConverter.ReadFloat(), theConverter.ReadFloat(), theConverter.ReadFloat());
-        itsColor = TTNetworkMessageColor.ReadColor(theConverter);
+        itsColor = theConverter.ReadColor();
         itsBrushSizeTimesPressure = theConverter.ReadFloat();
     }
 }

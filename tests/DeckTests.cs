@@ -472,26 +472,7 @@ public class DeckTests : IDisposable
     {
         List<TTDrawCommandBase> aTemplate = LayerCommands(theLayer);
         aTemplate.RemoveAt(3);
-        TTDrawCommandNodeCreateLayer aCreate = (TTDrawCommandNodeCreateLayer)aTemplate[0];
-        Guid aLine = aTemplate[1].GetNodeID();
-        List<TTDrawCommandBase> aNormalized = CommandNormalizer.NormalizeCommands(aTemplate).NormalizedCommands;
-        FileDataConverter aConverter = new FileDataConverter();
-        aConverter.Add((byte)0xDD);
-        aConverter.Add((byte)2);
-        aConverter.Add(1);
-        aConverter.Add((byte)0);
-        aConverter.Add(TTDrawCommandBase.CommandsToBytes(aNormalized, new FileDataConverter()));
-        aConverter.Add(4);
-        aConverter.Add(0);
-        List<byte> aGuids = new List<byte>();
-        foreach (Guid aGuid in new[] { theLayer, aCreate.GetRecordingNodeID(), aCreate.GetAnimationsNodeID(), aLine })
-        {
-            aGuids.AddRange(aGuid.ToByteArray());
-        }
-        aConverter.Add(aGuids.ToArray());
-        aConverter.Add(new byte[0]);
-        aConverter.Add(0);
-        return aConverter.GetBytes();
+        return LegacyDeckFile.Write(2, aTemplate);
     }
 
     [Fact]

@@ -623,25 +623,7 @@ public class SerializationTests
         aCreate.Init(theLayer, Guid.NewGuid(), Guid.NewGuid(), false, false, Vector3.zero, 1f, Quaternion.identity, 0f, 1f, 1f);
         List<TTDrawCommandBase> aTemplate = new List<TTDrawCommandBase> { aCreate };
         aTemplate.AddRange(MakeLine(theLine, theLayer));
-        List<TTDrawCommandBase> aNormalized = CommandNormalizer.NormalizeCommands(aTemplate).NormalizedCommands;
-
-        FileDataConverter aConverter = new FileDataConverter();
-        aConverter.Add((byte)0xDD);
-        aConverter.Add(theVersion);
-        aConverter.Add(1);
-        aConverter.Add((byte)0);
-        aConverter.Add(AllBytes(aNormalized));
-        aConverter.Add(4);
-        aConverter.Add(0);
-        List<byte> aGuids = new List<byte>();
-        foreach (Guid aGuid in new[] { theLayer, aCreate.GetRecordingNodeID(), aCreate.GetAnimationsNodeID(), theLine })
-        {
-            aGuids.AddRange(aGuid.ToByteArray());
-        }
-        aConverter.Add(aGuids.ToArray());
-        aConverter.Add(new byte[0]);
-        aConverter.Add(0);
-        return aConverter.GetBytes();
+        return LegacyDeckFile.Write(theVersion, aTemplate);
     }
 
     [Fact]
