@@ -274,6 +274,40 @@ public class DeckTests : IDisposable
         Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
     }
 
+    // A Pro user (bought, Pro switched on) starts without an exception, and the deck made and
+    // selected in the decks menu is the selected one at the next start.
+    [Fact]
+    public void AProUserStartsAndKeepsTheDeckSelectedInTheDecksMenu()
+    {
+        TestBoot aBoot = null;
+        string aStart = Output(() => aBoot = Boot(true, () => TTGlobals.SetSetting(TTSetting.IsPro, true)));
+        using (aBoot)
+        {
+            Assert.DoesNotContain("Exception", aStart);
+            aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+            aBoot.Send("tap Canvas/LayerArea/ButtonDone");
+            aBoot.Step(2);
+            aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
+            aBoot.Send("tap Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/Header/ButtonAddDeck");
+            aBoot.Send("type Show");
+            TTDeck aDeck = Decks.GetSelectedDeck();
+            Assert.Equal("Show", aDeck.GetName());
+
+            Assert.DoesNotContain("Exception", Output(() => Restart(aBoot)));
+            Assert.Equal(aDeck.itsID, Decks.GetSelectedDeck().itsID);
+        }
+    }
+
+    static string Output(Action theAction)
+    {
+        TextWriter anOut = Console.Out;
+        StringWriter aCapture = new StringWriter();
+        Console.SetOut(aCapture);
+        try { theAction(); }
+        finally { Console.SetOut(anOut); }
+        return aCapture.ToString();
+    }
+
     [Fact]
     public void SelectedLayersAreSavedAsAnItemWithSnapshotAndSceneDocAndLoadBack()
     {

@@ -15,13 +15,15 @@ public static partial class TTLifecycle
     {
         public struct InitializePending { }
         public struct TickAll { }
+        public struct StartGui { }
     }
 
     static readonly HashSet<IInitializable> itsInitialized = new HashSet<IInitializable>();
     static List<IInitializable> itsPending;
     static bool itsSceneStarted;
 
-    /// <summary>Places the initialize step before the Start batch and the tick after Update().</summary>
+    /// <summary>Places the initialize step before the Start batch, the GUI start after it (OnGuiStarted may use
+    /// what Start set), and the tick after Update().</summary>
     public static void Install()
     {
         itsInitialized.Clear();
@@ -35,6 +37,7 @@ public static partial class TTLifecycle
             {
                 int aStart = aChildren.FindIndex(s => s.type == typeof(EarlyUpdate.ScriptRunDelayedStartupFrame));
                 aChildren.Insert(Math.Max(0, aStart), new PlayerLoopSystem { type = typeof(Systems.InitializePending), updateDelegate = InitializeAll });
+                aChildren.Insert(aChildren.FindIndex(s => s.type == typeof(EarlyUpdate.ScriptRunDelayedStartupFrame)) + 1, new PlayerLoopSystem { type = typeof(Systems.StartGui), updateDelegate = StartGui });
             }
             if (aLoop.subSystemList[i].type == typeof(Update))
                 aChildren.Add(new PlayerLoopSystem { type = typeof(Systems.TickAll), updateDelegate = TickAll });
@@ -43,7 +46,7 @@ public static partial class TTLifecycle
         PlayerLoop.SetPlayerLoop(aLoop);
     }
 
-    /// <summary>Initialize on every registered object that has not had it, in registration order, then the GUI start.</summary>
+    /// <summary>Initialize on every registered object that has not had it, in registration order.</summary>
     public static void InitializeAll()
     {
         List<IInitializable> aPending = KGFAccessor.GetObjects<IInitializable>().FindAll(o => !itsInitialized.Contains(o));
@@ -70,6 +73,10 @@ public static partial class TTLifecycle
                 itsPending = null;
             }
         }
+    }
+
+    static void StartGui()
+    {
         StartGuiControls(!itsSceneStarted);
         itsSceneStarted = true;
     }

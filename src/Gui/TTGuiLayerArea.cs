@@ -34,8 +34,6 @@ public class TTGuiLayerArea : TTGuiGestureHandler, ITickable
         itsButtonNewLayer.EventTap += HandleEventButtonNewLayerTap;
         itsButtonDone.EventTap += HandleEventButtonDoneTap;
         itsButtonOK.EventTap += HandleEventButtonOKTap;
-        // The program starts in paint mode.
-        SwitchToPaintMode();
     }
 
     public void CreateNewLayer()
@@ -66,6 +64,9 @@ public class TTGuiLayerArea : TTGuiGestureHandler, ITickable
 
     public void UpdateMethod()
     {
+        // The program starts in paint mode, once the GUI has started.
+        if (itsData.GetGuiMode() == TTData.eGuiMode.eStarting)
+            SwitchToPaintMode();
         List<TTSceneGraphNode> aRoots = itsSceneGraph.GetSceneGraphRootNodes();
         HashSet<Guid> aShown = new HashSet<Guid>();
         foreach (TTSceneGraphNode aRoot in aRoots)
