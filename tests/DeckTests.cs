@@ -280,7 +280,7 @@ public class DeckTests : IDisposable
     public void AProUserStartsAndKeepsTheDeckSelectedInTheDecksMenu()
     {
         TestBoot aBoot = null;
-        string aStart = Output(() => aBoot = Boot(true, () => TTGlobals.SetSetting(TTSetting.IsPro, true)));
+        string aStart = TestBoot.Output(() => aBoot = Boot(true, () => TTGlobals.SetSetting(TTSetting.IsPro, true)));
         using (aBoot)
         {
             Assert.DoesNotContain("Exception", aStart);
@@ -293,19 +293,9 @@ public class DeckTests : IDisposable
             TTDeck aDeck = Decks.GetSelectedDeck();
             Assert.Equal("Show", aDeck.GetName());
 
-            Assert.DoesNotContain("Exception", Output(() => Restart(aBoot)));
+            Assert.DoesNotContain("Exception", TestBoot.Output(() => Restart(aBoot)));
             Assert.Equal(aDeck.itsID, Decks.GetSelectedDeck().itsID);
         }
-    }
-
-    static string Output(Action theAction)
-    {
-        TextWriter anOut = Console.Out;
-        StringWriter aCapture = new StringWriter();
-        Console.SetOut(aCapture);
-        try { theAction(); }
-        finally { Console.SetOut(anOut); }
-        return aCapture.ToString();
     }
 
     [Fact]

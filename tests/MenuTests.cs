@@ -30,16 +30,6 @@ public class MenuTests
     static JToken Saved(string theKey) =>
         JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "settings.json")))["settings"][theKey];
 
-    static string Output(Action theAction)
-    {
-        TextWriter anOut = Console.Out;
-        StringWriter aCapture = new StringWriter();
-        Console.SetOut(aCapture);
-        try { theAction(); }
-        finally { Console.SetOut(anOut); }
-        return aCapture.ToString();
-    }
-
     static string BannerText() => Messages._tmpTexts[0].text;
 
     // Banners slide in and out for a second each.
@@ -178,8 +168,8 @@ public class MenuTests
         Manager.OpenMenuMain();
         aBoot.Step();
         aBoot.Send("tap " + Menus + "MenuGenerated/MenuMain/ButtonAbout");
-        Assert.Contains("OpenURL: https://www.vendor.example/privacy-policy", Output(() => aBoot.Send("tap " + Menus + "MenuHelp/ButtonPrivacyPolicy")));
-        Assert.Contains("OpenURL: https://www.community.example/", Output(() => aBoot.Send("tap " + Menus + "MenuHelp/ButtonCommunity")));
+        Assert.Contains("OpenURL: https://www.vendor.example/privacy-policy", TestBoot.Output(() => aBoot.Send("tap " + Menus + "MenuHelp/ButtonPrivacyPolicy")));
+        Assert.Contains("OpenURL: https://www.community.example/", TestBoot.Output(() => aBoot.Send("tap " + Menus + "MenuHelp/ButtonCommunity")));
         aBoot.Send("tap " + Menus + "MenuHelp/ButtonCredits");
         Assert.True(Shown("MenuCredits"));
         Assert.False(Shown("MenuHelp"));

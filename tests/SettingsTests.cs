@@ -73,22 +73,6 @@ public class SettingsTests : IDisposable
         return (JObject)JObject.Parse(File.ReadAllText(SettingsPath))["settings"];
     }
 
-    static string CaptureOutput(Action theAction)
-    {
-        TextWriter aOut = Console.Out;
-        StringWriter aCapture = new StringWriter();
-        Console.SetOut(aCapture);
-        try
-        {
-            theAction();
-        }
-        finally
-        {
-            Console.SetOut(aOut);
-        }
-        return aCapture.ToString();
-    }
-
     [Fact]
     public void CommandLineResolutionSetsTheCanvasAndIsSaved()
     {
@@ -113,7 +97,7 @@ public class SettingsTests : IDisposable
     public void MalformedResolutionIsIgnoredWithItsWarning(string theValue, string theWarning)
     {
         TTCommandLine.ParseResult aResult = TTCommandLine.Parse(new[] { "-r", theValue });
-        string aOutput = CaptureOutput(() => TTCommandLine.Apply(aResult));
+        string aOutput = TestBoot.Output(() => TTCommandLine.Apply(aResult));
 
         Assert.False(aResult.HasCanvasResolution);
         Assert.Contains(aResult.Warnings, theLine => theLine.Contains(theWarning));
@@ -125,7 +109,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void SwitchesAreRecordedAndSummed()
     {
-        string aOutput = CaptureOutput(() => TTCommandLine.Apply(TTCommandLine.Parse(new[] { "-f", "-v", "-s", "-h", "Stage", "-p" })));
+        string aOutput = TestBoot.Output(() => TTCommandLine.Apply(TTCommandLine.Parse(new[] { "-f", "-v", "-s", "-h", "Stage", "-p" })));
 
         Assert.True((bool)TTGlobals.GetCommandLineArg(eCommandLineArgs.eStartFullscreen));
         Assert.False(TTGlobals.GetSetting(TTSetting.ShowWelcomeScreen));

@@ -50,6 +50,17 @@ public sealed class TestBoot : IDisposable
         aStore.GetField("_path", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
     }
 
+    /// <summary>What theAction prints, as the program's standard output.</summary>
+    public static string Output(Action theAction)
+    {
+        TextWriter anOut = Console.Out;
+        StringWriter aCapture = new StringWriter();
+        Console.SetOut(aCapture);
+        try { theAction(); }
+        finally { Console.SetOut(anOut); }
+        return aCapture.ToString();
+    }
+
     public void Dispose()
     {
         PlayerHost.Reset();
