@@ -336,7 +336,7 @@ public class DeckTests : IDisposable
         KGFAccessor.GetObject<TTData>().SetGuiMode(TTData.eGuiMode.eAnimation);
         aBoot.Step();
         TTGuiPanelDecks aPanel = KGFAccessor.GetObject<TTGuiPanelDecks>();
-        aBoot.Send("tap " + PathOf(aPanel.itsButtonAddItem.transform));
+        aBoot.Send("tap " + TestBoot.PathOf(aPanel.itsButtonAddItem.transform));
         aBoot.Step(2);
         Assert.Equal(10, Decks.GetMyDeck().GetDeckItems().Count);
         Assert.Equal("More layers are a Velreno Pro feature.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
@@ -346,11 +346,6 @@ public class DeckTests : IDisposable
         StoreStandIn.SetPurchasedForTest(true);
         Assert.True(Files.SaveDeckItemFromNetwork(Guid.NewGuid().ToString(), "item", Png(), new byte[] { 1 }, "127.0.0.1"));
         Assert.Equal(11, Decks.GetMyDeck().GetDeckItems().Count);
-    }
-
-    static string PathOf(Transform theTransform)
-    {
-        return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
     }
 
     [Fact]
@@ -436,7 +431,7 @@ public class DeckTests : IDisposable
         Environment.SetEnvironmentVariable("VELRENO_FOLDER_DIALOG", aChosen);
         try
         {
-            aBoot.Send("tap " + PathOf(KGFAccessor.GetObject<TTGuiMenuDecks>().itsButtonSavePath.transform));
+            aBoot.Send("tap " + TestBoot.PathOf(KGFAccessor.GetObject<TTGuiMenuDecks>().itsButtonSavePath.transform));
         }
         finally
         {

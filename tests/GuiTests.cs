@@ -10,14 +10,7 @@ public class GuiTests
 {
     static TestBoot Boot()
     {
-        // A returning user: the welcome screen of a first start stays closed.
-        TestBoot aBoot = TestBoot.Start(() =>
-        {
-            TTGlobals.SetSetting(TTSetting.ShowWelcomeScreen, false);
-            TTMainScene.Load();
-        });
-        aBoot.Step(3);
-        return aBoot;
+        return TestBoot.StartReturning();
     }
 
     static T Get<T>() where T : class
@@ -33,21 +26,6 @@ public class GuiTests
     static List<TTSceneGraphLayer> RootLayers()
     {
         return Get<TTSceneGraph>().GetSceneGraphRootLayers();
-    }
-
-    // Draws a line in paint mode and returns its layer.
-    static TTSceneGraphLayer DrawLine(TestBoot theBoot, float theY = 500f)
-    {
-        theBoot.Send("drag Canvas/Workspace 800 " + theY + " 1000 " + (theY + 100f));
-        theBoot.Step(2);
-        return Get<TTSceneGraph>().GetSceneGraphLayer(Get<TTData>().GetCurrentLayerID());
-    }
-
-    static void SwitchToAnimationMode(TestBoot theBoot)
-    {
-        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
-        theBoot.Step(3);
-        Assert.Equal(TTData.eGuiMode.eAnimation, Get<TTData>().GetGuiMode());
     }
 
     // The greatest value theProbe returned in any frame while theCommand ran.
@@ -73,12 +51,12 @@ public class GuiTests
         using TestBoot aBoot = Boot();
         Assert.Equal(TTData.eGuiMode.ePaint, Get<TTData>().GetGuiMode());
 
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
         Assert.NotNull(aLayer);
         Assert.Single(RootLayers());
         Assert.Single(LinesOf(aLayer));
 
-        DrawLine(aBoot, 300f);
+        aBoot.DrawLine(300f);
         Assert.Single(RootLayers());
         Assert.Equal(2, LinesOf(aLayer).Count);
     }
@@ -87,10 +65,10 @@ public class GuiTests
     public void EraserDragDrawsAnEraserLine()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.Send("key Erase down");
         aBoot.Step(1);
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         aBoot.Send("key Erase up");
 
         Assert.Equal(1, LinesOf(aLayer).Count(l => l.GetIsEraser()));
@@ -139,8 +117,8 @@ public class GuiTests
     public void AnimationModeTapSelectsTheLayerUnderTheFinger()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Get<TTSceneGraph>().DeselectNodesSelected();
 
         aBoot.Send("tap Canvas/Workspace");
@@ -153,10 +131,10 @@ public class GuiTests
     public void LayerCardTapSelectsItsTree()
     {
         using TestBoot aBoot = Boot();
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         Get<TTSceneGraph>().DeselectNodesSelected();
 
         // The later card lies on top where the cards overlap.
@@ -170,10 +148,10 @@ public class GuiTests
     public void BoxDragInTheLayerAreaSelectsTheCardsInTheBand()
     {
         using TestBoot aBoot = Boot();
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         Get<TTSceneGraph>().DeselectNodesSelected();
 
         // From the top of the panel to its bottom covers every card.
@@ -190,8 +168,8 @@ public class GuiTests
     public void DragInAnimationModeMovesTheSelection()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
         aSceneGraph.DeselectNodesSelected();
         aSceneGraph.SetTreeSelected(aLayer, true);
@@ -209,10 +187,10 @@ public class GuiTests
     {
         using TestBoot aBoot = Boot();
         TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         foreach (TTSceneGraphLayer aRoot in RootLayers())
             aSceneGraph.SetTreeSelected(aRoot, true);
         aBoot.Send("key GroupLayers");
@@ -236,8 +214,8 @@ public class GuiTests
     {
         using TestBoot aBoot = Boot();
         TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         aSceneGraph.SetTreeSelected(aLayer, true);
 
         float aScale = aLayer.GetScaleGlobal();
@@ -259,8 +237,8 @@ public class GuiTests
     public void KeyDeletesTheSelection()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Get<TTSceneGraph>().SetTreeSelected(aLayer, true);
 
         aBoot.Send("key DeleteNode");
@@ -274,10 +252,10 @@ public class GuiTests
     {
         using TestBoot aBoot = Boot();
         TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         foreach (TTSceneGraphLayer aLayer in RootLayers())
             aSceneGraph.SetTreeSelected(aLayer, true);
 
@@ -351,7 +329,7 @@ public class GuiTests
         aBoot.Send("key BrushSize 0.5");
         Assert.Equal(0.5f, aData.GetBrushSizeNormalized(), 3);
 
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         TTInput anInput = Get<TTInput>();
         aBoot.Send("key LayerAlpha 0.3");
         Assert.Equal(0.3f, anInput.itsSliderLayerTransparency.GetValue(), 3);
@@ -401,7 +379,7 @@ public class GuiTests
         Environment.SetEnvironmentVariable("VELRENO_FILE_DIALOG", aPicture);
         try
         {
-            SwitchToAnimationMode(aBoot);
+            aBoot.SwitchToAnimationMode();
             aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonImportImage");
             aBoot.Step(3);
         }
@@ -416,7 +394,7 @@ public class GuiTests
     public void FullScreenHidesTheGuiUntilEscape()
     {
         using TestBoot aBoot = Boot();
-        SwitchToAnimationMode(aBoot);
+        aBoot.SwitchToAnimationMode();
 
         aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonFullscreen");
         Assert.True(Get<TTData>().GetFullScreen());
@@ -489,8 +467,8 @@ public class GuiTests
     public void ASliderDragMovesTheValueByEachStepOverItsHeight()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Get<TTSceneGraph>().SetTreeSelected(aLayer, true);
         Get<TTSceneGraph>().SelectionChanged();
         aBoot.Step(2);

@@ -20,12 +20,7 @@ public class InspectorTests : IDisposable
     // A Pro user buys and switches Pro on once the program runs.
     static TestBoot Boot(bool thePro = false)
     {
-        TestBoot aBoot = TestBoot.Start(() =>
-        {
-            TTGlobals.SetSetting(TTSetting.ShowWelcomeScreen, false);
-            TTMainScene.Load();
-        });
-        aBoot.Step(3);
+        TestBoot aBoot = TestBoot.StartReturning();
         if (thePro)
         {
             StoreStandIn.SetPurchasedForTest(true);
@@ -42,20 +37,6 @@ public class InspectorTests : IDisposable
 
     static TTSceneGraph SceneGraph => Get<TTSceneGraph>();
 
-    static TTSceneGraphLayer DrawLine(TestBoot theBoot, float theY = 500f)
-    {
-        theBoot.Send("drag Canvas/Workspace 800 " + theY + " 1000 " + (theY + 100f));
-        theBoot.Step(2);
-        return SceneGraph.GetSceneGraphLayer(Get<TTData>().GetCurrentLayerID());
-    }
-
-    static void SwitchToAnimationMode(TestBoot theBoot)
-    {
-        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
-        theBoot.Step(3);
-        Assert.Equal(TTData.eGuiMode.eAnimation, Get<TTData>().GetGuiMode());
-    }
-
     // Selects the trees as a tap on their cards does; the inspector rebuilds in the next frame.
     static void Select(TestBoot theBoot, params TTSceneGraphNode[] theNodes)
     {
@@ -71,17 +52,12 @@ public class InspectorTests : IDisposable
         return PlayerHost.FindPath(thePath);
     }
 
-    static string PathOf(Transform theTransform)
-    {
-        return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
-    }
-
     [Fact]
     public void TheDeleteButtonDeletesTheSelection()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aLayer);
 
         aBoot.Send("tap " + kButtons + "ButtonDeleteNode");
@@ -95,7 +71,7 @@ public class InspectorTests : IDisposable
     public void APressOnAnInspectorButtonDoesNotAlsoDrawOnTheWorkspaceUnderIt()
     {
         using TestBoot aBoot = Boot();
-        DrawLine(aBoot);
+        aBoot.DrawLine();
         int aLines = SceneGraph.GetSceneGraphLines().Count;
 
         aBoot.Send("tap " + kButtons + "ButtonEraser 0.3");
@@ -108,15 +84,15 @@ public class InspectorTests : IDisposable
     {
         using (TestBoot aBoot = Boot())
         {
-            Select(aBoot, DrawLine(aBoot));
-            SwitchToAnimationMode(aBoot);
+            Select(aBoot, aBoot.DrawLine());
+            aBoot.SwitchToAnimationMode();
             aBoot.Step(2);
             Assert.Null(Find(kButtons + "ButtonDuplicateNode"));
         }
         using (TestBoot aBoot = Boot(thePro: true))
         {
-            TTSceneGraphLayer aLayer = DrawLine(aBoot);
-            SwitchToAnimationMode(aBoot);
+            TTSceneGraphLayer aLayer = aBoot.DrawLine();
+            aBoot.SwitchToAnimationMode();
             Select(aBoot, aLayer);
 
             aBoot.Send("tap " + kButtons + "ButtonDuplicateNode");
@@ -129,10 +105,10 @@ public class InspectorTests : IDisposable
     public void TheGroupAndUngroupButtonsGroupAndUngroupTheSelection()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aFirst = DrawLine(aBoot);
+        TTSceneGraphLayer aFirst = aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aFirst, aSecond);
 
         aBoot.Send("tap " + kButtons + "ButtonGroupNodes");
@@ -150,8 +126,8 @@ public class InspectorTests : IDisposable
     public void AFrozenSelectionDisablesTheButtonsAndTheAlphaSlider()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aLayer);
         Assert.True(Find(kActions + "/SliderArea/SliderTransparency").GetComponent<TTGuiSlider>().GetInteractable());
 
@@ -173,10 +149,10 @@ public class InspectorTests : IDisposable
     public void TheAlphaSliderAndTheLayerAlphaKeySetTheSelectionsAlpha()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aFirst = DrawLine(aBoot);
+        TTSceneGraphLayer aFirst = aBoot.DrawLine();
         aBoot.Send("key NewLayer");
-        TTSceneGraphLayer aSecond = DrawLine(aBoot, 300f);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aFirst);
         Assert.Equal(1f, aFirst.GetAlphaLocal(), 3);
 
@@ -199,7 +175,7 @@ public class InspectorTests : IDisposable
     public void TheRewindSliderHidesTheLatestPointsOfTheLayer()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
         string aSlider = kActions + "/SliderArea/SliderRewind";
         Assert.NotNull(Find(aSlider));
         Assert.False(aLayer.IsRewinded);
@@ -214,8 +190,8 @@ public class InspectorTests : IDisposable
     public void TheAnimationPanelRecordsPlaysPausesAndChangesSpeedAndOffset()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aLayer);
 
         // While one finger holds record, another moves the layer; the move stands in for it here.
@@ -270,11 +246,11 @@ public class InspectorTests : IDisposable
     public void TheDeckItemButtonsInsertShareAndDelete()
     {
         using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = DrawLine(aBoot);
-        SwitchToAnimationMode(aBoot);
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
         Select(aBoot, aLayer);
         Assert.Null(Find(kButtons + "InspectorDecks"));
-        aBoot.Send("tap " + PathOf(Get<TTGuiPanelDecks>().itsButtonAddItem.transform));
+        aBoot.Send("tap " + TestBoot.PathOf(Get<TTGuiPanelDecks>().itsButtonAddItem.transform));
         aBoot.Step(2);
         TTDeck aDeck = Get<TTDeckList>().GetSelectedDeck();
         Assert.Single(aDeck.GetDeckItems());
@@ -301,7 +277,7 @@ public class InspectorTests : IDisposable
     static void SelectDeckItem(TestBoot theBoot)
     {
         TTGuiDeckItem anItem = Get<TTGuiDeckItems>().GetComponentsInChildren<TTGuiDeckItem>().Single();
-        theBoot.Send("tap " + PathOf(anItem.transform));
+        theBoot.Send("tap " + TestBoot.PathOf(anItem.transform));
         theBoot.Step(2);
         Assert.Single(Get<TTGuiDeckItems>().GetDeckItemsSelected());
     }
@@ -334,7 +310,7 @@ public class InspectorTests : IDisposable
     {
         using TestBoot aBoot = Boot();
         Assert.Null(Find("Canvas/PanelMeta/Bar"));
-        SwitchToAnimationMode(aBoot);
+        aBoot.SwitchToAnimationMode();
         Assert.NotNull(Find("Canvas/PanelMeta/Bar/ButtonNetwork"));
 
         aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");

@@ -35,6 +35,39 @@ public sealed class TestBoot : IDisposable
         PlayerHost.Step(theFrames);
     }
 
+    /// <summary>A returning user's start: the welcome screen of a first start stays closed.</summary>
+    public static TestBoot StartReturning()
+    {
+        TestBoot aBoot = Start(() =>
+        {
+            TTGlobals.SetSetting(TTSetting.ShowWelcomeScreen, false);
+            TTMainScene.Load();
+        });
+        aBoot.Step(3);
+        return aBoot;
+    }
+
+    /// <summary>Draws a line in paint mode by a drag on the workspace and returns its layer.</summary>
+    public TTSceneGraphLayer DrawLine(float theY = 500f)
+    {
+        Send("drag Canvas/Workspace 800 " + theY + " 1000 " + (theY + 100f));
+        Step(2);
+        return KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLayer(KGFAccessor.GetObject<TTData>().GetCurrentLayerID());
+    }
+
+    public void SwitchToAnimationMode()
+    {
+        Send("tap Canvas/LayerArea/ButtonDone");
+        Step(3);
+        Xunit.Assert.Equal(TTData.eGuiMode.eAnimation, KGFAccessor.GetObject<TTData>().GetGuiMode());
+    }
+
+    /// <summary>The typed PATH of a GameObject: the names from the root joined by '/'.</summary>
+    public static string PathOf(Transform theTransform)
+    {
+        return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
+    }
+
     /// <summary>A typed command, as on standard input; returns once it and any wait it started are done.</summary>
     public void Send(string theCommandLine)
     {
