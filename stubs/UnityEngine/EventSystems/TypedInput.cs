@@ -1,5 +1,5 @@
-// Stand-in for the touch, mouse and keyboard of Unity's input module: the typed commands tap, drag, key and type,
-// delivered through the EventSystems handlers as Unity's touch input module delivers a finger.
+// Stand-in for the touch, mouse and keyboard of Unity's input module: the typed commands tap, drag, down, up, key and
+// type, delivered through the EventSystems handlers as Unity's touch input module delivers each finger.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,8 +11,18 @@ namespace UnityEngine.EventSystems
 {
     public static partial class TypedInput
     {
-        // The finger that typed commands use; touch ids count from 0.
-        const int kPointerId = 0;
+        // Fingers kept down by `down`, in the order they went down, with the PATH each was typed with.
+        static readonly List<KeyValuePair<string, PointerEventData>> sHeld = new List<KeyValuePair<string, PointerEventData>>();
+
+        static TypedInput() { PlayerHost.EventReset += sHeld.Clear; }
+
+        // A new finger takes the lowest id that no held finger has, as a touch screen numbers its fingers from 0.
+        static int FreePointerId()
+        {
+            int anId = 0;
+            while (sHeld.Exists(h => h.Value.pointerId == anId)) anId++;
+            return anId;
+        }
 
         static float ParseFloat(string theText) { return float.Parse(theText, CultureInfo.InvariantCulture); }
 
@@ -78,12 +88,13 @@ namespace UnityEngine.EventSystems
 
         static PointerEventData Press(GameObject thePathObject, Vector2 thePosition)
         {
+            int anId = FreePointerId();
             PointerEventData aData = new PointerEventData(EventSystem.current)
             {
-                pointerId = kPointerId, position = thePosition, pressPosition = thePosition, delta = Vector2.zero,
+                pointerId = anId, position = thePosition, pressPosition = thePosition, delta = Vector2.zero,
                 button = PointerEventData.InputButton.Left, eligibleForClick = true, useDragThreshold = true
             };
-            Input.PointerDown(kPointerId, thePosition);
+            Input.PointerDown(anId, thePosition);
             GameObject anOver = PressTarget(thePathObject, aData);
             aData.pointerPressRaycast = aData.pointerCurrentRaycast;
 
@@ -211,6 +222,32 @@ namespace UnityEngine.EventSystems
                 Move(aData, Vector2.Lerp(theFrom, theTo, i / (float)theSteps));
             }
             yield return null;
+            Release(aData);
+        }
+
+        // down PATH [X Y]: a new finger down at X,Y on PATH (its centre without X Y), kept down while other commands act.
+        [PlayerCommand("down")]
+        static void CommandDown(string[] theArgs)
+        {
+            int aPathWords = theArgs.Length >= 3 && float.TryParse(theArgs[theArgs.Length - 2], NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+                && float.TryParse(theArgs[theArgs.Length - 1], NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? theArgs.Length - 2 : theArgs.Length;
+            if (aPathWords == 0) { Debug.LogWarning("usage: down PATH [X Y]"); return; }
+            string aPath = string.Join(" ", theArgs, 0, aPathWords).Trim('/');
+            GameObject anObject = FindOrWarn("down", aPath);
+            if (anObject == null) return;
+            Vector2 aPosition = aPathWords < theArgs.Length ? new Vector2(ParseFloat(theArgs[aPathWords]), ParseFloat(theArgs[aPathWords + 1])) : ScreenCentre(anObject);
+            sHeld.Add(new KeyValuePair<string, PointerEventData>(aPath, Press(anObject, aPosition)));
+        }
+
+        // up PATH: lifts the first finger that `down` holds on PATH.
+        [PlayerCommand("up")]
+        static void CommandUp(string[] theArgs)
+        {
+            string aPath = string.Join(" ", theArgs).Trim('/');
+            int anIndex = sHeld.FindIndex(h => h.Key == aPath);
+            if (anIndex < 0) { Debug.LogWarning("up: no finger is held on " + aPath); return; }
+            PointerEventData aData = sHeld[anIndex].Value;
+            sHeld.RemoveAt(anIndex);
             Release(aData);
         }
 
