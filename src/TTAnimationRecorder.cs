@@ -43,6 +43,11 @@ public class TTAnimationRecorder : KGFObject, IInitializable, ITickable, IAnimat
         {
             StartRecording(aStatus == TTData.eRecordingAnimationStatus.eRecordingLinear);
         }
+        else
+        {
+            // A second finger on the record button makes the running take linear.
+            itsIsLinear = aStatus == TTData.eRecordingAnimationStatus.eRecordingLinear;
+        }
     }
 
     void StartRecording(bool theLinear)
@@ -128,6 +133,8 @@ public class TTAnimationRecorder : KGFObject, IInitializable, ITickable, IAnimat
         if (itsIsLinear)
         {
             aTypes = new List<TTAnimation.eAnimationType> { GetLinearType(aKeys[0], aKeys[aKeys.Count - 1]) };
+            // Linear playback runs from the second key to the third (TTSceneGraphAnimation.CalculateFramesForLinearTransform).
+            aKeys = new List<TTKeyFrame> { aKeys[0], aKeys[0], aKeys[aKeys.Count - 1] };
         }
         // Playback blends neighbours from the third key on, so a short take gets a middle key.
         if (aKeys.Count == 2)

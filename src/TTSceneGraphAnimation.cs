@@ -960,7 +960,7 @@ public class TTSceneGraphAnimation : TTSceneGraphNode
             if (!itsDoCatmullRomInterpolation)
             {
                 // We don't do this for bars, which are linear animations
-                if (itsHasTransformAnimation || itsHasAlphaAnimation || itsHasDepthAnimation)
+                if (!itsHasLinearAnimation && (itsHasTransformAnimation || itsHasAlphaAnimation || itsHasDepthAnimation))
                 {
                     // Without Catmull-Rom the optimized array is a plain copy of the keyframes, so
                     // the position is measured in keyframe slots, not frames per second. Example:
