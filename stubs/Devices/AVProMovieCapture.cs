@@ -90,10 +90,4 @@ namespace RenderHeads.Media.AVProMovieCapture
         public Texture SourceTexture { get; private set; }
         public void SetSourceTexture(Texture theTexture) { SourceTexture = theTexture; }
     }
-
-    public partial class CaptureFromCamera : CaptureBase
-    {
-        public Camera CameraSource { get; private set; }
-        public void SetCamera(Camera theCamera) { CameraSource = theCamera; }
-    }
 }

@@ -7,7 +7,6 @@ using UnityEngine.Events;
 namespace UnityEngine.InputSystem
 {
     public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
-    public enum PlayerNotifications { SendMessages, BroadcastMessages, InvokeUnityEvents, InvokeCSharpEvents }
 
     public partial struct InputBinding
     {
@@ -46,8 +45,6 @@ namespace UnityEngine.InputSystem
             if (binding != null) itsBindings.Add(new InputBinding(binding));
             sAll.Add(this);
         }
-
-        public void AddBinding(string thePath) { itsBindings.Add(new InputBinding(thePath)); }
 
         public void Enable() { if (phase == InputActionPhase.Disabled) phase = InputActionPhase.Waiting; }
         public void Disable() { phase = InputActionPhase.Disabled; }
@@ -109,7 +106,6 @@ namespace UnityEngine.InputSystem
             public bool performed { get { return itsPhase == InputActionPhase.Performed; } }
             public bool canceled { get { return itsPhase == InputActionPhase.Canceled; } }
             public TValue ReadValue<TValue>() where TValue : struct { return itsAction.ReadValue<TValue>(); }
-            public bool ReadValueAsButton() { return itsAction.ReadValue<float>() >= 0.5f; }
         }
     }
 
@@ -144,12 +140,8 @@ namespace UnityEngine.InputSystem
         }
 
         public InputActionAsset actions;
-        public PlayerNotifications notificationBehavior = PlayerNotifications.InvokeUnityEvents;
         public List<ActionEvent> actionEvents = new List<ActionEvent>();
-        public event Action<InputAction.CallbackContext> onActionTriggered;
         bool itsActive;
-
-        public bool inputIsActive { get { return itsActive; } }
 
         void OnEnable() { ActivateInput(); }
         void OnDisable() { DeactivateInput(); }
@@ -182,11 +174,6 @@ namespace UnityEngine.InputSystem
 
         void HandleAction(InputAction.CallbackContext theContext)
         {
-            if (notificationBehavior == PlayerNotifications.InvokeCSharpEvents)
-            {
-                onActionTriggered?.Invoke(theContext);
-                return;
-            }
             foreach (ActionEvent anEvent in actionEvents)
             {
                 if (string.Equals(anEvent.actionName, theContext.action.name, StringComparison.OrdinalIgnoreCase)) anEvent.Invoke(theContext);

@@ -125,8 +125,6 @@ namespace UnityEngine.Localization.Settings
     {
         internal readonly List<Locale> itsLocales = new List<Locale>();
 
-        public List<Locale> Locales => itsLocales;
-
         // An exact code wins; otherwise a locale whose culture belongs to the asked one, so that
         // "zh-Hant" finds "zh-TW".
         public Locale GetLocale(LocaleIdentifier theId)

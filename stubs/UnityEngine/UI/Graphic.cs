@@ -70,7 +70,6 @@ namespace UnityEngine.UI
 
     public abstract partial class MaskableGraphic : Graphic, IClippable
     {
-        public bool maskable = true;
         internal Rect itsClipRect;
         internal bool itsClipRectValid;
         public virtual void SetClipRect(Rect theClipRect, bool theValidRect) { itsClipRect = theClipRect; itsClipRectValid = theValidRect; }
@@ -88,15 +87,12 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
         public Type type = Type.Simple;
-        float itsFillAmount = 1f;
-        public float fillAmount { get { return itsFillAmount; } set { itsFillAmount = Mathf.Clamp01(value); } }
         public override Texture mainTexture { get { return sprite != null ? sprite.texture : null; } }
     }
 
     public partial class RawImage : MaskableGraphic
     {
         public Texture texture;
-        public Rect uvRect = new Rect(0f, 0f, 1f, 1f);
         public override Texture mainTexture { get { return texture; } }
     }
 
