@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Networking.UnityWebRequest: real HTTP through System.Net.Http.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +20,9 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> itsHeaders = new Dictionary<string, string>();
         readonly CancellationTokenSource itsCancel = new CancellationTokenSource();
         volatile bool itsDone;
+        long itsBytesSent;
+        long itsBytesReceived;
+        long itsBytesToReceive;
 
         public UnityWebRequest(string theUrl, string theMethod) { itsUrl = theUrl; itsMethod = theMethod; }
 
@@ -29,8 +34,15 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public float uploadProgress => itsDone ? 1f : 0f;
-        public float downloadProgress => itsDone ? 1f : 0f;
+        public float uploadProgress => Progress(Interlocked.Read(ref itsBytesSent), uploadHandler?.data?.Length ?? 0);
+        public float downloadProgress => Progress(Interlocked.Read(ref itsBytesReceived), Interlocked.Read(ref itsBytesToReceive));
+
+        // Bytes moved over bytes expected; where the size is unknown, 0 until done.
+        float Progress(long theMoved, long theTotal)
+        {
+            if (itsDone) return 1f;
+            return theTotal > 0 ? Math.Min(1f, (float)theMoved / theTotal) : 0f;
+        }
 
         public void SetRequestHeader(string theName, string theValue) { itsHeaders[theName] = theValue; }
 
@@ -46,7 +58,7 @@ namespace UnityEngine.Networking
             try
             {
                 using var aMessage = new HttpRequestMessage(new HttpMethod(itsMethod), itsUrl);
-                if (uploadHandler != null) aMessage.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
+                if (uploadHandler != null) aMessage.Content = new CountingContent(uploadHandler.data ?? new byte[0], this);
                 foreach (var h in itsHeaders)
                 {
                     if (!aMessage.Headers.TryAddWithoutValidation(h.Key, h.Value) && aMessage.Content != null)
@@ -57,8 +69,18 @@ namespace UnityEngine.Networking
                 }
                 using var aTimeout = CancellationTokenSource.CreateLinkedTokenSource(itsCancel.Token);
                 if (timeout > 0) aTimeout.CancelAfter(TimeSpan.FromSeconds(timeout));
-                using var aResponse = await sClient.SendAsync(aMessage, aTimeout.Token);
-                byte[] aBody = await aResponse.Content.ReadAsByteArrayAsync(aTimeout.Token);
+                using var aResponse = await sClient.SendAsync(aMessage, HttpCompletionOption.ResponseHeadersRead, aTimeout.Token);
+                Interlocked.Exchange(ref itsBytesToReceive, aResponse.Content.Headers.ContentLength ?? 0);
+                using var aStream = await aResponse.Content.ReadAsStreamAsync(aTimeout.Token);
+                using var aBodyStream = new MemoryStream();
+                byte[] aChunk = new byte[ChunkSize];
+                int aRead;
+                while ((aRead = await aStream.ReadAsync(aChunk, aTimeout.Token)) > 0)
+                {
+                    aBodyStream.Write(aChunk, 0, aRead);
+                    Interlocked.Add(ref itsBytesReceived, aRead);
+                }
+                byte[] aBody = aBodyStream.ToArray();
                 responseCode = (long)aResponse.StatusCode;
                 if (downloadHandler != null) downloadHandler.data = aBody;
                 if (responseCode >= 400)
@@ -87,6 +109,29 @@ namespace UnityEngine.Networking
         }
 
         public void Abort() { itsCancel.Cancel(); }
+
+        const int ChunkSize = 16384;
+
+        // Writes the upload in chunks and counts the bytes sent, for uploadProgress.
+        sealed class CountingContent : HttpContent
+        {
+            readonly byte[] itsData;
+            readonly UnityWebRequest itsRequest;
+            public CountingContent(byte[] theData, UnityWebRequest theRequest) { itsData = theData; itsRequest = theRequest; }
+
+            protected override async Task SerializeToStreamAsync(Stream theStream, TransportContext theContext)
+            {
+                Interlocked.Exchange(ref itsRequest.itsBytesSent, 0);
+                for (int i = 0; i < itsData.Length; i += ChunkSize)
+                {
+                    int aCount = Math.Min(ChunkSize, itsData.Length - i);
+                    await theStream.WriteAsync(itsData, i, aCount);
+                    Interlocked.Add(ref itsRequest.itsBytesSent, aCount);
+                }
+            }
+
+            protected override bool TryComputeLength(out long theLength) { theLength = itsData.Length; return true; }
+        }
 
         public void Dispose() { }
     }
