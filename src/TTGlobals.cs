@@ -32,7 +32,6 @@ public static class TTGlobals
     const string KeyCanvasDefaultFormat = "CanvasDefaultFormat";
     const int DefaultCanvasWidth = 1280;
     const float DefaultCanvasAspect = 16f / 9f;
-    const int MaxSupportedMSAA = 8;
 
     static readonly string[] itsRegionNames =
     {
@@ -387,10 +386,10 @@ public static class TTGlobals
         SetSetting(TTSetting.MSAAQuality, theQuality.ToString());
     }
 
-    // The stand-in renderer takes every sample count up to 8.
+    // The graphics device's largest sample count for a render texture of the screen's size.
     public static int GetMaxSupportedMSAA()
     {
-        return MaxSupportedMSAA;
+        return SystemInfo.GetRenderTextureSupportedMSAASampleCount(new RenderTextureDescriptor(Screen.width, Screen.height));
     }
 
     public static string GetSettingBackgroundColor()

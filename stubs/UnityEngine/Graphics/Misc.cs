@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Graphics, SystemInfo (graphics part) and Gizmos (nothing is drawn), and for the colliders
+// Stand-in for UnityEngine.Graphics, SystemInfo (graphics part), RenderTextureDescriptor and Gizmos (nothing is drawn), and for the colliders
 // and the trigger part of Physics: overlapping world bounds raise OnTriggerEnter/Stay/Exit.
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +19,16 @@ namespace UnityEngine
         public static string graphicsDeviceName { get { return "Null renderer"; } }
         public static bool supportsIndirectArgumentsBuffer { get { return true; } }
         public static bool usesReversedZBuffer { get { return true; } }
+
+        // The null device multisamples every render texture size and format up to this many samples.
+        static readonly int sMaxMSAASampleCount = 8;
+        public static int GetRenderTextureSupportedMSAASampleCount(RenderTextureDescriptor theDescriptor) { return sMaxMSAASampleCount; }
+    }
+
+    // Describes a render texture for the support query above; the null device answers alike for every size.
+    public partial struct RenderTextureDescriptor
+    {
+        public RenderTextureDescriptor(int theWidth, int theHeight) { }
     }
 
     public static partial class Gizmos
