@@ -26,7 +26,7 @@ public class TTDeckList : KGFObject, IInitializable
    private TTSceneGraph itsSceneGraph;
    private ISnapshotManager itsSnapshotManager;
    private ISpriteManager itsSpriteManager;
-   public TTDeckConverter itsDeckConverter;
+   private TTDeckConverter itsDeckConverter;
    private TTFileIO itsFileIO;
 
    // KGF: legacies

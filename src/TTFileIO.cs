@@ -35,9 +35,10 @@ public class TTFileIO : KGFObject, IInitializable
     public void Initialize()
     {
         itsDeckList = KGFAccessor.GetObject<TTDeckList>();
-        if (itsDeckList.itsDeckConverter != null)
+        TTDeckConverter aConverter = KGFAccessor.GetObject<TTDeckConverter>();
+        if (aConverter != null)
         {
-            itsDeckList.itsDeckConverter.StartConversion();
+            aConverter.StartConversion();
         }
         LoadDecksFromFile();
 

@@ -6,8 +6,8 @@ public static partial class TTMainScene
     // the output and the GUI, whose objects look the file store up when they are made.
     static partial void LoadDecks()
     {
-        TTDeckList aDeckList = new GameObject("TTDeckList").AddComponent<TTDeckList>();
-        aDeckList.itsDeckConverter = new GameObject("TTDeckConverter").AddComponent<TTDeckConverter>();
+        new GameObject("TTDeckList").AddComponent<TTDeckList>();
+        new GameObject("TTDeckConverter").AddComponent<TTDeckConverter>();
         new GameObject("TTFileIO").AddComponent<TTFileIO>();
     }
 
