@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 // Base of the byte converters: FileDataConverter for files, KGF.Network.NetworkDataConverter for messages.
 public abstract class DataConverter
 {
@@ -31,6 +33,27 @@ public abstract class DataConverter
     public System.Guid ReadGuid()
     {
         return new System.Guid(ReadData());
+    }
+
+    // A Guid list travels as its count, then each Guid.
+    public void AddGuids(ICollection<System.Guid> theGuids)
+    {
+        Add(theGuids.Count);
+        foreach (System.Guid aGuid in theGuids)
+        {
+            AddGuid(aGuid);
+        }
+    }
+
+    public List<System.Guid> ReadGuids()
+    {
+        int aCount = ReadInt();
+        List<System.Guid> aGuids = new List<System.Guid>(aCount);
+        for (int i = 0; i < aCount; i++)
+        {
+            aGuids.Add(ReadGuid());
+        }
+        return aGuids;
     }
 
     public void AddColor(UnityEngine.Color theColor)

@@ -406,23 +406,14 @@ public class TTDrawCommandNodeCreateGroup : TTDrawCommandNodeCreate
     {
         base.AddFields(theConverter);
         theConverter.Add(itsIsFavourite);
-        Guid[] aSubObjects = itsSubObjects ?? new Guid[0];
-        theConverter.Add(aSubObjects.Length);
-        foreach (Guid aSubObject in aSubObjects)
-        {
-            theConverter.AddGuid(aSubObject);
-        }
+        theConverter.AddGuids(itsSubObjects ?? new Guid[0]);
     }
 
     protected override void ReadFields(DataConverter theConverter)
     {
         base.ReadFields(theConverter);
         itsIsFavourite = theConverter.ReadBool();
-        itsSubObjects = new Guid[theConverter.ReadInt()];
-        for (int i = 0; i < itsSubObjects.Length; i++)
-        {
-            itsSubObjects[i] = theConverter.ReadGuid();
-        }
+        itsSubObjects = theConverter.ReadGuids().ToArray();
     }
 
     public static TTDrawCommandNodeCreateGroup Decode(DataConverter theConverter, bool theReadType)
@@ -554,22 +545,13 @@ public class TTDrawCommandNodeDelete : TTDrawCommandBase
 
     protected override void AddFields(DataConverter theConverter)
     {
-        theConverter.Add(itsNodeIDs.Count);
-        foreach (Guid aNodeID in itsNodeIDs)
-        {
-            theConverter.AddGuid(aNodeID);
-        }
+        theConverter.AddGuids(itsNodeIDs);
         theConverter.Add(itsRecursive);
     }
 
     protected override void ReadFields(DataConverter theConverter)
     {
-        int aCount = theConverter.ReadInt();
-        itsNodeIDs = new List<Guid>(aCount);
-        for (int i = 0; i < aCount; i++)
-        {
-            itsNodeIDs.Add(theConverter.ReadGuid());
-        }
+        itsNodeIDs = theConverter.ReadGuids();
         itsRecursive = theConverter.ReadBool();
     }
 

@@ -275,21 +275,13 @@ public abstract class TTNetworkMessageNodeList<T> : TTNetworkMessage<T> where T 
     protected override void Write(NetworkDataConverter theConverter)
     {
         theConverter.Add(itsNetworkID);
-        theConverter.Add(itsNodeIDs.Count);
-        foreach (Guid anID in itsNodeIDs)
-        {
-            theConverter.AddGuid(anID);
-        }
+        theConverter.AddGuids(itsNodeIDs);
     }
 
     protected override void Read(NetworkDataConverter theConverter)
     {
         itsNetworkID = theConverter.ReadString();
-        int aCount = theConverter.ReadInt();
-        for (int i = 0; i < aCount; i++)
-        {
-            itsNodeIDs.Add(theConverter.ReadGuid());
-        }
+        itsNodeIDs = theConverter.ReadGuids();
     }
 }
 
