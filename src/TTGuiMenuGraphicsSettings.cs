@@ -39,7 +39,7 @@ public class TTGuiMenuGraphicsSettings : TTGuiControl
     {
         // The toggle picks between exactly two rates: on means 60 fps, off means 50 fps.
         int fps = itsButtonTargetFrameRate.GetToggled() ? 60 : 50;
-        // Both the live data object and the stored setting get the same value so they stay in
+        // Both the engine's frame rate and the stored setting get the same value so they stay in
         // step.
         Application.targetFrameRate = fps;
         TTGlobals.SetSettingTargetFrameRate(fps);

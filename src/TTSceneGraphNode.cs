@@ -126,7 +126,7 @@ public class TTSceneGraphNode
         bool available = !itsSceneGraph.GetNodeIsLocked(this);
         bool activeLocked = itsSceneGraph.GetNodeIsLockedActive(this);
 
-        // An active node outside playback wins over every other state, including selection and
+        // An active node while recording wins over every other state, including selection and
         // locks.
         if (itsData.GetRecordingAnimationStatus() != TTData.eRecordingAnimationStatus.eNone && itsSceneGraph.GetSceneGraphNodesActive().Contains(this))
         {
