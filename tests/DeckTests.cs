@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // Decks and their files through TTDeckList and TTFileIO as the program joins them: on a fresh data
 // folder, then on the same folder at the next start.
@@ -83,26 +84,8 @@ public class DeckTests : IDisposable
     // A layer with one line, selected, as drawn in the workspace.
     static TTSceneGraphLayer DrawLayer()
     {
-        KGFAccessor.GetObject<TTData>().CreateNewLayer();
-        PlayerHost.Step();
-        TTSceneGraphLayer aLayer = (TTSceneGraphLayer)SceneGraph.GetSceneGraphRootNodesSelected().Single();
-        Guid aLineID = Guid.NewGuid();
-        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
-        aInit.Init(aLineID, aLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
-        Store.AddDrawCommand(aInit, false, true, false);
-        for (int i = 0; i < 6; i++)
-        {
-            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
-            aPoint.Init(aLineID, new Vector3(i, i * 0.5f, 0), 1f, Color.red, i * 0.02f, false);
-            Store.AddDrawCommand(aPoint, false, true, false);
-        }
-        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
-        aFinish.Init(aLineID);
-        Store.AddDrawCommand(aFinish, false, true, false);
-        PlayerHost.Step();
-        SceneGraph.DeselectNodesSelected();
-        SceneGraph.SetTreeSelected(aLayer, true);
-        SceneGraph.SelectionChanged();
+        TTSceneGraphLayer aLayer = LayerWithLine();
+        Select(aLayer);
         return aLayer;
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // The GUI jobs through typed input, as the player delivers it, and the rules they rest on.
 [Collection("Engine")]
@@ -11,11 +12,6 @@ public class GuiTests
     static TestBoot Boot()
     {
         return TestBoot.StartReturning();
-    }
-
-    static T Get<T>() where T : class
-    {
-        return KGFAccessor.GetObject<T>();
     }
 
     static List<TTSceneGraphLine> LinesOf(TTSceneGraphLayer theLayer)

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // The inspectors through typed input: the selection inspector's buttons and sliders, the
 // animation touch panel, the deck item buttons, and the joins they rest on.
@@ -30,22 +31,7 @@ public class InspectorTests : IDisposable
         return aBoot;
     }
 
-    static T Get<T>() where T : class
-    {
-        return KGFAccessor.GetObject<T>();
-    }
-
     static TTSceneGraph SceneGraph => Get<TTSceneGraph>();
-
-    // Selects the trees as a tap on their cards does; the inspector rebuilds in the next frame.
-    static void Select(TestBoot theBoot, params TTSceneGraphNode[] theNodes)
-    {
-        SceneGraph.DeselectNodesSelected();
-        foreach (TTSceneGraphNode aNode in theNodes)
-            SceneGraph.SetTreeSelected(aNode, true);
-        SceneGraph.SelectionChanged();
-        theBoot.Step(2);
-    }
 
     static GameObject Find(string thePath)
     {
@@ -58,7 +44,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
 
         aBoot.Send("tap " + kButtons + "ButtonDeleteNode");
         aBoot.Step(2);
@@ -84,7 +70,7 @@ public class InspectorTests : IDisposable
     {
         using (TestBoot aBoot = Boot())
         {
-            Select(aBoot, aBoot.DrawLine());
+            Select(aBoot.DrawLine());
             aBoot.SwitchToAnimationMode();
             aBoot.Step(2);
             Assert.Null(Find(kButtons + "ButtonDuplicateNode"));
@@ -93,7 +79,7 @@ public class InspectorTests : IDisposable
         {
             TTSceneGraphLayer aLayer = aBoot.DrawLine();
             aBoot.SwitchToAnimationMode();
-            Select(aBoot, aLayer);
+            Select(aLayer);
 
             aBoot.Send("tap " + kButtons + "ButtonDuplicateNode");
             aBoot.Step(3);
@@ -109,13 +95,13 @@ public class InspectorTests : IDisposable
         aBoot.Send("key NewLayer");
         TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aFirst, aSecond);
+        Select(aFirst, aSecond);
 
         aBoot.Send("tap " + kButtons + "ButtonGroupNodes");
         aBoot.Step(3);
         TTSceneGraphEmpty aGroup = Assert.Single(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
 
-        Select(aBoot, aGroup);
+        Select(aGroup);
         aBoot.Send("tap " + kButtons + "ButtonUngroupNodes");
         aBoot.Step(3);
         Assert.Empty(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
@@ -128,7 +114,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
         Assert.True(Find(kActions + "/SliderArea/SliderTransparency").GetComponent<TTGuiSlider>().GetInteractable());
 
         Get<TTData>().FreezeSelection();
@@ -153,7 +139,7 @@ public class InspectorTests : IDisposable
         aBoot.Send("key NewLayer");
         TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aFirst);
+        Select(aFirst);
         Assert.Equal(1f, aFirst.GetAlphaLocal(), 3);
 
         aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparency 1440 390 1440 160");
@@ -164,7 +150,7 @@ public class InspectorTests : IDisposable
         Assert.Equal(0.75f, aFirst.GetAlphaLocal(), 3);
 
         // Two selected layers move together on the multi slider.
-        Select(aBoot, aFirst, aSecond);
+        Select(aFirst, aSecond);
         Assert.NotNull(Find(kActions + "/SliderArea/SliderTransparencyMulti"));
         aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparencyMulti 1440 390 1440 330");
         Assert.True(aFirst.GetAlphaLocal() < 0.75f);
@@ -192,7 +178,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
 
         // While one finger holds record, another moves the layer; the move stands in for it here.
         Vector2 aStart = aLayer.GetPositionGlobal();
@@ -248,7 +234,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
         Assert.Null(Find(kButtons + "InspectorDecks"));
         aBoot.Send("tap " + TestBoot.PathOf(Get<TTGuiPanelDecks>().itsButtonAddItem.transform));
         aBoot.Step(2);
@@ -266,7 +252,7 @@ public class InspectorTests : IDisposable
         // Alone in the session there is no one to share with.
         SelectDeckItem(aBoot);
         aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonShare");
-        Assert.True(Shows(aBoot, "No one here to share with."));
+        Until(() => Get<TTGuiMessageSystem>()._tmpTexts[0].text == "No one here to share with.");
 
         aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonDelete");
         aBoot.Step(2);
@@ -280,18 +266,6 @@ public class InspectorTests : IDisposable
         theBoot.Send("tap " + TestBoot.PathOf(anItem.transform));
         theBoot.Step(2);
         Assert.Single(Get<TTGuiDeckItems>().GetDeckItemsSelected());
-    }
-
-    // Whether the banner shows theText within a few seconds.
-    static bool Shows(TestBoot theBoot, string theText)
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            if (Get<TTGuiMessageSystem>()._tmpTexts[0].text == theText)
-                return true;
-            theBoot.Step();
-        }
-        return false;
     }
 
     [Fact]

@@ -4,6 +4,7 @@ using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // The menus, dialogs and messages as a user reaches them: through the menu manager and taps.
 [Collection("Engine")]
@@ -31,13 +32,6 @@ public class MenuTests
         JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "settings.json")))["settings"][theKey];
 
     static string BannerText() => Messages._tmpTexts[0].text;
-
-    // Banners slide in and out for a second each.
-    static void WaitUntil(TestBoot theBoot, Func<bool> theDone)
-    {
-        for (int i = 0; i < 100 && !theDone(); i++)
-            theBoot.Send("wait 0.1");
-    }
 
     [Theory]
     [InlineData("GraphicsSettings", "MenuGraphics/ButtonTargetFrameRate", "TargetFrameRate", "50")]
@@ -203,7 +197,7 @@ public class MenuTests
         aBoot.Step(2);
         Assert.True(Messages.GetIsShowingMessage());
         Assert.Equal("Screenshot saved.", BannerText());
-        WaitUntil(aBoot, () => !Messages.GetIsShowingMessage());
+        Until(() => !Messages.GetIsShowingMessage());
         Assert.False(Messages.GetIsShowingMessage());
 
         TTGuiMessage aProgress = new TTGuiMessage { itsMessage = "MSG_TransferringContent" };
@@ -212,7 +206,7 @@ public class MenuTests
         aBoot.Send("wait 1");
         Assert.True(Shown("Messages/Panel/MessageSystem/ProgressBarContainer"));
         aProgress.SetProgress(1f);
-        WaitUntil(aBoot, () => !Messages.GetIsShowingMessage());
+        Until(() => !Messages.GetIsShowingMessage());
         Assert.False(Messages.GetIsShowingMessage());
         Assert.False(Messages.ContainsMessage(aProgress));
     }
@@ -228,10 +222,10 @@ public class MenuTests
         aBoot.Step(2);
         Assert.Equal("Screenshot saved.", BannerText());
         Assert.True(Messages.ContainsMessage(aSecond));
-        WaitUntil(aBoot, () => !Messages.ContainsMessage(aFirst));
+        Until(() => !Messages.ContainsMessage(aFirst));
         aBoot.Step(2);
         Assert.Equal("New session", BannerText());
-        WaitUntil(aBoot, () => !Messages.ContainsMessage(aSecond));
+        Until(() => !Messages.ContainsMessage(aSecond));
         Assert.False(Messages.ContainsMessage(aSecond));
     }
 
@@ -343,10 +337,7 @@ public class MenuTests
         Assert.Equal("Zed", KGFAccessor.GetObject<TTNetwork>().GetNetworkName());
 
         // A free port, since other runs may host on the default one.
-        System.Net.Sockets.TcpListener aFree = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        aFree.Start();
-        KGFAccessor.GetObject<TTNetwork>().itsPort = ((System.Net.IPEndPoint)aFree.LocalEndpoint).Port;
-        aFree.Stop();
+        KGFAccessor.GetObject<TTNetwork>().itsPort = FreePort();
         aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
         aBoot.Send("tap " + Menus + Rows + "HostSession");
         aBoot.Send("wait 0.3");

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // The drawing model's jobs, driven as the GUI drives them: TTData setters and events and
 // TTDataStore.AddDrawCommand, on the booted main scene; then the rules they rest on.
@@ -27,42 +28,6 @@ public class ModelTests : IDisposable
     public void Dispose()
     {
         itsBoot.Dispose();
-    }
-
-    TTSceneGraphLayer NewLayer()
-    {
-        itsData.CreateNewLayer();
-        PlayerHost.Step();
-        return (TTSceneGraphLayer)itsSceneGraph.GetSceneGraphRootNodesSelected().Single();
-    }
-
-    TTSceneGraphLine DrawLine(TTSceneGraphLayer theLayer, int thePoints)
-    {
-        Guid aLineID = Guid.NewGuid();
-        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
-        aInit.Init(aLineID, theLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
-        itsStore.AddDrawCommand(aInit, false, true, false);
-        for (int i = 0; i < thePoints; i++)
-        {
-            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
-            aPoint.Init(aLineID, new Vector3(i, i * 0.5f, 0), 1f, Color.red, i * 0.02f, false);
-            itsStore.AddDrawCommand(aPoint, false, true, false);
-        }
-        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
-        aFinish.Init(aLineID);
-        itsStore.AddDrawCommand(aFinish, false, true, false);
-        PlayerHost.Step();
-        return itsSceneGraph.GetSceneGraphLine(aLineID);
-    }
-
-    void Select(params TTSceneGraphNode[] theNodes)
-    {
-        itsSceneGraph.DeselectNodesSelected();
-        foreach (TTSceneGraphNode aNode in theNodes)
-        {
-            itsSceneGraph.SetTreeSelected(aNode, true);
-        }
-        itsSceneGraph.SelectionChanged();
     }
 
     void Delete(TTSceneGraphNode theNode, bool theRecursive = true)
@@ -93,11 +58,9 @@ public class ModelTests : IDisposable
     [Fact]
     public void DrawingALineMakesALineNodeWithItsMesh()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        TTSceneGraphLine aLine = DrawLine(aLayer, 8);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 8);
+        TTSceneGraphLine aLine = Assert.Single(aLayer.GetLines());
 
-        Assert.NotNull(aLine);
-        Assert.Contains(aLine, aLayer.GetLines());
         Assert.NotNull(aLine.GetFinalMesh());
         Assert.True(aLayer.GetVertexCount() > 0);
         Assert.NotNull(aLayer.GetBounds());
@@ -120,8 +83,8 @@ public class ModelTests : IDisposable
     [Fact]
     public void DeleteRemovesTheLayerAndItsTree()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        TTSceneGraphLine aLine = DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
+        TTSceneGraphLine aLine = aLayer.GetLines().Single();
         List<Guid> aDestroyed = new List<Guid>();
         itsSceneGraph.EventNodeDestroyedLayer += aDestroyed.Add;
 
@@ -136,8 +99,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void DuplicateCopiesTheSelectedLayer()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         Select(aLayer);
 
         itsData.DuplicateLayer();
@@ -150,10 +112,8 @@ public class ModelTests : IDisposable
     [Fact]
     public void GroupAndUngroupTheSelection()
     {
-        TTSceneGraphLayer aFirst = NewLayer();
-        DrawLine(aFirst, 4);
-        TTSceneGraphLayer aSecond = NewLayer();
-        DrawLine(aSecond, 4);
+        TTSceneGraphLayer aFirst = LayerWithLine(thePoints: 4);
+        TTSceneGraphLayer aSecond = LayerWithLine(thePoints: 4);
         Select(aFirst, aSecond);
 
         itsData.GroupSelectedLayers();
@@ -176,8 +136,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void FlipMirrorsTheSelectedLayer()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         Select(aLayer);
 
         itsData.FlipNode();
@@ -188,8 +147,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void ScaleUpAndDownChangeTheSelectedLayer()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         Select(aLayer);
 
         itsData.EventNodeScaleUp();
@@ -232,8 +190,8 @@ public class ModelTests : IDisposable
     [Fact]
     public void ALockFromAPeerLocksTheTreeUntilReleased()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        TTSceneGraphLine aLine = DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
+        TTSceneGraphLine aLine = aLayer.GetLines().Single();
         List<TTSceneGraphNode> aUnlocked = null;
         itsSceneGraph.EventNodesFullyUnlocked += theNodes => aUnlocked = theNodes;
         TTNetworkClient aClient = KGFAccessor.GetObject<TTNetworkClient>();
@@ -253,8 +211,8 @@ public class ModelTests : IDisposable
     [Fact]
     public void PointCountLimitsTheVisiblePoints()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        TTSceneGraphLine aLine = DrawLine(aLayer, 10);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 10);
+        TTSceneGraphLine aLine = aLayer.GetLines().Single();
 
         KGFAccessor.GetObject<TTSceneGraphLayerManager>().SetLayerPointCount(aLayer.GetID(), 4);
 
@@ -265,8 +223,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void ARecordedMovementPlaysAndIsControlled()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         TTSceneGraphAnimation aAnimation = RecordMove(aLayer);
         TTSceneGraphAnimations aNode = aLayer.GetNodeAnimations();
         Assert.NotNull(aAnimation);
@@ -298,8 +255,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void DeleteLastAnimationRemovesTheNewestOnly()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         TTSceneGraphAnimation aFirst = RecordMove(aLayer);
         TTSceneGraphAnimation aSecond = RecordMove(aLayer);
         Assert.Equal(2, aLayer.GetNodeAnimations().GetAnimations().Count);
@@ -361,8 +317,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void ANodeMovedPastTheEdgeWrapsAround()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
         aLayer.CalculateBounds();
         float aHalfWidth = KGFAccessor.GetObject<TTUniverse>().WorldSize.x * 0.5f;
 
@@ -375,8 +330,7 @@ public class ModelTests : IDisposable
     [Fact]
     public void TheRecorderKeysTheMovementFromItsStart()
     {
-        TTSceneGraphLayer aLayer = NewLayer();
-        DrawLine(aLayer, 4);
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
 
         TTSceneGraphAnimation aAnimation = RecordMove(aLayer);
         TTDrawCommandAnimationAdd aCommand = itsStore.GetNodeDrawCommands(aLayer.GetID()).OfType<TTDrawCommandAnimationAdd>().Single();

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,6 +10,7 @@ using KGF.Network;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // A peer of the host's TCP server from its own loopback address (127.0.0.2, ...), so the server,
 // which tells peers apart by address, sees it apart from the host's own client at 127.0.0.1.
@@ -74,26 +74,6 @@ sealed class RawPeer : IDisposable
 [Collection("Engine")]
 public class NetworkSessionTests
 {
-    static int FreePort(SocketType theType)
-    {
-        using (Socket aSocket = new Socket(AddressFamily.InterNetwork, theType, theType == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp))
-        {
-            aSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)aSocket.LocalEndPoint).Port;
-        }
-    }
-
-    static void Until(TestBoot theBoot, Func<bool> theDone, double theSeconds = 10)
-    {
-        Stopwatch aWatch = Stopwatch.StartNew();
-        while (!theDone())
-        {
-            Assert.True(aWatch.Elapsed.TotalSeconds < theSeconds, "timed out waiting");
-            theBoot.Step();
-            Thread.Sleep(5);
-        }
-    }
-
     static void ClearHostSwitches()
     {
         TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartAsHost, false);
@@ -126,14 +106,14 @@ public class NetworkSessionTests
         theBoot.Step(2);
         Network.SetNetworkName(theName);
         Server.StartSession();
-        Until(theBoot, () => Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1);
+        Until(() => Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1);
     }
 
     static RawPeer Join(TestBoot theBoot, string theAddress, int thePort, string theName)
     {
         RawPeer aPeer = new RawPeer(theAddress, thePort);
         aPeer.Send(eNetworkMessages.C2S_ClientConnect, new TTNetworkMessageString { itsString = theName + "," + theAddress });
-        Until(theBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientConnected).Any(s => s.EndsWith("," + theAddress)));
+        Until(() => aPeer.Strings(eNetworkMessages.S2AC_ClientConnected).Any(s => s.EndsWith("," + theAddress)));
         return aPeer;
     }
 
@@ -145,14 +125,14 @@ public class NetworkSessionTests
         try
         {
             // The host starts five seconds after the scene.
-            Until(aBoot, () => Server.GetIsRunning() && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
+            Until(() => Server.GetIsRunning() && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
             Assert.Equal("Stage", Network.GetNetworkName());
             Assert.True(Network.GetIsNetworkDiscoveryRunning());
             Assert.EndsWith(";Stage\0", Network.GetComponent<TTNetworkDiscovery>().BroadcastData);
             Assert.True(KGFAccessor.GetObject<TTNetworkClient>().InSession);
 
             using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Guest");
-            Until(aBoot, () => aPeer.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
+            Until(() => aPeer.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
             TTNetworkMessageBigData aScene = TTNetworkMessageBigData.Decode(new NetworkDataConverter(aPeer.Received(eNetworkMessages.S2C_SendBigData)[0]));
             Assert.Equal(TTNetworkMessageBigData.eBigDataType.eAllSceneData, aScene.itsBigDataType);
             Assert.Equal("127.0.0.2", aScene.itsIPReceiver);
@@ -178,12 +158,12 @@ public class NetworkSessionTests
             Host(aBoot, "Stage");
             using RawPeer anA = Join(aBoot, "127.0.0.2", aPort, "A");
             using RawPeer aB = Join(aBoot, "127.0.0.3", aPort, "B");
-            Until(aBoot, () => aB.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
+            Until(() => aB.Received(eNetworkMessages.S2C_SendBigData).Count > 0);
 
             float aHostTime = -1;
             KGFAccessor.GetObject<TTNetworkClient>().EventReceivedMessageTimeSync += m => aHostTime = m.itsFloat;
             anA.Send(eNetworkMessages.C2S_TimeSync, new TTNetworkMessageFloat { itsFloat = 42 });
-            Until(aBoot, () => aHostTime == 42 && aB.Received(eNetworkMessages.S2C_TimeSync).Count > 0);
+            Until(() => aHostTime == 42 && aB.Received(eNetworkMessages.S2C_TimeSync).Count > 0);
             Assert.Equal(42f, TTNetworkMessageFloat.Decode(new NetworkDataConverter(aB.Received(eNetworkMessages.S2C_TimeSync)[0])).itsFloat);
 
             int aBeforeA = anA.Received(eNetworkMessages.S2C_SendBigData).Count;
@@ -192,7 +172,7 @@ public class NetworkSessionTests
                 itsIPSender = "127.0.0.3", itsIPReceiver = "127.0.0.2", itsBigDataType = TTNetworkMessageBigData.eBigDataType.eFile,
                 itsAdditionalData = Guid.NewGuid() + ";file", itsPayload = CompressionManager.Compress(new byte[] { 1, 2, 3 }), itsPayloadSize = 3
             });
-            Until(aBoot, () => anA.Received(eNetworkMessages.S2C_SendBigData).Count > aBeforeA);
+            Until(() => anA.Received(eNetworkMessages.S2C_SendBigData).Count > aBeforeA);
             aBoot.Step(5);
             Assert.Empty(anA.Received(eNetworkMessages.S2C_TimeSync));
             Assert.Equal("127.0.0.3", TTNetworkMessageBigData.Decode(new NetworkDataConverter(anA.Received(eNetworkMessages.S2C_SendBigData).Last())).itsIPSender);
@@ -217,18 +197,18 @@ public class NetworkSessionTests
 
             using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Ann");
             Assert.Contains("Ann (2),127.0.0.2", aPeer.Strings(eNetworkMessages.S2AC_ClientConnected));
-            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.2;Ann (2)"));
+            Until(() => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.2;Ann (2)"));
             Assert.Contains(("127.0.0.2", "Ann (2)"), aRenames);
 
             aPeer.Send(eNetworkMessages.S2AC_ClientNameChanged, new TTNetworkMessageString { itsString = "Bo" });
-            Until(aBoot, () => aRenames.Contains(("127.0.0.2", "Bo")));
+            Until(() => aRenames.Contains(("127.0.0.2", "Bo")));
 
             // The host's rename goes out as its own client's message and the peer hears it.
             Network.SetNetworkName("Cy");
-            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.1;Cy"));
+            Until(() => aPeer.Strings(eNetworkMessages.S2AC_ClientNameChanged).Contains("127.0.0.1;Cy"));
 
             aPeer.Send(eNetworkMessages.C2S_RequestClientList, new TTNetworkMessageString { itsString = "" });
-            Until(aBoot, () => aPeer.Strings(eNetworkMessages.S2C_SendClientList).Count > 0);
+            Until(() => aPeer.Strings(eNetworkMessages.S2C_SendClientList).Count > 0);
             Assert.Equal("127.0.0.1;Cy;false,127.0.0.2;Bo;false", aPeer.Strings(eNetworkMessages.S2C_SendClientList)[0]);
         }
         finally
@@ -248,13 +228,13 @@ public class NetworkSessionTests
             aTime.itsSyncInterval = 1;
             Host(aBoot, "Stage");
             using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Guest");
-            Until(aBoot, () => aPeer.Received(eNetworkMessages.S2C_TimeSync).Count > 0, 5);
+            Until(() => aPeer.Received(eNetworkMessages.S2C_TimeSync).Count > 0, 5);
             float aSent = TTNetworkMessageFloat.Decode(new NetworkDataConverter(aPeer.Received(eNetworkMessages.S2C_TimeSync)[0])).itsFloat;
             Assert.InRange(aSent, 0.5f, 100f);
 
             // The host's own client is a client too: a time from the session is taken as it is.
             aPeer.Send(eNetworkMessages.C2S_TimeSync, new TTNetworkMessageFloat { itsFloat = 77.5f });
-            Until(aBoot, () => aTime.GetTime() >= 77.5f && aTime.GetTime() < 78.5f, 5);
+            Until(() => aTime.GetTime() >= 77.5f && aTime.GetTime() < 78.5f, 5);
         }
         finally
         {
@@ -270,7 +250,7 @@ public class NetworkSessionTests
         {
             PhotonManager aPhoton = UnityEngine.Object.FindFirstObjectByType<PhotonManager>();
             Assert.NotNull(aPhoton.GetComponent<PhotonView>());
-            Until(aBoot, () => PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
+            Until(() => PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eHost && Server.GetNumberOfConnectedClients() == 1, 15);
             Assert.True(aPhoton.itsEnablePhoton && aPhoton.GetIsServer() && aPhoton.GetIsConnected());
             Assert.Equal("Stage", PhotonNetwork.CurrentRoom.Name);
             Assert.Equal("Stage", PhotonNetwork.CurrentRoom.CustomProperties["displayName"]);
@@ -281,7 +261,7 @@ public class NetworkSessionTests
             Assert.True(PhotonNetwork.IsMasterClient);
 
             Server.StopSession();
-            Until(aBoot, () => !PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eNone);
+            Until(() => !PhotonNetwork.InRoom && Network.GetNetworkType() == TTNetwork.eNetworkType.eNone);
         }
         finally
         {
@@ -296,9 +276,9 @@ public class NetworkSessionTests
         using TestBoot aBoot = Boot(FreePort(SocketType.Stream), "-h", "Stage", "online");
         try
         {
-            Until(aBoot, () => PhotonNetwork.InRoom && KGFAccessor.GetObject<TTNetworkClient>().InSession, 15);
+            Until(() => PhotonNetwork.InRoom && KGFAccessor.GetObject<TTNetworkClient>().InSession, 15);
             TTMenuActionBootstrap.GetEntries("network").Single(e => e.itsName == "LeaveSession").itsAction();
-            Until(aBoot, () => !PhotonNetwork.InRoom);
+            Until(() => !PhotonNetwork.InRoom);
             Assert.False(KGFAccessor.GetObject<TTNetworkClient>().InSession);
             Assert.False(Server.GetIsRunning());
             Assert.Contains(TTMenuActionBootstrap.GetEntries("network"), e => e.itsName == "HostSession");
@@ -379,7 +359,7 @@ public class NetworkSessionTests
 
         string aKey = null;
         aCloud.Upload(aCompressed, Guid.NewGuid(), k => aKey = k ?? "failed");
-        Until(aBoot, () => aKey != null);
+        Until(() => aKey != null);
         Assert.Equal(64, aKey.Length);
         Assert.Equal(aCompressed, aWorker.itsObjects[aKey]);
 
@@ -389,7 +369,7 @@ public class NetworkSessionTests
         // The session's client hears it too and stores the file: "node id;file name".
         string aFileInfo = Guid.NewGuid() + ";image.png";
         aCloud.Download(aKey, TTNetworkMessageBigData.eBigDataType.eFile, aFileInfo, Guid.NewGuid(), "host");
-        Until(aBoot, () => aDownloaded != null);
+        Until(() => aDownloaded != null);
         Assert.Equal(aData, aDownloaded);
         Assert.Equal((aFileInfo, "host"), (anExtra, aSender));
     }

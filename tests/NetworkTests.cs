@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.Serialization;
-using System.Threading;
 using KGF.Network;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // Session messages through the converter, LAN discovery and the ZALTATRA transport, all on 127.0.0.1.
 public class NetworkMessageTests
@@ -143,35 +141,11 @@ public class NetworkMessageTests
 [Collection("Engine")]
 public class NetworkTransportTests
 {
-    static int FreePort(SocketType theType)
-    {
-        using (Socket aSocket = new Socket(AddressFamily.InterNetwork, theType, theType == SocketType.Dgram ? ProtocolType.Udp : ProtocolType.Tcp))
-        {
-            aSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)aSocket.LocalEndPoint).Port;
-        }
-    }
-
-    // Raises the events the worker threads queued, as the engine's Update would.
-    static void PumpUntil(Func<bool> theDone, params MonoBehaviour[] theBehaviours)
-    {
-        Stopwatch aWatch = Stopwatch.StartNew();
-        while (!theDone())
-        {
-            Assert.True(aWatch.Elapsed < TimeSpan.FromSeconds(10), "timed out waiting");
-            foreach (MonoBehaviour aBehaviour in theBehaviours)
-            {
-                aBehaviour.GetType().GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(aBehaviour, null);
-            }
-            Thread.Sleep(10);
-        }
-    }
-
     static TcpClient ConnectRaw(int thePort)
     {
         TcpClient aRaw = null;
         // The server's listener thread may not be bound yet.
-        PumpUntil(() =>
+        Until(() =>
         {
             try { aRaw = new TcpClient(); aRaw.Connect(IPAddress.Loopback, thePort); return true; }
             catch (SocketException) { aRaw.Dispose(); return false; }
@@ -207,13 +181,13 @@ public class NetworkTransportTests
             aHost.BroadcastData = "1.4.0;312;Ann\0";
             aHost.StartServer();
             Assert.True(aHost.IsRunning && aListener.IsRunning);
-            PumpUntil(() => { aListener.CheckForTimeouts(); return aListener.GetBroadcastMessages().Count > 0; });
+            Until(() => { aListener.CheckForTimeouts(); return aListener.GetBroadcastMessages().Count > 0; });
             Assert.Equal("1.4.0;312;Ann", aListener.GetBroadcastMessages()["127.0.0.1"]);
             Assert.Equal(1, aChanges);
 
             aHost.Stop();
             Assert.False(aHost.IsRunning);
-            PumpUntil(() => { aListener.CheckForTimeouts(); return aGone != null; });
+            Until(() => { aListener.CheckForTimeouts(); return aGone != null; });
             Assert.Equal("127.0.0.1", aGone);
             Assert.Empty(aListener.GetBroadcastMessages());
         }
@@ -248,15 +222,15 @@ public class NetworkTransportTests
             aClient.EventConnectedToServer += (theOwnIP, theServerIP, theIsHost) => aConnected = true;
             aClient.EventSessionClosed += () => aSessionClosed = true;
             aClient.ConnectToServer(IPAddress.Loopback, true);
-            PumpUntil(() => aConnected, aServer, aClient);
+            Until(() => aConnected);
             aClient.RegisterHandler((short)eNetworkMessages.S2AC_ClientConnected, theBytes => aRoster = TTNetworkMessageString.Decode(new NetworkDataConverter(theBytes)).itsString);
             aClient.SendData((short)eNetworkMessages.C2S_ClientConnect, new TTNetworkMessageString { itsString = "Ann,127.0.0.1" }.GetBytes(new NetworkDataConverter()), Guid.Empty);
-            PumpUntil(() => aRoster != null, aServer, aClient);
+            Until(() => aRoster != null);
             Assert.Equal(("Ann,127.0.0.1", "127.0.0.1", "Ann,127.0.0.1"), (aReceivedName, aSender, aRoster));
 
             // The host goes away: the client sees its session closed, the server its client gone.
             aServer.CloseServer();
-            PumpUntil(() => aSessionClosed && aDisconnected != null, aServer, aClient);
+            Until(() => aSessionClosed && aDisconnected != null);
             Assert.False(aClient.IsConnectedToServer());
         }
         finally
@@ -284,10 +258,10 @@ public class NetworkTransportTests
             using (TcpClient aRaw = ConnectRaw(aPort))
             {
                 // Update reads the peer address of a new connection, so it must see it before the socket closes.
-                PumpUntil(() => aConnected != null, aServer);
+                Until(() => aConnected != null);
                 // A header announcing more than the 256 MB limit.
                 aRaw.GetStream().Write(Header(Guid.NewGuid(), 300u * 1024 * 1024));
-                PumpUntil(() => aFailure != null && aDisconnected != null, aServer);
+                Until(() => aFailure != null && aDisconnected != null);
             }
             Assert.Equal("127.0.0.1", aConnected);
             Assert.Contains("corrupted", aFailure.Message);
@@ -325,7 +299,7 @@ public class NetworkTransportTests
                 aConnection.StartCommunication();
                 aPeer.Send(Header(Guid.NewGuid(), 1000));
                 aPeer.Send(new byte[] { 1, 1, 2, 3, 4, 5, 6, 7, 8, 9 });
-                PumpUntil(() => aClosed, aClient);
+                Until(() => aClosed);
             }
             Assert.Equal(1000, anAnnounced);
             Assert.False(aHandled);

@@ -10,6 +10,7 @@ using UnityEngine.Rendering.RenderGraphModule;
 using UnityEngine.Rendering.Universal;
 using Velreno.LWRPRendering;
 using Xunit;
+using static TestHelpers;
 
 // The output jobs on the booted scene (render passes, draw plan, canvas, anti-aliasing, external
 // display, sharing, recording, FPS, full screen); then the rules they rest on.
@@ -24,31 +25,6 @@ public class OutputTests
         TestBoot aBoot = TestBoot.Start(theBefore == null ? null : () => { theBefore(); TTMainScene.Load(); });
         aBoot.Step(3);
         return aBoot;
-    }
-
-    static TTSceneGraphLayer LayerWithLine(float theX, float theY)
-    {
-        TTData aData = KGFAccessor.GetObject<TTData>();
-        TTDataStore aStore = KGFAccessor.GetObject<TTDataStore>();
-        TTSceneGraph aSceneGraph = KGFAccessor.GetObject<TTSceneGraph>();
-        aData.CreateNewLayer();
-        PlayerHost.Step();
-        TTSceneGraphLayer aLayer = (TTSceneGraphLayer)aSceneGraph.GetSceneGraphRootNodesSelected().Single();
-        Guid aLineID = Guid.NewGuid();
-        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
-        aInit.Init(aLineID, aLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
-        aStore.AddDrawCommand(aInit, false, true, false);
-        for (int i = 0; i < 6; i++)
-        {
-            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
-            aPoint.Init(aLineID, new Vector3(theX + i * 2f, theY + i, 0), 1f, Color.red, i * 0.02f, false);
-            aStore.AddDrawCommand(aPoint, false, true, false);
-        }
-        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
-        aFinish.Init(aLineID);
-        aStore.AddDrawCommand(aFinish, false, true, false);
-        PlayerHost.Step();
-        return aLayer;
     }
 
     static RecordedPass Pass(Camera theCamera, string theName)

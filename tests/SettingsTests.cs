@@ -56,9 +56,8 @@ public class SettingsTests : IDisposable
         Reload();
     }
 
-    // What the next program start sees: the store forgets what it holds and reads the file again
-    // (also for tests that boot with another data folder).
-    public static void Reload()
+    // What the next program start sees: the store forgets what it holds and reads the file again.
+    static void Reload()
     {
         TestBoot.ForgetSettings();
     }
