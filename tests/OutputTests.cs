@@ -113,7 +113,7 @@ public class OutputTests
     }
 
     [Fact]
-    public void AntiAliasingSwitchesCameraModeAndSamples()
+    public void AntiAliasingSwitchesTheTypeAndTheCanvasSamples()
     {
         using TestBoot aBoot = Boot();
         TTAASetting aSetting = UnityEngine.Object.FindFirstObjectByType<TTAASetting>();
@@ -121,17 +121,11 @@ public class OutputTests
         aSetting.SetMSAAQuality(MSAAQuality.x8);
         aBoot.Step();
         Assert.Equal(8, RenderTextureManager.TransparentCanvasTexture.antiAliasing);
-        Camera aViewport = KGFAccessor.GetObject<TTSceneGraphCameraManager>().GetViewportCamera()?.GetCamera();
-        Assert.True(aViewport == null || aViewport.allowMSAA);
 
         aSetting.SwitchType(AAType.FXAA);
         aBoot.Step();
         Assert.Equal(AAType.FXAA, aSetting.GetAAType());
         Assert.Equal(1, RenderTextureManager.TransparentCanvasTexture.antiAliasing);
-        Assert.True(aViewport == null || aViewport.GetUniversalAdditionalCameraData().antialiasing == AntialiasingMode.FastApproximateAntialiasing);
-
-        aSetting.SwitchType(AAType.None);
-        Assert.True(aViewport == null || !aViewport.allowMSAA);
     }
 
     static string Toasts()

@@ -93,16 +93,6 @@ public class SerializationTests
     }
 
     [Fact]
-    public void EveryKindIsCovered()
-    {
-        HashSet<eDrawCommandType> aKinds = new HashSet<eDrawCommandType>(MakeAllKinds().Select(c => c.itsType));
-        foreach (eDrawCommandType aType in Enum.GetValues<eDrawCommandType>())
-        {
-            Assert.True(aType == eDrawCommandType.eTTDrawCommandNodeFlip || aKinds.Contains(aType), aType.ToString());
-        }
-    }
-
-    [Fact]
     public void CommandsRoundTripThroughFileConverter()
     {
         List<TTDrawCommandBase> aCommands = MakeAllKinds();

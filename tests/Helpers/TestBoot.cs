@@ -68,10 +68,14 @@ public sealed class TestBoot : IDisposable
         return theTransform.parent == null ? theTransform.name : PathOf(theTransform.parent) + "/" + theTransform.name;
     }
 
-    /// <summary>A typed command, as on standard input; returns once it and any wait it started are done.</summary>
+    /// <summary>A typed command, as on standard input; returns once it and any wait it started are done.
+    /// A command on a path with no active object only warns in the program, so here it fails the test.</summary>
     public void Send(string theCommandLine)
     {
-        PlayerHost.Send(theCommandLine);
+        string aPrinted = Output(() => PlayerHost.Send(theCommandLine));
+        Console.Out.Write(aPrinted);
+        string aMissing = Array.Find(aPrinted.Split('\n'), theLine => theLine.Contains(": no active object at "));
+        Xunit.Assert.True(aMissing == null, aMissing);
     }
 
     /// <summary>The settings store reads its data folder again, as at a program start.</summary>
