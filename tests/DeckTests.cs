@@ -183,102 +183,61 @@ public class DeckTests : IDisposable
     }
 
     [Fact]
-    public void ADeckIsCreatedRenamedSelectedAndDeleted()
-    {
-        using TestBoot aBoot = Boot(true);
-        TTDeck aDeck = Decks.CreateDeck(Decks.GenerateUniqueName("Show"));
-        string aID = aDeck.itsID;
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-        Assert.False(Decks.GetMyDeck().GetSelected());
-        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-        Assert.Equal("show (2)", Decks.GenerateUniqueName("show"));
-
-        // As the deck menu entry renames: the folder first, then the name.
-        string aOldDir = DeckDir(aDeck);
-        Assert.True(Files.RenameDeck(aDeck, "Tour"));
-        aDeck.SetName("Tour");
-        Files.SaveDeckData(aDeck);
-        Assert.False(Directory.Exists(aOldDir));
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-        Assert.False(Files.RenameDeck(aDeck, "no/such/folder"));
-
-        Restart(aBoot);
-        TTDeck aLoaded = Decks.GetDecks().Single(d => d.itsID == aID);
-        Assert.Equal("Tour", aLoaded.GetName());
-        Assert.Same(aLoaded, Decks.GetSelectedDeck());
-        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
-
-        // As the yes of the delete question does.
-        aLoaded.Destroy();
-        Assert.DoesNotContain(aLoaded, Decks.GetDecks());
-        Assert.False(Directory.Exists(DeckDir(aLoaded)));
-        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
-
-        Restart(aBoot);
-        Assert.DoesNotContain(Decks.GetDecks(), d => d.itsID == aID);
-        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
-    }
-
-    [Fact]
     public void TheDecksMenuCreatesRenamesSelectsAndDeletesADeck()
     {
         const string kMenu = "Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/";
         // The newest deck's row comes first.
         const string kRow = kMenu + "DecksRowsViewport/DecksRowsContent/ButtonTemplate(Clone)/";
-        using TestBoot aBoot = Boot(true);
-        TTGlobals.SetSetting(TTSetting.IsPro, true);
-        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
-        aBoot.Step(2);
-        aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
-        aBoot.Send("tap " + kMenu + "Header/ButtonAddDeck");
-        aBoot.Send("type Show");
-        TTDeck aDeck = Decks.GetDecks().Single(d => d.GetName() == "Show");
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-
-        aBoot.Send("tap " + kRow + "ButtonMore");
-        aBoot.Send("tap " + kRow + "ButtonRename");
-        aBoot.Send("type Tour");
-        Assert.Equal("Tour", aDeck.GetName());
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-
-        Decks.GetMyDeck().SetSelected();
-        aBoot.Send("tap " + kRow.TrimEnd('/'));
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-        Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
-
-        aBoot.Send("tap " + kRow + "ButtonMore");
-        aBoot.Send("tap " + kRow + "ButtonTrash");
-        Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
-        aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
-        Assert.DoesNotContain(aDeck, Decks.GetDecks());
-        Assert.False(Directory.Exists(DeckDir(aDeck)));
-        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
-    }
-
-    // A Pro user (bought, Pro switched on) starts without an exception, and the deck made and
-    // selected in the decks menu is the selected one at the next start.
-    [Fact]
-    public void AProUserStartsAndKeepsTheDeckSelectedInTheDecksMenu()
-    {
+        // A Pro user (bought, Pro switched on) starts without an exception.
         TestBoot aBoot = null;
         string aStart = TestBoot.Output(() => aBoot = Boot(true, () => TTGlobals.SetSetting(TTSetting.IsPro, true)));
         using (aBoot)
         {
             Assert.DoesNotContain("Exception", aStart);
             aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-            aBoot.Send("tap Canvas/LayerArea/ButtonDone");
-            aBoot.Step(2);
-            aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
-            aBoot.Send("tap Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/Header/ButtonAddDeck");
-            aBoot.Send("type Show");
-            TTDeck aDeck = Decks.GetSelectedDeck();
-            Assert.Equal("Show", aDeck.GetName());
+            OpenDecksMenu(aBoot);
+            aBoot.Send("tap " + kMenu + "Header/ButtonAddDeck");
+            // A name that another deck has, in any case, is numbered.
+            aBoot.Send("type my deck");
+            TTDeck aDeck = Decks.GetDecks().Single(d => d.GetName() == "my deck (2)");
+            Assert.Same(aDeck, Decks.GetSelectedDeck());
 
+            string anOldDir = DeckDir(aDeck);
+            aBoot.Send("tap " + kRow + "ButtonMore");
+            aBoot.Send("tap " + kRow + "ButtonRename");
+            aBoot.Send("type Tour");
+            Assert.Equal("Tour", aDeck.GetName());
+            Assert.False(Directory.Exists(anOldDir));
+            Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
+
+            Decks.GetMyDeck().SetSelected();
+            aBoot.Send("tap " + kRow.TrimEnd('/'));
+            Assert.Same(aDeck, Decks.GetSelectedDeck());
+            Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
+
+            // The next start keeps the deck, its name and the selection.
             Assert.DoesNotContain("Exception", TestBoot.Output(() => Restart(aBoot)));
-            Assert.Equal(aDeck.itsID, Decks.GetSelectedDeck().itsID);
+            aDeck = Decks.GetSelectedDeck();
+            Assert.Equal(("Tour", Decks.GetLastOpenedDeckID()), (aDeck.GetName(), aDeck.itsID));
+
+            OpenDecksMenu(aBoot);
+            aBoot.Send("tap " + kRow + "ButtonMore");
+            aBoot.Send("tap " + kRow + "ButtonTrash");
+            Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
+            aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
+            Assert.DoesNotContain(aDeck, Decks.GetDecks());
+            Assert.False(Directory.Exists(DeckDir(aDeck)));
+            Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
+            Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
         }
+    }
+
+    // The decks menu, from its toggle in animation mode.
+    static void OpenDecksMenu(TestBoot theBoot)
+    {
+        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        theBoot.Step(2);
+        theBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
     }
 
     [Fact]

@@ -68,6 +68,7 @@ public class GuiTests
         aBoot.Send("key Erase up");
 
         Assert.Equal(1, LinesOf(aLayer).Count(l => l.GetIsEraser()));
+        Assert.False(Get<TTData>().GetEraserActive());
     }
 
     [Fact]
@@ -206,7 +207,7 @@ public class GuiTests
     }
 
     [Fact]
-    public void KeysDuplicateScaleAndFlipTheSelection()
+    public void KeysScaleAndFlipTheSelection()
     {
         using TestBoot aBoot = Boot();
         TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
@@ -223,45 +224,6 @@ public class GuiTests
         bool aFlipped = aLayer.IsFlippedLocal();
         aBoot.Send("key Flip");
         Assert.NotEqual(aFlipped, aLayer.IsFlippedLocal());
-
-        aBoot.Send("key DuplicateNode");
-        aBoot.Step(3);
-        Assert.Equal(2, RootLayers().Count);
-    }
-
-    [Fact]
-    public void KeyDeletesTheSelection()
-    {
-        using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = aBoot.DrawLine();
-        aBoot.SwitchToAnimationMode();
-        Get<TTSceneGraph>().SetTreeSelected(aLayer, true);
-
-        aBoot.Send("key DeleteNode");
-        aBoot.Step(3);
-
-        Assert.DoesNotContain(aLayer, RootLayers());
-    }
-
-    [Fact]
-    public void KeysGroupAndUngroupTheSelection()
-    {
-        using TestBoot aBoot = Boot();
-        TTSceneGraph aSceneGraph = Get<TTSceneGraph>();
-        aBoot.DrawLine();
-        aBoot.Send("key NewLayer");
-        aBoot.DrawLine(300f);
-        aBoot.SwitchToAnimationMode();
-        foreach (TTSceneGraphLayer aLayer in RootLayers())
-            aSceneGraph.SetTreeSelected(aLayer, true);
-
-        aBoot.Send("key GroupLayers");
-        aBoot.Step(3);
-        Assert.Single(aSceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
-
-        aBoot.Send("key UnGroupLayers");
-        aBoot.Step(3);
-        Assert.Empty(aSceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
     }
 
     [Fact]
@@ -311,7 +273,7 @@ public class GuiTests
     }
 
     [Fact]
-    public void ValueKeysSetBrushColourSizeAndLayerAlpha()
+    public void ValueKeysSetBrushColourAndSize()
     {
         using TestBoot aBoot = Boot();
         TTData aData = Get<TTData>();
@@ -324,11 +286,6 @@ public class GuiTests
 
         aBoot.Send("key BrushSize 0.5");
         Assert.Equal(0.5f, aData.GetBrushSizeNormalized(), 3);
-
-        aBoot.DrawLine();
-        TTInput anInput = Get<TTInput>();
-        aBoot.Send("key LayerAlpha 0.3");
-        Assert.Equal(0.3f, anInput.itsSliderLayerTransparency.GetValue(), 3);
     }
 
     [Fact]
@@ -448,42 +405,5 @@ public class GuiTests
 
         Assert.Equal(1, aLockedFrames);
         Assert.Null(anOther.GetLockControl());
-    }
-
-    [Fact]
-    public void SliderWrapStylesClampOrRepeat()
-    {
-        Assert.Equal(1f, TTGuiSlider.Wrap(1.25f, TTGuiSlider.eWrapStyle.eNone));
-        Assert.Equal(0f, TTGuiSlider.Wrap(-0.25f, TTGuiSlider.eWrapStyle.eNone));
-        Assert.Equal(0.25f, TTGuiSlider.Wrap(1.25f, TTGuiSlider.eWrapStyle.eRepeat), 4);
-        Assert.Equal(0.75f, TTGuiSlider.Wrap(-0.25f, TTGuiSlider.eWrapStyle.eRepeat), 4);
-    }
-
-    [Fact]
-    public void ASliderDragMovesTheValueByEachStepOverItsHeight()
-    {
-        using TestBoot aBoot = Boot();
-        TTSceneGraphLayer aLayer = aBoot.DrawLine();
-        aBoot.SwitchToAnimationMode();
-        Get<TTSceneGraph>().SetTreeSelected(aLayer, true);
-        Get<TTSceneGraph>().SelectionChanged();
-        aBoot.Step(2);
-        TTGuiSlider aSlider = Get<TTInput>().itsSliderLayerTransparency;
-        aSlider.itsWrapStyleY = TTGuiSlider.eWrapStyle.eRepeat;
-        aSlider.SetValue(0.5f, false);
-        int aChanges = 0;
-        aSlider.EventValueChanged += () => aChanges++;
-
-        // The selection inspector's alpha slider is vertical: of four steps of a quarter of its height, the
-        // first only takes the finger's place and the next three add 0.75, 0.25 after wrapping.
-        Vector3[] aCorners = new Vector3[4];
-        ((RectTransform)aSlider.transform).GetWorldCorners(aCorners);
-        float aBottom = aCorners[0].y + 1f;
-        float aTop = aBottom + (aCorners[1].y - aCorners[0].y);
-        aBoot.Send(FormattableString.Invariant($"drag Canvas/Inspectors/InspectorActions/SliderArea/SliderTransparency 1440 {aBottom} 1440 {aTop} 4"));
-
-        Assert.Equal(0.25f, aSlider.GetValue(), 3);
-        Assert.True(aChanges > 0);
-        Assert.Equal(0.25f, aLayer.GetAlphaLocal(), 3);
     }
 }

@@ -84,6 +84,10 @@ public class InspectorTests : IDisposable
             aBoot.Send("tap " + kButtons + "ButtonDuplicateNode");
             aBoot.Step(3);
             Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count);
+            // Animation mode baked the line into the layer's mesh, and the copy has it too.
+            TTSceneGraphLayer aCopy = SceneGraph.GetSceneGraphRootLayers().Single(theLayer => theLayer != aLayer);
+            Assert.NotEmpty(aCopy.GetMeshes());
+            Assert.Equal(aLayer.GetMeshes().Select(m => m.GetMesh().vertexCount), aCopy.GetMeshes().Select(m => m.GetMesh().vertexCount));
         }
     }
 
@@ -100,6 +104,7 @@ public class InspectorTests : IDisposable
         aBoot.Send("tap " + kButtons + "ButtonGroupNodes");
         aBoot.Step(3);
         TTSceneGraphEmpty aGroup = Assert.Single(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+        Assert.All(new[] { aFirst, aSecond }, theLayer => Assert.Same(aGroup, theLayer.GetRootNode()));
 
         Select(aGroup);
         aBoot.Send("tap " + kButtons + "ButtonUngroupNodes");
@@ -142,8 +147,14 @@ public class InspectorTests : IDisposable
         Select(aFirst);
         Assert.Equal(1f, aFirst.GetAlphaLocal(), 3);
 
-        aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparency 1440 390 1440 160");
-        Assert.InRange(aFirst.GetAlphaLocal(), 0f, 0.5f);
+        // Of four steps of a quarter of the slider's height, the first only takes the finger's place
+        // and the next three take 0.75 off.
+        Vector3[] aCorners = new Vector3[4];
+        ((RectTransform)Find(kActions + "/SliderArea/SliderTransparency").transform).GetWorldCorners(aCorners);
+        float aTop = aCorners[1].y - 1f;
+        float aBottom = aTop - (aCorners[1].y - aCorners[0].y);
+        aBoot.Send(FormattableString.Invariant($"drag {kActions}/SliderArea/SliderTransparency 1440 {aTop} 1440 {aBottom} 4"));
+        Assert.Equal(0.25f, aFirst.GetAlphaLocal(), 3);
         Assert.Equal(1f, aSecond.GetAlphaLocal(), 3);
 
         aBoot.Send("key LayerAlpha 0.75");
@@ -266,29 +277,5 @@ public class InspectorTests : IDisposable
         theBoot.Send("tap " + TestBoot.PathOf(anItem.transform));
         theBoot.Step(2);
         Assert.Single(Get<TTGuiDeckItems>().GetDeckItemsSelected());
-    }
-
-    [Fact]
-    public void AReleasedEraserKeyDrawsAgain()
-    {
-        using TestBoot aBoot = Boot();
-        aBoot.Send("key Erase down");
-        Assert.True(Get<TTData>().GetEraserActive());
-        aBoot.Step();
-        aBoot.Send("key Erase up");
-        Assert.False(Get<TTData>().GetEraserActive());
-    }
-
-    [Fact]
-    public void TheMetaBarShowsInAnimationModeAndOpensTheNetworkMenu()
-    {
-        using TestBoot aBoot = Boot();
-        Assert.Null(Find("Canvas/PanelMeta/Bar"));
-        aBoot.SwitchToAnimationMode();
-        Assert.NotNull(Find("Canvas/PanelMeta/Bar/ButtonNetwork"));
-
-        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
-        aBoot.Step(2);
-        Assert.Equal("network", Get<TTGuiMenuManager>().itsPanelGeneratedMenu.GetComponent<TTGuiMenuBuilder>().CurrentPath);
     }
 }

@@ -325,7 +325,8 @@ public class MenuTests
     {
         using TestBoot aBoot = Boot();
         const string Rows = "MenuGenerated/List/Viewport/Rows/";
-        // From the bar in animation mode, where the idle banner lies over the first row.
+        // The bar shows only in animation mode; its menu opens with the idle banner over the first row.
+        Assert.Null(PlayerHost.FindPath("Canvas/PanelMeta/Bar"));
         aBoot.Send("tap Canvas/LayerArea/ButtonDone");
         aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
         Assert.False(Shown("MenuGenerated/MenuMain"));

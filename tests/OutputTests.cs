@@ -137,47 +137,44 @@ public class OutputTests
     }
 
     [Fact]
-    public void ExternalDisplayIsDetectedPinnedAndBlittedAndItsUnplugNoticed()
-    {
-        using TestBoot aBoot = Boot();
-        aBoot.Step(5);
-        TTDisplayManager aDisplays = KGFAccessor.GetObject<TTDisplayManager>();
-        aDisplays.SetExternalDisplayPin(1);
-        Display.Reconfigure("1920x1080,1280x720");
-        aBoot.Step(3);
-
-        Assert.True(aDisplays.HasDisplayConnected);
-        Assert.Equal(1280, aDisplays.GetAvailableDisplayInfo().Single().Width);
-        Assert.True(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
-        Assert.Equal(1, aDisplays.itsExternalDisplayCamera.targetDisplay);
-        Assert.NotNull(Pass(aDisplays.itsExternalDisplayCamera, "DisplayBlitPass"));
-        Assert.Contains("Display 1 connected (1280 × 720)", Toasts());
-
-        Display.Reconfigure("1920x1080");
-        aBoot.Step(3);
-        Assert.False(aDisplays.HasDisplayConnected);
-        Assert.False(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
-        Assert.Contains("Display 1 disconnected", Toasts());
-    }
-
-    [Fact]
     public void ExternalDisplayConnectedAtStartIsPinnedFromTheMenuAndItsUnplugNoticed()
     {
-        using TestBoot aBoot = Boot(() => Display.Reconfigure("2"));
+        using TestBoot aBoot = Boot(() => Display.Reconfigure("1920x1080,1280x720"));
         aBoot.Send("wait 4");
         TTDisplayManager aDisplays = KGFAccessor.GetObject<TTDisplayManager>();
-        Assert.Single(aDisplays.GetAvailableDisplayInfo());
-        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuExternalDisplay();
-        aBoot.Send("tap Canvas/Menus/MenuExternalDisplay/ButtonDisplay1");
-        aBoot.Step(2);
+        Camera aCamera = aDisplays.itsExternalDisplayCamera;
+        Assert.Equal(1280, Assert.Single(aDisplays.GetAvailableDisplayInfo()).Width);
+        Choose(aBoot, "ButtonDisplay1");
         Assert.True(aDisplays.HasDisplayConnected);
-        Assert.True(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
+        Assert.True(DisplayBlitRenderFeature.IsCameraBlitEnabled(aCamera));
+        Assert.Equal(1, aCamera.targetDisplay);
+        Assert.NotNull(Pass(aCamera, "DisplayBlitPass"));
+        Assert.Equal(1, TTGlobals.GetSettingExternalDisplayMode());
+        Assert.Equal("DISPLAY2-1280x720", TTGlobals.GetSettingExternalDisplayIdentity());
 
+        // Off releases the display and forgets it.
+        Choose(aBoot, "ButtonDisplayNone");
+        Assert.Equal("", TTGlobals.GetSettingExternalDisplayIdentity());
+        Assert.False(aDisplays.HasDisplayConnected);
+        Assert.False(aCamera.enabled);
+
+        Choose(aBoot, "ButtonDisplay1");
         aBoot.Send("displays 1");
         aBoot.Step(2);
         Assert.False(aDisplays.HasDisplayConnected);
-        Assert.False(DisplayBlitRenderFeature.IsCameraBlitEnabled(aDisplays.itsExternalDisplayCamera));
+        Assert.False(DisplayBlitRenderFeature.IsCameraBlitEnabled(aCamera));
         Assert.Contains("Display 1 disconnected", Toasts());
+
+        aBoot.Send("displays 1920x1080,1280x720");
+        aBoot.Step(3);
+        Assert.Contains("Display 1 connected (1280 × 720)", Toasts());
+    }
+
+    static void Choose(TestBoot theBoot, string theButton)
+    {
+        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuExternalDisplay();
+        theBoot.Send("tap Canvas/Menus/MenuExternalDisplay/" + theButton);
+        theBoot.Step(2);
     }
 
     [Fact]
@@ -241,29 +238,13 @@ public class OutputTests
         Assert.Equal(aRecorder.itsMaxRecordingTimeBasic, aRecorder.GetMaxRecordingTime());
     }
 
-    static TTFPSGuiController FpsGui()
-    {
-        GameObject anObject = new GameObject("FPS", typeof(RectTransform));
-        anObject.SetActive(false);
-        TTFPSGuiController aGui = anObject.AddComponent<TTFPSGuiController>();
-        foreach (string aName in new[] { "_fpsValueText", "_avgValueText" })
-        {
-            GameObject aText = new GameObject(aName, typeof(RectTransform));
-            aText.transform.SetParent(anObject.transform);
-            aGui.GetType().GetField(aName, Any).SetValue(aGui, aText.AddComponent<TextMeshProUGUI>());
-        }
-        aGui.GetType().GetField("_contentObject", Any).SetValue(aGui, anObject);
-        TTMainScene.SetFpsCounterFields(aGui);
-        anObject.SetActive(true);
-        return aGui;
-    }
-
     [Fact]
     public void FpsCounterShowsCurrentAndAverageValues()
     {
         using TestBoot aBoot = Boot();
-        TTFPSGuiController aGui = FpsGui();
+        TTGlobals.SetSetting(TTSetting.ShowFPSCounter, true);
         aBoot.Step(5);
+        TTFPSGuiController aGui = PlayerHost.FindPath("Canvas/Menus/FPSCounter").GetComponent<TTFPSGuiController>();
         // The display refreshes every 0.1 s, so it shows a recent reading in its threshold's colour.
         foreach (string aField in new[] { "_fpsValueText", "_avgValueText" })
         {
@@ -273,6 +254,20 @@ public class OutputTests
             Assert.Equal(aValue >= 49 ? Color.green : aValue >= 30 ? Color.yellow : Color.red, aText.color);
         }
         Assert.True(FPSCounter.Instance.GetAverageFPS() > 0f);
+
+        // The thresholds: green from 49, yellow from 30, red below.
+        MethodInfo anUpdate = typeof(TTFPSGuiController).GetMethod("UpdateFPS", Any);
+        TMP_Text aCurrent = Field<TMP_Text>(aGui, "_fpsValueText");
+        TMP_Text anAverage = Field<TMP_Text>(aGui, "_avgValueText");
+        foreach ((float theFps, Color theColour) in new[] { (49f, Color.green), (48.9f, Color.yellow), (30f, Color.yellow), (29f, Color.red) })
+        {
+            typeof(FPSCounter).GetField("_lastFPSCalculated", Any).SetValue(null, theFps);
+            typeof(FPSCounter).GetField("_averageFPS", Any).SetValue(null, theFps);
+            anUpdate.Invoke(aGui, null);
+            Assert.Equal(theColour, aCurrent.color);
+            Assert.Equal(theColour, anAverage.color);
+            Assert.Equal(Mathf.FloorToInt(theFps).ToString(), aCurrent.text);
+        }
     }
 
     [Fact]
@@ -392,48 +387,5 @@ public class OutputTests
         Assert.NotNull(RenderTextureManager.StreamingCanvasTexture);
         RenderTextureManager.ReleaseStreamingTextureRef();
         Assert.Null(RenderTextureManager.StreamingCanvasTexture);
-    }
-
-    [Fact]
-    public void DisplayManagerPinsByIdentityAndModeOffReleasesTheDisplay()
-    {
-        using TestBoot aBoot = Boot();
-        aBoot.Step(5);
-        Display.Reconfigure("1920x1080,1280x720");
-        aBoot.Step();
-        TTDisplayManager aDisplays = KGFAccessor.GetObject<TTDisplayManager>();
-        Assert.False(aDisplays.HasDisplayConnected);
-
-        aDisplays.SetExternalDisplayPin(1);
-        aBoot.Step(2);
-        Assert.Equal(1, TTGlobals.GetSettingExternalDisplayMode());
-        Assert.Equal("DISPLAY2-1280x720", TTGlobals.GetSettingExternalDisplayIdentity());
-        Assert.True(aDisplays.HasDisplayConnected);
-
-        aDisplays.SetExternalDisplayPin(-1);
-        aBoot.Step(2);
-        Assert.Equal("", TTGlobals.GetSettingExternalDisplayIdentity());
-        Assert.False(aDisplays.HasDisplayConnected);
-        Assert.False(aDisplays.itsExternalDisplayCamera.enabled);
-    }
-
-    [Fact]
-    public void FpsColoursFollowTheThresholds()
-    {
-        using TestBoot aBoot = Boot();
-        TTFPSGuiController aGui = FpsGui();
-        aBoot.Step();
-        MethodInfo anUpdate = typeof(TTFPSGuiController).GetMethod("UpdateFPS", Any);
-        TMP_Text aCurrent = Field<TMP_Text>(aGui, "_fpsValueText");
-        TMP_Text anAverage = Field<TMP_Text>(aGui, "_avgValueText");
-        foreach ((float theFps, Color theColour) in new[] { (60f, Color.green), (49f, Color.green), (48.9f, Color.yellow), (30f, Color.yellow), (29f, Color.red) })
-        {
-            typeof(FPSCounter).GetField("_lastFPSCalculated", Any).SetValue(null, theFps);
-            typeof(FPSCounter).GetField("_averageFPS", Any).SetValue(null, theFps);
-            anUpdate.Invoke(aGui, null);
-            Assert.Equal(theColour, aCurrent.color);
-            Assert.Equal(theColour, anAverage.color);
-            Assert.Equal(Mathf.FloorToInt(theFps).ToString(), aCurrent.text);
-        }
     }
 }

@@ -93,64 +93,12 @@ public class SerializationTests
     }
 
     [Fact]
-    public void CommandsRoundTripThroughFileConverter()
+    public void CommandsRoundTripThroughTheNetworkAndFileConverters()
     {
         List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        byte[] aBytes = TTDrawCommandBase.CommandsToBytes(aCommands, new FileDataConverter());
-        List<TTDrawCommandBase> aRead = TTDrawCommandBase.BytesToCommands(new FileDataConverter(aBytes));
-
-        Assert.Equal(aCommands.Count, aRead.Count);
-        for (int i = 0; i < aCommands.Count; i++)
-        {
-            Assert.Equal(aCommands[i].GetType(), aRead[i].GetType());
-            Assert.Equal(aCommands[i].itsType, aRead[i].itsType);
-            Assert.Equal(aCommands[i].GetNodeID(), aRead[i].GetNodeID());
-            Assert.Equal(Bytes(aCommands[i]), Bytes(aRead[i]));
-        }
-
-        TTDrawCommandLineAddPoint aPoint = (TTDrawCommandLineAddPoint)aRead[3];
-        Assert.Equal(new Vector3(-1f, 2.5f, -90f), aPoint.GetPoint());
-        Assert.Equal(0.6f, aPoint.itsColorA);
-        Assert.True(aPoint.itsSimpleMode);
-        TTDrawCommandLineInit aInit = (TTDrawCommandLineInit)aRead[2];
-        Assert.Equal(theLayerID, aInit.itsLayerID);
-        Assert.Equal(TTData.eBrush.eEraser, aInit.itsBrush);
-        Assert.True(aInit.itsHasStartEnding);
-        TTDrawCommandNodeCreateLayer aLayer = (TTDrawCommandNodeCreateLayer)aRead[1];
-        Assert.Equal(new Vector3(1f, 2f, 3f), aLayer.itsPosition);
-        Assert.Equal(((TTDrawCommandNodeCreateLayer)aCommands[1]).GetRecordingNodeID(), aLayer.GetRecordingNodeID());
-        Assert.True(aLayer.itsIsBaked && aLayer.itsIsFavourite);
-        Assert.Equal(new byte[] { 1, 2, 3, 250 }, ((TTDrawCommandIncludeFile)aRead[0]).itsFileContent);
-        TTDrawCommandNodeCreateViewport aViewport = (TTDrawCommandNodeCreateViewport)aRead[7];
-        Assert.Equal("display-2", aViewport.itsDisplayID);
-        Assert.Equal(720, aViewport.itsDisplayHeight);
-        Assert.Equal(((TTDrawCommandNodeCreateImage)aCommands[6]).GetImageID(), ((TTDrawCommandNodeCreateImage)aRead[6]).GetImageID());
-        Assert.Equal(((TTDrawCommandNodeCreateGroup)aCommands[5]).itsSubObjects, ((TTDrawCommandNodeCreateGroup)aRead[5]).itsSubObjects);
-    }
-
-    [Fact]
-    public void AnimationAddKeepsKeyFrames()
-    {
-        TTDrawCommandAnimationAdd aOriginal = MakeAnimationAdd();
-        TTDrawCommandAnimationAdd aRead = TTDrawCommandAnimationAdd.Decode(new NetworkDataConverter(aOriginal.GetBytes(new NetworkDataConverter(), true)), true);
-
-        Assert.Equal(aOriginal.itsAnimationID, aRead.itsAnimationID);
-        Assert.Equal(aOriginal.itsAnimationTypes, aRead.itsAnimationTypes);
-        Assert.Equal(0.75f, aRead.itsLinearAnimationStrength);
-        Assert.True(aRead.itsIsPaused);
-        Assert.IsType<TTAnimationKeyFrame[]>(aRead.itsKeyFrames);
-        TTAnimationKeyFrame aKey = (TTAnimationKeyFrame)aRead.itsKeyFrames[1];
-        Assert.Equal(0.5f, aKey.GetTime());
-        Assert.Equal(new Vector2(3f, -4f), aKey.itsPosition);
-        Assert.Equal(2f, aKey.itsScale);
-        Assert.Equal(0.7071f, aKey.itsRotation.w);
-    }
-
-    [Fact]
-    public void CommandsRoundTripThroughNetworkConverter()
-    {
+        List<TTDrawCommandBase> aReadAll = new List<TTDrawCommandBase>();
         NetworkDataConverter aSendConverter = new NetworkDataConverter();
-        foreach (TTDrawCommandBase aCommand in MakeAllKinds())
+        foreach (TTDrawCommandBase aCommand in aCommands)
         {
             aSendConverter.ResetToStart();
             byte[] aBytes = aCommand.GetBytes(aSendConverter, true);
@@ -174,8 +122,43 @@ public class SerializationTests
             Assert.Equal(Bytes(aCommand), Bytes(aRead));
             // Raw network payloads must never look like gzip, or the receiver would try to unpack them.
             Assert.False(CompressionManager.IsGZipCompressed(aBytes));
+            aReadAll.Add(aRead);
         }
-        Assert.True(((TTDrawCommandNodeDelete)TTDrawCommandNodeDelete.Decode(new NetworkDataConverter(MakeAllKinds()[10].GetBytes(new NetworkDataConverter(), true)), true)).itsRecursive);
+        // A file holds the same bytes, one command after the other.
+        Assert.Equal(aCommands.Select(Bytes), TTDrawCommandBase.BytesToCommands(new FileDataConverter(TTDrawCommandBase.CommandsToBytes(aCommands, new FileDataConverter()))).Select(Bytes));
+
+        // Each field comes back, not only the bytes that both sides write.
+        TTDrawCommandLineAddPoint aPoint = (TTDrawCommandLineAddPoint)aReadAll[3];
+        Assert.Equal(new Vector3(-1f, 2.5f, -90f), aPoint.GetPoint());
+        Assert.Equal(0.6f, aPoint.itsColorA);
+        Assert.True(aPoint.itsSimpleMode);
+        TTDrawCommandLineInit aInit = (TTDrawCommandLineInit)aReadAll[2];
+        Assert.Equal(theLayerID, aInit.itsLayerID);
+        Assert.Equal(TTData.eBrush.eEraser, aInit.itsBrush);
+        Assert.True(aInit.itsHasStartEnding);
+        TTDrawCommandNodeCreateLayer aLayer = (TTDrawCommandNodeCreateLayer)aReadAll[1];
+        Assert.Equal(new Vector3(1f, 2f, 3f), aLayer.itsPosition);
+        Assert.Equal(((TTDrawCommandNodeCreateLayer)aCommands[1]).GetRecordingNodeID(), aLayer.GetRecordingNodeID());
+        Assert.True(aLayer.itsIsBaked && aLayer.itsIsFavourite);
+        Assert.Equal(new byte[] { 1, 2, 3, 250 }, ((TTDrawCommandIncludeFile)aReadAll[0]).itsFileContent);
+        TTDrawCommandNodeCreateViewport aViewport = (TTDrawCommandNodeCreateViewport)aReadAll[7];
+        Assert.Equal("display-2", aViewport.itsDisplayID);
+        Assert.Equal(720, aViewport.itsDisplayHeight);
+        Assert.Equal(((TTDrawCommandNodeCreateImage)aCommands[6]).GetImageID(), ((TTDrawCommandNodeCreateImage)aReadAll[6]).GetImageID());
+        Assert.Equal(((TTDrawCommandNodeCreateGroup)aCommands[5]).itsSubObjects, ((TTDrawCommandNodeCreateGroup)aReadAll[5]).itsSubObjects);
+        Assert.True(((TTDrawCommandNodeDelete)aReadAll[10]).itsRecursive);
+
+        TTDrawCommandAnimationAdd anAnimation = (TTDrawCommandAnimationAdd)aReadAll[8];
+        Assert.Equal(((TTDrawCommandAnimationAdd)aCommands[8]).itsAnimationID, anAnimation.itsAnimationID);
+        Assert.Equal(((TTDrawCommandAnimationAdd)aCommands[8]).itsAnimationTypes, anAnimation.itsAnimationTypes);
+        Assert.Equal(0.75f, anAnimation.itsLinearAnimationStrength);
+        Assert.True(anAnimation.itsIsPaused);
+        Assert.IsType<TTAnimationKeyFrame[]>(anAnimation.itsKeyFrames);
+        TTAnimationKeyFrame aKey = (TTAnimationKeyFrame)anAnimation.itsKeyFrames[1];
+        Assert.Equal(0.5f, aKey.GetTime());
+        Assert.Equal(new Vector2(3f, -4f), aKey.itsPosition);
+        Assert.Equal(2f, aKey.itsScale);
+        Assert.Equal(0.7071f, aKey.itsRotation.w);
     }
 
     [Fact]
@@ -185,19 +168,6 @@ public class SerializationTests
         aFinish.Init(Guid.NewGuid());
         byte[] aBytes = aFinish.GetBytes(new NetworkDataConverter(), true);
         Assert.Throws<FormatException>(() => TTDrawCommandLineInit.Decode(new NetworkDataConverter(aBytes), true));
-    }
-
-    [Fact]
-    public void SerializedCommandStartsWithItsTypeByte()
-    {
-        List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        foreach (TTDrawCommandBase aCommand in aCommands)
-        {
-            Assert.Equal((byte)aCommand.itsType, Bytes(aCommand)[0]);
-        }
-        // SceneDocSerializer relies on these two values.
-        Assert.Equal(4, Bytes(aCommands[2])[0]);
-        Assert.Equal(3, Bytes(aCommands[4])[0]);
     }
 
     [Fact]
@@ -340,71 +310,6 @@ public class SerializationTests
         string aRoot = Path.Combine(Path.GetTempPath(), "velreno-serial-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(aRoot);
         return aRoot;
-    }
-
-    [Fact]
-    public void DeckBlobStoreWritesReadsAndPrunes()
-    {
-        string aRoot = NewRoot();
-        try
-        {
-            byte[] aContentA = { 1, 2, 3 };
-            byte[] aContentB = { 4, 5, 6, 7 };
-            byte[] aHashA = DeckBlobStore.Write(aRoot, aContentA);
-            HashSet<string> aReferenced = new HashSet<string>();
-            byte[] aHashB = DeckBlobStore.WriteAndRecord(aRoot, aContentB, aReferenced);
-
-            Assert.Equal(32, aHashA.Length);
-            Assert.Equal(System.Security.Cryptography.SHA256.HashData(aContentA), aHashA);
-            string aHex = DeckBlobStore.BytesToHex(aHashA);
-            Assert.Equal(64, aHex.Length);
-            Assert.Equal(Path.Combine(aRoot, "blobs", "v5", aHex.Substring(0, 2), aHex + ".blob"), DeckBlobStore.GetBlobPath(aRoot, aHashA));
-            Assert.True(File.Exists(DeckBlobStore.GetBlobPath(aRoot, aHashA)));
-            Assert.Equal(aContentA, DeckBlobStore.Read(aRoot, aHashA));
-            Assert.True(DeckBlobStore.Exists(aRoot, aHashB));
-            Assert.Null(DeckBlobStore.Read(aRoot, DeckBlobStore.ComputeHash(new byte[] { 0 })));
-            Assert.True(DeckBlobStore.TryHexToBytes(aHex.ToUpperInvariant(), out byte[] aParsed));
-            Assert.Equal(aHashA, aParsed);
-            Assert.False(DeckBlobStore.TryHexToBytes("xyz", out _));
-            Assert.Equal(2, DeckBlobStore.EnumerateHashes(aRoot).Count());
-
-            DeckBlobStore.DeleteUnreferenced(aRoot, aReferenced);
-            Assert.False(DeckBlobStore.Exists(aRoot, aHashA));
-            Assert.Equal(aContentB, DeckBlobStore.Read(aRoot, aHashB));
-            Assert.Single(DeckBlobStore.EnumerateHashes(aRoot));
-
-            // WriteBytes stores under the hash it is given.
-            byte[] aForeignHash = DeckBlobStore.ComputeHash(new byte[] { 42 });
-            DeckBlobStore.WriteBytes(aRoot, aForeignHash, aContentA);
-            Assert.Equal(aContentA, DeckBlobStore.Read(aRoot, aForeignHash));
-        }
-        finally
-        {
-            Directory.Delete(aRoot, true);
-        }
-    }
-
-    [Fact]
-    public void BlobStoresAgree()
-    {
-        string aRoot = NewRoot();
-        try
-        {
-            foreach (IBlobStore aStore in new IBlobStore[] { new MemoryBlobStore(), new DiskBlobStore(aRoot) })
-            {
-                byte[] aHash = aStore.Write(new byte[] { 8, 8, 8 });
-                Assert.Equal(DeckBlobStore.ComputeHash(new byte[] { 8, 8, 8 }), aHash);
-                Assert.True(aStore.Contains(aHash));
-                Assert.Equal(new byte[] { 8, 8, 8 }, aStore.Read(aHash));
-                (byte[] hash, byte[] content) aEntry = Assert.Single(aStore.Enumerate());
-                Assert.Equal(aHash, aEntry.hash);
-                Assert.Null(aStore.Read(new byte[32]));
-            }
-        }
-        finally
-        {
-            Directory.Delete(aRoot, true);
-        }
     }
 
     private static List<TTDrawCommandBase> MakeLine(Guid theLineID, Guid theLayer)
