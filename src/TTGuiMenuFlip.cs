@@ -1,22 +1,18 @@
 using UnityEngine;
 
 /// <summary>
-/// Counts the open menu panels. In left-handed mode the whole canvas is mirrored; an open menu
-/// keeps its reading direction through TTGuiMenuFlipFreeze.
+/// Told by TTGuiMenuManager when a menu panel opens or closes; nothing in this version reads a count
+/// of them. In left-handed mode the whole canvas is mirrored; an open menu keeps its reading
+/// direction through TTGuiMenuFlipFreeze.
 /// </summary>
 public static class TTGuiMenuFlip
 {
-    public static int OpenMenus { get; private set; }
-
     public static void NoteMenuOpened()
     {
-        OpenMenus++;
     }
 
-    // Panels that start active are closed at the start without having been opened.
     public static void NoteMenuClosed()
     {
-        OpenMenus = Mathf.Max(0, OpenMenus - 1);
     }
 }
 

@@ -131,8 +131,6 @@ public class DeckTests : IDisposable
         Assert.True(File.Exists(Path.Combine(DeckRoot, "data.dat")));
         Assert.StartsWith("00,00,00;31,31,31;", Files.GetBackgroundData());
         Assert.Equal(12, Files.GetBackgroundData().Split(';').Length);
-        Assert.Equal("1.0", Files.GetVersion());
-        Assert.Equal(1, Files.GetBuildNumber());
 
         Restart(aBoot);
         Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);

@@ -371,14 +371,11 @@ public class MenuTests
         Assert.False(aLock.activeSelf);
         Manager.OpenMenuGraphicsSettings();
         Assert.True(aLock.activeSelf);
-        Assert.Equal(1, TTGuiMenuFlip.OpenMenus);
         Assert.NotNull(Manager.itsPanelMenuGraphicsSettings.GetComponent<TTGuiMenuFlipFreeze>());
         Manager.OpenAASettings();
         Assert.True(aLock.activeSelf);
         Assert.False(Shown("MenuGraphics"));
-        Assert.Equal(1, TTGuiMenuFlip.OpenMenus);
         Manager.CloseAll();
         Assert.False(aLock.activeSelf);
-        Assert.Equal(0, TTGuiMenuFlip.OpenMenus);
     }
 }

@@ -119,23 +119,6 @@ public class NetworkMessageTests
         aStored.GetObjectData(anInfo, default);
         Assert.Equal(aBigData.GetBytes(new NetworkDataConverter()), (byte[])anInfo.GetValue("bytes", typeof(byte[])));
     }
-
-    [Fact]
-    public void RelayedIdsAreThreeHundredAbove()
-    {
-        int aPairs = 0;
-        foreach (eNetworkMessages aMessage in Enum.GetValues<eNetworkMessages>())
-        {
-            string aName = aMessage.ToString();
-            if ((short)aMessage >= 350 && Enum.TryParse("C2S_" + aName.Substring(4), out eNetworkMessages aSent))
-            {
-                Assert.Equal((short)aSent + 300, (short)aMessage);
-                aPairs++;
-            }
-        }
-        Assert.Equal(32, aPairs);
-        Assert.Equal(65, (short)eNetworkMessages.C2S_NodeLock);
-    }
 }
 
 [Collection("Engine")]

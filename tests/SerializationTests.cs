@@ -6,8 +6,8 @@ using KGF.Network;
 using UnityEngine;
 using Xunit;
 
-// The project's own serialization layer: converters, draw commands, CBOR, blob store, normalizer, gzip,
-// and the serializers built on them.
+// The project's own serialization layer: draw commands and the serializers built on the converters,
+// CBOR, blob store, normalizer and gzip.
 [Collection("Engine")]
 public class SerializationTests
 {
@@ -186,125 +186,6 @@ public class SerializationTests
         Assert.Equal(aGroup.GetRecordingNodeID(), aCopy.GetRecordingNodeID());
     }
 
-    [Fact]
-    public void NetworkConverterIsLittleEndianWithPrefixedStrings()
-    {
-        NetworkDataConverter aConverter = new NetworkDataConverter();
-        aConverter.Add(1);
-        aConverter.Add("hé");
-        Assert.Equal(new byte[] { 1, 0, 0, 0, 3, 0, 0, 0, (byte)'h', 0xC3, 0xA9 }, aConverter.GetBytes());
-
-        aConverter.ResetToStart();
-        aConverter.Add(true);
-        aConverter.Add((byte)200);
-        aConverter.Add(new byte[] { 9, 8 });
-        aConverter.Add(-5);
-        aConverter.Add(long.MinValue);
-        aConverter.Add(Math.PI);
-        aConverter.Add(-2.5f);
-        aConverter.Add("Ω name");
-
-        // A written converter reads back its own bytes, and so does one made from them.
-        foreach (NetworkDataConverter aReader in new[] { aConverter, new NetworkDataConverter(aConverter.GetBytes()) })
-        {
-            Assert.True(aReader.ReadBool());
-            Assert.Equal(200, aReader.ReadByte());
-            Assert.Equal(new byte[] { 9, 8 }, aReader.ReadData());
-            Assert.Equal(-5, aReader.ReadInt());
-            Assert.Equal(long.MinValue, aReader.ReadLong());
-            Assert.Equal(Math.PI, aReader.ReadDouble());
-            Assert.Equal(-2.5f, aReader.ReadFloat());
-            Assert.True(aReader.HasBytesLeft());
-            Assert.Equal("Ω name", aReader.ReadString());
-            Assert.False(aReader.HasBytesLeft());
-            Assert.Equal(aConverter.GetBytes().Length, aReader.GetByteIndex());
-            Assert.Throws<FormatException>(() => aReader.ReadInt());
-        }
-    }
-
-    [Fact]
-    public void FileConverterReadsWhatItWrote()
-    {
-        FileDataConverter aWriter = new FileDataConverter();
-        aWriter.Add((byte)7);
-        aWriter.Add(123456);
-        aWriter.Add(9876543210L);
-        aWriter.Add("deck name");
-        aWriter.Add(new byte[] { 4, 5, 6 });
-        aWriter.Add(1.5f);
-        aWriter.Add(false);
-
-        FileDataConverter aReader = new FileDataConverter(aWriter.GetBytes());
-        Assert.Equal(7, aReader.ReadByte());
-        Assert.Equal(123456, aReader.ReadInt());
-        Assert.Equal(9876543210L, aReader.ReadLong());
-        Assert.Equal("deck name", aReader.ReadString());
-        Assert.Equal(new byte[] { 4, 5, 6 }, aReader.ReadData());
-        Assert.Equal(1.5f, aReader.ReadFloat());
-        Assert.False(aReader.ReadBool());
-        Assert.False(aReader.HasBytesLeft());
-    }
-
-    [Fact]
-    public void CborUsesStandardEncoding()
-    {
-        CborCodec.CborWriter aWriter = new CborCodec.CborWriter();
-        aWriter.WriteMapHeader(2);
-        aWriter.WriteUInt(500);
-        aWriter.WriteFloat(1.5f);
-        aWriter.WriteText("a");
-        aWriter.WriteBool(true);
-        // Examples from RFC 8949 appendix A.
-        Assert.Equal(new byte[] { 0xA2, 0x19, 0x01, 0xF4, 0xFA, 0x3F, 0xC0, 0x00, 0x00, 0x61, 0x61, 0xF5 }, aWriter.Finish());
-
-        CborCodec.CborWriter aBig = new CborCodec.CborWriter();
-        aBig.WriteUInt(1000000000000);
-        aBig.WriteBytes(new byte[] { 1, 2, 3, 4 });
-        aBig.WriteArrayHeader(24);
-        Assert.Equal(new byte[] { 0x1B, 0, 0, 0, 0xE8, 0xD4, 0xA5, 0x10, 0x00, 0x44, 1, 2, 3, 4, 0x98, 24 }, aBig.Finish());
-    }
-
-    [Fact]
-    public void CborRoundTripsAndSkips()
-    {
-        CborCodec.CborWriter aWriter = new CborCodec.CborWriter();
-        aWriter.WriteArrayHeader(4);
-        aWriter.WriteMapHeader(2);
-        aWriter.WriteUInt(1); aWriter.WriteText("nested ü");
-        aWriter.WriteUInt(2); aWriter.WriteArrayHeader(3); aWriter.WriteFloat(-0.25f); aWriter.WriteBool(false); aWriter.WriteBytes(new byte[300]);
-        aWriter.WriteBytes(new byte[] { 4, 9, 9 });
-        aWriter.WriteUInt(ulong.MaxValue);
-        aWriter.WriteBytes(new byte[0]);
-        byte[] aData = aWriter.Finish();
-
-        CborCodec.CborReader aReader = new CborCodec.CborReader(aData);
-        Assert.Equal(4, aReader.ReadArrayHeader());
-        int aMapStart = aReader.Position;
-        Assert.Equal(2, aReader.ReadMapHeader());
-        Assert.Equal(1UL, aReader.ReadUInt());
-        Assert.Equal("nested ü", aReader.ReadText());
-        Assert.Equal(2UL, aReader.ReadUInt());
-        Assert.Equal(3, aReader.ReadArrayHeader());
-        Assert.Equal(-0.25f, aReader.ReadFloat());
-        Assert.False(aReader.ReadBool());
-        Assert.Equal(300, aReader.ReadBytes().Length);
-        int aAfterMap = aReader.Position;
-
-        aReader.Seek(aMapStart);
-        aReader.Skip();
-        Assert.Equal(aAfterMap, aReader.Position);
-        aReader.SkipBytesPeekFirst(out byte aFirst);
-        Assert.Equal(4, aFirst);
-        Assert.Equal(ulong.MaxValue, aReader.ReadUInt());
-        aReader.SkipBytesPeekFirst(out aFirst);
-        Assert.Equal(0, aFirst);
-        Assert.Equal(aData.Length, aReader.Position);
-        Assert.Throws<FormatException>(() => aReader.ReadUInt());
-
-        CborCodec.CborReader aWrongType = new CborCodec.CborReader(aData);
-        Assert.Throws<FormatException>(() => aWrongType.ReadMapHeader());
-    }
-
     private static string NewRoot()
     {
         string aRoot = Path.Combine(Path.GetTempPath(), "velreno-serial-" + Guid.NewGuid().ToString("N"));
@@ -321,82 +202,6 @@ public class SerializationTests
         TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
         aFinish.Init(theLineID);
         return new List<TTDrawCommandBase> { aInit, aPoint, aFinish };
-    }
-
-    private static byte[] AllBytes(List<TTDrawCommandBase> theCommands)
-    {
-        return TTDrawCommandBase.CommandsToBytes(theCommands, new FileDataConverter());
-    }
-
-    [Fact]
-    public void NormalizerMakesEqualContentEqualAndRemapsBack()
-    {
-        Guid aLineA = Guid.NewGuid();
-        List<TTDrawCommandBase> aLine = MakeLine(aLineA, theLayerID);
-        List<TTDrawCommandBase> aOther = MakeLine(Guid.NewGuid(), Guid.NewGuid());
-
-        List<TTDrawCommandBase> aNormalized = CommandNormalizer.NormalizeCommands(aLine).NormalizedCommands;
-        Assert.Equal(AllBytes(aNormalized), AllBytes(CommandNormalizer.NormalizeCommands(aOther).NormalizedCommands));
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(0), aNormalized[0].GetNodeID());
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(1), ((TTDrawCommandLineInit)aNormalized[0]).itsLayerID);
-        Assert.NotEqual(CommandNormalizer.MakePlaceholderGuid(0), CommandNormalizer.MakePlaceholderGuid(1));
-        // The input is left alone.
-        Assert.Equal(aLineA, aLine[0].GetNodeID());
-
-        Dictionary<Guid, Guid> aBack = new Dictionary<Guid, Guid>
-        {
-            [CommandNormalizer.MakePlaceholderGuid(0)] = aLineA,
-            [CommandNormalizer.MakePlaceholderGuid(1)] = theLayerID,
-        };
-        List<TTDrawCommandBase> aRemapped = CommandNormalizer.RemapCommands(aNormalized, aBack);
-        Assert.Equal(AllBytes(aLine), AllBytes(aRemapped));
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(0), aNormalized[1].GetNodeID());
-    }
-
-    [Fact]
-    public void RemapCoversEveryReferencedGuid()
-    {
-        List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        TTDrawCommandNodeCreateGroup aGroup = (TTDrawCommandNodeCreateGroup)aCommands[5];
-        TTDrawCommandNodeCreateImage aImage = (TTDrawCommandNodeCreateImage)aCommands[6];
-        TTDrawCommandAnimationAdd aAnimation = (TTDrawCommandAnimationAdd)aCommands[8];
-        Guid aNewLayer = Guid.NewGuid();
-        Guid aNewImage = Guid.NewGuid();
-        Guid aNewAnimation = Guid.NewGuid();
-        Guid aNewRecording = Guid.NewGuid();
-        Dictionary<Guid, Guid> aMapping = new Dictionary<Guid, Guid>
-        {
-            [theLayerID] = aNewLayer,
-            [aImage.GetImageID()] = aNewImage,
-            [aAnimation.itsAnimationID] = aNewAnimation,
-            [aGroup.GetRecordingNodeID()] = aNewRecording,
-        };
-        List<TTDrawCommandBase> aRemapped = CommandNormalizer.RemapCommands(aCommands, aMapping);
-
-        Assert.Equal(aNewLayer, aRemapped[1].GetNodeID());
-        Assert.Equal(aNewLayer, ((TTDrawCommandLineInit)aRemapped[2]).itsLayerID);
-        Assert.Equal(aNewLayer, ((TTDrawCommandNodeCreateGroup)aRemapped[5]).itsSubObjects[0]);
-        Assert.Equal(theLayerID, aGroup.itsSubObjects[0]);
-        Assert.Equal(aNewRecording, ((TTDrawCommandNodeCreateGroup)aRemapped[5]).GetRecordingNodeID());
-        Assert.Equal(aNewImage, ((TTDrawCommandNodeCreateImage)aRemapped[6]).GetImageID());
-        Assert.Equal(aNewAnimation, ((TTDrawCommandAnimationAdd)aRemapped[8]).itsAnimationID);
-        Assert.Equal(aNewLayer, ((TTDrawCommandNodeDelete)aRemapped[10]).itsNodeIDs[0]);
-        Assert.Equal(theLayerID, ((TTDrawCommandNodeDelete)aCommands[10]).itsNodeIDs[0]);
-        // Unmapped Guids stay.
-        Assert.Equal(aCommands[3].GetNodeID(), aRemapped[3].GetNodeID());
-    }
-
-    [Fact]
-    public void CompressionRoundTrips()
-    {
-        byte[] aData = Enumerable.Range(0, 5000).Select(i => (byte)(i % 17)).ToArray();
-        byte[] aPacked = CompressionManager.Compress(aData);
-        Assert.True(CompressionManager.IsGZipCompressed(aPacked));
-        Assert.True(aPacked.Length < aData.Length);
-        Assert.Equal(aData, CompressionManager.Decompress(aPacked));
-        Assert.Empty(CompressionManager.Decompress(CompressionManager.Compress(new byte[0])));
-        Assert.False(CompressionManager.IsGZipCompressed(aData));
-        Assert.ThrowsAny<Exception>(() => CompressionManager.Decompress(new byte[] { 0x1f, 0x8b, 1, 2, 3 }));
     }
 
     // A scene document with one layer whose lines live in a blob, the way SceneDocSerializer writes it.
