@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Velreno.LWRPRendering;
 using Xunit;
@@ -30,6 +32,29 @@ public class ProbeService : KGFObject, IInitializable, IProbeService
 [Collection("Engine")]
 public class StartTests
 {
+    [Fact]
+    public void TheStartTimelineRunsFromScriptStartThroughTheFirstFrame()
+    {
+        TestBoot aBoot = null;
+        string aPrinted = TestBoot.Output(() =>
+        {
+            aBoot = TestBoot.Start();
+            aBoot.Step();
+        });
+        using (aBoot)
+        {
+            string aTimeline = string.Join("\n", aPrinted.Split('\n').Where(theLine => theLine.StartsWith(TTStartupTimeline.LogPrefix)));
+            string[] aSteps =
+            {
+                "first script code", "assemblies loaded", "before splash screen", "before first scene load",
+                "first scene loaded (Awake/OnEnable done)", "frame 1: frame begins", "frame 1: Start() batch begins",
+                "frame 1: Start() batch done", "frame 1: Update() batch done", "frame 1: LateUpdate() batch done",
+                "frame 1: rendering begins", "frame 1: rendering done", "frame 1: frame done"
+            };
+            Assert.Matches("(?s)" + string.Join(".*", aSteps.Select(Regex.Escape)), aTimeline);
+        }
+    }
+
     [Fact]
     public void SceneObjectsGetInitializeThenStartThenUpdateMethod()
     {
