@@ -215,16 +215,18 @@ public class DeckTests : IDisposable
 
             // The next start keeps the deck, its name and the selection.
             Assert.DoesNotContain("Exception", TestBoot.Output(() => Restart(aBoot)));
-            aDeck = Decks.GetSelectedDeck();
-            Assert.Equal(("Tour", Decks.GetLastOpenedDeckID()), (aDeck.GetName(), aDeck.itsID));
+            TTDeck aLoaded = Decks.GetSelectedDeck();
+            Assert.Equal(aDeck.itsID, aLoaded.itsID);
+            Assert.Equal("Tour", aLoaded.GetName());
+            Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
 
             OpenDecksMenu(aBoot);
             aBoot.Send("tap " + kRow + "ButtonMore");
             aBoot.Send("tap " + kRow + "ButtonTrash");
             Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
             aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
-            Assert.DoesNotContain(aDeck, Decks.GetDecks());
-            Assert.False(Directory.Exists(DeckDir(aDeck)));
+            Assert.DoesNotContain(aLoaded, Decks.GetDecks());
+            Assert.False(Directory.Exists(DeckDir(aLoaded)));
             Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
             Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
         }
