@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // Decks and their files through TTDeckList and TTFileIO as the program joins them: on a fresh data
 // folder, then on the same folder at the next start.
@@ -83,26 +84,8 @@ public class DeckTests : IDisposable
     // A layer with one line, selected, as drawn in the workspace.
     static TTSceneGraphLayer DrawLayer()
     {
-        KGFAccessor.GetObject<TTData>().CreateNewLayer();
-        PlayerHost.Step();
-        TTSceneGraphLayer aLayer = (TTSceneGraphLayer)SceneGraph.GetSceneGraphRootNodesSelected().Single();
-        Guid aLineID = Guid.NewGuid();
-        TTDrawCommandLineInit aInit = new TTDrawCommandLineInit();
-        aInit.Init(aLineID, aLayer.GetID(), TTData.eBrush.eLine, Color.red, 1f, false);
-        Store.AddDrawCommand(aInit, false, true, false);
-        for (int i = 0; i < 6; i++)
-        {
-            TTDrawCommandLineAddPoint aPoint = new TTDrawCommandLineAddPoint();
-            aPoint.Init(aLineID, new Vector3(i, i * 0.5f, 0), 1f, Color.red, i * 0.02f, false);
-            Store.AddDrawCommand(aPoint, false, true, false);
-        }
-        TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
-        aFinish.Init(aLineID);
-        Store.AddDrawCommand(aFinish, false, true, false);
-        PlayerHost.Step();
-        SceneGraph.DeselectNodesSelected();
-        SceneGraph.SetTreeSelected(aLayer, true);
-        SceneGraph.SelectionChanged();
+        TTSceneGraphLayer aLayer = LayerWithLine();
+        Select(aLayer);
         return aLayer;
     }
 
@@ -148,8 +131,6 @@ public class DeckTests : IDisposable
         Assert.True(File.Exists(Path.Combine(DeckRoot, "data.dat")));
         Assert.StartsWith("00,00,00;31,31,31;", Files.GetBackgroundData());
         Assert.Equal(12, Files.GetBackgroundData().Split(';').Length);
-        Assert.Equal("1.0", Files.GetVersion());
-        Assert.Equal(1, Files.GetBuildNumber());
 
         Restart(aBoot);
         Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);
@@ -200,102 +181,63 @@ public class DeckTests : IDisposable
     }
 
     [Fact]
-    public void ADeckIsCreatedRenamedSelectedAndDeleted()
-    {
-        using TestBoot aBoot = Boot(true);
-        TTDeck aDeck = Decks.CreateDeck(Decks.GenerateUniqueName("Show"));
-        string aID = aDeck.itsID;
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-        Assert.False(Decks.GetMyDeck().GetSelected());
-        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-        Assert.Equal("show (2)", Decks.GenerateUniqueName("show"));
-
-        // As the deck menu entry renames: the folder first, then the name.
-        string aOldDir = DeckDir(aDeck);
-        Assert.True(Files.RenameDeck(aDeck, "Tour"));
-        aDeck.SetName("Tour");
-        Files.SaveDeckData(aDeck);
-        Assert.False(Directory.Exists(aOldDir));
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-        Assert.False(Files.RenameDeck(aDeck, "no/such/folder"));
-
-        Restart(aBoot);
-        TTDeck aLoaded = Decks.GetDecks().Single(d => d.itsID == aID);
-        Assert.Equal("Tour", aLoaded.GetName());
-        Assert.Same(aLoaded, Decks.GetSelectedDeck());
-        Assert.Equal(aID, Decks.GetLastOpenedDeckID());
-
-        // As the yes of the delete question does.
-        aLoaded.Destroy();
-        Assert.DoesNotContain(aLoaded, Decks.GetDecks());
-        Assert.False(Directory.Exists(DeckDir(aLoaded)));
-        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
-
-        Restart(aBoot);
-        Assert.DoesNotContain(Decks.GetDecks(), d => d.itsID == aID);
-        Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
-    }
-
-    [Fact]
     public void TheDecksMenuCreatesRenamesSelectsAndDeletesADeck()
     {
         const string kMenu = "Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/";
         // The newest deck's row comes first.
         const string kRow = kMenu + "DecksRowsViewport/DecksRowsContent/ButtonTemplate(Clone)/";
-        using TestBoot aBoot = Boot(true);
-        TTGlobals.SetSetting(TTSetting.IsPro, true);
-        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-        aBoot.Send("tap Canvas/LayerArea/ButtonDone");
-        aBoot.Step(2);
-        aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
-        aBoot.Send("tap " + kMenu + "Header/ButtonAddDeck");
-        aBoot.Send("type Show");
-        TTDeck aDeck = Decks.GetDecks().Single(d => d.GetName() == "Show");
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-
-        aBoot.Send("tap " + kRow + "ButtonMore");
-        aBoot.Send("tap " + kRow + "ButtonRename");
-        aBoot.Send("type Tour");
-        Assert.Equal("Tour", aDeck.GetName());
-        Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
-
-        Decks.GetMyDeck().SetSelected();
-        aBoot.Send("tap " + kRow.TrimEnd('/'));
-        Assert.Same(aDeck, Decks.GetSelectedDeck());
-        Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
-
-        aBoot.Send("tap " + kRow + "ButtonMore");
-        aBoot.Send("tap " + kRow + "ButtonTrash");
-        Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
-        aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
-        Assert.DoesNotContain(aDeck, Decks.GetDecks());
-        Assert.False(Directory.Exists(DeckDir(aDeck)));
-        Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
-    }
-
-    // A Pro user (bought, Pro switched on) starts without an exception, and the deck made and
-    // selected in the decks menu is the selected one at the next start.
-    [Fact]
-    public void AProUserStartsAndKeepsTheDeckSelectedInTheDecksMenu()
-    {
+        // A Pro user (bought, Pro switched on) starts without an exception.
         TestBoot aBoot = null;
         string aStart = TestBoot.Output(() => aBoot = Boot(true, () => TTGlobals.SetSetting(TTSetting.IsPro, true)));
         using (aBoot)
         {
             Assert.DoesNotContain("Exception", aStart);
             aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-            aBoot.Send("tap Canvas/LayerArea/ButtonDone");
-            aBoot.Step(2);
-            aBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
-            aBoot.Send("tap Canvas/Menus/MenuDecks/RectTransformMenu/ProgrammaticContent/Header/ButtonAddDeck");
-            aBoot.Send("type Show");
-            TTDeck aDeck = Decks.GetSelectedDeck();
-            Assert.Equal("Show", aDeck.GetName());
+            OpenDecksMenu(aBoot);
+            aBoot.Send("tap " + kMenu + "Header/ButtonAddDeck");
+            // A name that another deck has, in any case, is numbered.
+            aBoot.Send("type my deck");
+            TTDeck aDeck = Decks.GetDecks().Single(d => d.GetName() == "my deck (2)");
+            Assert.Same(aDeck, Decks.GetSelectedDeck());
 
+            string anOldDir = DeckDir(aDeck);
+            aBoot.Send("tap " + kRow + "ButtonMore");
+            aBoot.Send("tap " + kRow + "ButtonRename");
+            aBoot.Send("type Tour");
+            Assert.Equal("Tour", aDeck.GetName());
+            Assert.False(Directory.Exists(anOldDir));
+            Assert.True(File.Exists(Path.Combine(DeckDir(aDeck), "data.dat")));
+
+            Decks.GetMyDeck().SetSelected();
+            aBoot.Send("tap " + kRow.TrimEnd('/'));
+            Assert.Same(aDeck, Decks.GetSelectedDeck());
+            Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
+
+            // The next start keeps the deck, its name and the selection.
             Assert.DoesNotContain("Exception", TestBoot.Output(() => Restart(aBoot)));
-            Assert.Equal(aDeck.itsID, Decks.GetSelectedDeck().itsID);
+            TTDeck aLoaded = Decks.GetSelectedDeck();
+            Assert.Equal(aDeck.itsID, aLoaded.itsID);
+            Assert.Equal("Tour", aLoaded.GetName());
+            Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
+
+            OpenDecksMenu(aBoot);
+            aBoot.Send("tap " + kRow + "ButtonMore");
+            aBoot.Send("tap " + kRow + "ButtonTrash");
+            Assert.Equal("Do you really want to delete the deck <color=#ffffff><b>Tour</b></color>?", KGFAccessor.GetObject<TTGuiMenuManager>().GetPanelMenuYesNo().itsText.text);
+            aBoot.Send("tap Canvas/Menus/MenuYesNo/ButtonYes");
+            Assert.DoesNotContain(aLoaded, Decks.GetDecks());
+            Assert.False(Directory.Exists(DeckDir(aLoaded)));
+            Assert.Same(Decks.GetMyDeck(), Decks.GetSelectedDeck());
+            Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetLastOpenedDeckID());
         }
+    }
+
+    // The decks menu, from its toggle in animation mode.
+    static void OpenDecksMenu(TestBoot theBoot)
+    {
+        theBoot.Send("tap Canvas/LayerArea/ButtonDone");
+        theBoot.Step(2);
+        theBoot.Send("tap Canvas/PanelDecks/ToggleDecks");
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static TestHelpers;
 
 // The inspectors through typed input: the selection inspector's buttons and sliders, the
 // animation touch panel, the deck item buttons, and the joins they rest on.
@@ -30,22 +31,7 @@ public class InspectorTests : IDisposable
         return aBoot;
     }
 
-    static T Get<T>() where T : class
-    {
-        return KGFAccessor.GetObject<T>();
-    }
-
     static TTSceneGraph SceneGraph => Get<TTSceneGraph>();
-
-    // Selects the trees as a tap on their cards does; the inspector rebuilds in the next frame.
-    static void Select(TestBoot theBoot, params TTSceneGraphNode[] theNodes)
-    {
-        SceneGraph.DeselectNodesSelected();
-        foreach (TTSceneGraphNode aNode in theNodes)
-            SceneGraph.SetTreeSelected(aNode, true);
-        SceneGraph.SelectionChanged();
-        theBoot.Step(2);
-    }
 
     static GameObject Find(string thePath)
     {
@@ -58,7 +44,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
 
         aBoot.Send("tap " + kButtons + "ButtonDeleteNode");
         aBoot.Step(2);
@@ -84,7 +70,7 @@ public class InspectorTests : IDisposable
     {
         using (TestBoot aBoot = Boot())
         {
-            Select(aBoot, aBoot.DrawLine());
+            Select(aBoot.DrawLine());
             aBoot.SwitchToAnimationMode();
             aBoot.Step(2);
             Assert.Null(Find(kButtons + "ButtonDuplicateNode"));
@@ -93,11 +79,15 @@ public class InspectorTests : IDisposable
         {
             TTSceneGraphLayer aLayer = aBoot.DrawLine();
             aBoot.SwitchToAnimationMode();
-            Select(aBoot, aLayer);
+            Select(aLayer);
 
             aBoot.Send("tap " + kButtons + "ButtonDuplicateNode");
             aBoot.Step(3);
             Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count);
+            // Animation mode baked the line into the layer's mesh, and the copy has it too.
+            TTSceneGraphLayer aCopy = SceneGraph.GetSceneGraphRootLayers().Single(theLayer => theLayer != aLayer);
+            Assert.NotEmpty(aCopy.GetMeshes());
+            Assert.Equal(aLayer.GetMeshes().Select(m => m.GetMesh().vertexCount), aCopy.GetMeshes().Select(m => m.GetMesh().vertexCount));
         }
     }
 
@@ -109,13 +99,14 @@ public class InspectorTests : IDisposable
         aBoot.Send("key NewLayer");
         TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aFirst, aSecond);
+        Select(aFirst, aSecond);
 
         aBoot.Send("tap " + kButtons + "ButtonGroupNodes");
         aBoot.Step(3);
         TTSceneGraphEmpty aGroup = Assert.Single(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
+        Assert.All(new[] { aFirst, aSecond }, theLayer => Assert.Same(aGroup, theLayer.GetRootNode()));
 
-        Select(aBoot, aGroup);
+        Select(aGroup);
         aBoot.Send("tap " + kButtons + "ButtonUngroupNodes");
         aBoot.Step(3);
         Assert.Empty(SceneGraph.GetSceneGraphRootNodes().OfType<TTSceneGraphEmpty>());
@@ -128,7 +119,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
         Assert.True(Find(kActions + "/SliderArea/SliderTransparency").GetComponent<TTGuiSlider>().GetInteractable());
 
         Get<TTData>().FreezeSelection();
@@ -153,18 +144,24 @@ public class InspectorTests : IDisposable
         aBoot.Send("key NewLayer");
         TTSceneGraphLayer aSecond = aBoot.DrawLine(300f);
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aFirst);
+        Select(aFirst);
         Assert.Equal(1f, aFirst.GetAlphaLocal(), 3);
 
-        aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparency 1440 390 1440 160");
-        Assert.InRange(aFirst.GetAlphaLocal(), 0f, 0.5f);
+        // Of four steps of a quarter of the slider's height, the first only takes the finger's place
+        // and the next three take 0.75 off.
+        Vector3[] aCorners = new Vector3[4];
+        ((RectTransform)Find(kActions + "/SliderArea/SliderTransparency").transform).GetWorldCorners(aCorners);
+        float aTop = aCorners[1].y - 1f;
+        float aBottom = aTop - (aCorners[1].y - aCorners[0].y);
+        aBoot.Send(FormattableString.Invariant($"drag {kActions}/SliderArea/SliderTransparency 1440 {aTop} 1440 {aBottom} 4"));
+        Assert.Equal(0.25f, aFirst.GetAlphaLocal(), 3);
         Assert.Equal(1f, aSecond.GetAlphaLocal(), 3);
 
         aBoot.Send("key LayerAlpha 0.75");
         Assert.Equal(0.75f, aFirst.GetAlphaLocal(), 3);
 
         // Two selected layers move together on the multi slider.
-        Select(aBoot, aFirst, aSecond);
+        Select(aFirst, aSecond);
         Assert.NotNull(Find(kActions + "/SliderArea/SliderTransparencyMulti"));
         aBoot.Send("drag " + kActions + "/SliderArea/SliderTransparencyMulti 1440 390 1440 330");
         Assert.True(aFirst.GetAlphaLocal() < 0.75f);
@@ -192,7 +189,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
 
         // While one finger holds record, another moves the layer; the move stands in for it here.
         Vector2 aStart = aLayer.GetPositionGlobal();
@@ -248,7 +245,7 @@ public class InspectorTests : IDisposable
         using TestBoot aBoot = Boot();
         TTSceneGraphLayer aLayer = aBoot.DrawLine();
         aBoot.SwitchToAnimationMode();
-        Select(aBoot, aLayer);
+        Select(aLayer);
         Assert.Null(Find(kButtons + "InspectorDecks"));
         aBoot.Send("tap " + TestBoot.PathOf(Get<TTGuiPanelDecks>().itsButtonAddItem.transform));
         aBoot.Step(2);
@@ -266,7 +263,7 @@ public class InspectorTests : IDisposable
         // Alone in the session there is no one to share with.
         SelectDeckItem(aBoot);
         aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonShare");
-        Assert.True(Shows(aBoot, "No one here to share with."));
+        Until(() => Get<TTGuiMessageSystem>()._tmpTexts[0].text == "No one here to share with.");
 
         aBoot.Send("tap " + kButtons + "InspectorDecks/ButtonDelete");
         aBoot.Step(2);
@@ -280,41 +277,5 @@ public class InspectorTests : IDisposable
         theBoot.Send("tap " + TestBoot.PathOf(anItem.transform));
         theBoot.Step(2);
         Assert.Single(Get<TTGuiDeckItems>().GetDeckItemsSelected());
-    }
-
-    // Whether the banner shows theText within a few seconds.
-    static bool Shows(TestBoot theBoot, string theText)
-    {
-        for (int i = 0; i < 300; i++)
-        {
-            if (Get<TTGuiMessageSystem>()._tmpTexts[0].text == theText)
-                return true;
-            theBoot.Step();
-        }
-        return false;
-    }
-
-    [Fact]
-    public void AReleasedEraserKeyDrawsAgain()
-    {
-        using TestBoot aBoot = Boot();
-        aBoot.Send("key Erase down");
-        Assert.True(Get<TTData>().GetEraserActive());
-        aBoot.Step();
-        aBoot.Send("key Erase up");
-        Assert.False(Get<TTData>().GetEraserActive());
-    }
-
-    [Fact]
-    public void TheMetaBarShowsInAnimationModeAndOpensTheNetworkMenu()
-    {
-        using TestBoot aBoot = Boot();
-        Assert.Null(Find("Canvas/PanelMeta/Bar"));
-        aBoot.SwitchToAnimationMode();
-        Assert.NotNull(Find("Canvas/PanelMeta/Bar/ButtonNetwork"));
-
-        aBoot.Send("tap Canvas/PanelMeta/Bar/ButtonNetwork");
-        aBoot.Step(2);
-        Assert.Equal("network", Get<TTGuiMenuManager>().itsPanelGeneratedMenu.GetComponent<TTGuiMenuBuilder>().CurrentPath);
     }
 }

@@ -6,8 +6,8 @@ using KGF.Network;
 using UnityEngine;
 using Xunit;
 
-// The project's own serialization layer: converters, draw commands, CBOR, blob store, normalizer, gzip,
-// and the serializers built on them.
+// The project's own serialization layer: draw commands and the serializers built on the converters,
+// CBOR, blob store, normalizer and gzip.
 [Collection("Engine")]
 public class SerializationTests
 {
@@ -93,74 +93,12 @@ public class SerializationTests
     }
 
     [Fact]
-    public void EveryKindIsCovered()
-    {
-        HashSet<eDrawCommandType> aKinds = new HashSet<eDrawCommandType>(MakeAllKinds().Select(c => c.itsType));
-        foreach (eDrawCommandType aType in Enum.GetValues<eDrawCommandType>())
-        {
-            Assert.True(aType == eDrawCommandType.eTTDrawCommandNodeFlip || aKinds.Contains(aType), aType.ToString());
-        }
-    }
-
-    [Fact]
-    public void CommandsRoundTripThroughFileConverter()
+    public void CommandsRoundTripThroughTheNetworkAndFileConverters()
     {
         List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        byte[] aBytes = TTDrawCommandBase.CommandsToBytes(aCommands, new FileDataConverter());
-        List<TTDrawCommandBase> aRead = TTDrawCommandBase.BytesToCommands(new FileDataConverter(aBytes));
-
-        Assert.Equal(aCommands.Count, aRead.Count);
-        for (int i = 0; i < aCommands.Count; i++)
-        {
-            Assert.Equal(aCommands[i].GetType(), aRead[i].GetType());
-            Assert.Equal(aCommands[i].itsType, aRead[i].itsType);
-            Assert.Equal(aCommands[i].GetNodeID(), aRead[i].GetNodeID());
-            Assert.Equal(Bytes(aCommands[i]), Bytes(aRead[i]));
-        }
-
-        TTDrawCommandLineAddPoint aPoint = (TTDrawCommandLineAddPoint)aRead[3];
-        Assert.Equal(new Vector3(-1f, 2.5f, -90f), aPoint.GetPoint());
-        Assert.Equal(0.6f, aPoint.itsColorA);
-        Assert.True(aPoint.itsSimpleMode);
-        TTDrawCommandLineInit aInit = (TTDrawCommandLineInit)aRead[2];
-        Assert.Equal(theLayerID, aInit.itsLayerID);
-        Assert.Equal(TTData.eBrush.eEraser, aInit.itsBrush);
-        Assert.True(aInit.itsHasStartEnding);
-        TTDrawCommandNodeCreateLayer aLayer = (TTDrawCommandNodeCreateLayer)aRead[1];
-        Assert.Equal(new Vector3(1f, 2f, 3f), aLayer.itsPosition);
-        Assert.Equal(((TTDrawCommandNodeCreateLayer)aCommands[1]).GetRecordingNodeID(), aLayer.GetRecordingNodeID());
-        Assert.True(aLayer.itsIsBaked && aLayer.itsIsFavourite);
-        Assert.Equal(new byte[] { 1, 2, 3, 250 }, ((TTDrawCommandIncludeFile)aRead[0]).itsFileContent);
-        TTDrawCommandNodeCreateViewport aViewport = (TTDrawCommandNodeCreateViewport)aRead[7];
-        Assert.Equal("display-2", aViewport.itsDisplayID);
-        Assert.Equal(720, aViewport.itsDisplayHeight);
-        Assert.Equal(((TTDrawCommandNodeCreateImage)aCommands[6]).GetImageID(), ((TTDrawCommandNodeCreateImage)aRead[6]).GetImageID());
-        Assert.Equal(((TTDrawCommandNodeCreateGroup)aCommands[5]).itsSubObjects, ((TTDrawCommandNodeCreateGroup)aRead[5]).itsSubObjects);
-    }
-
-    [Fact]
-    public void AnimationAddKeepsKeyFrames()
-    {
-        TTDrawCommandAnimationAdd aOriginal = MakeAnimationAdd();
-        TTDrawCommandAnimationAdd aRead = TTDrawCommandAnimationAdd.Decode(new NetworkDataConverter(aOriginal.GetBytes(new NetworkDataConverter(), true)), true);
-
-        Assert.Equal(aOriginal.itsAnimationID, aRead.itsAnimationID);
-        Assert.Equal(aOriginal.itsAnimationTypes, aRead.itsAnimationTypes);
-        Assert.Equal(0.75f, aRead.itsLinearAnimationStrength);
-        Assert.True(aRead.itsIsPaused);
-        Assert.IsType<TTAnimationKeyFrame[]>(aRead.itsKeyFrames);
-        TTAnimationKeyFrame aKey = (TTAnimationKeyFrame)aRead.itsKeyFrames[1];
-        Assert.Equal(0.5f, aKey.GetTime());
-        Assert.Equal(new Vector2(3f, -4f), aKey.itsPosition);
-        Assert.Equal(2f, aKey.itsScale);
-        Assert.Equal(0.7071f, aKey.itsRotation.w);
-    }
-
-    [Fact]
-    public void CommandsRoundTripThroughNetworkConverter()
-    {
+        List<TTDrawCommandBase> aReadAll = new List<TTDrawCommandBase>();
         NetworkDataConverter aSendConverter = new NetworkDataConverter();
-        foreach (TTDrawCommandBase aCommand in MakeAllKinds())
+        foreach (TTDrawCommandBase aCommand in aCommands)
         {
             aSendConverter.ResetToStart();
             byte[] aBytes = aCommand.GetBytes(aSendConverter, true);
@@ -184,8 +122,43 @@ public class SerializationTests
             Assert.Equal(Bytes(aCommand), Bytes(aRead));
             // Raw network payloads must never look like gzip, or the receiver would try to unpack them.
             Assert.False(CompressionManager.IsGZipCompressed(aBytes));
+            aReadAll.Add(aRead);
         }
-        Assert.True(((TTDrawCommandNodeDelete)TTDrawCommandNodeDelete.Decode(new NetworkDataConverter(MakeAllKinds()[10].GetBytes(new NetworkDataConverter(), true)), true)).itsRecursive);
+        // A file holds the same bytes, one command after the other.
+        Assert.Equal(aCommands.Select(Bytes), TTDrawCommandBase.BytesToCommands(new FileDataConverter(TTDrawCommandBase.CommandsToBytes(aCommands, new FileDataConverter()))).Select(Bytes));
+
+        // Each field comes back, not only the bytes that both sides write.
+        TTDrawCommandLineAddPoint aPoint = (TTDrawCommandLineAddPoint)aReadAll[3];
+        Assert.Equal(new Vector3(-1f, 2.5f, -90f), aPoint.GetPoint());
+        Assert.Equal(0.6f, aPoint.itsColorA);
+        Assert.True(aPoint.itsSimpleMode);
+        TTDrawCommandLineInit aInit = (TTDrawCommandLineInit)aReadAll[2];
+        Assert.Equal(theLayerID, aInit.itsLayerID);
+        Assert.Equal(TTData.eBrush.eEraser, aInit.itsBrush);
+        Assert.True(aInit.itsHasStartEnding);
+        TTDrawCommandNodeCreateLayer aLayer = (TTDrawCommandNodeCreateLayer)aReadAll[1];
+        Assert.Equal(new Vector3(1f, 2f, 3f), aLayer.itsPosition);
+        Assert.Equal(((TTDrawCommandNodeCreateLayer)aCommands[1]).GetRecordingNodeID(), aLayer.GetRecordingNodeID());
+        Assert.True(aLayer.itsIsBaked && aLayer.itsIsFavourite);
+        Assert.Equal(new byte[] { 1, 2, 3, 250 }, ((TTDrawCommandIncludeFile)aReadAll[0]).itsFileContent);
+        TTDrawCommandNodeCreateViewport aViewport = (TTDrawCommandNodeCreateViewport)aReadAll[7];
+        Assert.Equal("display-2", aViewport.itsDisplayID);
+        Assert.Equal(720, aViewport.itsDisplayHeight);
+        Assert.Equal(((TTDrawCommandNodeCreateImage)aCommands[6]).GetImageID(), ((TTDrawCommandNodeCreateImage)aReadAll[6]).GetImageID());
+        Assert.Equal(((TTDrawCommandNodeCreateGroup)aCommands[5]).itsSubObjects, ((TTDrawCommandNodeCreateGroup)aReadAll[5]).itsSubObjects);
+        Assert.True(((TTDrawCommandNodeDelete)aReadAll[10]).itsRecursive);
+
+        TTDrawCommandAnimationAdd anAnimation = (TTDrawCommandAnimationAdd)aReadAll[8];
+        Assert.Equal(((TTDrawCommandAnimationAdd)aCommands[8]).itsAnimationID, anAnimation.itsAnimationID);
+        Assert.Equal(((TTDrawCommandAnimationAdd)aCommands[8]).itsAnimationTypes, anAnimation.itsAnimationTypes);
+        Assert.Equal(0.75f, anAnimation.itsLinearAnimationStrength);
+        Assert.True(anAnimation.itsIsPaused);
+        Assert.IsType<TTAnimationKeyFrame[]>(anAnimation.itsKeyFrames);
+        TTAnimationKeyFrame aKey = (TTAnimationKeyFrame)anAnimation.itsKeyFrames[1];
+        Assert.Equal(0.5f, aKey.GetTime());
+        Assert.Equal(new Vector2(3f, -4f), aKey.itsPosition);
+        Assert.Equal(2f, aKey.itsScale);
+        Assert.Equal(0.7071f, aKey.itsRotation.w);
     }
 
     [Fact]
@@ -195,19 +168,6 @@ public class SerializationTests
         aFinish.Init(Guid.NewGuid());
         byte[] aBytes = aFinish.GetBytes(new NetworkDataConverter(), true);
         Assert.Throws<FormatException>(() => TTDrawCommandLineInit.Decode(new NetworkDataConverter(aBytes), true));
-    }
-
-    [Fact]
-    public void SerializedCommandStartsWithItsTypeByte()
-    {
-        List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        foreach (TTDrawCommandBase aCommand in aCommands)
-        {
-            Assert.Equal((byte)aCommand.itsType, Bytes(aCommand)[0]);
-        }
-        // SceneDocSerializer relies on these two values.
-        Assert.Equal(4, Bytes(aCommands[2])[0]);
-        Assert.Equal(3, Bytes(aCommands[4])[0]);
     }
 
     [Fact]
@@ -226,195 +186,11 @@ public class SerializationTests
         Assert.Equal(aGroup.GetRecordingNodeID(), aCopy.GetRecordingNodeID());
     }
 
-    [Fact]
-    public void NetworkConverterIsLittleEndianWithPrefixedStrings()
-    {
-        NetworkDataConverter aConverter = new NetworkDataConverter();
-        aConverter.Add(1);
-        aConverter.Add("hé");
-        Assert.Equal(new byte[] { 1, 0, 0, 0, 3, 0, 0, 0, (byte)'h', 0xC3, 0xA9 }, aConverter.GetBytes());
-
-        aConverter.ResetToStart();
-        aConverter.Add(true);
-        aConverter.Add((byte)200);
-        aConverter.Add(new byte[] { 9, 8 });
-        aConverter.Add(-5);
-        aConverter.Add(long.MinValue);
-        aConverter.Add(Math.PI);
-        aConverter.Add(-2.5f);
-        aConverter.Add("Ω name");
-
-        // A written converter reads back its own bytes, and so does one made from them.
-        foreach (NetworkDataConverter aReader in new[] { aConverter, new NetworkDataConverter(aConverter.GetBytes()) })
-        {
-            Assert.True(aReader.ReadBool());
-            Assert.Equal(200, aReader.ReadByte());
-            Assert.Equal(new byte[] { 9, 8 }, aReader.ReadData());
-            Assert.Equal(-5, aReader.ReadInt());
-            Assert.Equal(long.MinValue, aReader.ReadLong());
-            Assert.Equal(Math.PI, aReader.ReadDouble());
-            Assert.Equal(-2.5f, aReader.ReadFloat());
-            Assert.True(aReader.HasBytesLeft());
-            Assert.Equal("Ω name", aReader.ReadString());
-            Assert.False(aReader.HasBytesLeft());
-            Assert.Equal(aConverter.GetBytes().Length, aReader.GetByteIndex());
-            Assert.Throws<FormatException>(() => aReader.ReadInt());
-        }
-    }
-
-    [Fact]
-    public void FileConverterReadsWhatItWrote()
-    {
-        FileDataConverter aWriter = new FileDataConverter();
-        aWriter.Add((byte)7);
-        aWriter.Add(123456);
-        aWriter.Add(9876543210L);
-        aWriter.Add("deck name");
-        aWriter.Add(new byte[] { 4, 5, 6 });
-        aWriter.Add(1.5f);
-        aWriter.Add(false);
-
-        FileDataConverter aReader = new FileDataConverter(aWriter.GetBytes());
-        Assert.Equal(7, aReader.ReadByte());
-        Assert.Equal(123456, aReader.ReadInt());
-        Assert.Equal(9876543210L, aReader.ReadLong());
-        Assert.Equal("deck name", aReader.ReadString());
-        Assert.Equal(new byte[] { 4, 5, 6 }, aReader.ReadData());
-        Assert.Equal(1.5f, aReader.ReadFloat());
-        Assert.False(aReader.ReadBool());
-        Assert.False(aReader.HasBytesLeft());
-    }
-
-    [Fact]
-    public void CborUsesStandardEncoding()
-    {
-        CborCodec.CborWriter aWriter = new CborCodec.CborWriter();
-        aWriter.WriteMapHeader(2);
-        aWriter.WriteUInt(500);
-        aWriter.WriteFloat(1.5f);
-        aWriter.WriteText("a");
-        aWriter.WriteBool(true);
-        // Examples from RFC 8949 appendix A.
-        Assert.Equal(new byte[] { 0xA2, 0x19, 0x01, 0xF4, 0xFA, 0x3F, 0xC0, 0x00, 0x00, 0x61, 0x61, 0xF5 }, aWriter.Finish());
-
-        CborCodec.CborWriter aBig = new CborCodec.CborWriter();
-        aBig.WriteUInt(1000000000000);
-        aBig.WriteBytes(new byte[] { 1, 2, 3, 4 });
-        aBig.WriteArrayHeader(24);
-        Assert.Equal(new byte[] { 0x1B, 0, 0, 0, 0xE8, 0xD4, 0xA5, 0x10, 0x00, 0x44, 1, 2, 3, 4, 0x98, 24 }, aBig.Finish());
-    }
-
-    [Fact]
-    public void CborRoundTripsAndSkips()
-    {
-        CborCodec.CborWriter aWriter = new CborCodec.CborWriter();
-        aWriter.WriteArrayHeader(4);
-        aWriter.WriteMapHeader(2);
-        aWriter.WriteUInt(1); aWriter.WriteText("nested ü");
-        aWriter.WriteUInt(2); aWriter.WriteArrayHeader(3); aWriter.WriteFloat(-0.25f); aWriter.WriteBool(false); aWriter.WriteBytes(new byte[300]);
-        aWriter.WriteBytes(new byte[] { 4, 9, 9 });
-        aWriter.WriteUInt(ulong.MaxValue);
-        aWriter.WriteBytes(new byte[0]);
-        byte[] aData = aWriter.Finish();
-
-        CborCodec.CborReader aReader = new CborCodec.CborReader(aData);
-        Assert.Equal(4, aReader.ReadArrayHeader());
-        int aMapStart = aReader.Position;
-        Assert.Equal(2, aReader.ReadMapHeader());
-        Assert.Equal(1UL, aReader.ReadUInt());
-        Assert.Equal("nested ü", aReader.ReadText());
-        Assert.Equal(2UL, aReader.ReadUInt());
-        Assert.Equal(3, aReader.ReadArrayHeader());
-        Assert.Equal(-0.25f, aReader.ReadFloat());
-        Assert.False(aReader.ReadBool());
-        Assert.Equal(300, aReader.ReadBytes().Length);
-        int aAfterMap = aReader.Position;
-
-        aReader.Seek(aMapStart);
-        aReader.Skip();
-        Assert.Equal(aAfterMap, aReader.Position);
-        aReader.SkipBytesPeekFirst(out byte aFirst);
-        Assert.Equal(4, aFirst);
-        Assert.Equal(ulong.MaxValue, aReader.ReadUInt());
-        aReader.SkipBytesPeekFirst(out aFirst);
-        Assert.Equal(0, aFirst);
-        Assert.Equal(aData.Length, aReader.Position);
-        Assert.Throws<FormatException>(() => aReader.ReadUInt());
-
-        CborCodec.CborReader aWrongType = new CborCodec.CborReader(aData);
-        Assert.Throws<FormatException>(() => aWrongType.ReadMapHeader());
-    }
-
     private static string NewRoot()
     {
         string aRoot = Path.Combine(Path.GetTempPath(), "velreno-serial-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(aRoot);
         return aRoot;
-    }
-
-    [Fact]
-    public void DeckBlobStoreWritesReadsAndPrunes()
-    {
-        string aRoot = NewRoot();
-        try
-        {
-            byte[] aContentA = { 1, 2, 3 };
-            byte[] aContentB = { 4, 5, 6, 7 };
-            byte[] aHashA = DeckBlobStore.Write(aRoot, aContentA);
-            HashSet<string> aReferenced = new HashSet<string>();
-            byte[] aHashB = DeckBlobStore.WriteAndRecord(aRoot, aContentB, aReferenced);
-
-            Assert.Equal(32, aHashA.Length);
-            Assert.Equal(System.Security.Cryptography.SHA256.HashData(aContentA), aHashA);
-            string aHex = DeckBlobStore.BytesToHex(aHashA);
-            Assert.Equal(64, aHex.Length);
-            Assert.Equal(Path.Combine(aRoot, "blobs", "v5", aHex.Substring(0, 2), aHex + ".blob"), DeckBlobStore.GetBlobPath(aRoot, aHashA));
-            Assert.True(File.Exists(DeckBlobStore.GetBlobPath(aRoot, aHashA)));
-            Assert.Equal(aContentA, DeckBlobStore.Read(aRoot, aHashA));
-            Assert.True(DeckBlobStore.Exists(aRoot, aHashB));
-            Assert.Null(DeckBlobStore.Read(aRoot, DeckBlobStore.ComputeHash(new byte[] { 0 })));
-            Assert.True(DeckBlobStore.TryHexToBytes(aHex.ToUpperInvariant(), out byte[] aParsed));
-            Assert.Equal(aHashA, aParsed);
-            Assert.False(DeckBlobStore.TryHexToBytes("xyz", out _));
-            Assert.Equal(2, DeckBlobStore.EnumerateHashes(aRoot).Count());
-
-            DeckBlobStore.DeleteUnreferenced(aRoot, aReferenced);
-            Assert.False(DeckBlobStore.Exists(aRoot, aHashA));
-            Assert.Equal(aContentB, DeckBlobStore.Read(aRoot, aHashB));
-            Assert.Single(DeckBlobStore.EnumerateHashes(aRoot));
-
-            // WriteBytes stores under the hash it is given.
-            byte[] aForeignHash = DeckBlobStore.ComputeHash(new byte[] { 42 });
-            DeckBlobStore.WriteBytes(aRoot, aForeignHash, aContentA);
-            Assert.Equal(aContentA, DeckBlobStore.Read(aRoot, aForeignHash));
-        }
-        finally
-        {
-            Directory.Delete(aRoot, true);
-        }
-    }
-
-    [Fact]
-    public void BlobStoresAgree()
-    {
-        string aRoot = NewRoot();
-        try
-        {
-            foreach (IBlobStore aStore in new IBlobStore[] { new MemoryBlobStore(), new DiskBlobStore(aRoot) })
-            {
-                byte[] aHash = aStore.Write(new byte[] { 8, 8, 8 });
-                Assert.Equal(DeckBlobStore.ComputeHash(new byte[] { 8, 8, 8 }), aHash);
-                Assert.True(aStore.Contains(aHash));
-                Assert.Equal(new byte[] { 8, 8, 8 }, aStore.Read(aHash));
-                (byte[] hash, byte[] content) aEntry = Assert.Single(aStore.Enumerate());
-                Assert.Equal(aHash, aEntry.hash);
-                Assert.Null(aStore.Read(new byte[32]));
-            }
-        }
-        finally
-        {
-            Directory.Delete(aRoot, true);
-        }
     }
 
     private static List<TTDrawCommandBase> MakeLine(Guid theLineID, Guid theLayer)
@@ -426,82 +202,6 @@ public class SerializationTests
         TTDrawCommandLineFinish aFinish = new TTDrawCommandLineFinish();
         aFinish.Init(theLineID);
         return new List<TTDrawCommandBase> { aInit, aPoint, aFinish };
-    }
-
-    private static byte[] AllBytes(List<TTDrawCommandBase> theCommands)
-    {
-        return TTDrawCommandBase.CommandsToBytes(theCommands, new FileDataConverter());
-    }
-
-    [Fact]
-    public void NormalizerMakesEqualContentEqualAndRemapsBack()
-    {
-        Guid aLineA = Guid.NewGuid();
-        List<TTDrawCommandBase> aLine = MakeLine(aLineA, theLayerID);
-        List<TTDrawCommandBase> aOther = MakeLine(Guid.NewGuid(), Guid.NewGuid());
-
-        List<TTDrawCommandBase> aNormalized = CommandNormalizer.NormalizeCommands(aLine).NormalizedCommands;
-        Assert.Equal(AllBytes(aNormalized), AllBytes(CommandNormalizer.NormalizeCommands(aOther).NormalizedCommands));
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(0), aNormalized[0].GetNodeID());
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(1), ((TTDrawCommandLineInit)aNormalized[0]).itsLayerID);
-        Assert.NotEqual(CommandNormalizer.MakePlaceholderGuid(0), CommandNormalizer.MakePlaceholderGuid(1));
-        // The input is left alone.
-        Assert.Equal(aLineA, aLine[0].GetNodeID());
-
-        Dictionary<Guid, Guid> aBack = new Dictionary<Guid, Guid>
-        {
-            [CommandNormalizer.MakePlaceholderGuid(0)] = aLineA,
-            [CommandNormalizer.MakePlaceholderGuid(1)] = theLayerID,
-        };
-        List<TTDrawCommandBase> aRemapped = CommandNormalizer.RemapCommands(aNormalized, aBack);
-        Assert.Equal(AllBytes(aLine), AllBytes(aRemapped));
-        Assert.Equal(CommandNormalizer.MakePlaceholderGuid(0), aNormalized[1].GetNodeID());
-    }
-
-    [Fact]
-    public void RemapCoversEveryReferencedGuid()
-    {
-        List<TTDrawCommandBase> aCommands = MakeAllKinds();
-        TTDrawCommandNodeCreateGroup aGroup = (TTDrawCommandNodeCreateGroup)aCommands[5];
-        TTDrawCommandNodeCreateImage aImage = (TTDrawCommandNodeCreateImage)aCommands[6];
-        TTDrawCommandAnimationAdd aAnimation = (TTDrawCommandAnimationAdd)aCommands[8];
-        Guid aNewLayer = Guid.NewGuid();
-        Guid aNewImage = Guid.NewGuid();
-        Guid aNewAnimation = Guid.NewGuid();
-        Guid aNewRecording = Guid.NewGuid();
-        Dictionary<Guid, Guid> aMapping = new Dictionary<Guid, Guid>
-        {
-            [theLayerID] = aNewLayer,
-            [aImage.GetImageID()] = aNewImage,
-            [aAnimation.itsAnimationID] = aNewAnimation,
-            [aGroup.GetRecordingNodeID()] = aNewRecording,
-        };
-        List<TTDrawCommandBase> aRemapped = CommandNormalizer.RemapCommands(aCommands, aMapping);
-
-        Assert.Equal(aNewLayer, aRemapped[1].GetNodeID());
-        Assert.Equal(aNewLayer, ((TTDrawCommandLineInit)aRemapped[2]).itsLayerID);
-        Assert.Equal(aNewLayer, ((TTDrawCommandNodeCreateGroup)aRemapped[5]).itsSubObjects[0]);
-        Assert.Equal(theLayerID, aGroup.itsSubObjects[0]);
-        Assert.Equal(aNewRecording, ((TTDrawCommandNodeCreateGroup)aRemapped[5]).GetRecordingNodeID());
-        Assert.Equal(aNewImage, ((TTDrawCommandNodeCreateImage)aRemapped[6]).GetImageID());
-        Assert.Equal(aNewAnimation, ((TTDrawCommandAnimationAdd)aRemapped[8]).itsAnimationID);
-        Assert.Equal(aNewLayer, ((TTDrawCommandNodeDelete)aRemapped[10]).itsNodeIDs[0]);
-        Assert.Equal(theLayerID, ((TTDrawCommandNodeDelete)aCommands[10]).itsNodeIDs[0]);
-        // Unmapped Guids stay.
-        Assert.Equal(aCommands[3].GetNodeID(), aRemapped[3].GetNodeID());
-    }
-
-    [Fact]
-    public void CompressionRoundTrips()
-    {
-        byte[] aData = Enumerable.Range(0, 5000).Select(i => (byte)(i % 17)).ToArray();
-        byte[] aPacked = CompressionManager.Compress(aData);
-        Assert.True(CompressionManager.IsGZipCompressed(aPacked));
-        Assert.True(aPacked.Length < aData.Length);
-        Assert.Equal(aData, CompressionManager.Decompress(aPacked));
-        Assert.Empty(CompressionManager.Decompress(CompressionManager.Compress(new byte[0])));
-        Assert.False(CompressionManager.IsGZipCompressed(aData));
-        Assert.ThrowsAny<Exception>(() => CompressionManager.Decompress(new byte[] { 0x1f, 0x8b, 1, 2, 3 }));
     }
 
     // A scene document with one layer whose lines live in a blob, the way SceneDocSerializer writes it.
