@@ -829,6 +829,7 @@ public class TTDataStore : KGFObject, IInitializable
 
         itsNetworkClient = KGFAccessor.GetObject<TTNetworkClient>();
         itsNetworkClient.EventReceivedDrawCommand += this.HandleEventReceivedDrawCommand;
+        itsNetworkClient.EventJoinedSession += this.HandleEventClientConnect;
 
         itsNetwork = Locator.Resolve<INetwork>();
 

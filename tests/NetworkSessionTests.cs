@@ -393,4 +393,50 @@ public class NetworkSessionTests
         Assert.Equal(aData, aDownloaded);
         Assert.Equal((aFileInfo, "host"), (anExtra, aSender));
     }
+
+    static TTNetworkClient Client => KGFAccessor.GetObject<TTNetworkClient>();
+
+    // The host's end of the session's TCP transport on the port, without a scene of its own.
+    static ZALTATRAServer BareHost(int thePort)
+    {
+        ZALTATRAServer aServer = new GameObject("BareHost").AddComponent<ZALTATRAServer>();
+        aServer.Init(thePort);
+        aServer.StartServer();
+        return aServer;
+    }
+
+    // A peer's drawing from before it joins goes to the host, without its viewports.
+    [Fact]
+    public void AJoiningPeerSendsItsOwnLayersToTheHost()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        aBoot.Step(3);
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.DrawLine(300);
+        aBoot.Send("key NewLayer");
+        aBoot.Step(2);
+        aBoot.DrawLine(600);
+        Assert.Equal(2, KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLayers().Count);
+        ZALTATRAServer aHost = BareHost(aPort);
+        List<TTDrawCommandBase> aScene = null;
+        aHost.RegisterHandler((short)eNetworkMessages.C2S_SendBigDataToAll, (theIP, theBytes) =>
+        {
+            TTNetworkMessageBigData aData = TTNetworkMessageBigData.Decode(new NetworkDataConverter(theBytes));
+            Assert.True(TTSceneSyncBundle.TryUnpack(CompressionManager.Decompress(aData.itsPayload), out var aBundle));
+            aScene = SceneDocSerializer.Deserialize(aBundle.SceneCbor, aBundle.Blobs).Commands;
+        });
+        try
+        {
+            Client.JoinSession(IPAddress.Loopback, "Stage");
+            Until(aBoot, () => aScene != null);
+            Assert.Equal(2, aScene.OfType<TTDrawCommandNodeCreateLayer>().Count());
+            Assert.Empty(aScene.OfType<TTDrawCommandNodeCreateViewport>());
+        }
+        finally
+        {
+            Client.ExitSession(false);
+            aHost.CloseServer();
+        }
+    }
 }
