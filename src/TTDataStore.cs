@@ -1066,6 +1066,17 @@ public class TTDataStore : KGFObject, IInitializable
     public void LoadCommandsFromNetwork(List<TTDrawCommandBase> theDrawCommands)
     {
         var sw = Stopwatch.StartNew();
+        // A peer that left a session keeps its nodes, so joining again sends them once more;
+        // the nodes it has already are kept as they are (taken before PreAllocate lists them).
+        // Lines get new IDs in each sync, so a line goes with its layer.
+        HashSet<Guid> wKnownNodes = new HashSet<Guid>();
+        foreach (TTDrawCommandBase wCommand in theDrawCommands)
+        {
+            if (itsDatabase.ContainsKey(wCommand.GetNodeID()) || (wCommand is TTDrawCommandLineInit wLine && wKnownNodes.Contains(wLine.itsLayerID)))
+                wKnownNodes.Add(wCommand.GetNodeID());
+        }
+        theDrawCommands = theDrawCommands.FindAll(theCommand => !wKnownNodes.Contains(theCommand.GetNodeID()));
+
         PreAllocateForCommands(theDrawCommands, null);
 
         /* Identify all layers that were baked in the host environment */

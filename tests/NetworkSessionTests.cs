@@ -405,6 +405,11 @@ public class NetworkSessionTests
         return aServer;
     }
 
+    static void HostSends(ZALTATRAServer theHost, eNetworkMessages theType, TTNetworkMessageBase theMessage)
+    {
+        theHost.SendDataToAllClients((short)theType, theMessage.GetBytes(new NetworkDataConverter()));
+    }
+
     // A peer's drawing from before it joins goes to the host, without its viewports.
     [Fact]
     public void AJoiningPeerSendsItsOwnLayersToTheHost()
@@ -436,6 +441,44 @@ public class NetworkSessionTests
         finally
         {
             Client.ExitSession(false);
+            aHost.CloseServer();
+        }
+    }
+
+    // A peer keeps the host's nodes when it leaves; the scene of the next join brings them again.
+    [Fact]
+    public void APeerThatLeavesAndJoinsAgainGetsTheHostsSceneOnce()
+    {
+        byte[] aHostScene;
+        using (TestBoot aHostBoot = TestBoot.StartReturning())
+        {
+            aHostBoot.DrawLine();
+            aHostScene = KGFAccessor.GetObject<TTDataStore>().GetAllDrawCommandsAsBytes();
+        }
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        ZALTATRAServer aHost = BareHost(aPort);
+        // As the host does, each peer that announces itself gets the scene.
+        aHost.RegisterHandler((short)eNetworkMessages.C2S_ClientConnect, (theIP, theBytes) => HostSends(aHost, eNetworkMessages.S2C_SendBigData,
+            new TTNetworkMessageBigData { itsIPSender = "host", itsIPReceiver = theIP, itsBigDataType = TTNetworkMessageBigData.eBigDataType.eAllSceneData,
+                itsAdditionalData = "", itsPayload = CompressionManager.Compress(aHostScene), itsPayloadSize = aHostScene.Length }));
+        try
+        {
+            string anOutput = TestBoot.Output(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    Client.JoinSession(IPAddress.Loopback, "Stage");
+                    Until(aBoot, () => Client.InSession && !KGFAccessor.GetObject<TTDataStore>().GetIsAwaitingSceneSync());
+                    Assert.Single(KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLayers());
+                    Assert.Single(KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLines());
+                    TTMenuActionBootstrap.GetEntries("network").Single(e => e.itsName == "LeaveSession").itsAction();
+                }
+            });
+            Assert.DoesNotContain("already exists", anOutput);
+        }
+        finally
+        {
             aHost.CloseServer();
         }
     }
