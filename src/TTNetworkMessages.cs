@@ -435,6 +435,8 @@ public class TTNetworkMessageAimTrailSetPosition : TTNetworkMessageAimTrail<TTNe
 
     public void SetPosition(Vector3 thePosition) { itsPosition = thePosition; }
     public void SetColor(Color theColor) { itsColor = theColor; }
+    public Vector3 GetPosition() { return itsPosition; }
+    public Color GetColor() { return itsColor; }
 
     protected override void Write(NetworkDataConverter theConverter)
     {

@@ -482,4 +482,44 @@ public class NetworkSessionTests
             aHost.CloseServer();
         }
     }
+
+    static string AimPass(TestBoot theBoot)
+    {
+        string anOutput = TestBoot.Output(() => theBoot.Send("draws"));
+        return System.Text.RegularExpressions.Regex.Match(anOutput, @"CameraGraphics .*(Draw Aim RenderPass\(\d+\))").Groups[1].Value;
+    }
+
+    // The host's aim reaches the peer as create, a position in a command block, and destroy.
+    [Fact]
+    public void ThePeerDrawsTheHostsAimWhileTheHostAims()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        ZALTATRAServer aHost = BareHost(aPort);
+        try
+        {
+            Client.JoinSession(IPAddress.Loopback, "Stage");
+            Until(aBoot, () => Client.InSession && aHost.clientConnections.Count == 1);
+            HostSends(aHost, eNetworkMessages.S2C_AimTrailCreate, new TTNetworkMessageAimTrailCreate { itsFingerID = 1, itsNetworkID = "host" });
+            var aPosition = new TTNetworkMessageAimTrailSetPosition { itsFingerID = 1, itsNetworkID = "host", itsBrushSizeTimesPressure = 2 };
+            aPosition.SetPosition(new Vector3(3, 4, 0));
+            var aBlock = new TTNetworkMessageByteArrays();
+            aBlock.AddCommand((int)eNetworkMessages.C2S_AimTrailSetPosition, aPosition.GetBytes(new NetworkDataConverter()));
+            HostSends(aHost, eNetworkMessages.S2C_LineCommandBlock, aBlock);
+            TTAim anAim = KGFAccessor.GetObject<TTAim>();
+            Until(aBoot, () => anAim.GetAims().TryGetValue("host", out var anAims) && anAims[1].Transform.position == new Vector3(3, 4, 0));
+            aBoot.Step();
+            Assert.Equal("Draw Aim RenderPass(2)", AimPass(aBoot));
+
+            HostSends(aHost, eNetworkMessages.S2C_AimTrailDestroy, new TTNetworkMessageAimTrailDestroy { itsFingerID = 1, itsNetworkID = "host" });
+            Until(aBoot, () => anAim.GetAims().Count == 0);
+            aBoot.Step();
+            Assert.Equal("Draw Aim RenderPass(0)", AimPass(aBoot));
+        }
+        finally
+        {
+            Client.ExitSession(false);
+            aHost.CloseServer();
+        }
+    }
 }

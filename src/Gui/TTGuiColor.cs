@@ -187,6 +187,30 @@ public class TTAim : KGFObject
     private Mesh itsMesh;
     private Material itsTrailMaterial;
 
+    // The other players' aims come in through the session under their network IDs.
+    void Start()
+    {
+        TTNetworkClient aClient = KGFAccessor.GetObject<TTNetworkClient>();
+        aClient.EventReceivedMessageAimTrailCreate += HandleEventAimTrailCreate;
+        aClient.EventReceivedMessageAimTrailSetPosition += HandleEventAimTrailSetPosition;
+        aClient.EventReceivedMessageAimTrailDestroy += HandleEventAimTrailDestroy;
+    }
+
+    void HandleEventAimTrailCreate(TTNetworkMessageAimTrailCreate theMessage)
+    {
+        CreateTrail(theMessage.itsNetworkID, theMessage.itsFingerID);
+    }
+
+    void HandleEventAimTrailSetPosition(TTNetworkMessageAimTrailSetPosition theMessage)
+    {
+        SetTrailPosition(theMessage.itsNetworkID, theMessage.itsFingerID, theMessage.GetPosition(), theMessage.GetColor(), theMessage.itsBrushSizeTimesPressure);
+    }
+
+    void HandleEventAimTrailDestroy(TTNetworkMessageAimTrailDestroy theMessage)
+    {
+        DestroyTrail(theMessage.itsNetworkID, theMessage.itsFingerID);
+    }
+
     public Dictionary<string, Dictionary<int, Aim>> GetAims()
     {
         return itsAims;
