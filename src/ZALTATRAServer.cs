@@ -368,6 +368,8 @@ public class ZALTATRAServer : KGFObject
             listeningForConnections = false;
             return;
         }
+        // Cleared first, so the accept loop takes the failing Accept for the shutdown it is.
+        listeningForConnections = false;
         try
         {
             // Shut down the listener socket so a blocking Accept returns
@@ -383,7 +385,6 @@ public class ZALTATRAServer : KGFObject
         {
             // Closing the socket makes a blocked Accept throw, which ends the accept loop.
             connectionListener.Close();
-            listeningForConnections = false;
         }
     }
 
