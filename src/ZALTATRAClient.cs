@@ -218,6 +218,8 @@ public class ZALTATRAClient : KGFObject
 			while (connectEvents.Count > 0)
 			{
 				ServerConnection connection = connectEvents.Dequeue();
+				// Connected: the timeout must not fail this attempt once the session has ended.
+				StopCoroutine(nameof(AttemptConnectionTimeout));
 				if (EventConnectedToServer != null)
 				{
 					// itsIP is the local endpoint address. On a dual-stack socket it can be an
