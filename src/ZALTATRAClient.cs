@@ -690,13 +690,17 @@ public class ZALTATRAClient : KGFObject
 					// close request. Both are handled on the main thread in the next Update.
 					if (code == ZALTATRATransmissionProtocol.ReadDataCode.Zero)
 					{
-						lock (tcpClient.serverClosedEvents)
+						// After a deliberate close the end of the stream is no server closing.
+						if (maintainingConnectionToServer)
 						{
-							tcpClient.serverClosedEvents.Enqueue(true);
-						}
-						lock (tcpClient.closeClientQueue)
-						{
-							tcpClient.closeClientQueue.Enqueue(true);
+							lock (tcpClient.serverClosedEvents)
+							{
+								tcpClient.serverClosedEvents.Enqueue(true);
+							}
+							lock (tcpClient.closeClientQueue)
+							{
+								tcpClient.closeClientQueue.Enqueue(true);
+							}
 						}
 						break;
 					}
