@@ -35,6 +35,9 @@ public static class TTMenuActionBootstrap
         theClient.EventLeftSession += () => SetPeers(itsPeers.Clear);
         theClient.EventReceivedClientList += theList => SetPeers(() => ReadClientList(theList, theClient.GetIP()));
         theClient.EventFoundSessionsChanged += () => TTGuiMenuBuilder.RequestDynamicRefresh("network");
+        // The network rows follow the session, also when it ends while the menu is open.
+        theClient.EventJoinedSession += () => TTGuiMenuBuilder.RequestDynamicRefresh("network");
+        theClient.EventLeftSession += () => TTGuiMenuBuilder.RequestDynamicRefresh("network");
     }
 
     static void SetPeers(Action theChange)
