@@ -218,6 +218,8 @@ public class ZALTATRAClient : KGFObject
 			while (connectEvents.Count > 0)
 			{
 				ServerConnection connection = connectEvents.Dequeue();
+				// Connected: the timeout must not fail this attempt once the session has ended.
+				StopCoroutine(nameof(AttemptConnectionTimeout));
 				if (EventConnectedToServer != null)
 				{
 					// itsIP is the local endpoint address. On a dual-stack socket it can be an
@@ -688,13 +690,17 @@ public class ZALTATRAClient : KGFObject
 					// close request. Both are handled on the main thread in the next Update.
 					if (code == ZALTATRATransmissionProtocol.ReadDataCode.Zero)
 					{
-						lock (tcpClient.serverClosedEvents)
+						// After a deliberate close the end of the stream is no server closing.
+						if (maintainingConnectionToServer)
 						{
-							tcpClient.serverClosedEvents.Enqueue(true);
-						}
-						lock (tcpClient.closeClientQueue)
-						{
-							tcpClient.closeClientQueue.Enqueue(true);
+							lock (tcpClient.serverClosedEvents)
+							{
+								tcpClient.serverClosedEvents.Enqueue(true);
+							}
+							lock (tcpClient.closeClientQueue)
+							{
+								tcpClient.closeClientQueue.Enqueue(true);
+							}
 						}
 						break;
 					}

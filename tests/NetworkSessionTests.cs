@@ -373,4 +373,133 @@ public class NetworkSessionTests
         Assert.Equal(aData, aDownloaded);
         Assert.Equal((aFileInfo, "host"), (anExtra, aSender));
     }
+
+    static TTNetworkClient Client => KGFAccessor.GetObject<TTNetworkClient>();
+
+    // The host's end of the session's TCP transport on the port, without a scene of its own.
+    static ZALTATRAServer BareHost(int thePort)
+    {
+        ZALTATRAServer aServer = new GameObject("BareHost").AddComponent<ZALTATRAServer>();
+        aServer.Init(thePort);
+        aServer.StartServer();
+        return aServer;
+    }
+
+    static void HostSends(ZALTATRAServer theHost, eNetworkMessages theType, TTNetworkMessageBase theMessage)
+    {
+        theHost.SendDataToAllClients((short)theType, theMessage.GetBytes(new NetworkDataConverter()));
+    }
+
+    // A peer's drawing from before it joins goes to the host, without its viewports.
+    [Fact]
+    public void AJoiningPeerSendsItsOwnLayersToTheHost()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        aBoot.Step(3);
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.DrawLine(300);
+        aBoot.Send("key NewLayer");
+        aBoot.Step(2);
+        aBoot.DrawLine(600);
+        Assert.Equal(2, KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLayers().Count);
+        ZALTATRAServer aHost = BareHost(aPort);
+        List<TTDrawCommandBase> aScene = null;
+        aHost.RegisterHandler((short)eNetworkMessages.C2S_SendBigDataToAll, (theIP, theBytes) =>
+        {
+            TTNetworkMessageBigData aData = TTNetworkMessageBigData.Decode(new NetworkDataConverter(theBytes));
+            Assert.True(TTSceneSyncBundle.TryUnpack(CompressionManager.Decompress(aData.itsPayload), out var aBundle));
+            aScene = SceneDocSerializer.Deserialize(aBundle.SceneCbor, aBundle.Blobs).Commands;
+        });
+        try
+        {
+            Client.JoinSession(IPAddress.Loopback, "Stage");
+            Until(() => aScene != null);
+            Assert.Equal(2, aScene.OfType<TTDrawCommandNodeCreateLayer>().Count());
+            Assert.Empty(aScene.OfType<TTDrawCommandNodeCreateViewport>());
+        }
+        finally
+        {
+            Client.ExitSession(false);
+            aHost.CloseServer();
+        }
+    }
+
+    // A peer keeps the host's nodes when it leaves; the scene of the next join brings them again.
+    [Fact]
+    public void APeerThatLeavesAndJoinsAgainGetsTheHostsSceneOnce()
+    {
+        byte[] aHostScene;
+        using (TestBoot aHostBoot = TestBoot.StartReturning())
+        {
+            aHostBoot.DrawLine();
+            aHostScene = KGFAccessor.GetObject<TTDataStore>().GetAllDrawCommandsAsBytes();
+        }
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        ZALTATRAServer aHost = BareHost(aPort);
+        // As the host does, each peer that announces itself gets the scene.
+        aHost.RegisterHandler((short)eNetworkMessages.C2S_ClientConnect, (theIP, theBytes) => HostSends(aHost, eNetworkMessages.S2C_SendBigData,
+            new TTNetworkMessageBigData { itsIPSender = "host", itsIPReceiver = theIP, itsBigDataType = TTNetworkMessageBigData.eBigDataType.eAllSceneData,
+                itsAdditionalData = "", itsPayload = CompressionManager.Compress(aHostScene), itsPayloadSize = aHostScene.Length }));
+        try
+        {
+            string anOutput = TestBoot.Output(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    Client.JoinSession(IPAddress.Loopback, "Stage");
+                    Until(() => Client.InSession && !KGFAccessor.GetObject<TTDataStore>().GetIsAwaitingSceneSync());
+                    Assert.Single(KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLayers());
+                    Assert.Single(KGFAccessor.GetObject<TTSceneGraph>().GetSceneGraphLines());
+                    TTMenuActionBootstrap.GetEntries("network").Single(e => e.itsName == "LeaveSession").itsAction();
+                }
+            });
+            Assert.DoesNotContain("already exists", anOutput);
+        }
+        finally
+        {
+            aHost.CloseServer();
+        }
+    }
+
+    static string AimPass(TestBoot theBoot)
+    {
+        string anOutput = TestBoot.Output(() => theBoot.Send("draws"));
+        return System.Text.RegularExpressions.Regex.Match(anOutput, @"CameraGraphics .*(Draw Aim RenderPass\(\d+\))").Groups[1].Value;
+    }
+
+    // The host's aim reaches the peer as create, a position in a command block, and destroy.
+    [Fact]
+    public void ThePeerDrawsTheHostsAimWhileTheHostAims()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        ZALTATRAServer aHost = BareHost(aPort);
+        try
+        {
+            Client.JoinSession(IPAddress.Loopback, "Stage");
+            Until(() => Client.InSession && aHost.clientConnections.Count == 1);
+            HostSends(aHost, eNetworkMessages.S2C_AimTrailCreate, new TTNetworkMessageAimTrailCreate { itsFingerID = 1, itsNetworkID = "host" });
+            var aPosition = new TTNetworkMessageAimTrailSetPosition { itsFingerID = 1, itsNetworkID = "host", itsBrushSizeTimesPressure = 2 };
+            aPosition.SetPosition(new Vector3(3, 4, 0));
+            var aBlock = new TTNetworkMessageByteArrays();
+            aBlock.AddCommand((int)eNetworkMessages.C2S_AimTrailSetPosition, aPosition.GetBytes(new NetworkDataConverter()));
+            HostSends(aHost, eNetworkMessages.S2C_LineCommandBlock, aBlock);
+            TTAim anAim = KGFAccessor.GetObject<TTAim>();
+            Until(() => anAim.GetAims().TryGetValue("host", out var anAims) && anAims[1].Transform.position == new Vector3(3, 4, 0));
+            aBoot.Step();
+            Assert.Equal("Draw Aim RenderPass(2)", AimPass(aBoot));
+
+            HostSends(aHost, eNetworkMessages.S2C_AimTrailDestroy, new TTNetworkMessageAimTrailDestroy { itsFingerID = 1, itsNetworkID = "host" });
+            Until(() => anAim.GetAims().Count == 0);
+            aBoot.Step();
+            Assert.Equal("Draw Aim RenderPass(0)", AimPass(aBoot));
+        }
+        finally
+        {
+            Client.ExitSession(false);
+            aHost.CloseServer();
+        }
+    }
 }
