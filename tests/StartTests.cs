@@ -141,4 +141,30 @@ public class StartTests
         Assert.Equal(aGuid, ShortGuid.Decode(anEncoded));
         Assert.Equal(new ShortGuid(aGuid), (ShortGuid)anEncoded);
     }
+
+    [Fact]
+    public void AFullScreenStartTicksNoHiddenPanelAndPaintModeFollowsItsEnd()
+    {
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartFullscreen, true);
+        try
+        {
+            TestBoot aBoot = null;
+            string anOutput = TestBoot.Output(() =>
+            {
+                aBoot = TestBoot.Start();
+                aBoot.Step(5);
+            });
+            using (aBoot)
+            {
+                Assert.DoesNotContain("Exception", anOutput);
+                aBoot.Send("key Escape");
+                aBoot.Step(2);
+                Assert.Equal(TTData.eGuiMode.ePaint, KGFAccessor.GetObject<TTData>().GetGuiMode());
+            }
+        }
+        finally
+        {
+            TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartFullscreen, false);
+        }
+    }
 }

@@ -78,6 +78,8 @@ public static partial class TTLifecycle
     static void StartGui()
     {
         StartGuiControls(!itsSceneStarted);
+        if (!itsSceneStarted)
+            TTStartupTimeline.MarkStartupComplete("GUI started");
         itsSceneStarted = true;
     }
 
@@ -96,13 +98,15 @@ public static partial class TTLifecycle
         return null;
     }
 
-    /// <summary>UpdateMethod on every active ticking object; the frame calls it, and so does code that needs a tick at once.</summary>
+    /// <summary>UpdateMethod on every enabled ticking object whose Start has run, as the tick uses what Start
+    /// set (a hidden one ticks too: the banner shows itself from its tick); the frame calls it, and so does
+    /// code that needs a tick at once.</summary>
     public static void TickAll()
     {
         foreach (ITickable aTickable in KGFAccessor.GetObjects<ITickable>())
         {
             MonoBehaviour aBehaviour = aTickable as MonoBehaviour;
-            if (aBehaviour == null || !aBehaviour.enabled)
+            if (aBehaviour == null || !aBehaviour.enabled || !aBehaviour.didStart)
                 continue;
             try
             {

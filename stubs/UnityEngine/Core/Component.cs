@@ -57,6 +57,7 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool itsStarted;
+        public bool didStart { get { return itsStarted; } }
         internal readonly List<Coroutine> itsCoroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(IEnumerator theRoutine) { return Coroutines.Start(this, theRoutine, null); }
