@@ -5,6 +5,8 @@ public class TTGuiCanvasFlip : KGFObject
 	protected override void KGFAwake()
 	{
 		TTGlobals.UI.Subscribe( new System.Action<TTSetting>(HandleSettingChanged), TTSetting.LeftHanded);
+		// The saved setting holds from the start, not only from its next change.
+		UpdateFlipState();
 	}
 
 	void HandleSettingChanged(TTSetting arg2)

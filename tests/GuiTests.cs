@@ -490,4 +490,28 @@ public class GuiTests
         Assert.True(aChanges > 0);
         Assert.Equal(0.25f, aLayer.GetAlphaLocal(), 3);
     }
+
+    static float CentreX(string thePath)
+    {
+        Vector3[] aCorners = new Vector3[4];
+        ((RectTransform)PlayerHost.FindPath(thePath).transform).GetWorldCorners(aCorners);
+        return (aCorners[0].x + aCorners[2].x) / 2f;
+    }
+
+    [Fact]
+    public void LeftHandedMirrorsTheCanvasAlsoAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot();
+        Assert.True(CentreX("Canvas/LayerArea") > 960f);
+        Get<TTGuiMenuManager>().OpenMenuUserInterface(true);
+        aBoot.Step();
+        aBoot.Send("tap Canvas/Menus/MenuUserInterface/ButtonLeftHanded");
+
+        PlayerHost.Reset();
+        Environment.SetEnvironmentVariable(Application.DataDirVariable, aBoot.itsDataDir);
+        PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
+        aBoot.Step(3);
+        Assert.True(CentreX("Canvas/LayerArea") < 960f);
+        Assert.True(CentreX("Canvas/PanelPaint") > 960f);
+    }
 }
