@@ -152,6 +152,8 @@ public static partial class TTMainScene
         anAnimations.itsButtonDeleteAnimation = GuiButton<TTGuiButton>("ButtonDeleteAnimation", aBar, new Vector2(0f, 0.5f), new Vector2(140f, 0f));
         anAnimations.itsButtonPlayPause = GuiButton<TTGuiButton>("ButtonPlayPause", aBar, new Vector2(0f, 0.5f), new Vector2(230f, 0f));
         anAnimations.itsButtonPlayPause.itsIsToggle = true;
+        // A tap on the panel is a tap on play/pause, which the panel's own press must leave unlocked.
+        anAnimations.AddControlNotToLock(anAnimations.itsButtonPlayPause);
 
         anAnimations.itsAnimationSlots = (RectTransform)GuiStretch("AnimationSlots", anAnimations.transform).transform;
         GameObject aRowObject = GuiStretch("AnimationTemplate", anAnimations.itsAnimationSlots);
