@@ -524,4 +524,20 @@ public class DeckTests : IDisposable
         Assert.True(new Texture2D(0, 0).LoadImage(File.ReadAllBytes(aPng)));
         Assert.Equal("Screenshot saved.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
     }
+
+    [Fact]
+    public void AnItemDroppedAboveTheTopItemGoesOnTopAlsoAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot();
+        TTDeckItem aFirst = SaveLayerAsItem();
+        TTDeckItem aSecond = SaveLayerAsItem();
+        TTDeckItem aThird = SaveLayerAsItem();
+
+        // The strip shows third, second, first from the top; the first, dragged out and back above
+        // the third, goes on top: the deck's order (bottom up) is second, third, first.
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.Send("drag Canvas/DeckItems 280 700 420 1060");
+        Restart(aBoot);
+        Assert.Equal(new[] { aSecond.itsID, aThird.itsID, aFirst.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
+    }
 }
