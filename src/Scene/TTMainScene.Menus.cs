@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -145,6 +146,9 @@ public static partial class TTMainScene
         Wire(aPanelDecks);
         foreach (RectTransform aControl in aDecks)
             aControl.sizeDelta = new Vector2(180, 50);
+        // Full screen hides it with the other GUI panels.
+        TTGUI aGui = aCanvas.GetComponent<TTGUI>();
+        aGui.itsGuiPanels = aGui.itsGuiPanels.Append(aDecks.gameObject).ToArray();
 
         aMenus.SetActive(true);
         aDecks.gameObject.SetActive(true);
