@@ -51,14 +51,18 @@ public static partial class TTMainScene
         aManager.itsPanelMenuUserInterface = Menu<TTGuiMenuUserInterface>("MenuUserInterface").gameObject;
         aManager.itsPanelMenuLanguage = Menu<TTGuiMenuLanguage>("MenuLanguage").gameObject;
         aManager.itsPanelMenuHelp = Menu<TTGuiMenuHelp>("MenuHelp").gameObject;
-        aManager.itsPanelMenuBackground = Menu<TTGuiMenuBackground>("MenuBackground", theSetFields: m =>
+        TTGuiMenuBackground aBackground = Menu<TTGuiMenuBackground>("MenuBackground", theSetFields: m =>
         {
             m.itsColorPalette = Panel("ColorPalette", m.transform);
             m.itsColorPalette.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
             TTGuiBackgroundPalette aPalette = m.itsColorPalette.AddComponent<TTGuiBackgroundPalette>();
             aPalette.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
             Wire(aPalette);
-        }).gameObject;
+        });
+        // The menu swaps its pickers when the Pro setting changes; until then it shows the one that fits.
+        aBackground.itsColorChooser.itsIsActiveOnStart = TTProductIdentity.ShowProUI;
+        aBackground.itsColorPalette.SetActive(!TTProductIdentity.ShowProUI);
+        aManager.itsPanelMenuBackground = aBackground.gameObject;
         TTGuiMenuDecks aMenuDecks = Menu<TTGuiMenuDecks>("MenuDecks", theSetFields: m =>
         {
             m.gameObject.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
