@@ -45,7 +45,11 @@ public static partial class TTMainScene
         aManager.itsPanelMenuVideoCodec = Menu<TTGuiVideoCodecController>("MenuVideoCodec", theSetFields: m => Set(m, "itsAvProManager", Object.FindFirstObjectByType<TTVideoRecorderAVPro>())).gameObject;
         aManager.itsPanelVideoLength = Menu<TTGuiVideoCaptureLengthController>("MenuVideoLength", theSetFields: m => Set(m, "_itsPanelRecordingLength", aLength)).gameObject;
         aManager.itsPanelVideoLengthInput = aLength.gameObject;
-        aManager.itsPanelMenuOutput = Menu<TTGuiMenuOutput>("MenuOutput").gameObject;
+        TTGuiMenuOutput anOutput = Menu<TTGuiMenuOutput>("MenuOutput");
+        // Idle, the menu offers the start buttons only; a sharing start swaps in its stop button.
+        foreach (TTGuiButton aStop in new[] { anOutput.itsButtonStopSpout, anOutput.itsButtonStopSyphon, anOutput.itsButtonStopNdi })
+            aStop.itsIsActiveOnStart = false;
+        aManager.itsPanelMenuOutput = anOutput.gameObject;
         aManager.itsPanelMenuExternalDisplay = Menu<TTGuiMenuExternalDisplay>("MenuExternalDisplay").gameObject;
         aManager.itsPanelMenuExternalDisplaySettings = Menu<TTGuiMenuExternalDisplaySettings>("MenuExternalDisplaySettings").gameObject;
         aManager.itsPanelMenuUserInterface = Menu<TTGuiMenuUserInterface>("MenuUserInterface").gameObject;
