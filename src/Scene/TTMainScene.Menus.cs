@@ -39,6 +39,11 @@ public static partial class TTMainScene
         aManager.itsPanelMenuGraphicsSettings = Menu<TTGuiMenuGraphicsSettings>("MenuGraphics").gameObject;
         TTGuiMenuAASettings anAA = Menu<TTGuiMenuAASettings>("MenuAA", theSetFields: m => Set(m, "_itsAASetting", Object.FindFirstObjectByType<TTAASetting>()));
         aManager.itsPanelMenuAASettings = anAA.gameObject;
+        // Each panel holds its own controls, so the sample counts show and act only in the MSAA panel.
+        foreach (Component aPart in new Component[] { anAA.itsButtonMSAASettings, anAA.itsMSAASettingsGuiText, anAA.itsButtonDisable, anAA.itsButtonMedium, anAA.itsButtonMSAA })
+            aPart.transform.SetParent(anAA.transform.Find("MainPanel"), false);
+        foreach (Component aPart in new Component[] { anAA.itsButtonBackToMain, anAA.itsButton2xMSAA, anAA.itsButton4xMSAA, anAA.itsButton8xMSAA })
+            aPart.transform.SetParent(anAA.transform.Find("MsaaPanel"), false);
         aManager.itsPanelMenuCanvasFormat = Menu<TTGuiMenuGraphicsSettingsCanvasFormat>("MenuCanvasFormat", theSetFields: m => m.itsPanelInputResolution = aResolution).gameObject;
         aManager.itsPanelMenuCaptureSettings = Menu<TTGuiMenuCaptureSettings>("MenuCapture").gameObject;
         aManager.itsPanelMenuVideoFramerate = Menu<TTGuiMenuVideoFramerateSettings>("MenuVideoFramerate").gameObject;
