@@ -1,16 +1,11 @@
 using UnityEngine;
 
-/// <summary>A learning-mode tip: localisation keys of its title and text, and its picture.</summary>
+/// <summary>The default learning-mode tip: the learning-mode panel's own tip for the mode that is on.</summary>
 public class TTLearningModeEntry : MonoBehaviour
 {
-    public string itsTitleKey;
-    public string itsDescriptionKey;
-    public Sprite itsImage;
-
     /// <summary>Shows this tip in the learning-mode panel.</summary>
     public void ApplyValues()
     {
-        KGFAccessor.GetObject<TTGuiLearningModePanel>().Init(itsImage,
-            LocalizationManager.GetLocalizedString(itsTitleKey), LocalizationManager.GetLocalizedString(itsDescriptionKey));
+        KGFAccessor.GetObject<TTGuiLearningModePanel>().ResetToDefaultValues();
     }
 }

@@ -102,11 +102,7 @@ public static partial class TTMainScene
         aFps.sizeDelta = new Vector2(100, 40);
 
         TTGuiLearningModePanel aTips = Menu<TTGuiLearningModePanel>("LearningModePanel");
-        TTLearningModeEntry aDefaultTip = aTips.gameObject.AddComponent<TTLearningModeEntry>();
-        aDefaultTip.itsTitleKey = "LM_T_DefaultPaintMode";
-        aDefaultTip.itsDescriptionKey = "LM_DefaultPaintMode";
-        aDefaultTip.itsImage = aTips.itsDefaultImagePM;
-        aTips.gameObject.AddComponent<TTGuiLearningModeManager>().itsLearningModeEntryDefault = aDefaultTip;
+        aTips.gameObject.AddComponent<TTGuiLearningModeManager>().itsLearningModeEntryDefault = aTips.gameObject.AddComponent<TTLearningModeEntry>();
 
         // The banner moves between its two panels, so they are siblings of it, not its children.
         Transform aMessages = Panel("Messages").transform;
