@@ -389,4 +389,16 @@ public class MenuTests
         Assert.False(aLock.activeSelf);
         Assert.Equal(0, TTGuiMenuFlip.OpenMenus);
     }
+
+    [Fact]
+    public void TheContentPickerOfTheExternalDisplayMirrorsTheUserInterface()
+    {
+        using TestBoot aBoot = Boot();
+        Manager.OpenMenuExternalDisplaySettings();
+        aBoot.Step();
+        aBoot.Send("tap " + Menus + "MenuExternalDisplaySettings/ButtonContent");
+        Assert.True(Shown("MenuOutputContent"));
+        aBoot.Send("tap " + Menus + "MenuOutputContent/ButtonMirrorUserInterface");
+        Assert.Equal("1", Saved("DemoMode").ToString());
+    }
 }

@@ -57,6 +57,7 @@ public static partial class TTMainScene
         aManager.itsPanelMenuOutput = anOutput.gameObject;
         aManager.itsPanelMenuExternalDisplay = Menu<TTGuiMenuExternalDisplay>("MenuExternalDisplay").gameObject;
         aManager.itsPanelMenuExternalDisplaySettings = Menu<TTGuiMenuExternalDisplaySettings>("MenuExternalDisplaySettings").gameObject;
+        aManager.itsPanelMenuOutputContent = Menu<TTGuiMenuOutputContent>("MenuOutputContent").gameObject;
         aManager.itsPanelMenuUserInterface = Menu<TTGuiMenuUserInterface>("MenuUserInterface").gameObject;
         aManager.itsPanelMenuLanguage = Menu<TTGuiMenuLanguage>("MenuLanguage").gameObject;
         aManager.itsPanelMenuHelp = Menu<TTGuiMenuHelp>("MenuHelp").gameObject;
