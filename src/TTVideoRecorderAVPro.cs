@@ -31,6 +31,8 @@ public class TTVideoRecorderAVPro : KGFObject, IInitializable
             itsCapture = gameObject.AddComponent<CaptureFromTexture>();
         }
         itsCapture.CompletedFileWritingAction += HandleCaptureCompleted;
+        // The codec menu hands its choice over once it is opened; until then the saved one holds.
+        SetVideoCodecPriority(TTGlobals.GetSettingVideoCodec());
     }
 
     public void SetVideoCodecPriority(string theCodec)

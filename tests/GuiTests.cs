@@ -507,10 +507,7 @@ public class GuiTests
         aBoot.Step();
         aBoot.Send("tap Canvas/Menus/MenuUserInterface/ButtonLeftHanded");
 
-        PlayerHost.Reset();
-        Environment.SetEnvironmentVariable(Application.DataDirVariable, aBoot.itsDataDir);
-        PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
-        aBoot.Step(3);
+        aBoot.Restart();
         Assert.True(CentreX("Canvas/LayerArea") < 960f);
         Assert.True(CentreX("Canvas/PanelPaint") > 960f);
     }

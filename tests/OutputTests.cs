@@ -466,4 +466,18 @@ public class OutputTests
             Assert.Equal(Mathf.FloorToInt(theFps).ToString(), aCurrent.text);
         }
     }
+
+    [Fact]
+    public void TheSavedCodecRecordsFromTheNextStartOn()
+    {
+        using TestBoot aBoot = Boot();
+        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuVideoCodec();
+        aBoot.Step();
+        aBoot.Send("tap Canvas/Menus/MenuVideoCodec/Button_HEVC");
+
+        aBoot.Restart();
+        KGFAccessor.GetObject<TTData>().SetRecordingStart();
+        Assert.Equal("HEVC", KGFAccessor.GetObject<TTVideoRecorderAVPro>().GetComponent<CaptureFromTexture>().SelectedVideoCodec.Name);
+        KGFAccessor.GetObject<TTData>().SetRecordingStop();
+    }
 }

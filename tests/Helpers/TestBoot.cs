@@ -47,6 +47,15 @@ public sealed class TestBoot : IDisposable
         return aBoot;
     }
 
+    /// <summary>The next start of the program on the same data folder.</summary>
+    public void Restart()
+    {
+        PlayerHost.Reset();
+        Environment.SetEnvironmentVariable(Application.DataDirVariable, itsDataDir);
+        PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
+        Step(3);
+    }
+
     /// <summary>Draws a line in paint mode by a drag on the workspace and returns its layer.</summary>
     public TTSceneGraphLayer DrawLine(float theY = 500f)
     {
