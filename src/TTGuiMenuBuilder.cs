@@ -81,11 +81,7 @@ public class TTGuiMenuBuilder : KGFObject, IInitializable
         aLabel.transform.SetParent(aRow.transform, false);
         aLabel.raycastTarget = false;
         aLabel.text = theEntry.itsLabel;
-        TTGuiButton aButton = aRow.AddComponent<TTGuiButton>();
-        aButton.itsBackgrounds = aButton.itsImages = new Image[0];
-        aButton.itsTexts = new Text[0];
-        aButton._tmpTexts = new TMP_Text[0];
-        aButton.itsChildControls = new TTGuiControl[0];
+        TTGuiButton aButton = TTLifecycle.EmptyArrays(aRow.AddComponent<TTGuiButton>());
         System.Action anAction = theEntry.itsAction;
         aButton.EventReleased += (theButton, theData) => anAction();
         TTLifecycle.StartGuiControl(aButton);

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 
 /// <summary>The GUI start of TTGuiControls: skin, start-up visibility and their own start hooks.</summary>
@@ -51,5 +53,22 @@ public static partial class TTLifecycle
             if (itsWaitingControls.Remove(aControl))
                 StartGuiControls(new List<TTGuiControl> { aControl }, theSceneStart);
         }
+    }
+
+    /// <summary>
+    /// A control made in code holds what the editor's serializer leaves in a scene or prefab: each
+    /// serialized array (public or [SerializeField], its own and inherited) that is null becomes empty.
+    /// </summary>
+    public static T EmptyArrays<T>(T theComponent) where T : Component
+    {
+        for (Type t = theComponent.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+        {
+            foreach (FieldInfo aField in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                if (aField.FieldType.IsArray && (aField.IsPublic || aField.GetCustomAttribute<SerializeField>() != null) && aField.GetValue(theComponent) == null)
+                    aField.SetValue(theComponent, Array.CreateInstance(aField.FieldType.GetElementType(), 0));
+            }
+        }
+        return theComponent;
     }
 }

@@ -46,7 +46,7 @@ public static partial class TTMainScene
         anObject.SetActive(false);
         anObject.AddComponent<Button>();
         TTGuiButtonWorkspace aButton = anObject.AddComponent<TTGuiButtonWorkspace>();
-        GuiInitControl(aButton);
+        Wire(aButton, false);
         aButton.itsWorkspaceCrosshair = theWorkspace.GetComponentInChildren<TTGuiWorkspaceCrosshair>();
         aButton.itsWorkspaceSelection = theWorkspace.GetComponentInChildren<TTGuiWorkspaceSelection>();
         aButton.itsWorkspaceDraw = theWorkspace.GetComponentInChildren<TTGuiWorkspaceDraw>();
@@ -63,7 +63,7 @@ public static partial class TTMainScene
         GameObject anObject = GuiRect("InspectorActions", theParent, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(1020f, 140f), new Vector2(120f, 700f));
         anObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.2f);
         TTGuiInspectorActions anActions = anObject.AddComponent<TTGuiInspectorActions>();
-        GuiInitControl(anActions);
+        Wire(anActions, false);
         anActions.itsPanelTop = KGFAccessor.GetObject<TTGuiMenuManager>();
         anActions.itsSpriteSliderLong = TTGuiSprites.CreateBlank("SliderLong");
         anActions.itsSpriteSliderShort = TTGuiSprites.CreateBlank("SliderShort");
@@ -87,7 +87,7 @@ public static partial class TTMainScene
         // The deck item buttons take the node buttons' places while deck items are selected.
         GameObject aDecksObject = GuiStretch("InspectorDecks", aTop);
         TTGuiInspectorDecks aDecks = aDecksObject.AddComponent<TTGuiInspectorDecks>();
-        GuiInitControl(aDecks);
+        Wire(aDecks, false);
         aDecks.itsIsActiveOnStart = false;
         aDecks.itsButtonDelete = InspectorButton("ButtonDelete", aDecksObject.transform);
         aDecks.itsButtonShare = InspectorButton("ButtonShare", aDecksObject.transform);
@@ -159,7 +159,7 @@ public static partial class TTMainScene
         GameObject aRowObject = GuiStretch("AnimationTemplate", anAnimations.itsAnimationSlots);
         aRowObject.SetActive(false);
         TTGuiAnimation aRow = aRowObject.AddComponent<TTGuiAnimation>();
-        GuiInitControl(aRow);
+        Wire(aRow, false);
         GameObject aSlot = GuiStretch("TimeSlot", aRowObject.transform);
         aSlot.AddComponent<Image>().raycastTarget = false;
         aSlot.SetActive(false);

@@ -21,7 +21,7 @@ public static partial class TTMainScene
             aCanvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler)).GetComponent<Canvas>();
             aCanvas.GetComponent<CanvasScaler>().referenceResolution = new Vector2(1920, 1080);
         }
-        GameObject aMenus = Panel("Menus", aCanvas.transform);
+        GameObject aMenus = GuiStretch("Menus", aCanvas.transform);
         aMenus.SetActive(false);
         itsMenus = aMenus.transform;
 
@@ -31,10 +31,10 @@ public static partial class TTMainScene
         TTGuiPanelInputResolution aResolution = Menu<TTGuiPanelInputResolution>("DialogResolution");
         TTGuiPanelInputRecordingLength aLength = Menu<TTGuiPanelInputRecordingLength>("DialogRecordingLength");
 
-        aManager.itsPanelGeneratedMenu = Panel("MenuGenerated");
+        aManager.itsPanelGeneratedMenu = GuiStretch("MenuGenerated", itsMenus);
         TTGuiMenuBuilder aBuilder = aManager.itsPanelGeneratedMenu.AddComponent<TTGuiMenuBuilder>();
         aBuilder.itsMenuMain = Menu<TTGuiMenuMain>("MenuMain", aManager.itsPanelGeneratedMenu.transform).gameObject;
-        aBuilder.itsRowsArea = Panel("List", aManager.itsPanelGeneratedMenu.transform).GetComponent<RectTransform>();
+        aBuilder.itsRowsArea = GuiStretch("List", aManager.itsPanelGeneratedMenu.transform).GetComponent<RectTransform>();
 
         aManager.itsPanelMenuGraphicsSettings = Menu<TTGuiMenuGraphicsSettings>("MenuGraphics").gameObject;
         TTGuiMenuAASettings anAA = Menu<TTGuiMenuAASettings>("MenuAA", theSetFields: m => Set(m, "_itsAASetting", Object.FindFirstObjectByType<TTAASetting>()));
@@ -63,7 +63,7 @@ public static partial class TTMainScene
         aManager.itsPanelMenuHelp = Menu<TTGuiMenuHelp>("MenuHelp").gameObject;
         TTGuiMenuBackground aBackground = Menu<TTGuiMenuBackground>("MenuBackground", theSetFields: m =>
         {
-            m.itsColorPalette = Panel("ColorPalette", m.transform);
+            m.itsColorPalette = GuiStretch("ColorPalette", m.transform);
             m.itsColorPalette.AddComponent<TTGuiToggleGroup>().itsButtons = new TTGuiButton[0];
             TTGuiBackgroundPalette aPalette = m.itsColorPalette.AddComponent<TTGuiBackgroundPalette>();
             aPalette.itsFileIO = Object.FindFirstObjectByType<TTFileIO>();
@@ -91,8 +91,8 @@ public static partial class TTMainScene
         Place(aMenuDecks.itsButtonTemplate.itsButtonRename, 160, 80);
         Place(aMenuDecks.itsButtonTemplate.itsButtonTrash, 250, 80);
         Place(aMenuDecks.itsButtonTemplate.itsButtonMore, 250, 80);
-        aManager.itsPanelMenuCredits = Panel("MenuCredits");
-        aManager.itsPanelMenuBuy = Panel("MenuBuy");
+        aManager.itsPanelMenuCredits = GuiStretch("MenuCredits", itsMenus);
+        aManager.itsPanelMenuBuy = GuiStretch("MenuBuy", itsMenus);
         aManager.itsPanelMenuWelcome = Menu<TTGuiMenuWelcome>("MenuWelcome").gameObject;
         aManager.itsPanelMenuYesNo = Menu<TTGuiMenuYesNo>("MenuYesNo").gameObject;
         aManager.itsPanelMenuCustomCanvasResolution = aResolution.gameObject;
@@ -106,9 +106,9 @@ public static partial class TTMainScene
         aTips.gameObject.AddComponent<TTGuiLearningModeManager>().itsLearningModeEntryDefault = aTips.gameObject.AddComponent<TTLearningModeEntry>();
 
         // The banner moves between its two panels, so they are siblings of it, not its children.
-        Transform aMessages = Panel("Messages").transform;
-        RectTransform aBanner = Panel("Panel", aMessages).GetComponent<RectTransform>();
-        RectTransform aBanner2 = Panel("Panel2", aMessages).GetComponent<RectTransform>();
+        Transform aMessages = GuiStretch("Messages", itsMenus).transform;
+        RectTransform aBanner = GuiStretch("Panel", aMessages).GetComponent<RectTransform>();
+        RectTransform aBanner2 = GuiStretch("Panel2", aMessages).GetComponent<RectTransform>();
         // Without a message the banner waits above the top edge.
         aBanner.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
         aBanner2.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
@@ -141,7 +141,7 @@ public static partial class TTMainScene
         aMessages.SetAsLastSibling();
 
         // The deck strip beside the deck items, shown outside paint mode; its controls keep to its width.
-        RectTransform aDecks = Panel("PanelDecks", aCanvas.transform).GetComponent<RectTransform>();
+        RectTransform aDecks = GuiStretch("PanelDecks", aCanvas.transform).GetComponent<RectTransform>();
         aDecks.anchorMax = new Vector2(0, 1);
         aDecks.sizeDelta = new Vector2(200, 0);
         aDecks.anchoredPosition = new Vector2(100, 0);
@@ -167,7 +167,7 @@ public static partial class TTMainScene
     // A menu: a full-size panel with the component T, its fields filled with children.
     static T Menu<T>(string theName, Transform theParent = null, Action<T> theSetFields = null) where T : Component
     {
-        T aMenu = Panel(theName, theParent).AddComponent<T>();
+        T aMenu = GuiStretch(theName, theParent ?? itsMenus).AddComponent<T>();
         theSetFields?.Invoke(aMenu);
         return Wire(aMenu);
     }
@@ -177,16 +177,6 @@ public static partial class TTMainScene
         RectTransform aRect = (RectTransform)theControl.transform;
         aRect.anchoredPosition = new Vector2(theX, 0);
         aRect.sizeDelta = new Vector2(theWidth, 50);
-    }
-
-    static GameObject Panel(string theName, Transform theParent = null)
-    {
-        RectTransform aPanel = new GameObject(theName, typeof(RectTransform)).GetComponent<RectTransform>();
-        aPanel.SetParent(theParent ?? itsMenus, false);
-        aPanel.anchorMin = Vector2.zero;
-        aPanel.anchorMax = Vector2.one;
-        aPanel.sizeDelta = Vector2.zero;
-        return aPanel.gameObject;
     }
 
     static Component Child(Transform theParent, string theName, Type theType)
@@ -204,25 +194,20 @@ public static partial class TTMainScene
         theObject.GetType().GetField(theField, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(theObject, theValue);
     }
 
-    // What the editor's serializer would hold: empty arrays everywhere, and for the fields that a
-    // menu's own class declares, a child of the field's type named after the field.
+    // What the editor's serializer would hold: empty arrays everywhere, and (theFillOwnFields) for
+    // the fields that a menu's own class declares, a child of the field's type named after the field.
     static T Wire<T>(T theComponent, bool theFillOwnFields = true) where T : Component
     {
-        for (Type t = theComponent.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+        TTLifecycle.EmptyArrays(theComponent);
+        if (!theFillOwnFields)
+            return theComponent;
+        foreach (FieldInfo aField in theComponent.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
         {
-            bool anIsOwn = theFillOwnFields && t == theComponent.GetType();
-            foreach (FieldInfo aField in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                if ((!aField.IsPublic && aField.GetCustomAttribute<SerializeField>() == null) || aField.GetValue(theComponent) != null)
-                    continue;
-                Type aType = aField.FieldType;
-                string aName = aField.Name.TrimStart('_');
-                aName = aName.StartsWith("its") ? aName.Substring(3) : char.ToUpperInvariant(aName[0]) + aName.Substring(1);
-                if (aType.IsArray)
-                    aField.SetValue(theComponent, Array.CreateInstance(aType.GetElementType(), 0));
-                else if (anIsOwn)
-                    aField.SetValue(theComponent, NewField(theComponent.transform, aName, aType));
-            }
+            if ((!aField.IsPublic && aField.GetCustomAttribute<SerializeField>() == null) || aField.GetValue(theComponent) != null)
+                continue;
+            string aName = aField.Name.TrimStart('_');
+            aName = aName.StartsWith("its") ? aName.Substring(3) : char.ToUpperInvariant(aName[0]) + aName.Substring(1);
+            aField.SetValue(theComponent, NewField(theComponent.transform, aName, aField.FieldType));
         }
         return theComponent;
     }
@@ -232,9 +217,9 @@ public static partial class TTMainScene
         if (theType == typeof(Sprite))
             return TTGuiSprites.CreateBlank(theName);
         if (theType == typeof(GameObject))
-            return Panel(theName, theParent);
+            return GuiStretch(theName, theParent);
         if (theType == typeof(RectTransform))
-            return Panel(theName, theParent).transform;
+            return GuiStretch(theName, theParent).transform;
         if (theType == typeof(TMP_Text))
             theType = typeof(TextMeshProUGUI);
         if (typeof(Graphic).IsAssignableFrom(theType))
