@@ -40,15 +40,6 @@ public class DeckTests : IDisposable
         return aBoot;
     }
 
-    // The next start of the program on the same data folder.
-    static void Restart(TestBoot theBoot)
-    {
-        PlayerHost.Reset();
-        Environment.SetEnvironmentVariable(Application.DataDirVariable, theBoot.itsDataDir);
-        PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
-        theBoot.Step(3);
-    }
-
     static string DeckDir(TTDeck theDeck) => Path.Combine(DeckRoot, theDeck.GetName() + "_" + theDeck.itsID);
 
     static void WriteData(string thePath, object theData)
@@ -132,7 +123,7 @@ public class DeckTests : IDisposable
         Assert.StartsWith("00,00,00;31,31,31;", Files.GetBackgroundData());
         Assert.Equal(12, Files.GetBackgroundData().Split(';').Length);
 
-        Restart(aBoot);
+        aBoot.Restart();
         Assert.Equal(TTDeckList.itsMyDeckID, Decks.GetDecks().Single().itsID);
     }
 
@@ -175,7 +166,7 @@ public class DeckTests : IDisposable
         TTSceneGraphLayer aLoaded = LoadItem(aItem);
         Assert.Single(aLoaded.GetLines());
 
-        Restart(aBoot);
+        aBoot.Restart();
         Assert.Single(Decks.GetDecks(), d => d.GetName() == "Old Deck");
         Assert.Single(Decks.GetDecks(), d => d.IsMyDeck);
     }
@@ -214,7 +205,7 @@ public class DeckTests : IDisposable
             Assert.Equal(aDeck.itsID, Decks.GetLastOpenedDeckID());
 
             // The next start keeps the deck, its name and the selection.
-            Assert.DoesNotContain("Exception", TestBoot.Output(() => Restart(aBoot)));
+            Assert.DoesNotContain("Exception", TestBoot.Output(aBoot.Restart));
             TTDeck aLoaded = Decks.GetSelectedDeck();
             Assert.Equal(aDeck.itsID, aLoaded.itsID);
             Assert.Equal("Tour", aLoaded.GetName());
@@ -255,7 +246,7 @@ public class DeckTests : IDisposable
         Assert.Equal(TTDeckItem.itsSerializerVersion, aItem.GetVersion());
         Assert.Equal(1, aItem.GetOrder());
 
-        Restart(aBoot);
+        aBoot.Restart();
         TTDeckItem aLoadedItem = Assert.Single(Decks.GetMyDeck().GetDeckItems());
         Assert.Equal(aItem.itsID, aLoadedItem.itsID);
         Assert.NotNull(aLoadedItem.GetTexture());
@@ -337,7 +328,7 @@ public class DeckTests : IDisposable
         Assert.False(Directory.Exists(Files.GetPathToDeckItem(Decks.GetMyDeck(), aFirst)));
         Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
 
-        Restart(aBoot);
+        aBoot.Restart();
         Assert.Equal(new[] { aThird.itsID, aSecond.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
         Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
     }
@@ -465,5 +456,21 @@ public class DeckTests : IDisposable
         string aPng = Assert.Single(Directory.GetFiles(TTGlobals.GetSettingSaveMediaLocation(), "SavedScreen*.png"));
         Assert.True(new Texture2D(0, 0).LoadImage(File.ReadAllBytes(aPng)));
         Assert.Equal("Screenshot saved.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
+    }
+
+    [Fact]
+    public void AnItemDroppedAboveTheTopItemGoesOnTopAlsoAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot();
+        TTDeckItem aFirst = SaveLayerAsItem();
+        TTDeckItem aSecond = SaveLayerAsItem();
+        TTDeckItem aThird = SaveLayerAsItem();
+
+        // The strip shows third, second, first from the top; the first, dragged out and back above
+        // the third, goes on top: the deck's order (bottom up) is second, third, first.
+        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
+        aBoot.Send("drag Canvas/DeckItems 280 700 420 1060");
+        aBoot.Restart();
+        Assert.Equal(new[] { aSecond.itsID, aThird.itsID, aFirst.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
     }
 }

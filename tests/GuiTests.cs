@@ -406,4 +406,25 @@ public class GuiTests
         Assert.Equal(1, aLockedFrames);
         Assert.Null(anOther.GetLockControl());
     }
+
+    static float CentreX(string thePath)
+    {
+        Vector3[] aCorners = new Vector3[4];
+        ((RectTransform)PlayerHost.FindPath(thePath).transform).GetWorldCorners(aCorners);
+        return (aCorners[0].x + aCorners[2].x) / 2f;
+    }
+
+    [Fact]
+    public void LeftHandedMirrorsTheCanvasAlsoAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot();
+        Assert.True(CentreX("Canvas/LayerArea") > 960f);
+        Get<TTGuiMenuManager>().OpenMenuUserInterface(true);
+        aBoot.Step();
+        aBoot.Send("tap Canvas/Menus/MenuUserInterface/ButtonLeftHanded");
+
+        aBoot.Restart();
+        Assert.True(CentreX("Canvas/LayerArea") < 960f);
+        Assert.True(CentreX("Canvas/PanelPaint") > 960f);
+    }
 }

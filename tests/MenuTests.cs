@@ -378,4 +378,16 @@ public class MenuTests
         Manager.CloseAll();
         Assert.False(aLock.activeSelf);
     }
+
+    [Fact]
+    public void TheContentPickerOfTheExternalDisplayMirrorsTheUserInterface()
+    {
+        using TestBoot aBoot = Boot();
+        Manager.OpenMenuExternalDisplaySettings();
+        aBoot.Step();
+        aBoot.Send("tap " + Menus + "MenuExternalDisplaySettings/ButtonContent");
+        Assert.True(Shown("MenuOutputContent"));
+        aBoot.Send("tap " + Menus + "MenuOutputContent/ButtonMirrorUserInterface");
+        Assert.Equal("1", Saved("DemoMode").ToString());
+    }
 }

@@ -388,4 +388,18 @@ public class OutputTests
         RenderTextureManager.ReleaseStreamingTextureRef();
         Assert.Null(RenderTextureManager.StreamingCanvasTexture);
     }
+
+    [Fact]
+    public void TheSavedCodecRecordsFromTheNextStartOn()
+    {
+        using TestBoot aBoot = Boot();
+        KGFAccessor.GetObject<TTGuiMenuManager>().OpenMenuVideoCodec();
+        aBoot.Step();
+        aBoot.Send("tap Canvas/Menus/MenuVideoCodec/Button_HEVC");
+
+        aBoot.Restart();
+        KGFAccessor.GetObject<TTData>().SetRecordingStart();
+        Assert.Equal("HEVC", KGFAccessor.GetObject<TTVideoRecorderAVPro>().GetComponent<CaptureFromTexture>().SelectedVideoCodec.Name);
+        KGFAccessor.GetObject<TTData>().SetRecordingStop();
+    }
 }

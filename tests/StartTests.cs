@@ -33,7 +33,7 @@ public class ProbeService : KGFObject, IInitializable, IProbeService
 public class StartTests
 {
     [Fact]
-    public void TheStartTimelineRunsFromScriptStartThroughTheFirstFrame()
+    public void TheStartTimelineRunsFromScriptStartToStartupComplete()
     {
         TestBoot aBoot = null;
         string aPrinted = TestBoot.Output(() =>
@@ -49,7 +49,7 @@ public class StartTests
                 "first script code", "assemblies loaded", "before splash screen", "before first scene load",
                 "first scene loaded (Awake/OnEnable done)", "frame 1: frame begins", "frame 1: Start() batch begins",
                 "frame 1: Start() batch done", "frame 1: Update() batch done", "frame 1: LateUpdate() batch done",
-                "frame 1: rendering begins", "frame 1: rendering done", "frame 1: frame done"
+                "frame 1: rendering begins", "frame 1: rendering done", "frame 1: frame done", "startup complete"
             };
             Assert.Matches("(?s)" + string.Join(".*", aSteps.Select(Regex.Escape)), aTimeline);
         }
@@ -165,5 +165,31 @@ public class StartTests
         Assert.DoesNotContain("+", anEncoded);
         Assert.Equal(aGuid, ShortGuid.Decode(anEncoded));
         Assert.Equal(new ShortGuid(aGuid), (ShortGuid)anEncoded);
+    }
+
+    [Fact]
+    public void AFullScreenStartTicksNoHiddenPanelAndPaintModeFollowsItsEnd()
+    {
+        TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartFullscreen, true);
+        try
+        {
+            TestBoot aBoot = null;
+            string anOutput = TestBoot.Output(() =>
+            {
+                aBoot = TestBoot.Start();
+                aBoot.Step(5);
+            });
+            using (aBoot)
+            {
+                Assert.DoesNotContain("Exception", anOutput);
+                aBoot.Send("key Escape");
+                aBoot.Step(2);
+                Assert.Equal(TTData.eGuiMode.ePaint, KGFAccessor.GetObject<TTData>().GetGuiMode());
+            }
+        }
+        finally
+        {
+            TTGlobals.SetCommandLineArg(eCommandLineArgs.eStartFullscreen, false);
+        }
     }
 }

@@ -46,7 +46,7 @@ public static partial class TTMainScene
         anObject.SetActive(false);
         anObject.AddComponent<Button>();
         TTGuiButtonWorkspace aButton = anObject.AddComponent<TTGuiButtonWorkspace>();
-        GuiInitControl(aButton);
+        Wire(aButton, false);
         aButton.itsWorkspaceCrosshair = theWorkspace.GetComponentInChildren<TTGuiWorkspaceCrosshair>();
         aButton.itsWorkspaceSelection = theWorkspace.GetComponentInChildren<TTGuiWorkspaceSelection>();
         aButton.itsWorkspaceDraw = theWorkspace.GetComponentInChildren<TTGuiWorkspaceDraw>();
@@ -63,7 +63,7 @@ public static partial class TTMainScene
         GameObject anObject = GuiRect("InspectorActions", theParent, Vector2.zero, Vector2.zero, Vector2.zero, new Vector2(1020f, 140f), new Vector2(120f, 700f));
         anObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.2f);
         TTGuiInspectorActions anActions = anObject.AddComponent<TTGuiInspectorActions>();
-        GuiInitControl(anActions);
+        Wire(anActions, false);
         anActions.itsPanelTop = KGFAccessor.GetObject<TTGuiMenuManager>();
         anActions.itsSpriteSliderLong = TTGuiSprites.CreateBlank("SliderLong");
         anActions.itsSpriteSliderShort = TTGuiSprites.CreateBlank("SliderShort");
@@ -87,7 +87,7 @@ public static partial class TTMainScene
         // The deck item buttons take the node buttons' places while deck items are selected.
         GameObject aDecksObject = GuiStretch("InspectorDecks", aTop);
         TTGuiInspectorDecks aDecks = aDecksObject.AddComponent<TTGuiInspectorDecks>();
-        GuiInitControl(aDecks);
+        Wire(aDecks, false);
         aDecks.itsIsActiveOnStart = false;
         aDecks.itsButtonDelete = InspectorButton("ButtonDelete", aDecksObject.transform);
         aDecks.itsButtonShare = InspectorButton("ButtonShare", aDecksObject.transform);
@@ -152,12 +152,14 @@ public static partial class TTMainScene
         anAnimations.itsButtonDeleteAnimation = GuiButton<TTGuiButton>("ButtonDeleteAnimation", aBar, new Vector2(0f, 0.5f), new Vector2(140f, 0f));
         anAnimations.itsButtonPlayPause = GuiButton<TTGuiButton>("ButtonPlayPause", aBar, new Vector2(0f, 0.5f), new Vector2(230f, 0f));
         anAnimations.itsButtonPlayPause.itsIsToggle = true;
+        // A tap on the panel is a tap on play/pause, which the panel's own press must leave unlocked.
+        anAnimations.AddControlNotToLock(anAnimations.itsButtonPlayPause);
 
         anAnimations.itsAnimationSlots = (RectTransform)GuiStretch("AnimationSlots", anAnimations.transform).transform;
         GameObject aRowObject = GuiStretch("AnimationTemplate", anAnimations.itsAnimationSlots);
         aRowObject.SetActive(false);
         TTGuiAnimation aRow = aRowObject.AddComponent<TTGuiAnimation>();
-        GuiInitControl(aRow);
+        Wire(aRow, false);
         GameObject aSlot = GuiStretch("TimeSlot", aRowObject.transform);
         aSlot.AddComponent<Image>().raycastTarget = false;
         aSlot.SetActive(false);
