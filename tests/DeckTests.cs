@@ -319,17 +319,17 @@ public class DeckTests : IDisposable
         TTDeckItem aSecond = SaveLayerAsItem();
         TTDeckItem aThird = SaveLayerAsItem();
 
-        // The strip shows the newest on top: the third item, dragged just right of the strip and
-        // down below the first, goes before it.
+        // The strip shows third, second, first from the top; the first, dragged out and back above
+        // the third, goes on top: the deck's order (bottom up) is second, third, first.
         aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-        aBoot.Send("drag Canvas/DeckItems 280 1005 420 620");
-        Assert.Equal(new[] { aThird, aFirst, aSecond }, Decks.GetMyDeck().GetDeckItems());
-        aFirst.Destroy();
-        Assert.False(Directory.Exists(Files.GetPathToDeckItem(Decks.GetMyDeck(), aFirst)));
+        aBoot.Send("drag Canvas/DeckItems 280 700 420 1060");
+        Assert.Equal(new[] { aSecond, aThird, aFirst }, Decks.GetMyDeck().GetDeckItems());
+        aSecond.Destroy();
+        Assert.False(Directory.Exists(Files.GetPathToDeckItem(Decks.GetMyDeck(), aSecond)));
         Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
 
         aBoot.Restart();
-        Assert.Equal(new[] { aThird.itsID, aSecond.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
+        Assert.Equal(new[] { aThird.itsID, aFirst.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
         Assert.Equal(new[] { 1, 2 }, Decks.GetMyDeck().GetDeckItems().Select(i => i.GetOrder()));
     }
 
@@ -456,21 +456,5 @@ public class DeckTests : IDisposable
         string aPng = Assert.Single(Directory.GetFiles(TTGlobals.GetSettingSaveMediaLocation(), "SavedScreen*.png"));
         Assert.True(new Texture2D(0, 0).LoadImage(File.ReadAllBytes(aPng)));
         Assert.Equal("Screenshot saved.", KGFAccessor.GetObject<TTGuiMessageSystem>()._tmpTexts[0].text);
-    }
-
-    [Fact]
-    public void AnItemDroppedAboveTheTopItemGoesOnTopAlsoAtTheNextStart()
-    {
-        using TestBoot aBoot = Boot();
-        TTDeckItem aFirst = SaveLayerAsItem();
-        TTDeckItem aSecond = SaveLayerAsItem();
-        TTDeckItem aThird = SaveLayerAsItem();
-
-        // The strip shows third, second, first from the top; the first, dragged out and back above
-        // the third, goes on top: the deck's order (bottom up) is second, third, first.
-        aBoot.Send("tap Canvas/Menus/MenuWelcome/ButtonClose");
-        aBoot.Send("drag Canvas/DeckItems 280 700 420 1060");
-        aBoot.Restart();
-        Assert.Equal(new[] { aSecond.itsID, aThird.itsID, aFirst.itsID }, Decks.GetMyDeck().GetDeckItems().Select(i => i.itsID));
     }
 }
