@@ -145,12 +145,7 @@ public class MenuTests
             aBoot.Send("tap " + Menus + "MenuWelcome/ButtonStart");
             Assert.False(Shown("MenuWelcome"));
             Assert.Equal("0", Saved("ShowWelcomeScreen").ToString());
-            // The next start reads the same folder.
-            string aDataDir = aBoot.itsDataDir;
-            PlayerHost.Reset();
-            Environment.SetEnvironmentVariable(Application.DataDirVariable, aDataDir);
-            PlayerHost.Boot(typeof(TTMainScene).Assembly, TTMainScene.Load);
-            aBoot.Step(2);
+            aBoot.Restart();
             Assert.False(Shown("MenuWelcome"));
         }
     }
