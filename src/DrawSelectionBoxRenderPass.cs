@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Velreno;
 using Velreno.LWRPRendering;
 using UnityEngine;
@@ -28,6 +29,7 @@ public class DrawSelectionBoxRenderPass : ScriptableRenderPass
 
     private Material _lineMaterial;
     private ComputeBuffer _linesBuffer;
+    private readonly List<ComputeBuffer> _boxLineBuffers = new List<ComputeBuffer>();
     private Color _defaultColor;
     private float _lineWeight;
     private TTSelectionBoxManager _selectionBoxManager;
@@ -41,6 +43,7 @@ public class DrawSelectionBoxRenderPass : ScriptableRenderPass
         // Holds four lines of six floats each, which covers the a and b endpoints given to every
         // Line below.
         _linesBuffer = new ComputeBuffer(4, sizeof(float) * 6);
+        _boxLineBuffers.Add(_linesBuffer);
         _lineMaterial.SetColor("_Color", _defaultColor);
     }
 
@@ -77,6 +80,7 @@ public class DrawSelectionBoxRenderPass : ScriptableRenderPass
 
     private void DrawSelectionBoxes(RasterCommandBuffer cmd, TTSelectionBoxManager selectionBoxManager)
     {
+        int boxIndex = 0;
         foreach (var selectionBox in selectionBoxManager.GetWorkspaceSelectionBoxes())
         {
             var rect = selectionBox.GetRect();
@@ -85,13 +89,19 @@ public class DrawSelectionBoxRenderPass : ScriptableRenderPass
             linesArray[1] = new Line { a = new Vector3(rect.xMin, rect.yMax, 0),  b = new Vector3(rect.xMax, rect.yMax, 0) };
             linesArray[2] = new Line { a = new Vector3(rect.xMin, rect.yMin, 0),  b = new Vector3(rect.xMin, rect.yMax, 0) };
             linesArray[3] = new Line { a = new Vector3(rect.xMax, rect.yMin, 0),  b = new Vector3(rect.xMax, rect.yMax, 0) };
-            // This one buffer is refilled for every box, so it always holds the four edges of the
+            // Each box gets its own buffer, so it always holds the four edges of the
             // box being drawn.
-            _linesBuffer.SetData(linesArray);
-            _lineMaterial.SetBuffer("_Lines", _linesBuffer);
+            if (boxIndex == _boxLineBuffers.Count)
+            {
+                _boxLineBuffers.Add(new ComputeBuffer(4, sizeof(float) * 6));
+            }
+            var linesBuffer = _boxLineBuffers[boxIndex++];
+            linesBuffer.SetData(linesArray);
+            var properties = new MaterialPropertyBlock();
+            properties.SetBuffer("_Lines", linesBuffer);
             // Line topology uses two vertices per segment, so 4 * 2 = 8 vertices cover the four
             // edges.
-            cmd.DrawProcedural(Matrix4x4.identity, _lineMaterial, 0, MeshTopology.Lines, 4 * 2);
+            cmd.DrawProcedural(Matrix4x4.identity, _lineMaterial, 0, MeshTopology.Lines, 4 * 2, 1, properties);
         }
     }
 
@@ -99,6 +109,11 @@ public class DrawSelectionBoxRenderPass : ScriptableRenderPass
     {
         _linesBuffer?.Release();
         _linesBuffer = null;
+        foreach (var buffer in _boxLineBuffers)
+        {
+            buffer?.Release();
+        }
+        _boxLineBuffers.Clear();
     }
     /// <summary>
     /// Returns false when no manager can be found, which skips the pass for this frame. The lookup

@@ -49,9 +49,9 @@ namespace UnityEngine.Rendering
         {
             Record("DrawMesh", theMesh, theMatrix, theMaterial, theSubmesh, thePass, theProperties);
         }
-        public void DrawProcedural(Matrix4x4 theMatrix, Material theMaterial, int thePass, MeshTopology theTopology, int theVertexCount, int theInstanceCount = 1)
+        public void DrawProcedural(Matrix4x4 theMatrix, Material theMaterial, int thePass, MeshTopology theTopology, int theVertexCount, int theInstanceCount = 1, MaterialPropertyBlock theProperties = null)
         {
-            Record("DrawProcedural", theMatrix, theMaterial, thePass, theTopology, theVertexCount, theInstanceCount);
+            Record("DrawProcedural", theMatrix, theMaterial, thePass, theTopology, theVertexCount, theInstanceCount, theProperties);
         }
         public void DrawProceduralIndirect(GraphicsBuffer theIndexBuffer, Matrix4x4 theMatrix, Material theMaterial, int thePass, MeshTopology theTopology, GraphicsBuffer theArgs, int theArgsOffset = 0)
         {
