@@ -50,6 +50,8 @@ public class FPSCounter : MonoBehaviour
         AddFrame();
         CalculateFPS();
         CalculateAverageFPS();
+        CalculateMilliSeconds();
+        CalculateAverageMilliSeconds();
     }
     
     void CalculateAverageMilliSeconds()
@@ -71,6 +73,10 @@ public class FPSCounter : MonoBehaviour
             _lastMilliseconds = ms;
         }
         _msList.Add(_lastMilliseconds);
+        if (_msList.Count > _maxAvgFrames)
+        {
+            _msList.RemoveAt(0);
+        }
     }
     
     void CalculateAverageFPS()
