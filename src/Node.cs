@@ -59,8 +59,8 @@ public class Node
     }
 
     /// <summary>
-    /// Walks up the parent chain. This node's own flag is read only when it has no parent or its
-    /// parent id does not resolve.
+    /// Walks up the parent chain. The node counts as deleted when its own flag is set or an
+    /// ancestor is deleted.
     /// </summary>
     public bool GetIsDeleted()
 	{
@@ -75,7 +75,7 @@ public class Node
 			}
 			else
 			{
-				return aParent.GetIsDeleted();
+				return itsDeleted || aParent.GetIsDeleted();
 			}
 		}
 
