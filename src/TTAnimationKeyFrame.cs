@@ -38,6 +38,7 @@ public class TTAnimationKeyFrame : TTAnimationKeyFrameBase
 		
 		itsDepth = theOther.itsDepth;
 		itsAlpha = theOther.itsAlpha;
+		itsSpeed = theOther.itsSpeed;
 	
 	}
 	
