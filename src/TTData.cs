@@ -487,15 +487,16 @@ public class TTData : KGFObject, ITickable
     }
 
     /// <summary>
-    /// The brush is stored only when the value differs and a handler is subscribed; with no
-    /// subscriber the new brush is dropped and GetBrush keeps returning the old one.
+    /// The brush is stored only when the value differs; EventBrushChange is raised only when a
+    /// handler is subscribed.
     /// </summary>
     public void SetBrush (eBrush theBrush)
     {
-        if (itsBrush != theBrush && EventBrushChange!=null)
+        if (itsBrush != theBrush)
         {
             itsBrush = theBrush;
-            EventBrushChange();
+            if (EventBrushChange != null)
+                EventBrushChange();
         }
     }
 
