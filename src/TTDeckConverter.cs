@@ -25,13 +25,26 @@ public class TTDeckConverter : KGFObject
 	private string GetPathToDeck(string theDeckName, string theDeckID)
 	{
 		string aPath = GetPathToDecks();
-		aPath += "/" + theDeckName + "_" + theDeckID;
+		aPath += "/" + GetSafeFileName(theDeckName) + "_" + theDeckID;
 		if (!Directory.Exists(aPath))
 		{
 			Directory.CreateDirectory(aPath);
 		}
 
 		return aPath;
+	}
+
+	internal static string GetSafeFileName(string theName)
+	{
+		if (theName == null)
+		{
+			return theName;
+		}
+		foreach (char aChar in Path.GetInvalidFileNameChars())
+		{
+			theName = theName.Replace(aChar, '_');
+		}
+		return theName;
 	}
 
 	private string GetPathToDeckItem(string theDeckName, string theDeckID, string theDeckItemID)

@@ -390,7 +390,7 @@ public class TTFileIO : KGFObject, IInitializable
 
     string GetPathToDeck(string theDeckName, string theDeckID)
     {
-        return Path.Combine(GetPathToDecks(), theDeckName + "_" + theDeckID);
+        return Path.Combine(GetPathToDecks(), TTDeckConverter.GetSafeFileName(theDeckName) + "_" + theDeckID);
     }
 
     void WriteItemFile(TTDeck theDeck, TTDeckItem theDeckItem, string theFileName, byte[] theBytes)
