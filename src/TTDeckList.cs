@@ -459,6 +459,7 @@ public class TTDeckList : KGFObject, IInitializable
          lSelectedDeck = itsMyDeck;
 
       lNewDeckItem.SetOrder(GetNextDeckitemOrderNumber(lSelectedDeck));
+      lNewDeckItem.SetDeck(lSelectedDeck);
       lSelectedDeck.GetDeckItems().Add(lNewDeckItem);
       lSelectedDeck.GetDeckItems().Sort(CompareDeckItems);
 
@@ -497,7 +498,9 @@ public class TTDeckList : KGFObject, IInitializable
 
    private void HandleDestroyDeckItem(TTDeckItem theDeckItem, TTDeck theDeck)
    {
-      DestroyDeckItem(theDeckItem, theDeck);
+      itsFileIO.DeleteDeckItemFromFile(theDeckItem, theDeck);
+      RemoveDeckItem(theDeckItem, theDeck, false);
+      itsFileIO.RestoreOrder(theDeck);
    }
 
    /// <summary>
