@@ -178,6 +178,13 @@ public class TTFPSGuiController : MonoBehaviour, IPointerClickHandler
         UpdatePosition();
     }
 
+    private void OnDestroy()
+    {
+        TTGlobals.UI.Unsubscribe(HandleSettingChanged);
+        if (itsData != null)
+            itsData.EventGuiModeChanged -= HandleGuiModeChanged;
+    }
+
     public void OnPointerClick(PointerEventData eventData)
     {
         if (_menuManager != null && _menuManager.itsEnableDebugConsole)
