@@ -138,6 +138,10 @@ public class TTGuiAnimation : TTGuiControl
 		if (itsAnimation != null)
 		{
 			float aAnimationLength = itsAnimation.GetAnimationLength();
+			if (aAnimationLength <= 0.0f || itsRootTimeSlot == null)
+			{
+				return;
+			}
 			float aCurrentAnimationSet = (itsAnimation.GetAnimationTimeOffset() + itsAnimation.GetAnimationTimeCurrent()) % aAnimationLength;
 			float aOffsetValue = aCurrentAnimationSet / aAnimationLength;
 			aOffsetValue -= itsSize * 0.5f;
