@@ -281,7 +281,7 @@ public class TTGuiBrushometer : TTGuiButtonLongEvent, ITickable
 				aFactor *= -1.0f;
 			}
 
-			ChangeBrushSize(aDifference, true);
+			ChangeBrushSize(aFactor, true);
 
 			itsDistanceOld = itsDistanceCurrent;
 		}
