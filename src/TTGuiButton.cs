@@ -83,17 +83,20 @@ public class TTGuiButton : TTGuiControl, IBeginDragHandler, IEndDragHandler, IIn
 
     protected override void HandleSettingChanged(TTSetting theSetting) {
         base.HandleSettingChanged(theSetting);
-        // Assumes an icon exists whenever a legend text was created; itsIconImage is used without
-        // a null check here.
+        // A legend text may exist without an icon, so the icon is only moved when present.
         if(theSetting == TTSetting.ShowButtonLabels && itsLegendeText != null) {
             bool anActive = TTGlobals.GetSetting(TTSetting.ShowButtonLabels);
             if(anActive) {
-                itsIconImage.GetComponent<RectTransform>().anchoredPosition = itsIconPositionIncButtonLabel;
+                itsLegendeText.gameObject.SetActive(true);
+                if(itsIconImage != null) {
+                    itsIconImage.GetComponent<RectTransform>().anchoredPosition = itsIconPositionIncButtonLabel;
+                }
             } else {
-                // The legend is only hidden here; turning labels back on moves the icon but does
-                // not reactivate the legend object.
+                // The legend is hidden here and shown again when labels are turned back on.
                 itsLegendeText.gameObject.SetActive(false);
-                itsIconImage.GetComponent<RectTransform>().anchoredPosition = itsIconPosition;
+                if(itsIconImage != null) {
+                    itsIconImage.GetComponent<RectTransform>().anchoredPosition = itsIconPosition;
+                }
             }
         } else if(theSetting == TTSetting.Language && itsLegendeText != null && itsLegende != string.Empty) {
             itsLegendeText.text = LocalizationManager.GetLocalizedString(itsLegende);
@@ -134,6 +137,11 @@ public class TTGuiButton : TTGuiControl, IBeginDragHandler, IEndDragHandler, IIn
             // Added to itsTexts so the shared text handling in the base control also covers the
             // legend.
             itsTexts = aTextList.ToArray();
+            bool aShowLegend = TTGlobals.GetSetting(TTSetting.ShowButtonLabels);
+            itsLegendeText.gameObject.SetActive(aShowLegend);
+            if(itsIconImage != null) {
+                itsIconImage.GetComponent<RectTransform>().anchoredPosition = aShowLegend ? itsIconPositionIncButtonLabel : itsIconPosition;
+            }
         }
         if(_buttonLabel) {
             // Non-menu labels always stay visible; menu labels follow the ShowButtonLabels
