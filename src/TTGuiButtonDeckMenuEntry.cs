@@ -139,14 +139,17 @@ public class TTGuiButtonDeckMenuEntry : TTGuiButton {
                 tableReference: "General Localization Table",
                 tableEntryReference: "M_DeleteDeck"
             );
-        // If the lookup has not finished, the question is built from an empty format string; the
-        // later result is not used by it.
+        // If the lookup has not finished, the question is built and opened once the result arrives.
         if(operation.IsDone) {
             localizedString = operation.Result;
         } else {
             operation.Completed += (op) => {
                 localizedString = op.Result;
+                string aLateText = string.Format(localizedString, "<color=#ffffff><b>" + itsDeck.GetName() + "</b></color>");
+                itsMenuManager.GetPanelMenuYesNo().ForceMenuClose = false;
+                itsMenuManager.OpenMenuYesNo(true, aLateText, HandleEventDeleteDeck, HandleEventDoNotDeleteDeck, false);
             };
+            return;
         }
         string aDeckNameBold = "<color=#ffffff><b>" + itsDeck.GetName() + "</b></color>"; // Bold deck name, inserted at {0} of the M_DeleteDeck entry in the Localization Table.
         // The localized entry must contain {0}; the bold deck name is placed there.
