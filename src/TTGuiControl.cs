@@ -144,7 +144,7 @@ public partial class TTGuiControl : TTGuiGestureHandler
     #region GuiRect
     public Rect GetScreenRect()
     {
-        return new Rect(itsTopLeftScreen.x, itsTopLeftScreen.y, itsWidthScreen, itsHeightScreen);
+        return new Rect(itsTopLeftScreen.x, itsBottomLeftScreen.y, itsWidthScreen, itsHeightScreen);
     }
 
     public float GetWidthScreen()
