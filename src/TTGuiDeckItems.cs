@@ -320,8 +320,10 @@ public class TTGuiDeckItems : TTGuiButton
         if (itsLockedByRecording)
             return;
 
-        // When several items contain the point the last one wins; an earlier pick stays when none
-        // contains it.
+        // When several items contain the point the last one wins; no pick remains when none
+        // contains it, unless another finger is still dragging its clone.
+        if (itsClone == null)
+            itsSelectedDeckItem = null;
         foreach (TTGuiDeckItem itsDeckItem in itsDeckItems)
         {
             if (RectTransformUtility.RectangleContainsScreenPoint(itsDeckItem.GetRectTransform(), theData.position))
