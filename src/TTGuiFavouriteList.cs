@@ -206,12 +206,10 @@ public class TTGuiFavouriteList : TTGuiControl
 
     void HandleEventSnapshotFinished(Texture2D theSnapshotColorsReal, Texture2D theSnapshotColorsGrayscale, Guid theNodeID)
     {
-        // Controls are keyed by node ID, but this lookup uses the animations' ID, so the icon
-        // updates only when the two IDs match.
-        Guid itsID = itsSceneGraph.GetSceneGraphNode(theNodeID).GetNodeAnimations().GetID();
-        if (itsFavouriteControls.ContainsKey(itsID))
+        // Controls are keyed by node ID, so the lookup uses the node ID directly.
+        if (itsFavouriteControls.ContainsKey(theNodeID))
         {
-            itsFavouriteControls[itsID].SetTitleImage(theSnapshotColorsGrayscale);
+            itsFavouriteControls[theNodeID].SetTitleImage(theSnapshotColorsReal);
         }
     }
 
