@@ -40,6 +40,12 @@ public class TTGuiHUD : TTGuiGestureHandler {
 		if (itsColorPicker != null) {
 			itsColorPicker.EventColorPicked -= HandleEventColorPicked;
 		}
+		if (itsData != null) {
+			itsData.EventAimingStart -= HandleEventStart;
+			itsData.EventAimingEnd -= HandleEventEnd;
+			itsData.EventColorPickingStart -= HandleEventStart;
+			itsData.EventColorPickingEnd -= HandleEventEnd;
+		}
 	}
 
 	/// <summary>
