@@ -511,6 +511,7 @@ public class TTGuiInspectorAnimations : TTGuiButton, ITickable
   {
     // The animation rows are refreshed first so the play/pause state is read from the same node
     // list.
+    itsUseFavourites = itsSceneGraph.GetFavouritesSelected().Count != 0;
     List<TTSceneGraphAnimations> theAnimationsNodes = UpdateAnimationStates();
 
     UpdatePlayPauseButton(theAnimationsNodes);
