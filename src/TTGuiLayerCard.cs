@@ -248,7 +248,7 @@ public class TTGuiLayerCard : TTGuiButton
         float mirrorSign = Mathf.Sign(transform.localScale.x);
         Vector3 originalScale = new Vector3(mirrorSign, 1f, 1f);
         // The punch keeps the sign of x, so a mirrored card stays mirrored while it bounces.
-        Vector3 punchAmount = new Vector3(15f * mirrorSign, 15f, 0f);
+        Vector3 punchAmount = new Vector3(0.15f * mirrorSign, 0.15f, 0f);
         
         while (elapsed < duration)
         {
