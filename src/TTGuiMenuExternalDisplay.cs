@@ -55,6 +55,10 @@ public class TTGuiMenuExternalDisplay : TTGuiControl
 
         // Subscribe to OnInitialized event for late-arriving display settings
         itsDisplayManager.OnInitialized += OnDisplayManagerInitialized;
+
+        // OnInitialized runs at once when the manager is already initialized, which highlights the
+        // current display; the display buttons are refreshed here.
+        UpdateDisplayButtons();
     }
 
     #endregion
