@@ -46,7 +46,8 @@ public class TTGuiMenuExternalDisplaySettings : TTGuiControl
 		itsButtonContent.EventReleased += HandleButtonContentReleased;
 
 		// The single-display toggle is hidden; the destination picker is shown.
-		itsButtonUseExternalDisplay.gameObject.SetActive(false);
+		if (itsButtonUseExternalDisplay != null)
+			itsButtonUseExternalDisplay.gameObject.SetActive(false);
 		itsButtonDestination.gameObject.SetActive(true);
 		itsButtonDestination.EventReleased += HandleButtonDestinationReleased;
 
