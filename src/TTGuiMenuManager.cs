@@ -368,11 +368,13 @@ public partial class TTGuiMenuManager : KGFObject, IInitializable
             }
             else
             {
-                // If the lookup is still running, this only updates the local variable after
-                // SetText has already run, so the dialog keeps the unlocalized key.
+                // If the lookup is still running, the dialog first shows the key and its text is
+                // replaced once the lookup completes.
                 stringOperation.Completed += (op) =>
                 {
                     theText = op.Result;
+                    if (theOpen == true)
+                        itsPanelMenuYesNo.GetComponentInChildren<TTGuiMenuYesNo>(true).SetText(theText);
                 };
             }
         }
