@@ -443,6 +443,11 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 
 	private IEnumerator DismissMessageWithDelay()
 	{
+		if (itsDismissing)
+		{
+			yield break;
+		}
+		itsDismissing = true;
 		if (_messageCoroutine != null)
 		{
 			StopCoroutine(_messageCoroutine);
