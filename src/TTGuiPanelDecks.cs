@@ -367,12 +367,13 @@ public class TTGuiPanelDecks : TTGuiControl
     }
 
     /// <summary>
-    /// Runs after all data is read; with no last opened deck nothing is shown and the order-change
-    /// handler is not subscribed.
+    /// Runs after all data is read; the order-change handler is always subscribed, and with no last
+    /// opened deck nothing is shown.
     /// </summary>
     public void Init()
     {
         string lDeckIDToOpen = itsTTDeckList.GetLastOpenedDeckID();
+        itsDeckItems.EventChangeDeckitemOrder += HandleEventDeckItemOrderChanged;
 
         if(lDeckIDToOpen == "")
         {
@@ -381,7 +382,9 @@ public class TTGuiPanelDecks : TTGuiControl
 
         TTDeck lDeck = itsTTDeckList.GetDeckWithID(lDeckIDToOpen);
         itsDeckItems.OpenDeckItems(lDeck, false);
-        itsDeckItems.EventChangeDeckitemOrder += HandleEventDeckItemOrderChanged;
-        AdaptButtonState();
+        if (itsSceneGraph != null)
+        {
+            AdaptButtonState();
+        }
     }
 }
