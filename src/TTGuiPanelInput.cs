@@ -165,6 +165,10 @@ public class TTGuiPanelInput : TTGuiControl, IInitializable, IInputPanel
             {
                 localizedTitle = op.Result;
                 this.itsInputFieldTitle.text = localizedTitle;
+                if (string.IsNullOrEmpty(thePlaceHolderText) || thePlaceHolderText == theTitle)
+                {
+                    this.itsInputFieldPlaceholder.text = localizedTitle;
+                }
             };
         }
 
