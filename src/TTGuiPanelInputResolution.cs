@@ -238,11 +238,12 @@ public class TTGuiPanelInputResolution : TTGuiControl
     #endregion API
 
     /// <summary>
-    /// Cancel releases the inspector lock but does not turn player input back on, unlike Close.
+    /// Cancel releases the inspector lock and turns player input back on, but stores nothing, unlike Close.
     /// </summary>
     void HandleButtonCancel(TTGuiButton theButton, PointerEventData theData)
     {
         itsTTGui.ActivatePanelLockInspectorAndDropdowns(false);
+        itsInput.SetPlayerInputActive(true);
         this.gameObject.SetActive(false);
     }
 
