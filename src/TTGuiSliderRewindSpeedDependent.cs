@@ -53,8 +53,8 @@ public class TTGuiSliderRewindSpeedDependent : TTGuiSlider
         if (aLayer != null)
         {
             int aCommandCount = itsDataStore.GetPointCommandsForLayer((aLayer.GetID())).Count;
-            // If the layer has zero commands, this division gives infinity or NaN.
-            aCurveValueY = aCurveValueY / aCommandCount;
+            // If the layer has zero commands, the step is left unscaled.
+            aCurveValueY = aCurveValueY / Mathf.Max(aCommandCount, 1);
         }
 
         itsPositionYLast = thePosition.y;
