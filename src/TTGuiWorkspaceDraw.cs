@@ -604,7 +604,7 @@ public class TTGuiWorkspaceDraw : TTGuiGestureHandler, ITickable
         }
         else if (theIncludeLayerScale)
         {
-            layerScale = itsSceneGraph.GetSceneGraphNode(itsData.GetCurrentLayerID()).GetScaleGlobal();
+            layerScale = itsSceneGraph.GetSceneGraphNode(itsData.GetCurrentLayerID())?.GetScaleGlobal() ?? 1f;
         }
         float thickness = pressure * itsData.GetBrushSize() * (itsCameraManager.GetOrthographicSize() / 2f) / layerScale;
         return thickness;
