@@ -1223,11 +1223,15 @@ public class TTGuiWorkspaceSelection : TTGuiGestureHandler, ITickable
 
                     TTSceneGraphNode aRootNode = itsSceneGraph.GetRootNode(aNode);
 
-                    // A root is handled once per pass even when several of its layers were
-                    // recorded, so a tree is not toggled again by its own layers.
-                    if (aRootNode != null && itsProcessedRoots.Add(aRootNode))
+                    // A root is settled once per pass by its first hit layer, so a tree is not
+                    // toggled again by its own layers.
+                    if (aRootNode != null && !itsProcessedRoots.Contains(aRootNode))
                     {
                         SelectTreeContainingLayer(aNodeID, false, null);
+                        if (itsSelectionStatesDuringOneAction[aNodeID])
+                        {
+                            itsProcessedRoots.Add(aRootNode);
+                        }
                     }
                 }
 
