@@ -344,6 +344,7 @@ public class
         continue;
       }
 
+      itsNetworkNames[aIP] = aDesiredAssigned;
       aChanges.Add(new KeyValuePair<string, string>(aIP, aDesiredAssigned));
     }
 
