@@ -409,6 +409,16 @@ public class TTSceneGraphLayerManager : KGFObject, IInitializable, ITickable {
         // A bake needs content or phantom lines. theForceRebake rebakes a layer that is already
         // baked, which is used for bakes received from the network.
         if (theBake && (!lLayer.GetIsBaked() || theForceRebake) && (lLayer.GetHasContent() || hasPhantomLines)) {
+            // A rebake first removes the existing merged meshes and restores the lines.
+            if (lLayer.GetIsBaked()) {
+                bool lSuppressOuter = SuppressBakeStateEvent;
+                SuppressBakeStateEvent = true;
+                try {
+                    BakeLinesToMeshInLayer(theLayerID, false);
+                } finally {
+                    SuppressBakeStateEvent = lSuppressOuter;
+                }
+            }
             List<List<TTMeshPosition>> lBakedBrushMeshes = new List<List<TTMeshPosition>>();
             List<TTData.eBrush> lBakedBrushesInOrder = new List<TTData.eBrush>();
             // Hidden points are trimmed only when no phantom data exists. Trimming uses the
