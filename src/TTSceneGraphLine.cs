@@ -291,13 +291,13 @@ public class TTSceneGraphLine : TTSceneGraphNode
     /// </summary>
     internal static float AdaptColorByVelocity(TTLinePoint theLinePointPrevious, TTLinePoint theLinePointCurrent)
     {
-        // Equal timestamps make the time zero, so the division gives infinity or NaN; infinity
-        // clamps to 0.2, and NaN passed to Mathf.Clamp returns NaN.
+        // Equal timestamps make the time zero, so the division gives infinity, which clamps to
+        // 0.2; zero distance counts as zero speed.
         float theDeltaTime = Mathf.Abs(theLinePointPrevious.itsTimeStamp - theLinePointCurrent.itsTimeStamp);
         float theDistance = Vector3.Distance(theLinePointPrevious.itsPosition, theLinePointCurrent.itsPosition);
 
         //alpha = velocity   v=s/t
-        float alpha = theDistance / theDeltaTime;
+        float alpha = theDistance > 0f ? theDistance / theDeltaTime : 0f;
 
         //maximum Speed from tuning, everything over this results in an alpha of 1.0f
         float theMaxSpeed = 1000.0f; 
