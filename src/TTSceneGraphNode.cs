@@ -757,7 +757,7 @@ public class TTSceneGraphNode
     {
         UnityEngine.Vector3 euler = itsTransform.localEulerAngles;
         float sx = 0;
-        float sy = UnityEngine.Mathf.Abs(euler.y);
+        float sy = UnityEngine.Mathf.Abs(UnityEngine.Mathf.DeltaAngle(0, euler.y));
         // Snaps to 180 when |y| is above 90; e.g. y = 170 gives 180 - 170 = 10 < 90, so 180, while
         // y = 30 gives 0.
         if ((180 - sy) < 90)

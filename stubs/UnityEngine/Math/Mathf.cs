@@ -38,6 +38,12 @@ namespace UnityEngine
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float current, float target, float maxDelta)
             => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
+        public static float DeltaAngle(float current, float target)
+        {
+            float aDelta = target - current;
+            aDelta -= Floor(aDelta / 360f) * 360f;
+            return aDelta > 180f ? aDelta - 360f : aDelta;
+        }
         public static bool Approximately(float a, float b)
             => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     }
