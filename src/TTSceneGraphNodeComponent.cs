@@ -20,6 +20,10 @@ public class TTSceneGraphNodeComponent : MonoBehaviour
 
     public Guid GetID()
     {
+        if (this.itsGuid == Guid.Empty && !string.IsNullOrEmpty(this.itsIDString))
+        {
+            this.itsGuid = new Guid(this.itsIDString);
+        }
         return this.itsGuid;
     }
 }
