@@ -206,14 +206,14 @@ public class TTSceneGraphViewportManager : KGFObject, IInitializable, IViewportM
             }
 
             float now = Time.unscaledTime;
-            // Sync activity pushes the idle deadline forward, while the 45 second cap bounds only
-            // the time spent waiting during an active sync.
+            // Sync activity pushes the idle deadline forward, while the 45 second cap bounds the
+            // total time spent waiting.
             bool idleExpired = now - itsLastSyncActivityTime >= kViewportIdleTimeout;
             bool stillSyncing = itsDataStore != null && itsDataStore.GetIsAwaitingSceneSync();
             bool underHardCap = now - startTime < kViewportHardCap;
 
-            // Stop once idle has expired and either no sync is running or the hard cap is reached.
-            if (idleExpired && (!stillSyncing || !underHardCap))
+            // Stop once idle has expired with no sync running, or once the hard cap is reached.
+            if ((idleExpired && !stillSyncing) || !underHardCap)
                 break;
         }
         itsViewportTimeoutCoroutine = null;
