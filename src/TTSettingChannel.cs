@@ -180,7 +180,7 @@ public sealed class TTSettingChannel
             // A destroyed Unity object is non-null in C# but false under Unity's overloaded bool,
             // which is what this test catches.
             UnityEngine.Object o = h.Target as UnityEngine.Object;
-            if (o != null && !o)
+            if (!ReferenceEquals(o, null) && !o)
                 _entries.RemoveAt(i);
         }
     }
