@@ -48,6 +48,7 @@ public class TTSnapshotManager : KGFObject, IInitializable, ISnapshotManager
     private Dictionary<System.Guid, Texture2D> itsSnapShotsGrayscale = new();
     private float itsBoundsAspect = 1.0f;
     private Coroutine itsScreenshotCoroutine;
+    private IEnumerator itsScreenshotEnumerator;
 
     public event Action<Texture2D, Texture2D, System.Guid> EventSnapshotFinished;
 
@@ -344,13 +345,19 @@ public class TTSnapshotManager : KGFObject, IInitializable, ISnapshotManager
         if (itsScreenshotCoroutine != null)
         {
             StopCoroutine(itsScreenshotCoroutine);
+            // Disposing the stopped iterator runs its finally block, so the consumer scope ends.
+            if (itsScreenshotEnumerator is IDisposable aDisposable)
+            {
+                aDisposable.Dispose();
+            }
         }
 
         // Leaves the mode at Screenshot, so TakeSnapshotReturning returns null until a snapshot
         // call sets Snapshot again.
         itsCaptureMode = eCaptureMode.Screenshot;
 
-        itsScreenshotCoroutine = StartCoroutine(CaptureScreenshotCoroutine());
+        itsScreenshotEnumerator = CaptureScreenshotCoroutine();
+        itsScreenshotCoroutine = StartCoroutine(itsScreenshotEnumerator);
     }
 
     /// <summary>
