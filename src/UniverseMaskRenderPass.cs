@@ -18,6 +18,7 @@ public class UniverseMaskRenderPass : ScriptableRenderPass
  private bool _globalsPushed = false;
  private TTUniverse _itsUniverse = null;
  private static readonly int s_universeHalfExtents = Shader.PropertyToID("_UniverseHalfExtents");
+ private Vector4 _pushedHalfExtents;
  [Serializable]
  public class UniverseMaskSettings
  {
@@ -65,15 +66,16 @@ public class UniverseMaskRenderPass : ScriptableRenderPass
    _itsUniverse = KGFAccessor.GetObject<TTUniverse>();
   if (_itsUniverse == null)
    return false;
-  // The half extents are pushed once, so later changes to the universe's aspect or height never
-  // reach shaders.
-  if (!_globalsPushed)
+  // The half extents are pushed again whenever the universe's aspect or height changes.
+  // Half width is aspect times height over two; aspect 1.5 and height 10 give 7.5, and half
+  // height gives 5.
+  float halfWidth = _itsUniverse.itsWorldAspect * _itsUniverse.itsWorldHeight * 0.5f;
+  float halfHeight = _itsUniverse.itsWorldHeight * 0.5f;
+  Vector4 halfExtents = new Vector4(halfWidth, halfHeight, 0f, 0f);
+  if (!_globalsPushed || halfExtents != _pushedHalfExtents)
   {
-   // Half width is aspect times height over two; aspect 1.5 and height 10 give 7.5, and half
-   // height gives 5.
-   float halfWidth = _itsUniverse.itsWorldAspect * _itsUniverse.itsWorldHeight * 0.5f;
-   float halfHeight = _itsUniverse.itsWorldHeight * 0.5f;
-   Shader.SetGlobalVector(s_universeHalfExtents, new Vector4(halfWidth, halfHeight, 0f, 0f));
+   Shader.SetGlobalVector(s_universeHalfExtents, halfExtents);
+   _pushedHalfExtents = halfExtents;
    _globalsPushed = true;
   }
   return true;
