@@ -1861,6 +1861,9 @@ namespace Velreno.LWRPRendering
             _layerCacheInfos.Clear();
             _instanceCount = 0;
             _bufferCapacity = 0;
+            _geometryDirty = true;
+            _dirtyFrame = -1;
+            _lastDepthSortGeneration = -1;
             _forceFullUpdate = true;
             _anyTransformChanged = true;
             _consumeTransformChanges = true;
