@@ -183,9 +183,11 @@ namespace Velreno.LWRPRendering {
 					CachedDrawBuffer.ForgetMesh(_slots[i].Asset);
 					UnityEngine.Object.Destroy(_slots[i].Asset);
 				}
-				// Resetting to default zeroes Generation too. Handles issued before Clear can
-				// match again once the index is reused.
+				// Generation is kept and bumped across the reset, so handles issued before Clear
+				// cannot match again once the index is reused.
+				int aGeneration = _slots[i].Generation + 1;
 				_slots[i] = default;
+				_slots[i].Generation = aGeneration;
 			}
 			_freeList.Clear();
 			_usedSlotCount = 0;
