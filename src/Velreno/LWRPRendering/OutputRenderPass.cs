@@ -307,7 +307,7 @@ namespace Velreno.LWRPRendering
                     // be drawn through the raster command buffer with the same colour properties
                     // as the aim.
                     aim.TrailRenderer.BakeMesh(trailMesh, passData.Camera);
-                    cmd.DrawMesh(trailMesh, Matrix4x4.identity, aim.TrailRenderer.material, 0, -1, _aimMaterialProperties);
+                    cmd.DrawMesh(trailMesh, Matrix4x4.identity, _aimTrailMaterial != null ? _aimTrailMaterial : aim.TrailRenderer.sharedMaterial, 0, -1, _aimMaterialProperties);
                 }
             }
         }

@@ -83,6 +83,8 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         public Material material { get; set; }
+        // No per-renderer copies are made, so the shared material is the same one.
+        public Material sharedMaterial { get { return material; } set { material = value; } }
     }
 
     public partial class MeshRenderer : Renderer { }
