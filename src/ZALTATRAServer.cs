@@ -547,7 +547,7 @@ public class ZALTATRAServer : KGFObject
         /// </summary>
         public bool IsConnected => socket != null && socket.Connected;
 
-        public string itsServerIP => ((IPEndPoint) socket.RemoteEndPoint).Address.ToString();
+        public string itsServerIP { get; private set; }
 
         /// <summary>
         /// Queue drained by WriteToClient alone, so the wire carries whole frames only.
@@ -559,6 +559,7 @@ public class ZALTATRAServer : KGFObject
             this.tcpServer = tcpServer;
             socket = clientSocket;
             itsClientIP = ((IPEndPoint) clientSocket.RemoteEndPoint).Address.ToString();
+            itsServerIP = ((IPEndPoint) clientSocket.LocalEndPoint).Address.ToString();
             clientID = clientNumber;
             
             IPAddress remoteAddress;
