@@ -9,6 +9,11 @@ public class TTGuiCanvasFlip : KGFObject
 		UpdateFlipState();
 	}
 
+	void OnDestroy()
+	{
+		TTGlobals.UI.Unsubscribe(HandleSettingChanged);
+	}
+
 	void HandleSettingChanged(TTSetting arg2)
 	{
 		if (arg2 == TTSetting.LeftHanded)

@@ -511,6 +511,7 @@ public class TTSceneGraphCameraManager : KGFObject, IInitializable, ISceneGraphC
 
     void OnDestroy()
     {
+        TTGlobals.Graphics.Unsubscribe(HandleSettingChanged);
         // Mesh is parented to the gameplay camera and gets destroyed by Unity; drop the cached material instance.
         RenderTextureManager.OnBeforeTexturesReleased -= ClearCameraTarget;
         RenderTextureManager.OnCanvasResolutionChanged -= AssignCameraTarget;

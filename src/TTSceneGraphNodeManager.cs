@@ -83,6 +83,11 @@ public class TTSceneGraphNodeManager : KGFObject, IInitializable, ITickable
         HandleSmoothingSettingChanged(TTSetting.NetworkSmoothingMinCutoff);
     }
 
+    private void OnDestroy()
+    {
+        TTGlobals.Network.Unsubscribe(HandleSmoothingSettingChanged);
+    }
+
     private void HandleSmoothingSettingChanged(TTSetting theSetting)
     {
         itsSmoothingMinCutoff = TTGlobals.GetSettingNetworkSmoothingMinCutoff();
