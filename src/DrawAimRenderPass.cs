@@ -118,7 +118,7 @@ public class DrawAimRenderPass : ScriptableRenderPass
                     aim.TrailRenderer.BakeMesh(trailMesh, passData.Camera, false);
                     // Shader pass -1 draws every pass of the trail material, and the same property
                     // block carries the tint onto the trail.
-                    context.cmd.DrawMesh(trailMesh, Matrix4x4.identity, aim.TrailRenderer.material, 0, -1,
+                    context.cmd.DrawMesh(trailMesh, Matrix4x4.identity, _aimTrailMaterial != null ? _aimTrailMaterial : aim.TrailRenderer.sharedMaterial, 0, -1,
                         _aimMaterialProperties);
                 }
             }
