@@ -223,6 +223,15 @@ public class DeckTests : IDisposable
         }
     }
 
+    [Fact]
+    public void ADeckNamedWithASlashIsThereAtTheNextStart()
+    {
+        using TestBoot aBoot = Boot(true);
+        Decks.CreateDeck("Live/Tour");
+        aBoot.Restart();
+        Assert.Single(Decks.GetDecks(), d => d.GetName() == "Live/Tour");
+    }
+
     // The decks menu, from its toggle in animation mode.
     static void OpenDecksMenu(TestBoot theBoot)
     {
@@ -309,6 +318,11 @@ public class DeckTests : IDisposable
         Vector3 aDrop = Locator.Resolve<ICameraManager>().GetCameraGraphics().GetCamera().ScreenToWorldPoint(new Vector3(1000f, 500f, 0f));
         Assert.Equal(aDrop.x, aLoaded.GetPositionGlobal().x, 1);
         Assert.Equal(aDrop.y, aLoaded.GetPositionGlobal().y, 1);
+
+        // A press on the strip's empty part picks no item, so dragging it out loads nothing.
+        aBoot.Send("drag Canvas/DeckItems 280 300 1000 500");
+        aBoot.Step(3);
+        Assert.Equal(2, SceneGraph.GetSceneGraphRootLayers().Count());
     }
 
     [Fact]

@@ -50,4 +50,25 @@ public class GestureTests
         Assert.Equal(aScale * Mathf.Sqrt(2f), aLayer.GetScaleGlobal(), 3);
         Assert.Equal(45f, aLayer.GetRotationGlobal().eulerAngles.z, 1);
     }
+
+    [Fact]
+    public void ALayerFlippedTwiceAndTurnedIsNotMirrored()
+    {
+        using TestBoot aBoot = TestBoot.StartReturning();
+        TTSceneGraphLayer aLayer = aBoot.DrawLine();
+        aBoot.SwitchToAnimationMode();
+        // A turn of 135° and two flips leave a rotation whose euler y is just below 360.
+        aBoot.Send("down Canvas/Workspace 800 500");
+        aBoot.Send("drag Canvas/Workspace 1000 500 659 641 5");
+        aBoot.Send("up Canvas/Workspace");
+        TestHelpers.Select(aLayer);
+        aBoot.Send("key Flip");
+        aBoot.Send("key Flip");
+        TestHelpers.Select(aLayer);
+        aBoot.Send("down Canvas/Workspace 800 500");
+        aBoot.Send("drag Canvas/Workspace 1000 500 1000 700 5");
+        aBoot.Send("up Canvas/Workspace");
+
+        Assert.Equal(0f, Mathf.DeltaAngle(0f, aLayer.GetTransform().localEulerAngles.y), 0);
+    }
 }

@@ -9,6 +9,8 @@ using static TestHelpers;
 [Collection("Engine")]
 public class GuiTests
 {
+    const string kRecord = "Canvas/Inspectors/PanelAnimations/ButtonRecordAnimation";
+
     static TestBoot Boot()
     {
         return TestBoot.StartReturning();
@@ -188,6 +190,16 @@ public class GuiTests
         aBoot.Send("key NewLayer");
         aBoot.DrawLine(300f);
         aBoot.SwitchToAnimationMode();
+        // Each layer gets a take: two fingers on record and a drag.
+        foreach (TTSceneGraphLayer aRoot in RootLayers())
+        {
+            Select(aRoot);
+            aBoot.Send("down " + kRecord);
+            aBoot.Send("down " + kRecord);
+            aBoot.Send("drag Canvas/Workspace 900 500 1000 500 3");
+            aBoot.Send("up " + kRecord);
+            aBoot.Send("up " + kRecord);
+        }
         foreach (TTSceneGraphLayer aRoot in RootLayers())
             aSceneGraph.SetTreeSelected(aRoot, true);
         aBoot.Send("key GroupLayers");
@@ -202,8 +214,11 @@ public class GuiTests
 
         TTGuiFavouriteControl aControl = Get<TTGuiFavouriteList>().GetControls().Values.Single();
         aBoot.Send("tap Canvas/Favourites/List/" + aControl.name);
+        aBoot.Step(2);
 
         Assert.Contains(aLayer, aSceneGraph.GetFavouritesSelected());
+        // The animation panel shows the favourite's take only.
+        Assert.Single(Get<TTGuiInspectorAnimations>().GetComponentsInChildren<TTGuiAnimation>());
     }
 
     [Fact]

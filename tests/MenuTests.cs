@@ -271,6 +271,18 @@ public class MenuTests
             Assert.Equal(theMessage, BannerText());
     }
 
+    [Fact]
+    public void CancelOnTheResolutionDialogGivesTheKeysBack()
+    {
+        using TestBoot aBoot = Boot();
+        KGFAccessor.GetObject<TTGuiPanelInputResolution>().Open();
+        aBoot.Step(2);
+        aBoot.Send("tap " + Menus + "DialogResolution/ButtonCancel");
+        aBoot.Send("key NewLayer");
+        aBoot.Step(2);
+        Assert.Single(Get<TTSceneGraph>().GetSceneGraphRootLayers());
+    }
+
     [Theory]
     [InlineData("2", 120f + 0, null)]
     [InlineData("0", 1f, "The shortest recording length is 1 second.")]

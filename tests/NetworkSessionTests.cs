@@ -218,6 +218,54 @@ public class NetworkSessionTests
     }
 
     [Fact]
+    public void NumberedNamesStayDistinctWhenTheirBaseNameIsFreed()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        try
+        {
+            Host(aBoot, "Stage");
+            RawPeer aFirst = Join(aBoot, "127.0.0.2", aPort, "Ann");
+            using RawPeer aSecond = Join(aBoot, "127.0.0.3", aPort, "Ann");
+            using RawPeer aThird = Join(aBoot, "127.0.0.4", aPort, "Ann");
+            aFirst.Dispose();
+            Until(() => Server.GetNumberOfConnectedClients() == 3);
+            aBoot.Step(5);
+
+            aSecond.Send(eNetworkMessages.C2S_RequestClientList, new TTNetworkMessageString { itsString = "" });
+            Until(() => aSecond.Strings(eNetworkMessages.S2C_SendClientList).Count > 0);
+            Assert.Equal("127.0.0.1;Stage;false,127.0.0.3;Ann;false,127.0.0.4;Ann (2);false", aSecond.Strings(eNetworkMessages.S2C_SendClientList)[0]);
+        }
+        finally
+        {
+            Server.StopSession();
+        }
+    }
+
+    [Fact]
+    public void APeersBakeOfALayerBakedHereKeepsOneSetOfMeshes()
+    {
+        int aPort = FreePort(SocketType.Stream);
+        using TestBoot aBoot = Boot(aPort);
+        try
+        {
+            Host(aBoot, "Stage");
+            using RawPeer aPeer = Join(aBoot, "127.0.0.2", aPort, "Ann");
+            TTSceneGraphLayer aLayer = LayerWithLine();
+            KGFAccessor.GetObject<TTSceneGraphLayerManager>().BakeLayer(aLayer, true);
+            int aMeshes = aLayer.GetMeshes().Count;
+
+            aPeer.Send(eNetworkMessages.C2S_NodeBake, new TTNetworkMessageNodeBake { itsNodeID = aLayer.GetID(), itsBake = true });
+            aBoot.Send("wait 0.5");
+            Assert.Equal(aMeshes, aLayer.GetMeshes().Count);
+        }
+        finally
+        {
+            Server.StopSession();
+        }
+    }
+
+    [Fact]
     public void HostSendsItsTimeAndTheClientTakesIt()
     {
         int aPort = FreePort(SocketType.Stream);

@@ -240,7 +240,7 @@ public class NetworkTransportTests
         {
             using (TcpClient aRaw = ConnectRaw(aPort))
             {
-                // Update reads the peer address of a new connection, so it must see it before the socket closes.
+                // The connection is reported before the bad frame closes it.
                 Until(() => aConnected != null);
                 // A header announcing more than the 256 MB limit.
                 aRaw.GetStream().Write(Header(Guid.NewGuid(), 300u * 1024 * 1024));
