@@ -116,9 +116,9 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		// The lock-controls panel starts hidden above the top edge, with an inset of -85 and a
 		// height of 85.
 		itsPanel2.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
-		// This must run before the deferred calls are replayed. OnComplete3 removes the head of
+		// This must run before the deferred calls are replayed. CompleteMessage removes the head of
 		// the queue, so running it afterwards would drop the first deferred message.
-		OnComplete3();
+		CompleteMessage();
 		if (itsPendingBeforeGuiStart != null)
 		{
 			List<Action> list = itsPendingBeforeGuiStart;
@@ -412,7 +412,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		{
 			yield return new WaitForSeconds(itsMessageCurrent.itsDurationStay);
 			yield return AnimateValue(itsAnimationDistance, itsAnimationStartPosition, itsDurationMessage, SetPositionY);
-			OnComplete3();
+			CompleteMessage();
 		}
 	}
 
@@ -422,7 +422,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	}
 
 	/// <summary>
-	/// The flag makes UpdateMethod stop re-parenting until OnComplete3 resets it. The running show
+	/// The flag makes UpdateMethod stop re-parenting until CompleteMessage resets it. The running show
 	/// coroutine is replaced by the slide-out.
 	/// </summary>
 	private void DismissMessage()
@@ -438,7 +438,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	private IEnumerator SlideOutAndCleanup()
 	{
 		yield return AnimateValue(itsAnimationDistance, itsAnimationStartPosition, itsDurationMessage, SetPositionY);
-		OnComplete3();
+		CompleteMessage();
 	}
 
 	private IEnumerator DismissMessageWithDelay()
@@ -543,7 +543,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		itsMessageQueue.Add(theMessage);
 		// A banner with yes/no buttons does not hide itself. When the next queued banner has no
 		// buttons, the current one is slid out so that banner can be shown. itsCompleteing stops
-		// further adds from starting another dismissal until OnComplete3 clears it.
+		// further adds from starting another dismissal until CompleteMessage clears it.
 		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
 		{
 			Debug.Log("close old message");
@@ -772,7 +772,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	/// Always pops the head of the queue and fires its hide callback. Panels are hidden and
 	/// EventMessageComplete is raised only when a message was being shown.
 	/// </summary>
-	private void OnComplete3()
+	private void CompleteMessage()
 	{
 		itsDismissing = false;
 		itsPicture.enabled = false;
@@ -843,7 +843,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 			}
 			else
 			{
-				OnComplete3();
+				CompleteMessage();
 			}
 		}
 		itsBatchTransferMessage = null;
