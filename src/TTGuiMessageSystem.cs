@@ -103,13 +103,13 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		itsPhotonManager.EventReceivingDataProgress += HandleEventDataProgress;
 		itsPhotonManager.EventSendingDataProgress += HandleEventDataProgress;
 		itsPhotonManager.EventTransferFailed += HandleEventTransferFailed;
-		TTCloudTransfer objectOrNull = KGFAccessor.GetObject<TTCloudTransfer>();
-		if (objectOrNull != null)
+		TTCloudTransfer aCloudTransfer = KGFAccessor.GetObject<TTCloudTransfer>();
+		if (aCloudTransfer != null)
 		{
-			objectOrNull.EventStartReceivingData += HandleEventStartReceivingDataUsingPhoton;
-			objectOrNull.EventReceivingDataProgress += HandleEventDataProgress;
-			objectOrNull.EventSendingDataProgress += HandleEventDataProgress;
-			objectOrNull.EventTransferFailed += HandleEventTransferFailed;
+			aCloudTransfer.EventStartReceivingData += HandleEventStartReceivingDataUsingPhoton;
+			aCloudTransfer.EventReceivingDataProgress += HandleEventDataProgress;
+			aCloudTransfer.EventSendingDataProgress += HandleEventDataProgress;
+			aCloudTransfer.EventTransferFailed += HandleEventTransferFailed;
 		}
 		itsTTGui = Locator.Resolve<IGuiRoot>();
 		itsPanelLockControls = itsTTGui.GetPanelLockControls();
@@ -121,11 +121,11 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		CompleteMessage();
 		if (itsPendingBeforeGuiStart != null)
 		{
-			List<Action> list = itsPendingBeforeGuiStart;
+			List<Action> aPending = itsPendingBeforeGuiStart;
 			// The list is detached before it is iterated, so the replayed Add calls work on a
 			// fresh state and cannot change the collection being enumerated.
 			itsPendingBeforeGuiStart = null;
-			foreach (Action item in list)
+			foreach (Action item in aPending)
 			{
 				item();
 			}
@@ -175,13 +175,13 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 			itsBatchTransferMessage.SetShowProgressBar(theShow: true);
 			return;
 		}
-		TTGuiMessage tTGuiMessage = new TTGuiMessage();
-		tTGuiMessage.itsTexture = itsSpriteManager.GetSpriteWlan().texture;
-		tTGuiMessage.itsMessageGuid = theMessageGuid;
-		tTGuiMessage.itsMessage = "MSG_ReceivingContent";
-		tTGuiMessage.SetShowProgressBar(theShow: true);
-		itsBatchTransferMessage = tTGuiMessage;
-		AddMessageStatic(tTGuiMessage);
+		TTGuiMessage aMessage = new TTGuiMessage();
+		aMessage.itsTexture = itsSpriteManager.GetSpriteWlan().texture;
+		aMessage.itsMessageGuid = theMessageGuid;
+		aMessage.itsMessage = "MSG_ReceivingContent";
+		aMessage.SetShowProgressBar(theShow: true);
+		itsBatchTransferMessage = aMessage;
+		AddMessageStatic(aMessage);
 	}
 
 	/// <summary>
@@ -234,12 +234,12 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		{
 			return 1f;
 		}
-		float num = 0f;
+		float aSum = 0f;
 		foreach (KeyValuePair<Guid, float> item in itsBatchTransferProgress)
 		{
-			num += item.Value;
+			aSum += item.Value;
 		}
-		return num / (float)itsBatchTransferProgress.Count;
+		return aSum / (float)itsBatchTransferProgress.Count;
 	}
 
 	/// <summary>
@@ -316,23 +316,23 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		// The panel width is measured in canvas units. For a 16:9 screen with a reference height
 		// of 1080 the width is 1920. Subtracting the 510 left inset and the 170 animation-mode
 		// margin gives 1240, and the progress bar is scaled to that width.
-		float num = (float)Screen.width / (float)Screen.height;
-		float num2 = itsCanvasScaler.referenceResolution.y * num;
-		float num3 = 510f;
-		float num4 = 0f;
+		float aScreenAspect = (float)Screen.width / (float)Screen.height;
+		float aCanvasWidth = itsCanvasScaler.referenceResolution.y * aScreenAspect;
+		float aLeftInset = 510f;
+		float aAnimationMargin = 0f;
 		if (itsData.GetGuiMode() == TTData.eGuiMode.eAnimation && !itsPanelLockControls.activeInHierarchy)
 		{
-			num4 = 170f;
+			aAnimationMargin = 170f;
 		}
 		// With the GUI hidden or controls locked there is no side menu, so the banner starts at
 		// the left edge.
 		if (!itsTTGui.GetIsGuiActive() || itsPanelLockControls.activeInHierarchy)
 		{
-			num3 = 0f;
+			aLeftInset = 0f;
 		}
-		float num5 = num2 - num3 - num4;
-		itsProgressControlWidth = num5;
-		itsPanel.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, num3, num5);
+		float aBannerWidth = aCanvasWidth - aLeftInset - aAnimationMargin;
+		itsProgressControlWidth = aBannerWidth;
+		itsPanel.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, aLeftInset, aBannerWidth);
 	}
 
 	protected override void HandleSettingChanged(TTSetting arg2)
@@ -387,8 +387,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		{
 			return 1f;
 		}
-		float num = 1f - t;
-		return 1f - num * num * num;
+		float aRemaining = 1f - t;
+		return 1f - aRemaining * aRemaining * aRemaining;
 	}
 
 	private IEnumerator AnimateValue(float from, float to, float duration, Action<float> onUpdate)
@@ -459,14 +459,14 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 
 	public static void AddMessageStatic(string theMessage, bool theForceShowMessage = false, string color = "", float duration = -1f)
 	{
-		TTGuiMessage tTGuiMessage = new TTGuiMessage();
-		tTGuiMessage.itsMessage = theMessage;
+		TTGuiMessage aMessage = new TTGuiMessage();
+		aMessage.itsMessage = theMessage;
 		// The default of -1 keeps the message's own stay duration.
 		if (duration > -1f)
 		{
-			tTGuiMessage.itsDurationStay = duration;
+			aMessage.itsDurationStay = duration;
 		}
-		KGFAccessor.GetObject<TTGuiMessageSystem>().AddMessage(tTGuiMessage, theForceShowMessage);
+		KGFAccessor.GetObject<TTGuiMessageSystem>().AddMessage(aMessage, theForceShowMessage);
 	}
 
 	public void AddMessageDelayed(string theMessage, float theDelay, bool theForceShowMessage = false, string color = "", float duration = -1f)
@@ -547,8 +547,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
 		{
 			Debug.Log("close old message");
-			TTGuiMessage tTGuiMessage = itsMessageQueue[1];
-			if (tTGuiMessage.itsEventNo == null && tTGuiMessage.itsEventYes == null)
+			TTGuiMessage aNextMessage = itsMessageQueue[1];
+			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
 				itsCompleteing = true;
 				DismissMessage();
@@ -603,8 +603,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
 		{
 			Debug.Log("close old message");
-			TTGuiMessage tTGuiMessage = itsMessageQueue[1];
-			if (tTGuiMessage.itsEventNo == null && tTGuiMessage.itsEventYes == null)
+			TTGuiMessage aNextMessage = itsMessageQueue[1];
+			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
 				itsCompleteing = true;
 				DismissMessage();
@@ -652,8 +652,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
 		{
 			Debug.Log("close old message");
-			TTGuiMessage tTGuiMessage = itsMessageQueue[1];
-			if (tTGuiMessage.itsEventNo == null && tTGuiMessage.itsEventYes == null)
+			TTGuiMessage aNextMessage = itsMessageQueue[1];
+			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
 				itsCompleteing = true;
 				DismissMessage();
@@ -672,11 +672,11 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 
 	private void SetPictureLayoutSize(float theWidth, float theHeight)
 	{
-		LayoutElement component = itsPicture.GetComponent<LayoutElement>();
-		component.preferredWidth = theWidth;
-		component.preferredHeight = theHeight;
-		component.minWidth = theWidth;
-		component.minHeight = theHeight;
+		LayoutElement aLayoutElement = itsPicture.GetComponent<LayoutElement>();
+		aLayoutElement.preferredWidth = theWidth;
+		aLayoutElement.preferredHeight = theHeight;
+		aLayoutElement.minWidth = theWidth;
+		aLayoutElement.minHeight = theHeight;
 	}
 
 	private void ShowMessage(TTGuiMessage theMessage)
@@ -720,20 +720,20 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0f, 80f);
 				// Wide textures fill 80 units of width and are centred vertically. A 160x90
 				// texture gets a height of 45 and a top inset of 17.5.
-				float num = 80f * (float)itsPicture.texture.height / (float)itsPicture.texture.width;
-				float theY = (80f - num) / 2f;
-				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, theY, num);
-				SetPictureLayoutSize(80f, num);
+				float aHeight = 80f * (float)itsPicture.texture.height / (float)itsPicture.texture.width;
+				float aTopInset = (80f - aHeight) / 2f;
+				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, aTopInset, aHeight);
+				SetPictureLayoutSize(80f, aHeight);
 			}
 			else
 			{
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0f, 80f);
 				// Tall textures fill 80 units of height and are centred horizontally in the same
 				// way.
-				float num2 = 80f * (float)itsPicture.texture.width / (float)itsPicture.texture.height;
-				float theY2 = (80f - num2) / 2f;
-				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, theY2, num2);
-				SetPictureLayoutSize(num2, 80f);
+				float aWidth = 80f * (float)itsPicture.texture.width / (float)itsPicture.texture.height;
+				float aLeftInset = (80f - aWidth) / 2f;
+				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, aLeftInset, aWidth);
+				SetPictureLayoutSize(aWidth, 80f);
 			}
 		}
 		else
@@ -746,7 +746,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		_tmpTexts[0].text = theMessage.itsMessage;
 		// Same rule as IsCurrentMessageAutoHide. Only banners without buttons, progress bar or pin
 		// hide by themselves.
-		bool flag = theMessage.itsEventYes == null && theMessage.itsEventNo == null && !theMessage.GetShowProgressBar() && !theMessage.itsPinMessage;
+		bool aAutoHide = theMessage.itsEventYes == null && theMessage.itsEventNo == null && !theMessage.GetShowProgressBar() && !theMessage.itsPinMessage;
 		if (_messageCoroutine != null)
 		{
 			StopCoroutine(_messageCoroutine);
@@ -755,7 +755,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		// UpdateMethod show the head again on a later frame.
 		if (base.gameObject.activeInHierarchy)
 		{
-			_messageCoroutine = StartCoroutine(AnimateMessage(flag));
+			_messageCoroutine = StartCoroutine(AnimateMessage(aAutoHide));
 		}
 		else
 		{
@@ -783,10 +783,10 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (itsMessageQueue.Count != 0)
 		{
-			TTGuiMessage tTGuiMessage = itsMessageQueue[0];
-			if (tTGuiMessage.itsEventHideMessage != null)
+			TTGuiMessage aHead = itsMessageQueue[0];
+			if (aHead.itsEventHideMessage != null)
 			{
-				tTGuiMessage.itsEventHideMessage(tTGuiMessage);
+				aHead.itsEventHideMessage(aHead);
 			}
 			itsMessageQueue.RemoveAt(0);
 		}
@@ -807,8 +807,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	{
 		if (itsMessageQueue.Count != 0)
 		{
-			TTGuiMessage tTGuiMessage = itsMessageQueue[0];
-			if (tTGuiMessage != null && tTGuiMessage.itsPinMessage)
+			TTGuiMessage aHead = itsMessageQueue[0];
+			if (aHead != null && aHead.itsPinMessage)
 			{
 				StartCoroutine(DismissMessageWithDelay());
 			}
@@ -819,10 +819,10 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	{
 		if (itsMessageQueue.Count != 0)
 		{
-			TTGuiMessage tTGuiMessage = itsMessageQueue[0];
-			if (tTGuiMessage != null && tTGuiMessage.GetShowProgressBar())
+			TTGuiMessage aHead = itsMessageQueue[0];
+			if (aHead != null && aHead.GetShowProgressBar())
 			{
-				tTGuiMessage.SetShowProgressBar(theShow: false);
+				aHead.SetShowProgressBar(theShow: false);
 				if (base.gameObject.activeInHierarchy)
 				{
 					StartCoroutine(DismissMessageWithDelay());
@@ -858,20 +858,20 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	public static bool PruneProgressBarMessages(List<TTGuiMessage> theQueue, TTGuiMessage theCurrent)
 	{
 		bool result = false;
-		for (int num = theQueue.Count - 1; num >= 0; num--)
+		for (int i = theQueue.Count - 1; i >= 0; i--)
 		{
-			TTGuiMessage tTGuiMessage = theQueue[num];
-			if (tTGuiMessage != null && tTGuiMessage.GetShowProgressBar())
+			TTGuiMessage aMessage = theQueue[i];
+			if (aMessage != null && aMessage.GetShowProgressBar())
 			{
-				if (num == 0 && theCurrent == tTGuiMessage)
+				if (i == 0 && theCurrent == aMessage)
 				{
-					tTGuiMessage.SetShowProgressBar(theShow: false);
+					aMessage.SetShowProgressBar(theShow: false);
 					result = true;
 				}
 				else
 				{
-					tTGuiMessage.itsEventHideMessage?.Invoke(tTGuiMessage);
-					theQueue.RemoveAt(num);
+					aMessage.itsEventHideMessage?.Invoke(aMessage);
+					theQueue.RemoveAt(i);
 				}
 			}
 		}
@@ -896,10 +896,10 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		{
 			// Edge detection. Only the frame where controls become locked dismisses an auto-hiding
 			// banner early.
-			bool activeInHierarchy = itsPanelLockControls.activeInHierarchy;
-			bool flag = activeInHierarchy != itsWasPanelLocked;
-			itsWasPanelLocked = activeInHierarchy;
-			if (flag && activeInHierarchy && IsCurrentMessageAutoHide() && _messageCoroutine != null)
+			bool aIsLocked = itsPanelLockControls.activeInHierarchy;
+			bool aLockChanged = aIsLocked != itsWasPanelLocked;
+			itsWasPanelLocked = aIsLocked;
+			if (aLockChanged && aIsLocked && IsCurrentMessageAutoHide() && _messageCoroutine != null)
 			{
 				DismissMessage();
 			}
@@ -907,7 +907,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 			// is not interrupted.
 			if (!itsDismissing)
 			{
-				if (activeInHierarchy)
+				if (aIsLocked)
 				{
 					itsPanel2.gameObject.SetActive(value: true);
 					if (itsGameObject.transform.parent != itsPanel2.transform)
@@ -925,20 +925,20 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 				}
 			}
 			RefreshVisibility();
-			TTGuiMessage tTGuiMessage = itsMessageQueue[0];
+			TTGuiMessage aHead = itsMessageQueue[0];
 			if (itsMessageCurrent == null)
 			{
-				ShowMessage(tTGuiMessage);
+				ShowMessage(aHead);
 			}
-			if (tTGuiMessage.GetShowProgressBar())
+			if (aHead.GetShowProgressBar())
 			{
-				float theValue = itsProgressControlWidth * tTGuiMessage.GetProgress();
-				itsProgressBar.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0f, theValue);
+				float aProgressWidth = itsProgressControlWidth * aHead.GetProgress();
+				itsProgressBar.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0f, aProgressWidth);
 				// Anything above 0.95 counts as finished. The bar is turned off first, so later
 				// frames do not start a second delayed dismissal.
-				if (tTGuiMessage.GetProgress() > 0.95f)
+				if (aHead.GetProgress() > 0.95f)
 				{
-					tTGuiMessage.SetShowProgressBar(theShow: false);
+					aHead.SetShowProgressBar(theShow: false);
 					if (base.gameObject.activeInHierarchy)
 					{
 						StartCoroutine(DismissMessageWithDelay());
@@ -956,12 +956,12 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 
 	public void ShowVelrenoProMessage(string theMessage = "MSG_VelrenoProFeature")
 	{
-		TTGuiMessage tTGuiMessage = new TTGuiMessage();
-		tTGuiMessage.itsMessage = theMessage;
-		tTGuiMessage.itsEventYes = (Action)Delegate.Combine(tTGuiMessage.itsEventYes, new Action(HandleEventYes));
-		tTGuiMessage.itsEventNo = (Action)Delegate.Combine(tTGuiMessage.itsEventNo, new Action(HandleEventNo));
-		tTGuiMessage.itsTexture = itsSpriteManager.GetSpriteMessage().texture;
-		AddMessageStatic(tTGuiMessage);
+		TTGuiMessage aMessage = new TTGuiMessage();
+		aMessage.itsMessage = theMessage;
+		aMessage.itsEventYes = (Action)Delegate.Combine(aMessage.itsEventYes, new Action(HandleEventYes));
+		aMessage.itsEventNo = (Action)Delegate.Combine(aMessage.itsEventNo, new Action(HandleEventNo));
+		aMessage.itsTexture = itsSpriteManager.GetSpriteMessage().texture;
+		AddMessageStatic(aMessage);
 	}
 
 	private void HandleEventYes()
