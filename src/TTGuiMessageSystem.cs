@@ -272,7 +272,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		return itsMessageQueue.Contains(theMessage);
 	}
 
-	private void HandleEventFullscreenStart(bool theBool)
+	private void HandleEventFullscreenStart(bool theShowCloseButton)
 	{
 		itsPanel.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, -85f, 85f);
 	}
@@ -335,9 +335,9 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		itsPanel.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, aLeftInset, aBannerWidth);
 	}
 
-	protected override void HandleSettingChanged(TTSetting arg2)
+	protected override void HandleSettingChanged(TTSetting theSetting)
 	{
-		base.HandleSettingChanged(arg2);
+		base.HandleSettingChanged(theSetting);
 	}
 
 	private void HandleScreenResized()
