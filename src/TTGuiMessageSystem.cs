@@ -62,7 +62,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 
 	private TTGuiMessage itsMessageCurrent;
 
-	private bool itsCompleteing;
+	private bool itsCompleting;
 
 	private bool itsWasPanelLocked;
 
@@ -542,15 +542,15 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		itsMessageQueue.Add(theMessage);
 		// A banner with yes/no buttons does not hide itself. When the next queued banner has no
-		// buttons, the current one is slid out so that banner can be shown. itsCompleteing stops
+		// buttons, the current one is slid out so that banner can be shown. itsCompleting stops
 		// further adds from starting another dismissal until CompleteMessage clears it.
-		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
+		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleting)
 		{
 			Debug.Log("close old message");
 			TTGuiMessage aNextMessage = itsMessageQueue[1];
 			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
-				itsCompleteing = true;
+				itsCompleting = true;
 				DismissMessage();
 			}
 		}
@@ -600,13 +600,13 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 			theMessage.itsDurationStay = duration;
 		}
 		itsMessageQueue.Add(theMessage);
-		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
+		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleting)
 		{
 			Debug.Log("close old message");
 			TTGuiMessage aNextMessage = itsMessageQueue[1];
 			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
-				itsCompleteing = true;
+				itsCompleting = true;
 				DismissMessage();
 			}
 		}
@@ -649,13 +649,13 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 			theMessage.itsTexture = itsSpriteManager.GetSpriteMessage().texture;
 		}
 		itsMessageQueue.Add(theMessage);
-		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleteing)
+		if (itsMessageCurrent != null && (itsMessageCurrent.itsEventNo != null || itsMessageCurrent.itsEventYes != null) && itsMessageQueue.Count > 1 && !itsCompleting)
 		{
 			Debug.Log("close old message");
 			TTGuiMessage aNextMessage = itsMessageQueue[1];
 			if (aNextMessage.itsEventNo == null && aNextMessage.itsEventYes == null)
 			{
-				itsCompleteing = true;
+				itsCompleting = true;
 				DismissMessage();
 			}
 		}
@@ -792,7 +792,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (itsMessageCurrent != null)
 		{
-			itsCompleteing = false;
+			itsCompleting = false;
 			itsMessageCurrent = null;
 			itsPanel.gameObject.SetActive(value: false);
 			itsPanel2.gameObject.SetActive(value: false);
