@@ -533,8 +533,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (color != "")
 		{
-			string itsMessage = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
-			theMessage.itsMessage = itsMessage;
+			theMessage.itsMessage = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
 		}
 		if (theMessage.itsTexture == null)
 		{
@@ -579,8 +578,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (addToEnd)
 		{
-			string itsMessage = theMessage.itsMessage;
-			theMessage.itsMessage = partToCombine + itsMessage;
+			theMessage.itsMessage = partToCombine + theMessage.itsMessage;
 		}
 		else
 		{
@@ -588,8 +586,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (color != "")
 		{
-			string itsMessage2 = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
-			theMessage.itsMessage = itsMessage2;
+			theMessage.itsMessage = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
 		}
 		if (theMessage.itsTexture == null)
 		{
@@ -635,8 +632,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		}
 		if (color != "")
 		{
-			string itsMessage = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
-			theMessage.itsMessage = itsMessage;
+			theMessage.itsMessage = "<color=#" + color + ">" + theMessage.itsMessage + "</color>";
 		}
 		// The localized text is used as a format string, with the dynamic value filling {0}.
 		theMessage.itsMessage = string.Format(theMessage.itsMessage, dynamic);
