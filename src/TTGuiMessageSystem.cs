@@ -954,8 +954,8 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 	{
 		TTGuiMessage aMessage = new TTGuiMessage();
 		aMessage.itsMessage = theMessage;
-		aMessage.itsEventYes = (Action)Delegate.Combine(aMessage.itsEventYes, new Action(HandleEventYes));
-		aMessage.itsEventNo = (Action)Delegate.Combine(aMessage.itsEventNo, new Action(HandleEventNo));
+		aMessage.itsEventYes += HandleEventYes;
+		aMessage.itsEventNo += HandleEventNo;
 		aMessage.itsTexture = itsSpriteManager.GetSpriteMessage().texture;
 		AddMessageStatic(aMessage);
 	}
