@@ -239,7 +239,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 		{
 			aSum += item.Value;
 		}
-		return aSum / (float)itsBatchTransferProgress.Count;
+		return aSum / itsBatchTransferProgress.Count;
 	}
 
 	/// <summary>
@@ -716,7 +716,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0f, 80f);
 				// Wide textures fill 80 units of width and are centred vertically. A 160x90
 				// texture gets a height of 45 and a top inset of 17.5.
-				float aHeight = 80f * (float)itsPicture.texture.height / (float)itsPicture.texture.width;
+				float aHeight = 80f * itsPicture.texture.height / itsPicture.texture.width;
 				float aTopInset = (80f - aHeight) / 2f;
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, aTopInset, aHeight);
 				SetPictureLayoutSize(80f, aHeight);
@@ -726,7 +726,7 @@ public class TTGuiMessageSystem : TTGuiControl, IInitializable, IMessageSystem, 
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0f, 80f);
 				// Tall textures fill 80 units of height and are centred horizontally in the same
 				// way.
-				float aWidth = 80f * (float)itsPicture.texture.width / (float)itsPicture.texture.height;
+				float aWidth = 80f * itsPicture.texture.width / itsPicture.texture.height;
 				float aLeftInset = (80f - aWidth) / 2f;
 				itsPicture.GetComponent<RectTransform>().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, aLeftInset, aWidth);
 				SetPictureLayoutSize(aWidth, 80f);
