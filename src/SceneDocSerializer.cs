@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// v3 content-hashed scene serializer (Phase B).
+/// v3 content-hashed scene serializer.
 /// Tree-shaped CBOR document where mesh/image/gl-line data lives in a sibling
-/// content-hashed blob store (DeckBlobStore v5 — see BlockPermDeckDesign.md).
+/// content-hashed blob store (DeckBlobStore v5).
 ///
 /// File layout:
 ///   &lt;deck&gt;/scene.data       — v3 CBOR document, header byte = (5 &lt;&lt; 5)
@@ -877,7 +877,7 @@ public static class SceneDocSerializer
     }
 
     // ═══════════════════════════════════════════════════════════════════
-    //  Phase B — tree-walk to build MeshCacheData
+    //  Tree-walk to build MeshCacheData
     // ═══════════════════════════════════════════════════════════════════
 
     /// <summary>Build a MeshCacheData entry for every layer or image node

@@ -75,7 +75,7 @@ public class TTNetwork : KGFObject, IInitializable, INetwork
     broadCast += "\0";
     itsNetworkDiscovery.BroadcastData = broadCast;
 
-    // Handle server restart when network info changes while server is running as host #177
+    // Handle server restart when network info changes while server is running as host
     if (GetNetworkType() == eNetworkType.eHost)
     {
         // While hosting, discovery is restarted so that listeners pick up the new payload.
@@ -223,11 +223,11 @@ public class TTNetwork : KGFObject, IInitializable, INetwork
 
   public void SetNetworkName(string theNetworkName)
   {
-      // The name is locked while this device hosts a private online session (#999).
-      TTNetworkServer bugOnlyHostServer = KGFAccessor.GetObject<TTNetworkServer>();
+      // The name is locked while this device hosts a private online session.
+      TTNetworkServer aHostServer = KGFAccessor.GetObject<TTNetworkServer>();
       // This returns before anything else runs, so a locked name leaves the settings, the
       // broadcast and the session name untouched, and no event fires.
-      if (bugOnlyHostServer != null && bugOnlyHostServer.itsPhotonManager != null && bugOnlyHostServer.itsPhotonManager.IsHostingPrivateSession())
+      if (aHostServer != null && aHostServer.itsPhotonManager != null && aHostServer.itsPhotonManager.IsHostingPrivateSession())
       {
           Debug.Log("[TTNetwork] SetNetworkName ignored — name is locked during a private online session (#999).");
           return;
@@ -241,7 +241,7 @@ public class TTNetwork : KGFObject, IInitializable, INetwork
       if (string.IsNullOrEmpty(trimmedName) || trimmedName == localizedDefaultName)
       {
           // Empty or placeholder text clears the override; the getter supplies the
-          // generated default nickname instead (#999).
+          // generated default nickname instead.
           TTGlobals.ClearSettingNetworkNickname();
           // Also forget the persisted generated default, so a fresh one is generated
           // on the next fetch.

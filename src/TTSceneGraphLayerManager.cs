@@ -743,7 +743,7 @@ public class TTSceneGraphLayerManager : KGFObject, IInitializable, ITickable {
             lLayer.GetMeshes().Clear();
 
             List<TTSceneGraphLine> lLines = new List<TTSceneGraphLine>(lLayer.GetLines());
-            // Phase 2: if bake data was discarded (history mode), replay commands to restore lines
+            // If bake data was discarded (history mode), replay commands to restore lines
             if (lLines.Count == 0) {
                 ReplayLineCommandsForLayer(theLayerID);
                 lLines = new List<TTSceneGraphLine>(lLayer.GetLines());
@@ -769,7 +769,7 @@ public class TTSceneGraphLayerManager : KGFObject, IInitializable, ITickable {
     }
 
     /// <summary>
-    /// Phase 2: Replay stored line-draw commands to recreate live scene graph lines.
+    /// Replay stored line-draw commands to recreate live scene graph lines.
     /// If replayed commands were kept, register them with DataStore so pure-history
     /// layers can restore both their commands and bake data together later.
     /// </summary>
