@@ -135,8 +135,8 @@ public static class SceneDocSerializer
         // Two entries give a first byte of 0xA2 (162), and 162 >> 5 = 5, the CBOR map major type
         // that IsV3Format tests for.
         w.WriteMapHeader(2);
-        w.WriteUInt(1); w.WriteUInt((ulong)VERSION);
-        w.WriteUInt(2);
+        w.WriteUInt(K.VERSION); w.WriteUInt(VERSION);
+        w.WriteUInt(K.ROOTS);
         w.WriteArrayHeader(theRootNodeIDs.Count);
         for (int i = 0; i < theRootNodeIDs.Count; i++)
             WriteNode(w, theRootNodeIDs[i], theDataStore, theBlobStore, referenced, thePreserveInProgressLineGuids, theEmbedImageBlobs);

@@ -260,7 +260,7 @@ public class TTGuiPanelInputResolution : TTGuiControl
             int calculatedWidth = int.Parse(this.itsInputFieldWidth.text);
             int calculatedHeight = int.Parse(this.itsInputFieldHeight.text);
 
-            int maxSize = 15360;
+            int maxSize = TTCommandLine.MaxCanvasSide;
 
             // The maximum is checked first, so a size that breaks both limits only reports the
             // maximum.
@@ -268,7 +268,7 @@ public class TTGuiPanelInputResolution : TTGuiControl
             {
                 TTGuiMessageSystem.AddDynamicMessageStatic(new TTGuiMessage() { itsMessage = "MSG_MaximumResolution" }, maxSize.ToString());
             }
-            else if (calculatedWidth < 100 || calculatedHeight < 100)
+            else if (calculatedWidth < TTCommandLine.MinCanvasSide || calculatedHeight < TTCommandLine.MinCanvasSide)
             {
                 TTGuiMessageSystem.AddDynamicMessageStatic(new TTGuiMessage() { itsMessage = "MSG_MinimumResolution" }, "100");
             }
