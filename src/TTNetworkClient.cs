@@ -218,39 +218,39 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
     /// </summary>
     public void RegisterDataHandlers()
     {
-        itsTCPClient.RegisterHandler(348, OnReceivedClientConnected);
-        itsTCPClient.RegisterHandler(349, OnReceivedClientDisconnected);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_ClientConnected, OnReceivedClientConnected);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_ClientDisconnected, OnReceivedClientDisconnected);
         
-        itsTCPClient.RegisterHandler(360, OnReceivedDrawCommandIncludeFile);
-        itsTCPClient.RegisterHandler(356, OnReceivedDrawCommandCreateGroup);
-        itsTCPClient.RegisterHandler(357, OnReceivedDrawCommandCreateImage);
-        itsTCPClient.RegisterHandler(355, OnReceivedDrawCommandCreateLayer);
-        itsTCPClient.RegisterHandler(358, OnReceivedDrawCommandCreateViewport);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AddDrawCommandIncludeFile, OnReceivedDrawCommandIncludeFile);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AddDrawCommandNodeCreateGroup, OnReceivedDrawCommandCreateGroup);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AddDrawCommandNodeCreateImage, OnReceivedDrawCommandCreateImage);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AddDrawCommandNodeCreateLayer, OnReceivedDrawCommandCreateLayer);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AddDrawCommandNodeCreateViewport, OnReceivedDrawCommandCreateViewport);
 
-        itsTCPClient.RegisterHandler(365, OnReceivedNodeLock);
-        itsTCPClient.RegisterHandler(383, OnReceivedNodesFreeze);
-        itsTCPClient.RegisterHandler(384, OnReceivedCommandBlock);
-        itsTCPClient.RegisterHandler(366, OnReceivedNodeLockActive);
-        itsTCPClient.RegisterHandler(367, OnReceivedNodeBake);
-        itsTCPClient.RegisterHandler(368, OnReceivedTimeSync);
-        itsTCPClient.RegisterHandler(369, OnReceivedAnimationTimesSync);
-        itsTCPClient.RegisterHandler(370, OnReceivedAnimationPlayPause);
-        itsTCPClient.RegisterHandler(372, OnReceivedAnimationStrength);
-        itsTCPClient.RegisterHandler(373, OnReceivedAnimationManualControl);
-        itsTCPClient.RegisterHandler(374, OnReceivedBackgroundColor);
-        itsTCPClient.RegisterHandler(375, OnReceivedAimTrailCreate);
-        itsTCPClient.RegisterHandler(376, OnReceivedAimTrailDestroy);
-        itsTCPClient.RegisterHandler(381, OnReceivedLayerSetPointCount);
-        itsTCPClient.RegisterHandler(382, OnReceivedCanvasChanged);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_NodeLock, OnReceivedNodeLock);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_NodesFreeze, OnReceivedNodesFreeze);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_LineCommandBlock, OnReceivedCommandBlock);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_NodeLockActive, OnReceivedNodeLockActive);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_NodeBake, OnReceivedNodeBake);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_TimeSync, OnReceivedTimeSync);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AnimationsTimeSync, OnReceivedAnimationTimesSync);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AnimationPlayPause, OnReceivedAnimationPlayPause);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AnimationStrengthLinear, OnReceivedAnimationStrength);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AnimationManualControl, OnReceivedAnimationManualControl);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_BackgroundColor, OnReceivedBackgroundColor);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AimTrailCreate, OnReceivedAimTrailCreate);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_AimTrailDestroy, OnReceivedAimTrailDestroy);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_LayerSetPointCount, OnReceivedLayerSetPointCount);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_CanvasChanged, OnReceivedCanvasChanged);
 
-        itsTCPClient.RegisterHandler(250, OnReceivedClientList);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2C_ReplyClientList, OnReceivedClientList);
         
-        itsTCPClient.RegisterHandler(150, OnReceivedBigData);
-        itsTCPClient.RegisterHandler(151, OnReceivedBigData);
-        itsTCPClient.RegisterHandler(148, OnReceivedMessageReveived);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_SendBigDataToAll, OnReceivedBigData);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2AC_SendBigDataToOne, OnReceivedBigData);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2C_MessageReceived, OnReceivedMessageReveived);
         
         itsTCPClient.RegisterHandler(85, OnClientNameChanged);
-        itsTCPClient.RegisterHandler(149, OnReceivedDeckItemRejected);
+        itsTCPClient.RegisterHandler(TTNetwork.NetworkMessageType.S2C_DeckItemRejected, OnReceivedDeckItemRejected);
 
 
     }
@@ -262,38 +262,38 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
     public void RegisterDataHandlersPhoton()
     {
         Debug.Log("RegisterDataHandlersPhoton: ");
-        itsPhotonManager.RegisterHandlerForClient(348, OnReceivedClientConnected);
-        itsPhotonManager.RegisterHandlerForClient(349, OnReceivedClientDisconnected);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.S2AC_ClientConnected, OnReceivedClientConnected);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.S2AC_ClientDisconnected, OnReceivedClientDisconnected);
         
-        itsPhotonManager.RegisterHandlerForClient(60, OnReceivedDrawCommandIncludeFile);
-        itsPhotonManager.RegisterHandlerForClient(56, OnReceivedDrawCommandCreateGroup);
-        itsPhotonManager.RegisterHandlerForClient(57, OnReceivedDrawCommandCreateImage);
-        itsPhotonManager.RegisterHandlerForClient(55, OnReceivedDrawCommandCreateLayer);
-        itsPhotonManager.RegisterHandlerForClient(58, OnReceivedDrawCommandCreateViewport);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AddDrawCommandIncludeFile, OnReceivedDrawCommandIncludeFile);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateGroup, OnReceivedDrawCommandCreateGroup);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateImage, OnReceivedDrawCommandCreateImage);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateLayer, OnReceivedDrawCommandCreateLayer);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateViewport, OnReceivedDrawCommandCreateViewport);
         
-        itsPhotonManager.RegisterHandlerForClient(65, OnReceivedNodeLock);
-        itsPhotonManager.RegisterHandlerForClient(83, OnReceivedNodesFreeze);
-        itsPhotonManager.RegisterHandlerForClient(84, OnReceivedCommandBlock);
-        itsPhotonManager.RegisterHandlerForClient(66, OnReceivedNodeLockActive);
-        itsPhotonManager.RegisterHandlerForClient(67, OnReceivedNodeBake);
-        itsPhotonManager.RegisterHandlerForClient(68, OnReceivedTimeSync);
-        itsPhotonManager.RegisterHandlerForClient(69, OnReceivedAnimationTimesSync);
-        itsPhotonManager.RegisterHandlerForClient(70, OnReceivedAnimationPlayPause);
-        itsPhotonManager.RegisterHandlerForClient(72, OnReceivedAnimationStrength);
-        itsPhotonManager.RegisterHandlerForClient(73, OnReceivedAnimationManualControl);
-        itsPhotonManager.RegisterHandlerForClient(74, OnReceivedBackgroundColor);
-        itsPhotonManager.RegisterHandlerForClient(75, OnReceivedAimTrailCreate);
-        itsPhotonManager.RegisterHandlerForClient(76, OnReceivedAimTrailDestroy);
-        itsPhotonManager.RegisterHandlerForClient(81, OnReceivedLayerSetPointCount);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_NodeLock, OnReceivedNodeLock);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_NodesFreeze, OnReceivedNodesFreeze);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_LineCommandBlock, OnReceivedCommandBlock);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_NodeLockActive, OnReceivedNodeLockActive);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_NodeBake, OnReceivedNodeBake);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_TimeSync, OnReceivedTimeSync);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AnimationTimesSync, OnReceivedAnimationTimesSync);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AnimationsPlayPause, OnReceivedAnimationPlayPause);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AnimationStrengthLinear, OnReceivedAnimationStrength);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AnimationManualControl, OnReceivedAnimationManualControl);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_BackgroundColor, OnReceivedBackgroundColor);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AimTrailCreate, OnReceivedAimTrailCreate);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_AimTrailDestroy, OnReceivedAimTrailDestroy);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_LayerSetPointCount, OnReceivedLayerSetPointCount);
         
         
-        itsPhotonManager.RegisterHandlerForClient(78, OnReceivedBigData);
-        itsPhotonManager.RegisterHandlerForClient(82, OnReceivedCanvasChanged);
-        itsPhotonManager.RegisterHandlerForClient(79, OnReceivedBigData);
-        itsPhotonManager.RegisterHandlerForClient(151, OnReceivedBigData);
-        itsPhotonManager.RegisterHandlerForClient(250, OnReceivedClientList);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_SendBigDataToAll, OnReceivedBigData);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_CanvasChanged, OnReceivedCanvasChanged);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.C2S_SendBigDataToOne, OnReceivedBigData);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.S2AC_SendBigDataToOne, OnReceivedBigData);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.S2C_ReplyClientList, OnReceivedClientList);
         itsPhotonManager.RegisterHandlerForClient(85, OnClientNameChanged);
-        itsPhotonManager.RegisterHandlerForClient(149, OnReceivedDeckItemRejected);
+        itsPhotonManager.RegisterHandlerForClient(TTNetwork.NetworkMessageType.S2C_DeckItemRejected, OnReceivedDeckItemRejected);
     }
     
     /// <summary>
@@ -320,7 +320,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
             // Animation time sync (69) is always compressed before sending, on both transports.
             // OnReceivedAnimationTimesSync always decompresses it, so these two places must stay
             // in step.
-            if (theMessageType == 69)
+            if (theMessageType == TTNetwork.NetworkMessageType.C2S_AnimationTimesSync)
             {
                 byte[] bufferCompressed = CompressionManager.Compress(theBytes);
                 itsPhotonManager.SendData(theMessageType, bufferCompressed, theTargetIPForPhoton, theUseRealtimeQueue);
@@ -332,7 +332,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         }
         else
         {
-            if (theMessageType == 69)
+            if (theMessageType == TTNetwork.NetworkMessageType.C2S_AnimationTimesSync)
             {
                 byte[] bufferCompressed = CompressionManager.Compress(theBytes);
                 itsTCPClient.SendData(theMessageType, bufferCompressed, theMessageGuid);
@@ -845,11 +845,11 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         // send message
         if (itsPhotonManager != null && itsPhotonManager.itsEnablePhoton)
         {
-            itsPhotonManager.SendData(48, bytes, Guid.Empty, false);
+            itsPhotonManager.SendData(TTNetwork.NetworkMessageType.C2S_ClientConnect, bytes, Guid.Empty, false);
         }
         else
         {
-            itsTCPClient.SendData(48, bytes, Guid.Empty);
+            itsTCPClient.SendData(TTNetwork.NetworkMessageType.C2S_ClientConnect, bytes, Guid.Empty);
         }
     }
 
@@ -880,7 +880,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
                 aMessage.itsString = name;
                 NetworkDataConverter aConverter = new NetworkDataConverter();
                 Byte[] bytes = aMessage.GetBytes(aConverter);
-                itsPhotonManager.SendData(85, bytes, Guid.Empty, false);
+                itsPhotonManager.SendData(TTNetwork.NetworkMessageType.C2S_ClientNameChanged, bytes, Guid.Empty, false);
             }
         }
         else
@@ -889,7 +889,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
             aMessage.itsString = name;
             NetworkDataConverter aConverter = new NetworkDataConverter();
             Byte[] bytes = aMessage.GetBytes(aConverter);
-            itsTCPClient.SendData(85, bytes, Guid.Empty);
+            itsTCPClient.SendData(TTNetwork.NetworkMessageType.C2S_ClientNameChanged, bytes, Guid.Empty);
         }
     }
 
@@ -915,7 +915,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
                 aMessage.itsString = $"{theOriginalSenderID};{theDeckItemID};{theReasonCode}";
                 NetworkDataConverter aConverter = new NetworkDataConverter();
                 Byte[] bytes = aMessage.GetBytes(aConverter);
-                itsPhotonManager.SendData(86, bytes, Guid.Empty, false);
+                itsPhotonManager.SendData(TTNetwork.NetworkMessageType.C2S_DeckItemRejected, bytes, Guid.Empty, false);
             }
         }
         else
@@ -924,7 +924,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
             aMessage.itsString = $"{theOriginalSenderID};{theDeckItemID};{theReasonCode}";
             NetworkDataConverter aConverter = new NetworkDataConverter();
             Byte[] bytes = aMessage.GetBytes(aConverter);
-            itsTCPClient.SendData(86, bytes, Guid.Empty);
+            itsTCPClient.SendData(TTNetwork.NetworkMessageType.C2S_DeckItemRejected, bytes, Guid.Empty);
         }
     }
 
@@ -944,13 +944,13 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
 
         if (itsPhotonManager.itsEnablePhoton)
         {
-            itsPhotonManager.SendData(49, bytes, Guid.Empty, false);
+            itsPhotonManager.SendData(TTNetwork.NetworkMessageType.C2S_RequestClientList, bytes, Guid.Empty, false);
         }
         else
         {
             if (itsTCPClient != null)
             {
-                itsTCPClient.SendData(49, bytes, Guid.Empty);
+                itsTCPClient.SendData(TTNetwork.NetworkMessageType.C2S_RequestClientList, bytes, Guid.Empty);
             }
         }
     }
@@ -1259,7 +1259,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
 
         if (theBigData.itsSendToAllTargets)
         {
-            SendMessage(78, theBigData.GetBytes(aConvert),
+            SendMessage(TTNetwork.NetworkMessageType.C2S_SendBigDataToAll, theBigData.GetBytes(aConvert),
                 "Sent C2S_SendBigData to all clients ", "cs", theMessageGuid, Guid.Empty, theUseRealtimeQueue);
         }
         else
@@ -1273,12 +1273,12 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
                     return;
                 }
                 
-                SendMessage(79, theBigData.GetBytes(aConvert),
+                SendMessage(TTNetwork.NetworkMessageType.C2S_SendBigDataToOne, theBigData.GetBytes(aConvert),
                     "Sent C2C_SendBigData to: " + theBigData.itsIPReceiver, "cs", theMessageGuid, aReceiverGuid, theUseRealtimeQueue);
             }
             else
             {
-                SendMessage(79, theBigData.GetBytes(aConvert),
+                SendMessage(TTNetwork.NetworkMessageType.C2S_SendBigDataToOne, theBigData.GetBytes(aConvert),
                     "Sent C2C_SendBigData to: " + theBigData.itsIPReceiver, "cs", theMessageGuid, Guid.Empty, theUseRealtimeQueue);
             }
         }
@@ -1365,7 +1365,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
-        SendMessage(84, itsNetWorkMessageByteArrays.GetBytes(aConverter, true),
+        SendMessage(TTNetwork.NetworkMessageType.C2S_LineCommandBlock, itsNetWorkMessageByteArrays.GetBytes(aConverter, true),
             "Sent C2S_LineCommandBlock ", "cs");
 
         // Replaced with an empty block, not null, so BlockCommands goes straight to its size
@@ -1391,53 +1391,53 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
 
         if (theDrawCommand.GetType() == typeof(TTDrawCommandAnimationAdd))
         {
-            BlockCommands(50, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandAnimationAdd, theDrawCommand.GetBytes(aConverter, true));
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandAnimationDelete))
         {
-            BlockCommands(51, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandAnimationDelete, theDrawCommand.GetBytes(aConverter, true));
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandIncludeFile))
         {
-            SendMessage(60,
+            SendMessage(TTNetwork.NetworkMessageType.C2S_AddDrawCommandIncludeFile,
                 theDrawCommand.GetBytes(new NetworkDataConverter(), true),
                 "Sent C2S_AddDrawCommandIncludeFile ", "cs");
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandLineAddPoint))
         {
-            BlockCommands(52, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineAddPoint, theDrawCommand.GetBytes(aConverter, true));
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandLineFinish))
         {
-            BlockCommands(54, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineFinish, theDrawCommand.GetBytes(aConverter, true));
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandLineInit))
         {
-            BlockCommands(53, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineInit, theDrawCommand.GetBytes(aConverter, true));
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandNodeCreateGroup))
         {
-            SendMessage(56, theDrawCommand.GetBytes(aConverter, true),
+            SendMessage(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateGroup, theDrawCommand.GetBytes(aConverter, true),
                 "Sent C2S_AddDrawCommandNodeCreateGroup: " + theDrawCommand.GetNodeID(), "cs");
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandNodeCreateImage))
         {
-            SendMessage(57, theDrawCommand.GetBytes(aConverter, true),
+            SendMessage(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateImage, theDrawCommand.GetBytes(aConverter, true),
                 "Sent C2S_AddDrawCommandNodeCreateImage ", "cs");
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandNodeCreateLayer))
         {
-            SendMessage(55, theDrawCommand.GetBytes(aConverter, true),
+            SendMessage(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateLayer, theDrawCommand.GetBytes(aConverter, true),
                 "Sent C2S_AddDrawCommandNodeCreateLayer: " + theDrawCommand.GetNodeID(), "cs");
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandNodeCreateViewport))
         {
-            SendMessage(58, theDrawCommand.GetBytes(aConverter, true),
+            SendMessage(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeCreateViewport, theDrawCommand.GetBytes(aConverter, true),
                 "Sent C2S_AddDrawCommandNodeCreateViewport ", "cs");
         }
         else if (theDrawCommand.GetType() == typeof(TTDrawCommandNodeDelete))
         {
-            BlockCommands(59, theDrawCommand.GetBytes(aConverter, true));
+            BlockCommands(TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeDelete, theDrawCommand.GetBytes(aConverter, true));
         }
     }
 
@@ -1543,7 +1543,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsRest = rest;
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(61, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_NodeSyncTransform, aMessage.GetBytes(aConverter));
     }
 
     public void SendNodeSyncAlpha(TTSceneGraphNode theNode)
@@ -1558,7 +1558,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsAlpha = theNode.GetAlphaLocal();
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(62, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_NodeSyncAlpha, aMessage.GetBytes(aConverter));
     }
 
     public void SendNodeSyncDepth(TTSceneGraphNode theNode)
@@ -1573,7 +1573,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsDepth = theNode.GetDepth();
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(63, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_NodeSyncDepth, aMessage.GetBytes(aConverter));
     }
 
     public void SendNodeSyncAnimationSpeed(TTSceneGraphAnimation theAnimation)
@@ -1588,7 +1588,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsAnimationSpeed = theAnimation.GetAnimationSpeedLocal();
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(64, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_NodeSyncAnimationSpeed, aMessage.GetBytes(aConverter));
     }
 
     public void EnqueueLayerSetPointCount(TTSceneGraphLayer theLayer)
@@ -1616,7 +1616,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsPointCount = thePointCount;
         
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        SendMessage(81, aMessage.GetBytes(aConverter), "Sent C2S_LayerSetPointCount ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_LayerSetPointCount, aMessage.GetBytes(aConverter), "Sent C2S_LayerSetPointCount ", "cs");
     }
 
     public void SendNodesFreeze(List<TTSceneGraphNode> theNodes, bool theFreeze)
@@ -1641,7 +1641,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(83, aMessage.GetBytes(aConverter), "Sent C2S_NodesFreeze ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_NodesFreeze, aMessage.GetBytes(aConverter), "Sent C2S_NodesFreeze ", "cs");
     }
     private List<TTSceneGraphNode> itsPendingNodesLock;
     private bool itsPendingNodesLockDirty;
@@ -1758,7 +1758,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(65, aMessage.GetBytes(aConverter), "Sent C2S_NodeLock ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_NodeLock, aMessage.GetBytes(aConverter), "Sent C2S_NodeLock ", "cs");
     }
 
     // this method assumes that nobody will ever send the content of a group and the group itself in the same message (lock/unlock)!
@@ -1805,7 +1805,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(66, aMessage.GetBytes(aConverter), "Sent C2S_NodeLockActive ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_NodeLockActive, aMessage.GetBytes(aConverter), "Sent C2S_NodeLockActive ", "cs");
     }
     public void SendNodeBake(Guid theNodeID, bool theBake)
     {
@@ -1821,7 +1821,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(67, aMessage.GetBytes(aConverter), "Sent C2S_NodeBake ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_NodeBake, aMessage.GetBytes(aConverter), "Sent C2S_NodeBake ", "cs");
     }
 
     public void SendCanvasChanged(int theCanvasWidth, float theCanvasAspect)
@@ -1836,7 +1836,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsCanvasAspect = theCanvasAspect;
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        SendMessage(82, aMessage.GetBytes(aConverter), "Sent C2S_CanvasChanged ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_CanvasChanged, aMessage.GetBytes(aConverter), "Sent C2S_CanvasChanged ", "cs");
     }
 
     public void SendTimeSync(float theTime)
@@ -1852,7 +1852,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(68, aMessage.GetBytes(aConverter), "Sent C2S_TimeSync ", "crs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_TimeSync, aMessage.GetBytes(aConverter), "Sent C2S_TimeSync ", "crs");
     }
 
     /// <summary>
@@ -1918,7 +1918,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsAnimationTimes = theAnimationTimes;
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        SendMessage(69, aMessage.GetBytes(aConverter), null, "crs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AnimationTimesSync, aMessage.GetBytes(aConverter), null, "crs");
     }
 
 
@@ -1947,7 +1947,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(69, aMessage.GetBytes(aConverter), "Sent C2S_AnimationTimesSync ", "crs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AnimationTimesSync, aMessage.GetBytes(aConverter), "Sent C2S_AnimationTimesSync ", "crs");
     }
     public void SendAnimationPlayPause(List<TTSceneGraphAnimations> theAnimationNodes, bool thePlay)
     {
@@ -1970,7 +1970,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(70, aMessage.GetBytes(aConverter), "Sent C2S_AnimationTimesSync ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AnimationsPlayPause, aMessage.GetBytes(aConverter), "Sent C2S_AnimationTimesSync ", "cs");
     }
 
     public void SendAnimationOffset(List<TTSceneGraphAnimation> theAnimations)
@@ -1998,7 +1998,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsOffsets = aOffsets;
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(71, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_AnimationsOffset, aMessage.GetBytes(aConverter));
     }
 
     public void EnqueueLinearAnimationStrength(TTSceneGraphAnimations theAnimationsNode)
@@ -2027,7 +2027,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         aMessage.itsStrength = theAnimationsNode.GetLinearAnimationStrength();
 
         NetworkDataConverter aConverter = new NetworkDataConverter();
-        BlockCommands(72, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_AnimationStrengthLinear, aMessage.GetBytes(aConverter));
     }
 
     public void SendAnimationManualControl(List<TTSceneGraphAnimations> theAnimationNodes)
@@ -2050,7 +2050,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(73, aMessage.GetBytes(aConverter), "Sent C2S_AnimationManualControl ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AnimationManualControl, aMessage.GetBytes(aConverter), "Sent C2S_AnimationManualControl ", "cs");
     }
 
     public void SendChangeBackgroundColor(Color theColor)
@@ -2066,7 +2066,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(74, aMessage.GetBytes(aConverter), "Sent C2S_BackgroundColor ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_BackgroundColor, aMessage.GetBytes(aConverter), "Sent C2S_BackgroundColor ", "cs");
     }
     
     public void SendAimTrailCreate(int theFingerID)
@@ -2083,7 +2083,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        SendMessage(75, aMessage.GetBytes(aConverter), "Sent C2S_AimTrailCreate ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AimTrailCreate, aMessage.GetBytes(aConverter), "Sent C2S_AimTrailCreate ", "cs");
     }
     
     public void SendAimTrailDestroy(int theFingerID)
@@ -2100,7 +2100,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
         
 
-        SendMessage(76, aMessage.GetBytes(aConverter), "Sent C2S_AimTrailDestroy ", "cs");
+        SendMessage(TTNetwork.NetworkMessageType.C2S_AimTrailDestroy, aMessage.GetBytes(aConverter), "Sent C2S_AimTrailDestroy ", "cs");
     }
 
     public void SendAimTrailSetPosition(int theFingerID, Vector3 thePosition, Color theColor)
@@ -2122,7 +2122,7 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
         NetworkDataConverter aConverter = new NetworkDataConverter();
 
 
-        BlockCommands(77, aMessage.GetBytes(aConverter));
+        BlockCommands(TTNetwork.NetworkMessageType.C2S_AimTrailSetPosition, aMessage.GetBytes(aConverter));
     }
 
     public void SendNodeDuplicate(string theNodeID, List<string> theOldGuids, List<string> theNewGuids)
@@ -2524,55 +2524,55 @@ public class TTNetworkClient : KGFObject, IInitializable, ITickable
 
         // The type numbers must match what BlockCommands was called with on the sending side.
         // Unlisted types are ignored.
-        if (theType == 52)
+        if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineAddPoint)
         {
             OnReceivedDrawCommandLineAddPoint(aBuffer);
         }
-        else if (theType == 54)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineFinish)
         {
             OnReceivedDrawCommandLineFinish(aBuffer);
         }
-        else if (theType == 53)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandLineInit)
         {
             OnReceivedDrawCommandLineInit(aBuffer);
         }
-        else if (theType == 61)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_NodeSyncTransform)
         {
             OnReceivedNodeSyncTransform(aBuffer);
         }
-        else if (theType == 64)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_NodeSyncAnimationSpeed)
         {
             OnReceivedNodeSyncAnimationSpeed(aBuffer);
         }
-        else if (theType == 71)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AnimationsOffset)
         {
             OnReceivedAnimationOffset(aBuffer);
         }
-        else if (theType == 62)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_NodeSyncAlpha)
         {
             OnReceivedNodeSyncAlpha(aBuffer);
         }
-        else if (theType == 63)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_NodeSyncDepth)
         {
             OnReceivedNodeSyncDepth(aBuffer);
         }
-        else if (theType == 50)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandAnimationAdd)
         {
             OnReceivedDrawCommandAnimationAdd(aBuffer);
         }
-        else if (theType == 51)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandAnimationDelete)
         {
             OnReceivedDrawCommandAnimationDelete(aBuffer);
         }
-        else if (theType == 59)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AddDrawCommandNodeDelete)
         {
             OnReceivedDrawCommandNodeDelete(aBuffer);
         }
-        else if (theType == 77)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AimTrailSetPosition)
         {
             OnReceivedAimTrailSetPosition(aBuffer);
         }
-        else if (theType == 72)
+        else if (theType == TTNetwork.NetworkMessageType.C2S_AnimationStrengthLinear)
         {
             OnReceivedAnimationStrength(aBuffer);
         }

@@ -37,7 +37,7 @@ public static class ZALTATRATransmissionProtocol
     {
         // The payload is only the 2-byte type with no data, which is exactly the shape IsKeepAlive
         // checks for.
-        byte[] payload = BitConverter.GetBytes((short)87);
+        byte[] payload = BitConverter.GetBytes((short)TTNetwork.NetworkMessageType.C2S_KeepAlive);
         DataPackage package = new DataPackage();
         package.Header = new Header
         {
@@ -53,7 +53,7 @@ public static class ZALTATRATransmissionProtocol
         // The length must be exactly 2. A message of this type with extra data is delivered as
         // normal data.
         return thePackage.Payload != null && thePackage.Payload.Length == 2 &&
-            BitConverter.ToInt16(thePackage.Payload, 0) == 87;
+            BitConverter.ToInt16(thePackage.Payload, 0) == TTNetwork.NetworkMessageType.C2S_KeepAlive;
     }
 
     public struct Header
