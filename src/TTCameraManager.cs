@@ -192,7 +192,7 @@ public class TTCameraManager : KGFObject, IInitializable, ICameraManager
     private RenderTexture CreateMainDisplayRenderTexture(string name, int antiAliasing)
     {
         // Sized to the screen at creation time; a later resolution change does not resize it.
-        RenderTexture theRenderTexture = new RenderTexture ( (int)Screen.width, (int)Screen.height, 24 );
+        RenderTexture theRenderTexture = new RenderTexture ( Screen.width, Screen.height, 24 );
         
         theRenderTexture.format = RenderTextureFormat.ARGB32;
         
@@ -259,7 +259,7 @@ public class TTCameraManager : KGFObject, IInitializable, ICameraManager
         itsCameraSelectionTexture = new Texture2D(itsSelectionCameraResolution, itsSelectionCameraResolution, TextureFormat.ARGB32, false);
         
         // Create the selection camera tool
-        GameObject theGameObject = (GameObject)Instantiate(itsSelectionBoxCameraPrefab, new Vector3(0f, 0f, itsCameraGraphicsTransform.position.z), Quaternion.identity, transform);
+        GameObject theGameObject = Instantiate(itsSelectionBoxCameraPrefab, new Vector3(0f, 0f, itsCameraGraphicsTransform.position.z), Quaternion.identity, transform);
         itsCameraSelection = theGameObject.GetComponent<Camera>();
         
         if (itsCameraSelection != null)
@@ -391,8 +391,7 @@ public class TTCameraManager : KGFObject, IInitializable, ICameraManager
     // Calculates a camera clip rectangle into a screen location
     void RecalculateCameraRectangles()
     {
-        Rect theClientRect = itsData.GetClientRect();
-        SetScreenArea(theClientRect);
+        SetScreenArea(itsData.GetClientRect());
     }
 
     // Called when fullscreen begins

@@ -1024,9 +1024,8 @@ public class TTDataStore : KGFObject, IInitializable
 
         TTLifecycle.TickAll();
 
-        // The cast to UnityEngine.Object uses Unity's null check, which also treats a destroyed
-        // texture as null.
-        if ((UnityEngine.Object)itsLoadDeckPreview != null)
+        // Texture2D uses Unity's null check, which also treats a destroyed texture as null.
+        if (itsLoadDeckPreview != null)
         {
             itsSnapShotManager.SeedSnapshotFromTexture(newID, itsLoadDeckPreview);
             // The preview seeds the snapshot of exactly one load and is dropped afterwards.

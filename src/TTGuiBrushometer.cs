@@ -270,8 +270,7 @@ public class TTGuiBrushometer : TTGuiButtonLongEvent, ITickable
 
 		if (itsDownPointers.Count == 1 || itsDownPointers.Count == 2)
 		{
-			float aWidthScreen = itsWidthScreen;
-			aDifference /= aWidthScreen;
+			aDifference /= itsWidthScreen;
 
 			float aFactor = itsCurveBrush.Evaluate(Mathf.Abs(aDifference));
 			aFactor *= itsSensitivityBrush;

@@ -262,7 +262,7 @@ public class TTGuiButton : TTGuiControl, IBeginDragHandler, IEndDragHandler, IIn
         Vector2 aTotalMotion = theData.position - theData.pressPosition;
         // Movement limit is one thirtieth of the screen width, for example 36 pixels on a 1080
         // wide screen.
-        float aThreshold = (float)UnityEngine.Screen.width / 30f; // 1/30th is probably none, but using for prototyping
+        float aThreshold = UnityEngine.Screen.width / 30f; // 1/30th is probably none, but using for prototyping
         // if the pointer was moved too far from its down position do not send the release 
         if (theData.dragging && (Mathf.Abs(aTotalMotion.x) > aThreshold || Mathf.Abs(aTotalMotion.y) > aThreshold) && anWasPressed == false) {
             return;

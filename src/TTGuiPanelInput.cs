@@ -383,7 +383,6 @@ public class TTGuiPanelInput : TTGuiControl, IInitializable, IInputPanel
 
     void OnValueChanged(string value)
     {
-        string lThroughUnityEventOL = itsInputField.text;
-        itsInputField.text = lThroughUnityEventOL + "1";
+        itsInputField.text += "1";
     }
 }

@@ -694,17 +694,17 @@ public class TTLineMeshHandler : UnityEngine.Object
         itsBakeColors = new List<Color>(vertexCount);
         itsBakeTriangles = new List<int>((vertexCount - 1) * 3);
 
-        Color itsColor = new Color(thePoint.itsColor.r, thePoint.itsColor.g, thePoint.itsColor.b, thePoint.itsColor.a);
+        Color aColor = thePoint.itsColor;
 
         itsBakeVertices.Add(thePoint.itsPosition);
-        itsBakeColors.Add(itsColor);
+        itsBakeColors.Add(aColor);
         float angleStep = 360.0f / pointCount * Mathf.Deg2Rad;
         for (int point = 1; point <= pointCount; point++)
         {
             float y = Mathf.Sin(point * angleStep) * thePoint.itsThickness / 2.0f;
             float x = Mathf.Cos(point * angleStep) * thePoint.itsThickness / 2.0f;
             itsBakeVertices.Add(new Vector3(x, y, 0.0f) + thePoint.itsPosition);
-            itsBakeColors.Add(itsColor);
+            itsBakeColors.Add(aColor);
         }
         for (int index = 0; index < vertexCount - 2; index++)
         {

@@ -354,7 +354,7 @@ public class TTSceneGraphCameraManager : KGFObject, IInitializable, ISceneGraphC
         }
 
         // Only the server broadcasts its canvas, so clients do not echo settings back to peers.
-        if((int)Locator.Resolve<INetwork>().GetNetworkType() == (int)TTNetwork.eNetworkType.eHost)
+        if(Locator.Resolve<INetwork>().GetNetworkType() == TTNetwork.eNetworkType.eHost)
         {
             itsNetworkClient.SendCanvasChanged(canvasResolution, canvasAspect);
         }

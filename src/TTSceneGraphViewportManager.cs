@@ -136,7 +136,7 @@ public class TTSceneGraphViewportManager : KGFObject, IInitializable, IViewportM
         theDrawNode.Init(theNodeID, theRecordingID, theAnimationsID, Vector3.zero, 1f, Quaternion.identity, 0, 1f, 1f, canvasWidth, canvasAspect, 0, 0, itsDisplayIDNone);
 
         // The server passes different flags to AddDrawCommand than standalone or client use.
-        if ((int)itsNetwork.GetNetworkType() == (int)TTNetwork.eNetworkType.eHost)
+        if (itsNetwork.GetNetworkType() == TTNetwork.eNetworkType.eHost)
         {
             itsDataStore.AddDrawCommand(theDrawNode, false, true);
         }
