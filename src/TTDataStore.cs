@@ -1036,7 +1036,7 @@ public class TTDataStore : KGFObject, IInitializable
         return newID;
     }
 
-    public int FindInxedOfLastNotFinishedLine(List<TTDrawCommandBase> theDrawCommands)
+    public int FindIndexOfLastNotFinishedLine(List<TTDrawCommandBase> theDrawCommands)
     {
         Dictionary<Guid, int> activeLines = null;
         for (int i = 0; i < theDrawCommands.Count; i++)
@@ -1104,7 +1104,7 @@ public class TTDataStore : KGFObject, IInitializable
         try
         {
             // commands of lines that are still being drawn are processed as live commands
-            int wIndexOfLastNotFinishedLine = FindInxedOfLastNotFinishedLine(theDrawCommands);
+            int wIndexOfLastNotFinishedLine = FindIndexOfLastNotFinishedLine(theDrawCommands);
             for (int wIndex = 0; wIndex < theDrawCommands.Count; wIndex++)
             {
                 TTDrawCommandBase wCommand = theDrawCommands[wIndex];
