@@ -14,9 +14,9 @@ public class TTGuiCanvasFlip : KGFObject
 		TTGlobals.UI.Unsubscribe(HandleSettingChanged);
 	}
 
-	void HandleSettingChanged(TTSetting arg2)
+	void HandleSettingChanged(TTSetting theSetting)
 	{
-		if (arg2 == TTSetting.LeftHanded)
+		if (theSetting == TTSetting.LeftHanded)
 		{
 			UpdateFlipState();
 		}

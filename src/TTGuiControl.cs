@@ -559,10 +559,10 @@ public partial class TTGuiControl : TTGuiGestureHandler
 
     #region Settings
 
-    protected virtual void HandleSettingChanged(TTSetting arg2)
+    protected virtual void HandleSettingChanged(TTSetting theSetting)
     {
-        HandleEventSettingsChanged(this, arg2);
-        switch(arg2)
+        HandleEventSettingsChanged(this, theSetting);
+        switch(theSetting)
         {
             case TTSetting.LeftHanded:
                 {

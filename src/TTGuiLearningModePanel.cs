@@ -144,16 +144,16 @@ public class TTGuiLearningModePanel : TTGuiControl
         TTGlobals.SetSetting(TTSetting.LearningMode, false);
     }
 
-    protected override void HandleSettingChanged(TTSetting arg2)
+    protected override void HandleSettingChanged(TTSetting theSetting)
     {
-        base.HandleSettingChanged(arg2);
+        base.HandleSettingChanged(theSetting);
 
         // Settings may change before OnGuiStarted has run; without data there is nothing to
         // update.
         if (itsData == null)
             return;
 
-        switch (arg2)
+        switch (theSetting)
         {
             case TTSetting.LearningMode:
                 UpdateState(true);

@@ -28,11 +28,11 @@ public class TTGuiMenuBackground : TTGuiControl
         itsNetworkClient = KGFAccessor.GetObject<TTNetworkClient>();
     }
 
-    protected override void HandleSettingChanged(TTSetting arg2)
+    protected override void HandleSettingChanged(TTSetting theSetting)
     {
-        base.HandleSettingChanged(arg2);
+        base.HandleSettingChanged(theSetting);
 
-        if (arg2 == TTSetting.IsPro)
+        if (theSetting == TTSetting.IsPro)
         {
             // The pickers swap only when the pro setting changes, so their first state comes from
             // the scene.

@@ -311,9 +311,9 @@ public class TTGuiMenuExternalDisplay : TTGuiControl
 
     #region Event Handlers
 
-    protected override void HandleEventSettingsChanged(object arg1, TTSetting theSetting)
+    protected override void HandleEventSettingsChanged(object theSender, TTSetting theSetting)
     {
-        base.HandleEventSettingsChanged(arg1, theSetting);
+        base.HandleEventSettingsChanged(theSender, theSetting);
 
         if (theSetting == TTSetting.ExternalDisplayMode)
         {

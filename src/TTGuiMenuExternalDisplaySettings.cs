@@ -231,9 +231,9 @@ public class TTGuiMenuExternalDisplaySettings : TTGuiControl
 	/// Only external display mode and demo mode changes refresh labels. Display-count changes come
 	/// through the display manager events instead.
 	/// </summary>
-	protected override void HandleEventSettingsChanged(object arg1, TTSetting theSetting)
+	protected override void HandleEventSettingsChanged(object theSender, TTSetting theSetting)
 	{
-		base.HandleEventSettingsChanged(arg1, theSetting);
+		base.HandleEventSettingsChanged(theSender, theSetting);
 		if (theSetting == TTSetting.ExternalDisplayMode)
 		{
 			UpdateDestinationButtonLabel();

@@ -156,9 +156,9 @@ public class TTGuiMenuGraphicsSettingsCanvasFormat : TTGuiControl
     /// Exactly one size button ends up toggled: auto wins over any size, otherwise a preset match,
     /// and anything else counts as custom.
     /// </summary>
-    protected override void HandleEventSettingsChanged(object arg1, TTSetting theSetting)
+    protected override void HandleEventSettingsChanged(object theSender, TTSetting theSetting)
     {
-        base.HandleEventSettingsChanged(arg1, theSetting);
+        base.HandleEventSettingsChanged(theSender, theSetting);
 
         if (theSetting == TTSetting.CanvasResolution || theSetting == TTSetting.CanvasResolutionAuto)
         {

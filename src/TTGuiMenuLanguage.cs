@@ -150,9 +150,9 @@ public class TTGuiMenuLanguage : TTGuiControl
     /// every other stored language, including French, Italian, Arabic and the rest, lights the EN
     /// button and uses English.
     /// </summary>
-    protected override void HandleEventSettingsChange(object arg1, TTSetting theSetting)
+    protected override void HandleEventSettingsChange(object theSender, TTSetting theSetting)
     {
-        base.HandleEventSettingsChange(arg1, theSetting);
+        base.HandleEventSettingsChange(theSender, theSetting);
 
         if (theSetting == TTSetting.Language)
         {

@@ -178,12 +178,12 @@ public class TTGuiMenuMain : TTGuiControl
         }
     }
 
-    protected override void HandleEventSettingsChanged(object arg1, TTSetting arg2)
+    protected override void HandleEventSettingsChanged(object theSender, TTSetting theSetting)
     {
-        base.HandleEventSettingsChanged(arg1, arg2);
+        base.HandleEventSettingsChanged(theSender, theSetting);
 
         // Update Pro/Basic icon
-        if (arg2 == TTSetting.IsPro)
+        if (theSetting == TTSetting.IsPro)
         {
             // The icon follows TTGlobals.GetIsPro, not the IsPro setting directly.
             if (!TTGlobals.GetIsPro())

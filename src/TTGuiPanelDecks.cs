@@ -116,17 +116,17 @@ public class TTGuiPanelDecks : TTGuiControl
     /// Pro changes affect both the visibility and the add limit, so the selected deck is reselected
     /// and the buttons recomputed.
     /// </summary>
-    protected override void HandleSettingChanged(TTSetting arg2)
+    protected override void HandleSettingChanged(TTSetting theSetting)
     {
-        base.HandleSettingChanged(arg2);
+        base.HandleSettingChanged(theSetting);
 
         // Settings can change before OnGuiStarted has resolved itsData.
         if (itsData == null)
         {
             return;
         }
-        if (arg2 == TTSetting.IsPro
-            || arg2 == TTSetting.PurchasedPro)
+        if (theSetting == TTSetting.IsPro
+            || theSetting == TTSetting.PurchasedPro)
         {
             RefreshVisibility();
             TTDeck lSelectedDeck = itsTTDeckList.GetSelectedDeck();

@@ -148,11 +148,11 @@ public class TTGuiPanelInspectorPaint : TTGuiControl
         _colorPickToggle.Reset();
     }
 
-    protected override void HandleSettingChanged(TTSetting arg2)
+    protected override void HandleSettingChanged(TTSetting theSetting)
     {
-        base.HandleSettingChanged(arg2);
+        base.HandleSettingChanged(theSetting);
 
-        if (arg2 == TTSetting.IsPro)
+        if (theSetting == TTSetting.IsPro)
         {
             UpdateSimpleMode();
         }

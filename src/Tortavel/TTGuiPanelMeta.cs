@@ -139,16 +139,16 @@ namespace Tortavel
             itsGui.SetFullscreen(true);
         }
 
-        protected override void HandleSettingChanged(TTSetting arg2)
+        protected override void HandleSettingChanged(TTSetting theSetting)
         {
-            base.HandleSettingChanged(arg2);
+            base.HandleSettingChanged(theSetting);
             // Settings can change before OnGuiStarted has resolved the data object; refreshing
             // then would dereference null.
             if (itsData == null)
             {
                 return;
             }
-            if (arg2 == TTSetting.IsPro || arg2 == TTSetting.PurchasedPro)
+            if (theSetting == TTSetting.IsPro || theSetting == TTSetting.PurchasedPro)
             {
                 this.RefreshVisibility();
             }
