@@ -107,7 +107,7 @@ public class TTGuiPanelDecks : TTGuiControl
         return lDeck.GetDeckItems().Count + itsSceneGraph.GetSceneGraphRootNodesSelected().Count <= 10;
     }
 
-    void HanldeEventSelectionChanged(int theInt)
+    void HanldeEventSelectionChanged(int theSelectedRootCount)
     {
         AdaptButtonState();
     }
