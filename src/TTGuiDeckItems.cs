@@ -76,14 +76,14 @@ public class TTGuiDeckItems : TTGuiButton
         {
             // Normalized units per second, so at 0.5 a full scroll from bottom to top takes two
             // seconds.
-            float itsMovementSpeed = 0.5f;
+            float aMovementSpeed = 0.5f;
             if(RectTransformUtility.RectangleContainsScreenPoint(itsScrollStarterTop, itsClonePositionInScreenSpace))
             {
-                itsScrollRect.verticalNormalizedPosition += Time.deltaTime * itsMovementSpeed;
+                itsScrollRect.verticalNormalizedPosition += Time.deltaTime * aMovementSpeed;
             }
             else if (RectTransformUtility.RectangleContainsScreenPoint(itsScrollStarterBottom, itsClonePositionInScreenSpace))
             {
-                itsScrollRect.verticalNormalizedPosition -= Time.deltaTime * itsMovementSpeed;
+                itsScrollRect.verticalNormalizedPosition -= Time.deltaTime * aMovementSpeed;
             }
 
             // Clamped so repeated frames over a starter never push the scroll position outside
@@ -99,7 +99,7 @@ public class TTGuiDeckItems : TTGuiButton
     public void RefreshButtons(List<TTDeckItem> theListOfDeckItems, bool theKeepPosition = false)
     {
         //Remove old stuff
-        float itsScrollRectVerticalNormalizedPosition = itsScrollRect.verticalNormalizedPosition;
+        float aScrollRectVerticalNormalizedPosition = itsScrollRect.verticalNormalizedPosition;
         // Old items are dropped from all not-to-lock lists before destruction so no destroyed
         // control stays registered there.
         foreach (TTGuiDeckItem lDeckItem in itsDeckItems)
@@ -119,32 +119,31 @@ public class TTGuiDeckItems : TTGuiButton
             return;
         }
 
-        // Despite the names, these values are laid out along the vertical axis from the top edge.
-        float itsSpacing = 0;
-        float itsXPosition = 0f;
-        float itsWidthSingleDeckItem = itsDeckItemTemplate.GetComponent<RectTransform>().rect.width;
+        float aSpacing = 0;
+        float aTopInset = 0f;
+        float aItemExtent = itsDeckItemTemplate.GetComponent<RectTransform>().rect.width;
         int deckItemCount = 0;
         bool restrictDeckItems = ShouldRestrictDeckItems(theListOfDeckItems);
 
-        foreach (TTDeckItem itsDI in theListOfDeckItems)
+        foreach (TTDeckItem aDeckItem in theListOfDeckItems)
         {                        
             TTGuiDeckItem deckItemGui = Instantiate(itsDeckItemTemplate);
             TTLifecycle.StartGuiControl(deckItemGui);
             deckItemGui.gameObject.SetActive(true);
             deckItemGui.SetScrollRect(itsScrollRect);
-            deckItemGui.SetDeckItem(itsDI);
+            deckItemGui.SetDeckItem(aDeckItem);
 
-            RectTransform itsDeckItemRectTransform = deckItemGui.gameObject.GetComponent<RectTransform>();
-            itsDeckItemRectTransform.SetParent(itsRectTransformScrollviewContent.GetRectTransform(), false);
-            itsDeckItemRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsXPosition, itsWidthSingleDeckItem);
+            RectTransform aDeckItemRectTransform = deckItemGui.gameObject.GetComponent<RectTransform>();
+            aDeckItemRectTransform.SetParent(itsRectTransformScrollviewContent.GetRectTransform(), false);
+            aDeckItemRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, aTopInset, aItemExtent);
             
-            KGFUtility.SetScaleRecursively(itsDeckItemRectTransform, Vector3.one);
-            KGFUtility.SetLPZ(itsDeckItemRectTransform, 0);                        
+            KGFUtility.SetScaleRecursively(aDeckItemRectTransform, Vector3.one);
+            KGFUtility.SetLPZ(aDeckItemRectTransform, 0);                        
                 
             itsDeckItems.Add(deckItemGui);
             deckItemCount++;
 
-            itsXPosition = itsXPosition + itsWidthSingleDeckItem + itsSpacing;
+            aTopInset = aTopInset + aItemExtent + aSpacing;
             itsButtonToNotLock.Add(deckItemGui);
             itsButtonSelect.GetControlsNotToLock().Add(deckItemGui);
             itsButtonSelectBasic.GetControlsNotToLock().Add(deckItemGui);
@@ -155,29 +154,29 @@ public class TTGuiDeckItems : TTGuiButton
 
         // Content height matches what was built: with width 100 and spacing 0, 10 items give 1000
         // in restricted mode, 25 items give 2500 otherwise.
-        float totalWidthRestricted = 10 * itsWidthSingleDeckItem + 11 * itsSpacing;
-        float totalWidthNormal = theListOfDeckItems.Count * itsWidthSingleDeckItem + (theListOfDeckItems.Count + 1) * itsSpacing;
-        float totalWidth = restrictDeckItems ? totalWidthRestricted : totalWidthNormal;
+        float aTotalHeightRestricted = 10 * aItemExtent + 11 * aSpacing;
+        float aTotalHeightNormal = theListOfDeckItems.Count * aItemExtent + (theListOfDeckItems.Count + 1) * aSpacing;
+        float aTotalHeight = restrictDeckItems ? aTotalHeightRestricted : aTotalHeightNormal;
 
         // Content taller than the panel is sized to fit so it scrolls; otherwise it fills the
         // space between the toolbar slots.
-        if (totalWidth > (GetRectTransform().rect.height))
+        if (aTotalHeight > (GetRectTransform().rect.height))
         {
-            itsRectTransformScrollviewContent.GetRectTransform().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0, totalWidth);
+            itsRectTransformScrollviewContent.GetRectTransform().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, 0, aTotalHeight);
         }
         else
         {
-            float itsEndPos = itsCanvasScaler.referenceResolution.y;
-            float itsStartPosWhenNotPro = 170f; // Slots of toolbar have to fit in
+            float aEndPos = itsCanvasScaler.referenceResolution.y;
+            float aToolbarSlotsHeight = 170f; // Slots of toolbar have to fit in
 
-            float itsStartPos = TTProductIdentity.HasProEntitlement
+            float aStartPos = TTProductIdentity.HasProEntitlement
                 ? 170f
                 : 0f;
             // With a reference height of 1080, pro gives 1080 - 170 - 170 = 740 starting at 170;
             // otherwise 910 starting at 0.
-            float itsNewHeight = itsEndPos - itsStartPos - itsStartPosWhenNotPro;
+            float aNewHeight = aEndPos - aStartPos - aToolbarSlotsHeight;
 
-            itsRectTransformScrollviewContent.GetRectTransform().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsStartPos, itsNewHeight);
+            itsRectTransformScrollviewContent.GetRectTransform().SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, aStartPos, aNewHeight);
         }                
         DeselectAllDeckItems();
 
@@ -185,7 +184,7 @@ public class TTGuiDeckItems : TTGuiButton
         // content has been resized.
         if (theKeepPosition)
         {
-            itsScrollRect.verticalNormalizedPosition = itsScrollRectVerticalNormalizedPosition;
+            itsScrollRect.verticalNormalizedPosition = aScrollRectVerticalNormalizedPosition;
         }
     }
 
@@ -217,9 +216,9 @@ public class TTGuiDeckItems : TTGuiButton
 
     void DeselectAllDeckItems()
     {
-        foreach (TTGuiDeckItem itsDeckItem in itsDeckItems)
+        foreach (TTGuiDeckItem aDeckItem in itsDeckItems)
         {
-            itsDeckItem.SetToggled(false);
+            aDeckItem.SetToggled(false);
         }
         itsDeckItemsSelected.Clear();
         // Raised even when nothing was selected, so listeners always receive the now empty
@@ -266,11 +265,11 @@ public class TTGuiDeckItems : TTGuiButton
     {
         if (!itsData.GetSelectActive())
         {
-            foreach (TTGuiDeckItem itsDeckItem in itsDeckItems)
+            foreach (TTGuiDeckItem aDeckItem in itsDeckItems)
             {
-                if (itsDeckItem != theGuiDeckItem)
+                if (aDeckItem != theGuiDeckItem)
                 {                    
-                    itsDeckItem.SetToggled(false);
+                    aDeckItem.SetToggled(false);
                 }
             }
 
@@ -324,11 +323,11 @@ public class TTGuiDeckItems : TTGuiButton
         // contains it, unless another finger is still dragging its clone.
         if (itsClone == null)
             itsSelectedDeckItem = null;
-        foreach (TTGuiDeckItem itsDeckItem in itsDeckItems)
+        foreach (TTGuiDeckItem aDeckItem in itsDeckItems)
         {
-            if (RectTransformUtility.RectangleContainsScreenPoint(itsDeckItem.GetRectTransform(), theData.position))
+            if (RectTransformUtility.RectangleContainsScreenPoint(aDeckItem.GetRectTransform(), theData.position))
             {
-                itsSelectedDeckItem = itsDeckItem;
+                itsSelectedDeckItem = aDeckItem;
             }
         }
     }
@@ -339,16 +338,16 @@ public class TTGuiDeckItems : TTGuiButton
     /// </summary>
     bool GetElementInsideScrollview(PointerEventData theData)
     {   
-        float itsWidth = itsDeckItemTemplate.GetRectTransform().rect.width;        
-        Vector2 itsCornerLeft = theData.position;
-        Vector2 itsCornerRight = theData.position;
+        float aWidth = itsDeckItemTemplate.GetRectTransform().rect.width;        
+        Vector2 aCornerLeft = theData.position;
+        Vector2 aCornerRight = theData.position;
 
         //Calculate Screenspace UI units
-        float itsWidthConvert = ((itsWidth / itsCanvasScaler.referenceResolution.y) * Screen.height);
-        itsCornerLeft.x += itsWidthConvert / 2;
-        itsCornerRight.x -= itsWidthConvert / 2;
+        float aWidthConvert = ((aWidth / itsCanvasScaler.referenceResolution.y) * Screen.height);
+        aCornerLeft.x += aWidthConvert / 2;
+        aCornerRight.x -= aWidthConvert / 2;
         
-        return RectTransformUtility.RectangleContainsScreenPoint(GetRectTransform(), itsCornerRight) || RectTransformUtility.RectangleContainsScreenPoint(GetRectTransform(), itsCornerLeft); ;
+        return RectTransformUtility.RectangleContainsScreenPoint(GetRectTransform(), aCornerRight) || RectTransformUtility.RectangleContainsScreenPoint(GetRectTransform(), aCornerLeft); ;
     }
 
     public override void OnPointerUp(PointerEventData theData)
@@ -361,38 +360,38 @@ public class TTGuiDeckItems : TTGuiButton
         itsLineInsertPosition.gameObject.SetActive(false);
 
         // A release outside every item deselects all.
-        bool itsConsumeEvent = false;
-        foreach (TTGuiDeckItem itsDeckItem in itsDeckItems)
+        bool aConsumeEvent = false;
+        foreach (TTGuiDeckItem aDeckItem in itsDeckItems)
         {
-            if (RectTransformUtility.RectangleContainsScreenPoint(itsDeckItem.GetRectTransform(), theData.position))
+            if (RectTransformUtility.RectangleContainsScreenPoint(aDeckItem.GetRectTransform(), theData.position))
             {
-                HandleEventDeckItemReleased(itsDeckItem);
-                itsConsumeEvent = true;
+                HandleEventDeckItemReleased(aDeckItem);
+                aConsumeEvent = true;
             }
         }
-        if (!itsConsumeEvent)
+        if (!aConsumeEvent)
         {
             DeselectAllDeckItems();
         }
 
-        bool itsInsideDropZone = RectTransformUtility.RectangleContainsScreenPoint(itsDropZone, theData.position);
+        bool aInsideDropZone = RectTransformUtility.RectangleContainsScreenPoint(itsDropZone, theData.position);
         if (itsClone != null)
         {                        
             //Drag and drop for reordering
             if (GetElementInsideScrollview(theData))
             {                
-                TTDeckItem itsDraggingElement = itsSelectedDeckItem.GetDeckItem();
+                TTDeckItem aDraggingElement = itsSelectedDeckItem.GetDeckItem();
                 if (EventChangeDeckitemOrder != null)
                 {       
                     // With no item under the insert line the target order is item count + 1.
-                    int itsHoverElement = itsDeckItems.Count + 1;
+                    int aHoverElement = itsDeckItems.Count + 1;
                      
                     if(itsDeckItemToInsertBefore != null)
                     {
-                        itsHoverElement = itsDeckItemToInsertBefore.GetDeckItem().GetOrder();
+                        aHoverElement = itsDeckItemToInsertBefore.GetDeckItem().GetOrder();
                     }
 
-                    EventChangeDeckitemOrder.Invoke(itsDraggingElement.GetOrder(), itsHoverElement);
+                    EventChangeDeckitemOrder.Invoke(aDraggingElement.GetOrder(), aHoverElement);
                     
                     // The clone is destroyed only when a listener exists; with no listener it
                     // stays.
@@ -402,7 +401,7 @@ public class TTGuiDeckItems : TTGuiButton
                 }
             }
             //Drag and drop to workspace
-            else if (itsInsideDropZone)
+            else if (aInsideDropZone)
             {
                 Vector3 point = Locator.Resolve<ICameraManager>().GetCameraGraphics().GetCamera().ScreenToWorldPoint(theData.position);
 
@@ -429,7 +428,7 @@ public class TTGuiDeckItems : TTGuiButton
     /// </summary>
     float GetInsertLineInset(float thePosition)
     {
-        float itsHeight = itsDeckItemTemplate.GetRectTransform().rect.height;
+        float aHeight = itsDeckItemTemplate.GetRectTransform().rect.height;
         int lCount = itsDeckItems.Count;
 
         float lPos = 0;
@@ -439,9 +438,9 @@ public class TTGuiDeckItems : TTGuiButton
         {
             // With item height 100, position 160 passes the midpoints at 50 and 150, so the inset
             // is 200 and the second item is chosen.
-            if (thePosition > ((i + 1) * itsHeight) - (itsHeight / 2))
+            if (thePosition > ((i + 1) * aHeight) - (aHeight / 2))
             {
-                lPos = (i + 1) * itsHeight;
+                lPos = (i + 1) * aHeight;
                 itsDeckItemToInsertBefore = itsDeckItems[i];
             }
         }
@@ -458,15 +457,15 @@ public class TTGuiDeckItems : TTGuiButton
         if ((itsClone != null) && GetElementInsideScrollview(theData) && itsDeckItems.Count >0)
         {
             itsLineInsertPosition.gameObject.SetActive(true);
-            Vector3 itsLocalSpacePosition = GetNormalizedControlSpacePosition(theData.position);
+            Vector3 aLocalSpacePosition = GetNormalizedControlSpacePosition(theData.position);
             
             //1 - because in this case the position is upside down
-            float localPos = (1-itsLocalSpacePosition.y) * GetRectTransform().rect.height;
+            float localPos = (1-aLocalSpacePosition.y) * GetRectTransform().rect.height;
             // Converts a panel-local position into content space using the scroll offset.
-            float differenz = Mathf.Abs(itsRectTransformScrollviewContent.GetRectTransform().anchoredPosition.y) - itsRectTransformScrollviewContent.GetRectTransform().rect.height;
-            float itsFinalPos = localPos - differenz;
+            float aScrollOffset = Mathf.Abs(itsRectTransformScrollviewContent.GetRectTransform().anchoredPosition.y) - itsRectTransformScrollviewContent.GetRectTransform().rect.height;
+            float aFinalPos = localPos - aScrollOffset;
 
-            float lInsertInset = GetInsertLineInset(itsFinalPos);
+            float lInsertInset = GetInsertLineInset(aFinalPos);
             itsLineInsertPosition.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, lInsertInset, 2);
         }
         else
@@ -483,8 +482,7 @@ public class TTGuiDeckItems : TTGuiButton
         //Move cursor
         if (itsClone != null)
         {
-            Vector2 itsLocalPosition = TransformPointToGui(theData.position);
-            itsClone.transform.position = itsLocalPosition;
+            itsClone.transform.position = TransformPointToGui(theData.position);
             KGFUtility.SetLPZ(itsClone.GetRectTransform(), 0);
             itsClonePositionInScreenSpace = theData.position;
         }            
@@ -541,17 +539,17 @@ public class TTGuiDeckItems : TTGuiButton
     {
         // Iterates over a copy because destroying or selecting deck items can change the selection
         // list.
-        foreach (TTGuiDeckItem itsDeckItem in new List<TTGuiDeckItem>(itsDeckItemsSelected))
+        foreach (TTGuiDeckItem aDeckItem in new List<TTGuiDeckItem>(itsDeckItemsSelected))
         {
-            itsDeckItem.GetDeckItem().Destroy();
+            aDeckItem.GetDeckItem().Destroy();
         }
     }
 
     public void LoadSelectedDeckItems()
     {
-        foreach (TTGuiDeckItem itsDeckItem in new List<TTGuiDeckItem>(itsDeckItemsSelected))
+        foreach (TTGuiDeckItem aDeckItem in new List<TTGuiDeckItem>(itsDeckItemsSelected))
         {
-            itsDeckItem.GetDeckItem().Select(Vector2.zero, TTDataStore.eLoadType.eInsertOriginal);
+            aDeckItem.GetDeckItem().Select(Vector2.zero, TTDataStore.eLoadType.eInsertOriginal);
         }
     }
 }
