@@ -46,18 +46,18 @@ public class TTGuiFavouriteControl : TTGuiControl
 
         // Each animation adds a dot at the front of the dot list. Calling Init again adds more
         // dots and never removes the old ones.
-        TTSceneGraphAnimations itsAnimations = theFavoriteNode.GetNodeAnimations();
+        TTSceneGraphAnimations aAnimations = theFavoriteNode.GetNodeAnimations();
 
-        Transform itsParent = itsSubAnimationDot.transform.parent;
-        foreach (TTSceneGraphAnimation itsAnimation in itsAnimations.GetAnimations())
+        Transform aParent = itsSubAnimationDot.transform.parent;
+        foreach (TTSceneGraphAnimation aAnimation in aAnimations.GetAnimations())
         {
-            Image itsNewAnimationDot = Instantiate(itsSubAnimationDot);
-            itsNewAnimationDot.gameObject.SetActive(true);
-            itsNewAnimationDot.transform.SetParent(itsParent);
-            itsNewAnimationDot.transform.localPosition = Vector2.zero;
-            itsNewAnimationDot.transform.localScale = Vector2.one;
-            itsNewAnimationDot.transform.SetAsFirstSibling();
-            itsSubAnimations.Add(itsNewAnimationDot);
+            Image aNewDot = Instantiate(itsSubAnimationDot);
+            aNewDot.gameObject.SetActive(true);
+            aNewDot.transform.SetParent(aParent);
+            aNewDot.transform.localPosition = Vector2.zero;
+            aNewDot.transform.localScale = Vector2.one;
+            aNewDot.transform.SetAsFirstSibling();
+            itsSubAnimations.Add(aNewDot);
         }
         UpdateGraphicsRepresentation();
     }
@@ -73,12 +73,12 @@ public class TTGuiFavouriteControl : TTGuiControl
     /// </summary>
     public void HandleEventButtonTap(object theObject, PointerEventData theData)
     {
-        bool itsValue = itsSceneGraph.GetIsFavouriteSelected(itsFavouriteNode);
+        bool aIsSelected = itsSceneGraph.GetIsFavouriteSelected(itsFavouriteNode);
         if (!itsData.GetSelectActive())
         {
             itsSceneGraph.ClearFavouritesSelected();
         }
-        Select(!itsValue);
+        Select(!aIsSelected);
     }
 
     public void Select(bool theSelect)
@@ -91,20 +91,20 @@ public class TTGuiFavouriteControl : TTGuiControl
 
     public void UpdateGraphicsRepresentation()
     {
-        bool itsValue = itsSceneGraph.GetIsFavouriteSelected(itsFavouriteNode);
-        foreach (Image itsSubAnimationDot in itsSubAnimations)
+        bool aIsSelected = itsSceneGraph.GetIsFavouriteSelected(itsFavouriteNode);
+        foreach (Image aDot in itsSubAnimations)
         {
-            if (itsValue)
+            if (aIsSelected)
             {
-                itsSubAnimationDot.color = TTSceneGraphColorManager.itsColorSelectedFavourite;
+                aDot.color = TTSceneGraphColorManager.itsColorSelectedFavourite;
             }
             else
             {
-                itsSubAnimationDot.color = TTSceneGraphColorManager.itsColorAvailable;
+                aDot.color = TTSceneGraphColorManager.itsColorAvailable;
             }
         }
 
-        if (itsValue)
+        if (aIsSelected)
         {
             itsImageSelection.color = TTSceneGraphColorManager.itsColorSelectedFavourite;
         }
@@ -113,6 +113,6 @@ public class TTGuiFavouriteControl : TTGuiControl
             itsImageSelection.color = TTSceneGraphColorManager.itsColorAvailable;
         }
 
-        itsButton.SetToggled(itsValue);
+        itsButton.SetToggled(aIsSelected);
     }
 }
