@@ -47,15 +47,15 @@ public class TTGuiFavouriteList : TTGuiControl
 
     void ClearFavouriteControls()
     {
-        foreach (TTGuiFavouriteControl itsFavouriteControl in itsFavouriteControls.Values)
+        foreach (TTGuiFavouriteControl aControl in itsFavouriteControls.Values)
         {
-            Destroy(itsFavouriteControl.gameObject);
+            Destroy(aControl.gameObject);
         }
         itsFavouriteControls.Clear();
 
-        foreach (GameObject itsSlot in itsSlots)
+        foreach (GameObject aSlot in itsSlots)
         {
-            Destroy(itsSlot);
+            Destroy(aSlot);
         }
 
         itsSlots.Clear();
@@ -68,36 +68,36 @@ public class TTGuiFavouriteList : TTGuiControl
             return;
         }
 
-        foreach (TTGuiFavouriteControl itsFavouriteControl in itsFavouriteControls.Values)
+        foreach (TTGuiFavouriteControl aControl in itsFavouriteControls.Values)
         {
-            itsButtonSelect.RemoveButtonNotToLock(itsFavouriteControl.GetButton());
+            itsButtonSelect.RemoveButtonNotToLock(aControl.GetButton());
         }
 
         ClearFavouriteControls();
 
-        List<TTSceneGraphNode> itsRootNodesSelected = itsSceneGraph.GetSceneGraphRootNodesSelected();
+        List<TTSceneGraphNode> aRootNodesSelected = itsSceneGraph.GetSceneGraphRootNodesSelected();
 
         // The running inset stacks favourites, then slots, and ends as the list height.
         itsInset = 0;
 
-        foreach (TTSceneGraphNode itsRootNodeSelected in itsRootNodesSelected)
+        foreach (TTSceneGraphNode aRootNodeSelected in aRootNodesSelected)
         {         
-            List<TTSceneGraphNode> itsAllFavourites = new List<TTSceneGraphNode>();
-            GetFavouritesInTree(itsRootNodeSelected, itsAllFavourites);
+            List<TTSceneGraphNode> aAllFavourites = new List<TTSceneGraphNode>();
+            GetFavouritesInTree(aRootNodeSelected, aAllFavourites);
 
             // A selected root is never listed as its own favourite, only its descendants.
-            if (itsAllFavourites.Contains(itsRootNodeSelected))
-                itsAllFavourites.Remove(itsRootNodeSelected);
+            if (aAllFavourites.Contains(aRootNodeSelected))
+                aAllFavourites.Remove(aRootNodeSelected);
 
-            foreach (TTSceneGraphNode lFavourite in itsAllFavourites)
+            foreach (TTSceneGraphNode lFavourite in aAllFavourites)
             {
                 CreateFavouriteNode(lFavourite);
             }
         }
 
-        foreach (TTGuiFavouriteControl itsFavouriteControl in itsFavouriteControls.Values)
+        foreach (TTGuiFavouriteControl aControl in itsFavouriteControls.Values)
         {
-            itsButtonSelect.AddControlNotToLock(itsFavouriteControl.GetButton());
+            itsButtonSelect.AddControlNotToLock(aControl.GetButton());
         }
 
         // With 3 favourites, 5 slots are added; with more than 8 the count is negative and no
@@ -115,16 +115,15 @@ public class TTGuiFavouriteList : TTGuiControl
 
     void GetFavouritesInTree(TTSceneGraphNode theNode, List<TTSceneGraphNode> theFavouriteNodeList)
     {
-        TTSceneGraphNode itsSceneGraphNode = theNode as TTSceneGraphNode;
-        if ( itsSceneGraphNode != null)
+        if ( theNode != null)
         {
-            if (itsSceneGraphNode.GetIsFavourite())
+            if (theNode.GetIsFavourite())
             {
-                theFavouriteNodeList.Add(itsSceneGraphNode);
+                theFavouriteNodeList.Add(theNode);
             }
-            if (itsSceneGraphNode.GetChildNodes().Count != 0)
+            if (theNode.GetChildNodes().Count != 0)
             {
-                foreach (TTSceneGraphNode lChildNodes in itsSceneGraphNode.GetChildNodes())
+                foreach (TTSceneGraphNode lChildNodes in theNode.GetChildNodes())
                 {
                     GetFavouritesInTree(lChildNodes, theFavouriteNodeList);
                 }
@@ -138,56 +137,56 @@ public class TTGuiFavouriteList : TTGuiControl
     void CreateFavouriteNode(TTSceneGraphNode theFavouriteNode)
     {
         int lIndex = 0;
-        TTGuiFavouriteControl itsFavouriteControlInstance = Instantiate(itsFavouriteControlTemplate);
-        TTLifecycle.StartGuiControl(itsFavouriteControlInstance);
-        itsFavouriteControlInstance.gameObject.SetActive(true);
-        itsFavouriteControlInstance.transform.SetParent(transform);
-        itsFavouriteControlInstance.transform.localPosition = Vector2.zero;
+        TTGuiFavouriteControl aFavouriteControl = Instantiate(itsFavouriteControlTemplate);
+        TTLifecycle.StartGuiControl(aFavouriteControl);
+        aFavouriteControl.gameObject.SetActive(true);
+        aFavouriteControl.transform.SetParent(transform);
+        aFavouriteControl.transform.localPosition = Vector2.zero;
 
-        RectTransform itsFavouriteControlRectTransform = itsFavouriteControlInstance.GetRectTransform();
-        itsFavouriteControlRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsInset, itsFavouriteControlRectTransform.rect.height);
-        itsFavouriteControlRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, itsFavouriteControlRectTransform.rect.width);
+        RectTransform aRectTransform = aFavouriteControl.GetRectTransform();
+        aRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsInset, aRectTransform.rect.height);
+        aRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, 0, aRectTransform.rect.width);
 
-        itsInset = itsInset + itsFavouriteControlRectTransform.rect.height + itsSpacing;
+        itsInset = itsInset + aRectTransform.rect.height + itsSpacing;
 
         if (TTGlobals.GetSettingLeftHanded())
         {
             // A negative X scale mirrors the control for left-handed mode.
-            itsFavouriteControlInstance.transform.localScale = new Vector3(-1, 1, 1);
+            aFavouriteControl.transform.localScale = new Vector3(-1, 1, 1);
         }
         else
         {
-            itsFavouriteControlInstance.transform.localScale = new Vector3(1, 1, 1);
+            aFavouriteControl.transform.localScale = new Vector3(1, 1, 1);
         }
-        KGFUtility.SetLPZ(itsFavouriteControlInstance.transform, 0);        
+        KGFUtility.SetLPZ(aFavouriteControl.transform, 0);        
 
         Texture2D lColorsGrayscale = itsSnapshotManager.GetSnapshotColorsReal(theFavouriteNode.GetID());
 
         // lIndex is always 1 here, so every control gets the same name.
         lIndex = lIndex + 1;
-        itsFavouriteControlInstance.Init(lColorsGrayscale, theFavouriteNode, "favourite" + lIndex);
+        aFavouriteControl.Init(lColorsGrayscale, theFavouriteNode, "favourite" + lIndex);
         // Keyed by node ID; Dictionary.Add throws if the same node is reached twice, for example
         // from two selected roots that share a tree.
-        itsFavouriteControls.Add(theFavouriteNode.GetID(), itsFavouriteControlInstance);
+        itsFavouriteControls.Add(theFavouriteNode.GetID(), aFavouriteControl);
     }
 
     void CreateAnimationSlot()
     {
-        GameObject itsSlotInstance = Instantiate(itsSlotTemplate);
-        itsSlotInstance.SetActive(true);
-        itsSlotInstance.transform.SetParent(transform);
-        itsSlotInstance.transform.localPosition = Vector2.zero;
+        GameObject aSlot = Instantiate(itsSlotTemplate);
+        aSlot.SetActive(true);
+        aSlot.transform.SetParent(transform);
+        aSlot.transform.localPosition = Vector2.zero;
 
-        RectTransform itsFavouriteControlRectTransform = itsSlotInstance.GetComponent<RectTransform>();
-        itsFavouriteControlRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsInset, itsFavouriteControlRectTransform.rect.height);
-        itsInset = itsInset + itsFavouriteControlRectTransform.rect.height + itsSpacing;
+        RectTransform aRectTransform = aSlot.GetComponent<RectTransform>();
+        aRectTransform.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, itsInset, aRectTransform.rect.height);
+        itsInset = itsInset + aRectTransform.rect.height + itsSpacing;
 
-        itsSlotInstance.transform.localScale = Vector3.one;
+        aSlot.transform.localScale = Vector3.one;
 
-        KGFUtility.SetLPZ(itsSlotInstance.transform, 0);
+        KGFUtility.SetLPZ(aSlot.transform, 0);
 
 
-        itsSlots.Add(itsSlotInstance);
+        itsSlots.Add(aSlot);
 
     }
 
@@ -215,19 +214,19 @@ public class TTGuiFavouriteList : TTGuiControl
 
     int CalculateNumberOfSlots()
     {
-        int itsAmount = itsSceneGraph.GetSceneGraphRootNodesSelected().Count;
-        foreach(TTSceneGraphNode itsNode in itsSceneGraph.GetSceneGraphRootNodesSelected())
+        int aAmount = itsSceneGraph.GetSceneGraphRootNodesSelected().Count;
+        foreach(TTSceneGraphNode aNode in itsSceneGraph.GetSceneGraphRootNodesSelected())
         {
-            if(itsNode is TTSceneGraphEmpty)
+            if(aNode is TTSceneGraphEmpty)
             {
-                itsAmount--;
+                aAmount--;
             }
-            if(itsNode.GetNodeAnimations().GetAnimations().Count != 0)
+            if(aNode.GetNodeAnimations().GetAnimations().Count != 0)
             {
-                itsAmount--;
+                aAmount--;
             }
         }
-        return itsAmount;
+        return aAmount;
     }
 
     void HandleEventRecordingAnimationStatusChanged()
@@ -241,9 +240,9 @@ public class TTGuiFavouriteList : TTGuiControl
             {
                 itsSlots[i].GetComponentInChildren<TTGuiBlink>(true).gameObject.SetActive(false);
             }
-            foreach (TTGuiFavouriteControl itsFavouriteControl in itsFavouriteControls.Values)
+            foreach (TTGuiFavouriteControl aControl in itsFavouriteControls.Values)
             {
-                itsFavouriteControl.GetComponentInChildren<TTGuiBlink>(true).gameObject.SetActive(false);
+                aControl.GetComponentInChildren<TTGuiBlink>(true).gameObject.SetActive(false);
             }
         }
     }
