@@ -327,19 +327,19 @@ public class TTGuiInspectorAnimations : TTGuiButton, ITickable
   {
     base.OnPointerDown(theData);
 
-    List<TTSceneGraphAnimations> theAnimations = GetAnimationNodesInSelectedRootNodesAndChildren();
-    // This local list hides the field of the same name; the field's cache is left as it is.
-    List<TTSceneGraphAnimation> itsAnimations = new List<TTSceneGraphAnimation>();
-    foreach (TTSceneGraphAnimations anims in theAnimations)
+    List<TTSceneGraphAnimations> aAnimationNodes = GetAnimationNodesInSelectedRootNodesAndChildren();
+    // A local list, so the cache in the field itsAnimations is left as it is.
+    List<TTSceneGraphAnimation> aAnimations = new List<TTSceneGraphAnimation>();
+    foreach (TTSceneGraphAnimations anims in aAnimationNodes)
     {
       // Manual control is only on while exactly one finger is down, so putting down a second or
       // third finger turns scrubbing off again.
       anims.SetManualControlEnabled(itsPointerIDs.Count == 1);
-      itsAnimations.AddRange(anims.GetAnimations());
+      aAnimations.AddRange(anims.GetAnimations());
     }
 
-    itsNetworkClient.SendAnimationManualControl(theAnimations);
-    itsNetworkClient.SendAnimationsTimeSync(itsAnimations);
+    itsNetworkClient.SendAnimationManualControl(aAnimationNodes);
+    itsNetworkClient.SendAnimationsTimeSync(aAnimations);
   }
 
   public override void OnPointerUp(PointerEventData theData)
@@ -347,16 +347,16 @@ public class TTGuiInspectorAnimations : TTGuiButton, ITickable
     base.OnPointerUp(theData);
 
     // Disable control in all nodes.
-    List<TTSceneGraphAnimations> theAnimations = GetAnimationNodesInSelectedRootNodesAndChildren();
-    List<TTSceneGraphAnimation> itsAnimations = new List<TTSceneGraphAnimation>();
-    foreach (TTSceneGraphAnimations anims in theAnimations)
+    List<TTSceneGraphAnimations> aAnimationNodes = GetAnimationNodesInSelectedRootNodesAndChildren();
+    List<TTSceneGraphAnimation> aAnimations = new List<TTSceneGraphAnimation>();
+    foreach (TTSceneGraphAnimations anims in aAnimationNodes)
     {
       anims.SetManualControlEnabled(false);
-      itsAnimations.AddRange(anims.GetAnimations());
+      aAnimations.AddRange(anims.GetAnimations());
     }
 
-    itsNetworkClient.SendAnimationManualControl(theAnimations);
-    itsNetworkClient.SendAnimationsTimeSync(itsAnimations);
+    itsNetworkClient.SendAnimationManualControl(aAnimationNodes);
+    itsNetworkClient.SendAnimationsTimeSync(aAnimations);
 
     // Touch released: flush any pending animation syncs immediately.
     itsNetworkClient.FlushPendingSyncsImmediate(false);
