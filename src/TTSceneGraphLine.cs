@@ -208,20 +208,20 @@ public class TTSceneGraphLine : TTSceneGraphNode
         }
 
         // The incoming colour is treated as HSL and converted, so the points always store RGB.
-        Color theHSLColor = KGFUtility.HSL_to_RGB(theColor);
+        Color aRGBColor = KGFUtility.HSL_to_RGB(theColor);
         // Velocity-based alpha only starts once more than three points exist, and it is measured
         // between the two points added before this one, so it runs one point behind.
         if (itsPoints.Count > 3 && theSimpleMode)
         {
             float theAlpha = AdaptColorByVelocity(itsPoints[itsPoints.Count - 2], itsPoints[itsPoints.Count - 1]);
             itsFilterAlpha.observe(theAlpha);
-            theHSLColor.a *= itsFilterAlpha.predict();
+            aRGBColor.a *= itsFilterAlpha.predict();
         }
 
         
         // Build the point after depth and alpha are set; a point's position and colour never
         // change once stored.
-        TTLinePoint lp = new TTLinePoint(p, theHSLColor, theThickness, theTimeStamp, false);
+        TTLinePoint lp = new TTLinePoint(p, aRGBColor, theThickness, theTimeStamp, false);
         itsPoints.Add(lp);
 
         int theCount = itsPoints.Count;
@@ -344,15 +344,14 @@ public class TTSceneGraphLine : TTSceneGraphNode
     }
 
     /// <summary>
-    /// theIndex is a count (1-based), not an index: it names the newest point whose vertices must
+    /// thePointCount is a 1-based count: it names the newest point whose vertices must
     /// be computed, using the point before it.
     /// </summary>
-    internal static void CalculateVerticesForPoint(ref List<TTLinePoint> theLinePoints, int theIndex, float theThicknessfactor = 1.0f)
+    internal static void CalculateVerticesForPoint(ref List<TTLinePoint> theLinePoints, int thePointCount, float theThicknessfactor = 1.0f)
     {
-        int theCount = theIndex;
         // A single point has no direction, so both vertices sit on the point itself, giving zero
         // width until a second point arrives.
-        if (theCount == 1)
+        if (thePointCount == 1)
         {
             TTLinePoint tempPoint = theLinePoints[0];
             tempPoint.itsVertex1 = tempPoint.itsPosition;
@@ -362,7 +361,7 @@ public class TTSceneGraphLine : TTSceneGraphNode
 
         // At two points the first point's vertices are also recomputed, now that a direction
         // exists.
-        if (theCount == 2)
+        if (thePointCount == 2)
         {
             TTLinePoint tempPoint = theLinePoints[0];
             // Passes the point as both this and current, so e is zero and only the incoming
@@ -377,18 +376,18 @@ public class TTSceneGraphLine : TTSceneGraphNode
 
         // The third point only uses the segment from point 2. Counts 3 and 4+ behave the same; the
         // early return just skips the later check.
-        if (theCount == 3)
+        if (thePointCount == 3)
         {
             TTLinePoint tempPoint = theLinePoints[2];
             CalculateVerticesForPoint(ref tempPoint, theLinePoints[1], theLinePoints[2], theThicknessfactor);
             theLinePoints[2] = tempPoint;
             return;
         }
-        if (theCount >= 4)
+        if (thePointCount >= 4)
         {
-            TTLinePoint tempPoint = theLinePoints[theCount - 1];
-            CalculateVerticesForPoint(ref tempPoint, theLinePoints[theCount - 2], theLinePoints[theCount - 1], theThicknessfactor);
-            theLinePoints[theCount - 1] = tempPoint;
+            TTLinePoint tempPoint = theLinePoints[thePointCount - 1];
+            CalculateVerticesForPoint(ref tempPoint, theLinePoints[thePointCount - 2], theLinePoints[thePointCount - 1], theThicknessfactor);
+            theLinePoints[thePointCount - 1] = tempPoint;
         }
     }
 
