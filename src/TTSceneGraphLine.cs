@@ -268,7 +268,7 @@ public class TTSceneGraphLine : TTSceneGraphNode
                 for (var theIndex = 1; theIndex < theAdaptiveFactor + 1; theIndex++)
                 {
                     TTLinePoint thePointSmooth = CatmullPointOnCurve(itsPoints[theCount - 4], itsPoints[theCount - 3], itsPoints[theCount - 2], itsPoints[theCount - 1],
-                        (1.0f / theAdaptiveFactor) * (float)theIndex);
+                        (1.0f / theAdaptiveFactor) * theIndex);
 
                     // Only the t = 1 sample lies on a real input point, so only it is marked as
                     // not interpolated; this matches the blue and green gizmo colours.
@@ -860,7 +860,7 @@ public class TTSceneGraphLine : TTSceneGraphNode
             // Only the last sample of each segment, at t = 1, lands on an input point and is not
             // marked as interpolated.
             bool isInterpolated = i != j;
-            AddPointToList(theOutput, CatmullPointOnCurve(p1, p2, p3, p4, (1.0f / i) * (float)j), isInterpolated);
+            AddPointToList(theOutput, CatmullPointOnCurve(p1, p2, p3, p4, (1.0f / i) * j), isInterpolated);
         }
     }
 
@@ -899,7 +899,7 @@ public class TTSceneGraphLine : TTSceneGraphNode
         for (var j = 1; j < theAngle + 1; j++)
         {
             bool isInterpolated = theAngle != j;
-            AddPointToList(theOutput, CatmullPointOnCurve(pA, pB, pC, pD, (1.0f / theAngle) * (float)j), isInterpolated);
+            AddPointToList(theOutput, CatmullPointOnCurve(pA, pB, pC, pD, (1.0f / theAngle) * j), isInterpolated);
         }
     }
 
