@@ -30,13 +30,13 @@ public class TTGuiSliderMulti : TTGuiSlider
     /// Maps the stored 0..1 value into the output range; an unknown id logs and returns 0 rather
     /// than throwing.
     /// </summary>
-    public float GetValue(Guid theIndex)
+    public float GetValue(Guid theNodeID)
     {
-        if (itsValues.ContainsKey(theIndex))
+        if (itsValues.ContainsKey(theNodeID))
         {
-            return Mathf.Lerp(itsOutputValueMin, itsOutputValueMax, itsValues[theIndex]);
+            return Mathf.Lerp(itsOutputValueMin, itsOutputValueMax, itsValues[theNodeID]);
         }
-        Debug.Log("No value for index: " + theIndex);
+        Debug.Log("No value for index: " + theNodeID);
         return 0;
     }
 
@@ -184,30 +184,30 @@ public class TTGuiSliderMulti : TTGuiSlider
     /// Takes a value in output units and stores it normalized. A new id also gets its own bar; an
     /// id that already exists only updates its value, and its start value is left as it was.
     /// </summary>
-    public void InitValue(Guid theIndex, float theValue)
+    public void InitValue(Guid theNodeID, float theValue)
     {
         float aNormalizedValue = Mathf.InverseLerp(itsOutputValueMin, itsOutputValueMax, theValue);
-        if (itsValues.ContainsKey(theIndex))
+        if (itsValues.ContainsKey(theNodeID))
         {
-            itsValues[theIndex] = aNormalizedValue;
+            itsValues[theNodeID] = aNormalizedValue;
         }
         else
         {
-            itsValues.Add(theIndex, aNormalizedValue);
-            itsValuesStart.Add(theIndex, aNormalizedValue);
+            itsValues.Add(theNodeID, aNormalizedValue);
+            itsValuesStart.Add(theNodeID, aNormalizedValue);
             GameObject aGameObject = (GameObject)Instantiate(itsRectTransformSliderControl.gameObject);
             aGameObject.SetActive(true);
-            aGameObject.name = "Panel_Slider" + theIndex;
+            aGameObject.name = "Panel_Slider" + theNodeID;
             TTGuiControl aControl = aGameObject.GetComponent<TTGuiControl>();
-            itsRectTransformSliderControls.Add(theIndex, aControl);
+            itsRectTransformSliderControls.Add(theNodeID, aControl);
             aControl.GetComponent<UnityEngine.UI.Image>().enabled = !itsHideSliderImages;
             RectTransform aRectTransform = aGameObject.GetComponent<RectTransform>();
             // Passing false keeps the prefab's local anchors instead of keeping its world
             // position.
             aRectTransform.SetParent(itsRectTransform, false);
-            itsRectTransformSliders.Add(theIndex, aRectTransform);
+            itsRectTransformSliders.Add(theNodeID, aRectTransform);
         }
-        UpdateGraphicsRepresentation(theIndex, aNormalizedValue);
+        UpdateGraphicsRepresentation(theNodeID, aNormalizedValue);
         UpdateSliderColors();
     }
 
@@ -216,7 +216,7 @@ public class TTGuiSliderMulti : TTGuiSlider
     /// spans 0.3..0.5 and 0.8 spans 0.5..0.8. Otherwise the bar fills from its min anchor up to the
     /// value.
     /// </summary>
-    public void UpdateGraphicsRepresentation(Guid theIndex, float theValue)
+    public void UpdateGraphicsRepresentation(Guid theNodeID, float theValue)
     {
         if (!itsIsVertical)
         {
@@ -224,18 +224,18 @@ public class TTGuiSliderMulti : TTGuiSlider
             {
                 if (theValue > 0.5f)
                 {
-                    itsRectTransformSliders[theIndex].anchorMin = new Vector2(0.5f, itsRectTransformSliders[theIndex].anchorMin.y);
-                    itsRectTransformSliders[theIndex].anchorMax = new Vector2(theValue, itsRectTransformSliders[theIndex].anchorMax.y);
+                    itsRectTransformSliders[theNodeID].anchorMin = new Vector2(0.5f, itsRectTransformSliders[theNodeID].anchorMin.y);
+                    itsRectTransformSliders[theNodeID].anchorMax = new Vector2(theValue, itsRectTransformSliders[theNodeID].anchorMax.y);
                 }
                 else
                 {
-                    itsRectTransformSliders[theIndex].anchorMin = new Vector2(theValue, itsRectTransformSliders[theIndex].anchorMin.y);
-                    itsRectTransformSliders[theIndex].anchorMax = new Vector2(0.5f, itsRectTransformSliders[theIndex].anchorMax.y);
+                    itsRectTransformSliders[theNodeID].anchorMin = new Vector2(theValue, itsRectTransformSliders[theNodeID].anchorMin.y);
+                    itsRectTransformSliders[theNodeID].anchorMax = new Vector2(0.5f, itsRectTransformSliders[theNodeID].anchorMax.y);
                 }
             }
             else
             {
-                itsRectTransformSliders[theIndex].anchorMax = new Vector2(theValue, itsRectTransformSliders[theIndex].anchorMax.y);
+                itsRectTransformSliders[theNodeID].anchorMax = new Vector2(theValue, itsRectTransformSliders[theNodeID].anchorMax.y);
             }
         }
         else
@@ -244,18 +244,18 @@ public class TTGuiSliderMulti : TTGuiSlider
             {
                 if (theValue > 0.5f)
                 {
-                    itsRectTransformSliders[theIndex].anchorMin = new Vector2(itsRectTransformSliders[theIndex].anchorMin.x, 0.5f);
-                    itsRectTransformSliders[theIndex].anchorMax = new Vector2(itsRectTransformSliders[theIndex].anchorMax.x, theValue);
+                    itsRectTransformSliders[theNodeID].anchorMin = new Vector2(itsRectTransformSliders[theNodeID].anchorMin.x, 0.5f);
+                    itsRectTransformSliders[theNodeID].anchorMax = new Vector2(itsRectTransformSliders[theNodeID].anchorMax.x, theValue);
                 }
                 else
                 {
-                    itsRectTransformSliders[theIndex].anchorMin = new Vector2(itsRectTransformSliders[theIndex].anchorMin.x, theValue);
-                    itsRectTransformSliders[theIndex].anchorMax = new Vector2(itsRectTransformSliders[theIndex].anchorMax.x, 0.5f);
+                    itsRectTransformSliders[theNodeID].anchorMin = new Vector2(itsRectTransformSliders[theNodeID].anchorMin.x, theValue);
+                    itsRectTransformSliders[theNodeID].anchorMax = new Vector2(itsRectTransformSliders[theNodeID].anchorMax.x, 0.5f);
                 }
             }
             else
             {
-                itsRectTransformSliders[theIndex].anchorMax = new Vector2(itsRectTransformSliders[theIndex].anchorMax.x, theValue);
+                itsRectTransformSliders[theNodeID].anchorMax = new Vector2(itsRectTransformSliders[theNodeID].anchorMax.x, theValue);
             }
         }
     }
