@@ -195,7 +195,7 @@ public class TTGuiSliderMulti : TTGuiSlider
         {
             itsValues.Add(theNodeID, aNormalizedValue);
             itsValuesStart.Add(theNodeID, aNormalizedValue);
-            GameObject aGameObject = (GameObject)Instantiate(itsRectTransformSliderControl.gameObject);
+            GameObject aGameObject = Instantiate(itsRectTransformSliderControl.gameObject);
             aGameObject.SetActive(true);
             aGameObject.name = "Panel_Slider" + theNodeID;
             TTGuiControl aControl = aGameObject.GetComponent<TTGuiControl>();
