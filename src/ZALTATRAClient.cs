@@ -144,20 +144,20 @@ public class ZALTATRAClient : KGFObject
 	{
 		// Payload layout is a 2-byte data type followed by the body, mirroring SendData. A payload
 		// shorter than 2 bytes throws here.
-		short tmpDataType = BitConverter.ToInt16(theReceivedData, 0);
+		short aDataType = BitConverter.ToInt16(theReceivedData, 0);
 		// Always 2, the size of a short. For a 10-byte payload the body is 8 bytes.
-		int length = BitConverter.GetBytes(tmpDataType).Length;
-		byte[] tmpData = new byte[theReceivedData.Length - length];
+		int aTypeSize = BitConverter.GetBytes(aDataType).Length;
+		byte[] aBody = new byte[theReceivedData.Length - aTypeSize];
 
-		for (int i = 0; i < tmpData.Length; i++)
+		for (int i = 0; i < aBody.Length; i++)
 		{
-			tmpData[i] = theReceivedData[i + length];
+			aBody[i] = theReceivedData[i + aTypeSize];
 		}
 
 		// Returning false sends the raw payload, type prefix included, to EventReceivedServerData.
-		if (itsListOfDataHandler.ContainsKey(tmpDataType))
+		if (itsListOfDataHandler.ContainsKey(aDataType))
 		{
-			itsListOfDataHandler[tmpDataType].Invoke(tmpData);
+			itsListOfDataHandler[aDataType].Invoke(aBody);
 			return true;
 		}
 
@@ -432,10 +432,10 @@ public class ZALTATRAClient : KGFObject
 	{
 		// Prefixes the body with the type as 2 bytes in BitConverter order. Decode on the peer
 		// expects this layout. theData must not be null.
-		byte[] tmpDataType = BitConverter.GetBytes(theDataType);
-		byte[] tmpData = new byte[tmpDataType.Length + theData.Length];
-		tmpDataType.CopyTo(tmpData, 0);
-		theData.CopyTo(tmpData, tmpDataType.Length);
+		byte[] aTypeBytes = BitConverter.GetBytes(theDataType);
+		byte[] aPayload = new byte[aTypeBytes.Length + theData.Length];
+		aTypeBytes.CopyTo(aPayload, 0);
+		theData.CopyTo(aPayload, aTypeBytes.Length);
 
 		if (theGuid == Guid.Empty)
 		{
@@ -443,7 +443,7 @@ public class ZALTATRAClient : KGFObject
 		}
 
 		// Without a live connection the data is dropped silently.
-		serverConnection?.SendData(tmpData, theGuid);
+		serverConnection?.SendData(aPayload, theGuid);
 	}
 
 	public void CloseClient()

@@ -108,17 +108,17 @@ public class ZALTATRAServer : KGFObject
         // BitConverter uses the machine's byte order, so both ends must share it for types to
         // match.
         var dataType = BitConverter.ToInt16(theReceivedItem.data.Payload, 0);
-        var theDataTypeByte = BitConverter.GetBytes(dataType);
+        var aTypeBytes = BitConverter.GetBytes(dataType);
         // For a 10-byte payload, the type comes from bytes 0-1 and the handler gets the remaining
         // 8 bytes.
-        var theData = new byte[theReceivedItem.data.Payload.Length - theDataTypeByte.Length];
-        for (var i = 0; i < theData.Length; i++)
-            theData[i] = theReceivedItem.data.Payload[i+theDataTypeByte.Length];
+        var aBody = new byte[theReceivedItem.data.Payload.Length - aTypeBytes.Length];
+        for (var i = 0; i < aBody.Length; i++)
+            aBody[i] = theReceivedItem.data.Payload[i+aTypeBytes.Length];
         // For an unregistered type this returns false, and Update then passes the full payload,
         // type bytes included, to EventReceivedClientData.
         if (itsListOfDataHandler.ContainsKey(dataType))
         {
-            itsListOfDataHandler[dataType](theReceivedItem.itsSenderIP, theData);
+            itsListOfDataHandler[dataType](theReceivedItem.itsSenderIP, aBody);
             return true;
         }
         else
