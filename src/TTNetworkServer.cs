@@ -350,8 +350,6 @@ public class
 
     foreach (KeyValuePair<string, string> aChange in aChanges)
     {
-      itsNetworkNames[aChange.Key] = aChange.Value;
-
       SendClientNameChanged(aChange.Key, aChange.Value);
       itsNetworkClient.NotifyNameChanged(aChange.Key, aChange.Value);
     }
