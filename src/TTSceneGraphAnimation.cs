@@ -535,7 +535,7 @@ public class TTSceneGraphAnimation : TTSceneGraphNode
     {
         if(itsKeyFrames.Length > 1)
         {
-            itsKeyFrames[2].SetTime(1.0f);
+            itsKeyFrames[itsKeyFrames.Length - 1].SetTime(1.0f);
         }
         else
         {
@@ -930,7 +930,7 @@ public class TTSceneGraphAnimation : TTSceneGraphNode
     public void Animate()
     {
         float lAnimationLength = GetAnimationLength();
-        if (lAnimationLength <= 0)
+        if (lAnimationLength <= 0 || itsKeyFramesOptimizedForward == null)
         {
             return;
         }
@@ -1122,7 +1122,10 @@ public class TTSceneGraphAnimation : TTSceneGraphNode
         // only nulls.
         Array.Clear(itsKeyFrames, 0, itsKeyFrames.Length);
         itsKeyFrames = null;
-        Array.Clear(itsKeyFramesOptimizedForward, 0, itsKeyFramesOptimizedForward.Length);
+        if (itsKeyFramesOptimizedForward != null)
+        {
+            Array.Clear(itsKeyFramesOptimizedForward, 0, itsKeyFramesOptimizedForward.Length);
+        }
         itsKeyFramesOptimizedForward = null;
     }
 }

@@ -193,6 +193,37 @@ public class ModelTests : IDisposable
         Assert.Same(aFirst, aLayer.GetNodeAnimations().GetParent());
     }
 
+    // A peer's or a deck's take may hold fewer keys than the recorder writes.
+    [Fact]
+    public void ShortTakesPlayAndAreDeleted()
+    {
+        TTSceneGraphLayer aLayer = LayerWithLine(thePoints: 4);
+        AddTake(aLayer, TTAnimation.eAnimationType.eLinearTransformRotation, new TTKeyFrame(0f, new Vector2(1, 0), Quaternion.identity, 1, 0, 1),
+            new TTKeyFrame(0.5f, new Vector2(1, 0), Quaternion.Euler(0, 0, 90), 1, 0, 1));
+        Assert.Equal(1f, aLayer.GetNodeAnimations().GetAnimations().Last().GetAnimationLength());
+        AddTake(aLayer, TTAnimation.eAnimationType.eTransform, new TTKeyFrame(0.5f, new Vector2(2, 0), Quaternion.identity, 1, 0, 1));
+        Assert.Equal(2, aLayer.GetNodeAnimations().GetAnimations().Count);
+
+        Select(aLayer);
+        Locator.Resolve<IAnimationRecorder>().DeleteLastAnimation();
+        Locator.Resolve<IAnimationRecorder>().DeleteLastAnimation();
+
+        Assert.Empty(aLayer.GetNodeAnimations().GetAnimations());
+    }
+
+    void AddTake(TTSceneGraphLayer theLayer, TTAnimation.eAnimationType theType, params TTKeyFrame[] theKeys)
+    {
+        TTDrawCommandAnimationAdd aCommand = new TTDrawCommandAnimationAdd();
+        aCommand.SetNodeID(theLayer.GetID());
+        aCommand.itsAnimationID = Guid.NewGuid();
+        aCommand.itsKeyFrames = theKeys;
+        aCommand.itsAnimationTypes = new List<TTAnimation.eAnimationType> { theType };
+        aCommand.itsAnimationSpeedLocal = 1;
+        aCommand.itsLinearAnimationStrength = 1;
+        itsStore.AddDrawCommand(aCommand);
+        PlayerHost.Step();
+    }
+
     [Fact]
     public void AChosenImageMakesAnImageNode()
     {
