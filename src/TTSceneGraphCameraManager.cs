@@ -512,6 +512,9 @@ public class TTSceneGraphCameraManager : KGFObject, IInitializable, ISceneGraphC
     void OnDestroy()
     {
         TTGlobals.Graphics.Unsubscribe(HandleSettingChanged);
+        itsData.EventClientRectChanged -= HandleEventClientRectChanged;
+        itsNetworkClient.EventReceivedCanvasChanged -= HandleCanvasChangedOverNetwork;
+        itsNetworkClient.EventReceivedMessageBackgroundColor -= HandleEventBackgroundColorChanged;
         // Mesh is parented to the gameplay camera and gets destroyed by Unity; drop the cached material instance.
         RenderTextureManager.OnBeforeTexturesReleased -= ClearCameraTarget;
         RenderTextureManager.OnCanvasResolutionChanged -= AssignCameraTarget;
